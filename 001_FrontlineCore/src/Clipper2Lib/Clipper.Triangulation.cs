@@ -1,0 +1,10 @@
+namespace Clipper2Lib
+{
+  public enum TriangulateResult
+  {
+    success,
+    fail,
+    noPolygons,
+    pathsIntersect
+  }
+}

@@ -1,0 +1,8 @@
+namespace Clipper2Lib;
+
+internal enum HorzPosition
+{
+    Bottom,
+    Middle,
+    Top
+}
