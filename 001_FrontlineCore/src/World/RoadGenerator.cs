@@ -105,7 +105,7 @@ namespace Frontline.Core.World
                     {
                         A = ai,
                         B = bi,
-                        Class = major ? RoadClass.Major : RoadClass.Regional,
+                        Class = major ? RoadClass.Highway : RoadClass.Regional,
                         LengthCm = Math.Sqrt(dab)
                     });
                 }
@@ -115,7 +115,7 @@ namespace Frontline.Core.World
             for (int i = 0; i < edges.Count; i++)
             {
                 edges[i].Id = i;
-                edges[i].Name = edges[i].Class == RoadClass.Major ? "М-" + (++mi) : "Р-" + (++ri);
+                edges[i].Name = edges[i].Class == RoadClass.Highway ? "М-" + (++mi) : "Р-" + (++ri);
             }
             return edges;
         }
