@@ -135,15 +135,15 @@ namespace Frontline.Core.Sim
             var t = new BattalionSpec[ArmyRules.BattalionCount];
             t[(int)BattalionType.Infantry] =
                 Spec(700, new double[] { 700, 0, 0, 0, 0, 0 }, 6, 1, 20, 3, 0, 0, 30, 1.0);
-            t[(int)BattalionType.MechanizedInfantry] =
+            t[(int)BattalionType.Mechanized] =
                 Spec(500, new double[] { 500, 30, 0, 0, 0, 0 }, 8, 4, 18, 10, ArmyRules.CityArmorFactor, 20, 40, ArmyRules.EngineerEntrenchFactor);
-            t[(int)BattalionType.TankInfantry] =
+            t[(int)BattalionType.Tank] =
                 Spec(300, new double[] { 0, 0, 31, 0, 0, 0 }, 10, 12, 6, 30, 0.9, 60, 70, 1.5);
             t[(int)BattalionType.Artillery] =
                 Spec(400, new double[] { 0, 0, 0, 18, 0, 0 }, 20, 4, 4, 4, 0.2, 0, 20, ArmyRules.EngineerEntrenchFactor);
-            t[(int)BattalionType.AntiTank] =
+            t[(int)BattalionType.AirDefense] =
                 Spec(300, new double[] { 0, 0, 0, 0, 12, 0 }, 2, 3, 4, 1, 0.4, 10, 30, ArmyRules.EngineerEntrenchFactor);
-            t[(int)BattalionType.Reconnaissance] =
+            t[(int)BattalionType.Recon] =
                 Spec(200, new double[] { 200, 0, 0, 0, 0, 16 }, 3, 1, 3, 3, 0.4, 10, 20, ArmyRules.EngineerEntrenchFactor);
             t[(int)BattalionType.Engineer] =
                 Spec(300, new double[] { 300, 0, 0, 0, 0, 0 }, 2, 1, 6, 2, ArmyRules.MoneyPerProductionPoint, 0, 10, ArmyRules.EngineerEntrenchFactor);
@@ -211,9 +211,9 @@ namespace Frontline.Core.Sim
             // Infantry preset {12,0,0,4,...}: need 8400 of type 0 and 72 of type 3; cost 8400*0.02
             // + 72*1.8 = 297.6; money 29.76 + 10 = 39.76.
             s.MoneyCost = s.ProductionCost * ArmyRules.MoneyPerProductionPoint + 10; // + DivisionFormationMoney
-            s.VisionBonusKm = s.Count[(int)BattalionType.Reconnaissance] > 0 ? 10 : 0;
+            s.VisionBonusKm = s.Count[(int)BattalionType.Recon] > 0 ? 10 : 0;
             s.EntrenchFactor = s.Count[(int)BattalionType.Engineer] > 0 ? 1.5 : 1.0;
-            double tanks = s.Count[(int)BattalionType.TankInfantry], apcs = s.Count[(int)BattalionType.MechanizedInfantry];
+            double tanks = s.Count[(int)BattalionType.Tank], apcs = s.Count[(int)BattalionType.Mechanized];
             // Armor if tanks make up at least a third of all battalions; otherwise Mechanized if
             // tanks plus APCs do; otherwise Infantry, which also covers an empty template.
             s.Nato = s.Total > 0 && tanks >= s.Total / 3.0 ? NatoType.Armor

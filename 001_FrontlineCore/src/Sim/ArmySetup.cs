@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Clipper2Lib;
 using Frontline.Core.Geometry;
+using Frontline.Core.Territory;
 using Frontline.Core.World;
 
 namespace Frontline.Core.Sim

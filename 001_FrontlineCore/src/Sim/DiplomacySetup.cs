@@ -66,7 +66,7 @@ namespace Frontline.Core.Sim
             double minAttitude = double.MaxValue;
             for (int i = 0; i < n; i++)
             {
-                sim.SetPersonality(new CountryId(i), rnd3.NextDouble() < 0.5 ? Personality.Aggressive : Personality.Peaceful);
+                sim.SetPersonality(new CountryId(i), rnd3.NextDouble() < 0.5 ? 1 : 0);
                 for (int j = 0; j < n; j++)
                     if (i != j && sim.Attitude(new CountryId(i), new CountryId(j)) < minAttitude)
                     {
@@ -75,7 +75,7 @@ namespace Frontline.Core.Sim
                     }
             }
             // Overrides the random personality drawn for that country.
-            sim.SetPersonality(new CountryId(warlord), Personality.Warlord);
+            sim.SetPersonality(new CountryId(warlord), 2);
         }
     }
 }

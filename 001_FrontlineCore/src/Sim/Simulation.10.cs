@@ -377,7 +377,7 @@ namespace Frontline.Core.Sim
             if (kind == SchemeKind.Sabotage && SabotageTarget(target) == null)
                 return SchemeStart.NotPossible;
             if (kind == SchemeKind.FabricateClaim && (HasClaim(owner, target)
-                || Diplomacy.Status(owner, target) != DiplomaticStatus.Peace))
+                || Diplomacy.Status(owner, target) != PairStatus.Peace))
                 return SchemeStart.NotPossible;
             if (kind == SchemeKind.Assassinate && RulerOf(target) == null) return SchemeStart.NotPossible;
 

@@ -37,7 +37,7 @@ namespace Frontline.Core.Sim
                     // with a relation above -20, so a truce or any other status keeps it even when
                     // relations are good.
                     if (Diplomacy.AtWar(id, other) && !HasEmbargo(id, other)) Embargo(id, other);
-                    else if (HasEmbargo(id, other) && Diplomacy.Status(id, other) == Relation.Peace && Diplomacy.Relation(id, other) > -20)
+                    else if (HasEmbargo(id, other) && Diplomacy.Status(id, other) == PairStatus.Peace && Diplomacy.Relation(id, other) > -20)
                         LiftEmbargo(id, other);
                 }
                 // spies: networks against anyone but the rival go unfunded; the rival's gets what the purse allows
@@ -58,19 +58,19 @@ namespace Frontline.Core.Sim
                         double roll = rng.NextDouble();
                         bool evil = ch != null && (ch.Traits.Contains(Trait.Deceitful) || ch.Traits.Contains(Trait.Cruel) || ch.Traits.Contains(Trait.Ambitious));
                         // At war the scheme is always Sabotage. In peace the roll gives 40%
-                        // Assassinate, 30% IncitePlot, 15% Forge, 10% DiscreditRival and 5%
-                        // WinOverHeir. That last 5% goes only to a ruler who is deceitful, cruel
-                        // or ambitious; any other ruler, or no ruler, gets DiscreditRival there.
+                        // Assassinate, 30% InciteUnrest, 15% FabricateClaim, 10% DigSecret and 5%
+                        // SupportCoup. That last 5% goes only to a ruler who is deceitful, cruel
+                        // or ambitious; any other ruler, or no ruler, gets DigSecret there.
                         SchemeKind kind = Diplomacy.AtWar(id, rival)
                             ? SchemeKind.Sabotage
                             : roll < 0.4 ? SchemeKind.Assassinate
-                            : roll < 0.7 ? SchemeKind.IncitePlot
-                            : roll < 0.85 ? SchemeKind.Forge
-                            : roll < 0.95 || !evil ? SchemeKind.DiscreditRival
-                            : SchemeKind.WinOverHeir;
+                            : roll < 0.7 ? SchemeKind.InciteUnrest
+                            : roll < 0.85 ? SchemeKind.FabricateClaim
+                            : roll < 0.95 || !evil ? SchemeKind.DigSecret
+                            : SchemeKind.SupportCoup;
                         // The purse must cover the scheme's cost plus EarlyWarDesire as a reserve,
                         // on top of the 60 already checked above.
-                        if (CanStartScheme(id, rival, kind) == IntrigueResult.Ok && SchemeChance(id, rival, kind) >= 45 && eco.Money > IntrigueRules.Cost[(int)kind] + EarlyWarDesire)
+                        if (CanStartScheme(id, rival, kind) == SchemeStart.Ok && SchemeChance(id, rival, kind) >= 45 && eco.Money > IntrigueRules.Cost[(int)kind] + EarlyWarDesire)
                             StartScheme(id, rival, kind);
                     }
                     // secrets: a human target gets a money demand; with anyone else, a refused demand
@@ -82,7 +82,7 @@ namespace Frontline.Core.Sim
                         // copied first because blackmail or taking a hook may change
                         // Court.Secrets.
                         if (IsHuman(s.Target)) BlackmailForMoney(id, s.Id);
-                        else if (BlackmailForMoney(id, s.Id) != IntrigueResult.Ok && rng.NextDouble() < 0.5)
+                        else if (BlackmailForMoney(id, s.Id) != ActionResult.Ok && rng.NextDouble() < 0.5)
                             TakeHook(id, s.Id);
                     }
                 }
@@ -107,13 +107,13 @@ namespace Frontline.Core.Sim
                             if (IsHuman(oid) || WouldAccept(ProposalKind.TradeAgreement, id, oid))
                                 ProposeTradeAgreement(id, oid, false);
                         }
-                        else if (rel >= 5 && rel < AllianceThreshold(id, oid) && !Diplomacy.Allied(id, oid) && eco.Money > 250 && Attitude(id, oid) > 0 && CanGift(id, oid, 0) == DiplomacyResult.Ok)
+                        else if (rel >= 5 && rel < AllianceThreshold(id, oid) && !Diplomacy.Allied(id, oid) && eco.Money > 250 && Attitude(id, oid) > 0 && CanGift(id, oid, 0) == ActionResult.Ok)
                             SendGift(id, oid, 0);
-                        else if (rel >= 30 && eco.Money > DistrictCutoffM2 && UnitStrengthSum(id) > 1.5 * UnitStrengthSum(oid) && CanGuarantee(id, oid) == DiplomacyResult.Ok && rng.NextDouble() < 0.3)
+                        else if (rel >= 30 && eco.Money > DistrictCutoffM2 && UnitStrengthSum(id) > 1.5 * UnitStrengthSum(oid) && CanGuarantee(id, oid) == ActionResult.Ok && rng.NextDouble() < 0.3)
                             Guarantee(id, oid);
                         else if (rel < 0 && Personality(id) == 2 && CanDemandTribute(id, oid) && WouldAccept(ProposalKind.Tribute, id, oid) && rng.NextDouble() < 0.4)
                             DemandTribute(id, oid, false);
-                        else if (rel < -30 && CanDenounce(id, oid) == DiplomacyResult.Ok && rng.NextDouble() < 0.3) Denounce(id, oid);
+                        else if (rel < -30 && CanDenounce(id, oid) == ActionResult.Ok && rng.NextDouble() < 0.3) Denounce(id, oid);
                     }
                     if (realm.Government == Government.Monarchy)
                     {

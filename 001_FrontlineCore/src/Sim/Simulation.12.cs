@@ -417,7 +417,6 @@ namespace Frontline.Core.Sim {
             }
             return TradeResult.Ok;
         }
-        private static readonly double[] RetreatAnglesDeg = new double[] { 0d, 45d, -45d, 90d, -90d };
 
         private static readonly int[] NapYears = new int[] { 0, 1, 2, 5 };
 

@@ -36,7 +36,7 @@ public sealed partial class Simulation
         double own = 0, other = 0;
         foreach (var w in _wings)
         {
-            if (w.Type != AircraftType.Fighter) continue;
+            if (w.Type != WingType.Fighter) continue;
             if (w.Owner == x) own += w.Aircraft; else if (w.Owner == y) other += w.Aircraft;
         }
         double sum = own + other;
@@ -74,7 +74,7 @@ public sealed partial class Simulation
 
                 _aiGoalTreatyLast[key] = Tick;
                 int tries = _aiGoalTreatyTries.TryGetValue(key, out var t) ? t : 0;
-                var ai_ = NewTreaty(a, b, reached ? TreatyPreset.CeaseFire : TreatyPreset.WhitePeace, false);
+                var ai_ = NewTreaty(a, b, reached ? TreatyPreset.RecognizeLine : TreatyPreset.StatusQuo, false);
                 if (reached)
                 {
                     foreach (var d in ai_.Districts)
@@ -84,7 +84,7 @@ public sealed partial class Simulation
                         bool mine = d.City != CityId.None && g.Cities.Contains(d.City.Value);
                         if (d.Occupier == a)
                             d.Action = mine || (tries == 0 && d.Aggregated)
-                                ? DistrictAction.Peaceful : DistrictAction.Shared;
+                                ? DistrictAction.Transfer : DistrictAction.Return;
                     }
                     // After two refused attempts the treaty drops the non-aggression term, to make
                     // acceptance easier.
@@ -413,7 +413,7 @@ public sealed partial class Simulation
         {
             var a = new CountryId(i); var b = new CountryId(j);
             // Only pairs with no diplomatic status drift; war and any other status are skipped.
-            if (Diplomacy.Status(a, b) != DiplomaticStatus.None) continue; // at war: ignore
+            if (Diplomacy.Status(a, b) != PairStatus.Peace) continue; // at war: ignore
             double rel = Diplomacy.Relation(a, b);
             double att = _attitude[i, j];
             // Moves the relation at most 0.2 toward the attitude; for example rel -50 and att -10
@@ -467,7 +467,7 @@ public sealed partial class Simulation
                 {
                     if (bi == ai) continue;
                     var b = new CountryId(bi);
-                    if (Diplomacy.Status(a, b) != DiplomaticStatus.None) continue;
+                    if (Diplomacy.Status(a, b) != PairStatus.Peace) continue;
                     if (Diplomacy.Allied(a, b)) continue;
                     if (Diplomacy.Relation(a, b) >= -40) continue;     // not enough hatred yet
                     if (Diplomacy.NonAggressionUntil(a, b) > Tick) continue; // non-aggression still running
@@ -494,7 +494,7 @@ public sealed partial class Simulation
                     if (rng.NextDouble() >= 0.03) continue;           // spread over attempts
                     // At most one declaration per AI per pass; a refused declaration also ends the
                     // search for this AI.
-                    if (DeclareWar(a, b, false) != TreatyResult.Accepted) break;
+                    if (DeclareWar(a, b, false) != DeclareWarResult.Ok) break;
                     AiRecordGoal(a, b);                               // goal = its nearest cities
                     break;
                 }
@@ -618,7 +618,7 @@ public sealed partial class Simulation
                 // Only one oil field is tried per turn, the first one the country controls; break
                 // follows even when placement fails.
                 if (OilFieldNear(field.Position, out bool taken) == null || taken) continue;
-                if (CanPlace(c, BuildingType.OilWell, field.Position) != PlaceResult.Ok) continue;
+                if (CanPlace(c, BuildingType.OilWell, field.Position) != PlacementResult.Ok) continue;
                 // Keeps at least 50 money in reserve after paying for the well.
                 if (e.Money - EconomyRules.BuildingCost(BuildingType.OilWell) < 50) continue;
                 if (PlaceBuilding(c, BuildingType.OilWell, field.Position) != null)

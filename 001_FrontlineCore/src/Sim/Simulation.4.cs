@@ -37,14 +37,14 @@ public sealed partial class Simulation
             if (bb.Type == BuildingType.Radar) r = 150 * (PowerRatioOf(bb) < 0.5 ? 0.5 : 1);
             else if (bb.Type == BuildingType.SamShort || bb.Type == BuildingType.SamLong) r = SamRadiusKm(bb);
             else continue;
-            if (DistToSegmentCm(bb.Position, a, b) <= r * Geo.KmToCm) return true;
+            if (DistToSegmentCm(bb.Position, a, b) <= r * Frontline.Core.Geometry.Units.CmPerKm) return true;
         }
         foreach (var u in _units)
             if (u.Owner == defender && !u.Destroyed
-                && DistToSegmentCm(u.Position, a, b) <= (30 + u.Template.Stats.VisionBonusKm) * Geo.KmToCm)
+                && DistToSegmentCm(u.Position, a, b) <= (30 + u.Template.Stats.VisionBonusKm) * Frontline.Core.Geometry.Units.CmPerKm)
                 return true;
         foreach (var city in World.Cities)
-            if (Control.OwnerAt(city.Position) == defender && DistToSegmentCm(city.Position, a, b) <= 30 * Geo.KmToCm)
+            if (Control.OwnerAt(city.Position) == defender && DistToSegmentCm(city.Position, a, b) <= 30 * Frontline.Core.Geometry.Units.CmPerKm)
                 return true;
         return false;
     }
@@ -103,7 +103,7 @@ public sealed partial class Simulation
 
             // One air tick moves a salvo by a tenth of an hour of flight: a 600 km/h weapon
             // advances 60 km per tick, so step length scales with weapon speed.
-            double stepCm = AirRules.SpeedKmH(s.Weapon) * 0.1 * Geo.KmToCm;
+            double stepCm = AirRules.SpeedKmH(s.Weapon) * 0.1 * Frontline.Core.Geometry.Units.CmPerKm;
             var from = new Point64[live.Count];
             var to = new Point64[live.Count];
             var arrived = new bool[live.Count];
@@ -217,7 +217,7 @@ public sealed partial class Simulation
         }
         // ETA is in hours, from the projectile nearest to the target: 120 km at 600 km/h gives
         // 0.2.
-        double eta = count > 0 ? nearest / Geo.KmToCm / AirRules.SpeedKmH(s.Weapon) : 0;
+        double eta = count > 0 ? nearest / Frontline.Core.Geometry.Units.CmPerKm / AirRules.SpeedKmH(s.Weapon) : 0;
         _alertOn[s.Defender.Value] = true;
         int b = s.Target.Kind == StrikeTargetKind.Building ? s.Target.Id : -1;
         EmitAir(SimEventType.AirRaidAlert, s.Defender, s.Owner, count, eta, b,
@@ -244,7 +244,7 @@ public sealed partial class Simulation
             // The bank refills a tenth of the hourly rate each tick and is capped at max(1, rate):
             // a 4 shot/h site gains 0.4 per tick and holds at most 4.
             bank = Math.Min(Math.Max(1, shotsPerHour), bank + shotsPerHour * 0.1);
-            double rangeCm = SamRadiusKm(b) * Geo.KmToCm;
+            double rangeCm = SamRadiusKm(b) * Frontline.Core.Geometry.Units.CmPerKm;
             var econ = Economy(b.Owner);
             // Ballistic targets cost two interceptor missiles per shot; other weapons cost one.
             int missilesPerShot = s.Weapon == StrikeWeapon.Ballistic ? 2 : 1;
@@ -254,9 +254,9 @@ public sealed partial class Simulation
                 if (DistToSegmentCm(b.Position, from[k], to[k]) > rangeCm) continue;
                 // Once shots or missiles run out, the site stops engaging this salvo for the rest
                 // of the tick; stock is never driven below the per-shot cost.
-                if (bank < 1 || econ.Stock[(int)EquipmentType.InterceptorMissile] < missilesPerShot) break;
+                if (bank < 1 || econ.Stock[(int)EquipmentType.SamMissile] < missilesPerShot) break;
                 bank -= 1;
-                econ.Stock[(int)EquipmentType.InterceptorMissile] -= missilesPerShot;
+                econ.Stock[(int)EquipmentType.SamMissile] -= missilesPerShot;
                 s.MissilesSpent += missilesPerShot;
                 bool kill = RollKill(live[k].Id, b.Id.Value, Tick, AirRules.SiteKill(b.Type, s.Weapon));
                 _interceptions.Add(new Interception { Tick = Tick, From = b.Position, At = to[k], Kill = kill });
@@ -271,22 +271,22 @@ public sealed partial class Simulation
         // Point defense on supporting units in range.
         foreach (var u in _units)
         {
-            if (u.Template.Stats.Count[(int)BattalionType.AntiAirGun] <= 0) continue;
+            if (u.Template.Stats.Count[(int)BattalionType.AirDefense] <= 0) continue;
             if (u.Destroyed) continue;
             if (u.Owner != s.Defender && !(Diplomacy.Allied(u.Owner, s.Defender) && Diplomacy.AtWar(u.Owner, s.Owner))) continue;
             double pk = AirRules.PointKill(s.Weapon); if (pk <= 0) continue;
             // Point defence scales with manpower and the anti-air gun supply ratio, whichever is
             // lower; two shots per hour per battalion at full efficiency.
             double eff = Math.Min(1, u.Strength / u.MaxStrength);
-            double need = u.Template.Stats.Need[(int)EquipmentType.AntiAirGun];
-            if (need > 0) eff = Math.Min(eff, u.EquipmentHave[(int)EquipmentType.AntiAirGun] / need);
-            double shotsPerHour = 2 * u.Template.Stats.Count[(int)BattalionType.AntiAirGun] * eff;
+            double need = u.Template.Stats.Need[(int)EquipmentType.AirDefense];
+            if (need > 0) eff = Math.Min(eff, u.EquipmentHave[(int)EquipmentType.AirDefense] / need);
+            double shotsPerHour = 2 * u.Template.Stats.Count[(int)BattalionType.AirDefense] * eff;
             // Unit banks share _shotBank with building ids, offset by 1,000,000 so the two key
             // ranges stay apart as long as building ids stay below that.
             int pkey = 1_000_000 + u.Id.Value;
             double bank = _shotBank.ContainsKey(pkey) ? _shotBank[pkey] : 1.0;
             bank = Math.Min(Math.Max(1, shotsPerHour), bank + shotsPerHour * 0.1);
-            double pRange = 10 * Geo.KmToCm;
+            double pRange = 10 * Frontline.Core.Geometry.Units.CmPerKm;
             for (int k = 0; k < live.Count; k++)
             {
                 if (!live[k].Alive) continue;
@@ -455,7 +455,7 @@ public sealed partial class Simulation
                 var econ = Economy(c);
                 // Each daily pass sends at most 10 drones and 2 cruise missiles at each enemy, and
                 // targets must be within drone reach.
-                int drones = (int)Math.Min(10, econ.Stock[(int)EquipmentType.Drone]);
+                int drones = (int)Math.Min(10, econ.Stock[(int)EquipmentType.StrikeDrone]);
                 int cruise = (int)Math.Min(2, econ.Stock[(int)EquipmentType.CruiseMissile]);
                 if (drones <= 0 && cruise <= 0) continue;
                 StrikeTarget best = default;
@@ -501,7 +501,7 @@ public sealed partial class Simulation
 
     DivisionTemplate MakeTemplate(CountryId owner, string name, int[] counts)
     {
-        var b = new int[(int)BattalionType.Count];
+        var b = new int[ArmyRules.BattalionCount];
         for (int i = 0; i < b.Length && i < counts.Length; i++) b[i] = Math.Max(0, counts[i]);
         return new DivisionTemplate { Id = _nextTemplateId++, Owner = owner, Name = name, Battalions = b, Stats = ArmyRules.Compute(b) };
     }
@@ -539,7 +539,7 @@ public sealed partial class Simulation
         if (t == null) return false;
         var st = ArmyRules.Compute(battalions);
         if (st.Total <= 0 || st.Total > 24) return false;
-        var nb = new int[(int)BattalionType.Count];
+        var nb = new int[ArmyRules.BattalionCount];
         for (int i = 0; i < nb.Length && i < battalions.Length; i++) nb[i] = Math.Max(0, battalions[i]);
         t.Name = name; t.Battalions = nb; t.Stats = st;
         var econ = Economy(c);
@@ -550,7 +550,7 @@ public sealed partial class Simulation
             // Shrinking a template hands surplus men and equipment from its units back to the
             // owner's pools.
             if (u.Strength > st.Men) { econ.Manpower += u.Strength - st.Men; u.Strength = st.Men; }
-            for (int e = 0; e < (int)EquipmentType.Count; e++)
+            for (int e = 0; e < ArmyRules.EquipmentCount; e++)
                 if (u.EquipmentHave[e] > st.Need[e]) { econ.Stock[e] += u.EquipmentHave[e] - st.Need[e]; u.EquipmentHave[e] = st.Need[e]; }
         }
         return true;
@@ -575,7 +575,7 @@ public sealed partial class Simulation
 
     public double[] MissingEquipment(CountryId c, int templateId)
     {
-        var miss = new double[(int)EquipmentType.Count];
+        var miss = new double[ArmyRules.EquipmentCount];
         var t = GetTemplate(c, templateId);
         if (t == null) return miss;
         var econ = Economy(c);
@@ -595,11 +595,11 @@ public sealed partial class Simulation
         if (limit >= 0 && UnitCount(c) + econ.Training.Count >= limit) return QueueResult.ArmyLimit;
         if (econ.Money < 10) return QueueResult.NotEnoughMoney;
         if (econ.Manpower < t.Stats.Men) return QueueResult.NotEnoughManpower;
-        for (int e = 0; e < (int)EquipmentType.Count; e++)
+        for (int e = 0; e < ArmyRules.EquipmentCount; e++)
             if (t.Stats.Need[e] > econ.Stock[e] + 1e-9) return QueueResult.NotEnoughEquipment;
         econ.Money -= 10;
         econ.Manpower -= t.Stats.Men;
-        for (int e = 0; e < (int)EquipmentType.Count; e++)
+        for (int e = 0; e < ArmyRules.EquipmentCount; e++)
             econ.Stock[e] = Math.Max(0, econ.Stock[e] - t.Stats.Need[e]);
         // Training takes 2400 ticks; all costs are paid when the division is queued.
         econ.Training.Add(new DivisionTraining { TemplateId = templateId, ReadyTick = Tick + 2400 });
@@ -615,12 +615,12 @@ public sealed partial class Simulation
     void ProduceEquipment(CountryEconomy e, double factor = 1)
     {
         double openSum = 0;
-        for (int i = 0; i < (int)EquipmentType.Count; i++) openSum += e.Share[i];
+        for (int i = 0; i < ArmyRules.EquipmentCount; i++) openSum += e.Share[i];
         if (openSum <= 0) return;
         // Daily output is split across lines by share: 48 per day with shares 30 and 10 gives line
         // one 1.5 per tick.
         double effPerTick = e.ProductionPerDay / 24.0 * factor;
-        for (int i = 0; i < (int)EquipmentType.Count; i++)
+        for (int i = 0; i < ArmyRules.EquipmentCount; i++)
         {
             if (e.Share[i] <= 0) continue;
             double cost = ArmyRules.CostOf((EquipmentType)i);
@@ -663,15 +663,15 @@ public sealed partial class Simulation
         var st = u.Template.Stats;
         double manpowerFactor = Math.Min(1, u.Strength / u.MaxStrength);
         double softA = 0, softB = 0, hardA = 0, hardB = 0, defense = 0, breakthrough = 0;
-        for (int t = 0; t < (int)BattalionType.Count; t++)
+        for (int t = 0; t < ArmyRules.BattalionCount; t++)
         {
             double n = st.Count[t];
             if (n <= 0) continue;
             var spec = ArmyRules.Battalion((BattalionType)t);
             double f = manpowerFactor;
-            for (int e = 0; e < (int)EquipmentType.Count; e++)
+            for (int e = 0; e < ArmyRules.EquipmentCount; e++)
                 if (spec.Equip[e] > 0) f = Math.Min(f, u.EquipmentHave[e] / st.Need[e]);
-            if (t == (int)BattalionType.Recon || t == (int)BattalionType.ReconMech)
+            if (t == (int)BattalionType.Recon)
             {
                 softB += n * spec.Soft * f;
                 hardB += n * spec.Hard * f;

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Clipper2Lib;
 using Frontline.Core.Geometry;
-using Frontline.Core.Fighters;
 using Frontline.Core.World;
 
 namespace Frontline.Core.Sim;
@@ -93,7 +92,7 @@ public sealed partial class Simulation
     public AllianceAnswer ProposeAlliance(CountryId from, CountryId to, bool useHook = false)
     {
         if (Diplomacy.Allied(from, to)) return AllianceAnswer.AlreadyAllied;
-        if (Diplomacy.Status(from, to) != WarStatus.Peace) return AllianceAnswer.AtWar;
+        if (Diplomacy.Status(from, to) != PairStatus.Peace) return AllianceAnswer.AtWar;
         if (IsHuman(to))
         {
             if (FindProposal(ProposalKind.Alliance, from, to) == null)
@@ -161,14 +160,14 @@ public sealed partial class Simulation
                 return true;
             case ProposalKind.Peace:
                 if (!accept) return false;
-                if (Diplomacy.Status(p.Treaty.A, p.Treaty.B) == WarStatus.Peace) return false;
+                if (Diplomacy.Status(p.Treaty.A, p.Treaty.B) == PairStatus.Peace) return false;
                 if (p.Treaty.Guarantor != CountryId.None
                     && !GuarantorConsents(p.Treaty.Guarantor, p.Treaty.A, p.Treaty.B)) return false;
                 SignTreaty(p.Treaty);
                 return true;
             case ProposalKind.Alliance:
                 if (!accept || Diplomacy.Allied(p.From, p.To)
-                    || Diplomacy.Status(p.From, p.To) != WarStatus.Peace) return false;
+                    || Diplomacy.Status(p.From, p.To) != PairStatus.Peace) return false;
                 FormAlliance(p.From, p.To);
                 return true;
             default: // call to arms: To is asked to join From against Enemy
@@ -500,8 +499,8 @@ public sealed partial class Simulation
         {
             var x = new CountryId(c);
             if (x == a || x == b || IsHuman(x)) continue;
-            if (Diplomacy.Allied(x, a) && Diplomacy.Status(x, b) != WarStatus.Peace) alliesA.Add(x);
-            else if (Diplomacy.Allied(x, b) && Diplomacy.Status(x, a) != WarStatus.Peace) alliesB.Add(x);
+            if (Diplomacy.Allied(x, a) && Diplomacy.Status(x, b) != PairStatus.Peace) alliesA.Add(x);
+            else if (Diplomacy.Allied(x, b) && Diplomacy.Status(x, a) != PairStatus.Peace) alliesB.Add(x);
         }
     }
 

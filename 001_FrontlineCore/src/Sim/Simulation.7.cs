@@ -26,7 +26,7 @@ public sealed partial class Simulation
     private bool GuarantorConsents(CountryId g, CountryId a, CountryId b)
     {
         if (!ValidCountry(g) || IsHuman(g) || g == a || g == b) return false;
-        if (Diplomacy.Status(g, a) != PolStatus.Peace || Diplomacy.Status(g, b) != PolStatus.Peace) return false;
+        if (Diplomacy.Status(g, a) != PairStatus.Peace || Diplomacy.Status(g, b) != PairStatus.Peace) return false;
         return Diplomacy.Relation(g, a) >= 0 && Diplomacy.Relation(g, b) >= 0;
     }
 
@@ -66,16 +66,16 @@ public sealed partial class Simulation
             // only handing it over changes anything.
             if (d.Unoccupied)
             {
-                if (d.Action != DistrictAction.OccupierGets) continue;       // no change: no value
+                if (d.Action != DistrictAction.Transfer) continue;       // no change: no value
                 // Losing land nobody held weighs -1.5 against the sovereign, more than the -1.0
                 // for land already occupied.
                 w = onSov ? -1.5 : 0.8;
             }
-            else if (d.Action == DistrictAction.OccupierGets)                // handed to the occupier
+            else if (d.Action == DistrictAction.Transfer)                // handed to the occupier
                 w = onSov ? -1.0 : 0.8;
             else                                                             // returned to the sovereign
                 w = onSov ? 0.6 : -0.4;
-            vt[(int)EvalTerm.Areas] += w * cpAreaK;
+            vt[(int)EvalTerm.Territory] += w * cpAreaK;
             vt[(int)EvalTerm.Cities] += w * cpCityK;
         }
         // Only the two main parties weigh reparations, and only when one of them pays.
@@ -107,7 +107,7 @@ public sealed partial class Simulation
                     // land that is 15 + 150 × 0.05 = 22.5, scaled by the duration factor.
                     double dV = (15.0 + 150.0 * dmzLand / Math.Max(1, _sovereignKm2[dz.Value])) * MonthFactor(t.DmzMonths);
                     // The other party gains half of what the demilitarized side loses.
-                    vt[(int)EvalTerm.Demilitarize] += evaluator == dz ? -dV : 0.5 * dV;
+                    vt[(int)EvalTerm.Dmz] += evaluator == dz ? -dV : 0.5 * dV;
                 }
             }
         }
@@ -139,20 +139,20 @@ public sealed partial class Simulation
         if (t.Guarantor != CountryId.None)
         {
             if (evaluatorIsParty)
-                vt[(int)EvalTerm.Guarantee] += evaluator == weaker ? -10.0 : 15.0;
+                vt[(int)EvalTerm.Guarantor] += evaluator == weaker ? -10.0 : 15.0;
             // A guarantor that does not consent blocks the treaty.
             if (!GuarantorConsents(t.Guarantor, t.A, t.B)) res.Refusal = TreatyRefusal.GuarantorRefused;
         }
         double vSum = 0;
         // Value sums the terms of the text itself; the war-state terms written below are kept
         // apart as Desire.
-        for (int i = 0; i <= (int)EvalTerm.Guarantee; i++) vSum += vt[i];
-        vt[(int)EvalTerm.WarGoals] = -1.5 * WarScore(evaluator, other);
+        for (int i = 0; i <= (int)EvalTerm.Guarantor; i++) vSum += vt[i];
+        vt[(int)EvalTerm.WarScore] = -1.5 * WarScore(evaluator, other);
         vt[(int)EvalTerm.Exhaustion] = 0.8 * Exhaustion(evaluator, other);
         vt[(int)EvalTerm.Relations] = 0.1 * Diplomacy.Relation(evaluator, other);
-        vt[(int)EvalTerm.WinningAllies] = -15.0 * WinningAllies(evaluator, other, t);
-        double dSum = vt[(int)EvalTerm.WarGoals] + vt[(int)EvalTerm.Exhaustion]
-                    + vt[(int)EvalTerm.Relations] + vt[(int)EvalTerm.WinningAllies];
+        vt[(int)EvalTerm.Allies] = -15.0 * WinningAllies(evaluator, other, t);
+        double dSum = vt[(int)EvalTerm.WarScore] + vt[(int)EvalTerm.Exhaustion]
+                    + vt[(int)EvalTerm.Relations] + vt[(int)EvalTerm.Allies];
         res.Value = vSum;
         res.Desire = dSum;
         res.Total = vSum + dSum;
@@ -174,7 +174,7 @@ public sealed partial class Simulation
         if (move < districtCount)
         {
             var d = t.Districts[move];
-            d.Action = d.Action == DistrictAction.OccupierGets ? DistrictAction.SovereignGets : DistrictAction.OccupierGets;
+            d.Action = d.Action == DistrictAction.Transfer ? DistrictAction.Return : DistrictAction.Transfer;
             return true;
         }
         int k = move - districtCount;
@@ -297,7 +297,7 @@ public sealed partial class Simulation
         { LastEvaluation = new TreatyEvaluation { Refusal = TreatyRefusal.InvalidParties }; return ProposeResult.Rejected; }
         // Both parties must still be at war; a peace between countries already at peace is
         // refused.
-        if (Diplomacy.Status(t.A, t.B) == PolStatus.Peace)
+        if (Diplomacy.Status(t.A, t.B) == PairStatus.Peace)
         { LastEvaluation = new TreatyEvaluation { Evaluator = t.B, Refusal = TreatyRefusal.InvalidParties }; return ProposeResult.Rejected; }   // already at peace
         if (t.IsCoalition)
         {
@@ -343,7 +343,7 @@ public sealed partial class Simulation
         t.Districts = districts;
         foreach (var d in districts)
         {
-            if (d.Action == DistrictAction.OccupierGets)
+            if (d.Action == DistrictAction.Transfer)
             {
                 var sov = d.Sovereign; // the occupier takes over the sovereign's land in the district
                 // The filter transfers only the sovereign's own land within the district area.
@@ -366,7 +366,7 @@ public sealed partial class Simulation
             {
                 // The main pair already made peace above.
                 if (x == a && y == b) continue;
-                if (Diplomacy.Status(x, y) == PolStatus.Peace) continue;
+                if (Diplomacy.Status(x, y) == PairStatus.Peace) continue;
                 Diplomacy.MakePeace(x, y);
                 Diplomacy.AddRelation(x, y, 10.0);
                 EmitD(SimEventType.TreatySigned, x, y);
@@ -386,7 +386,7 @@ public sealed partial class Simulation
             // Open armistice and peace offers between any members of opposite sides are dropped;
             // iterating backwards keeps the removal indices valid.
             if ((t.OnSideA(p.From) && t.OnSideB(p.To)) || (t.OnSideB(p.From) && t.OnSideA(p.To)))
-                if (p.Kind == ProposalKind.Armistice || p.Kind == ProposalKind.Peace) _proposals.RemoveAt(i);
+                if (p.Kind == ProposalKind.Ceasefire || p.Kind == ProposalKind.Peace) _proposals.RemoveAt(i);
         }
         // War-end agreements (reparations, DMZ, army limit, non-aggression) last a set number of months from now.
         var at = new ActiveTreaty { Id = _nextTreatyId++, A = a, B = b, SignedTick = Tick };
@@ -437,6 +437,17 @@ public sealed partial class Simulation
         if (at.HasArmyLimit) EnforceArmyLimit(at.ArmyLimited, at.ArmyLimitDivisions);
         EmitD(SimEventType.TreatySigned, a, b);
         Diplomacy.Touch();
+    }
+
+    // Length of the border between a and b, measured along the edge of side's own land.
+    private double BorderLengthKm(CountryId a, CountryId b, CountryId side)
+    {
+        var other = side == a ? b : a;
+        double cm = 0;
+        foreach (var key in SortedChunks())
+            foreach (var fl in World.Sovereignty.GetFrontLines(key, (pp, qq) => pp == side && qq == other))
+                for (int i = 1; i < fl.Line.Count; i++) cm += Geo.Distance(fl.Line[i - 1], fl.Line[i]);
+        return cm / Frontline.Core.Geometry.Units.CmPerKm;
     }
 
     // The demilitarized strip of one side: its own land within the given width of its
@@ -644,7 +655,7 @@ public sealed partial class Simulation
     {
         foreach (var b in _buildings)
         {
-            if (b.Destroyed || b.Type == BuildingType.City) continue;
+            if (b.Destroyed) continue;
             if (!InDemilitarizedZone(b.Owner, b.Position)) continue;
             b.Destroyed = true;
             EmitD(SimEventType.BuildingDismantled, b.Owner, CountryId.None, 0, 0, b.Id);
@@ -659,7 +670,7 @@ public sealed partial class Simulation
         int excess = mine.Count - limit;
         if (excess <= 0) return;
         // The lowest ids are disbanded first.
-        mine.Sort((p, q) => p.Id.CompareTo(q.Id));
+        mine.Sort((p, q) => p.Id.Value.CompareTo(q.Id.Value));
         for (int i = 0; i < excess; i++)
         {
             mine[i].Destroyed = true;

@@ -1,7 +1,7 @@
-using Frontline.Core.CellSim;
+using System;
 using Clipper2Lib;
 using Frontline.Core.Geometry;
-using Frontline.Core.SimCore;
+using System.Collections.Generic;
 using Frontline.Core.Territory;
 using Frontline.Core.World;
 using GeoUnits = Frontline.Core.Geometry.Units;
@@ -80,7 +80,7 @@ public sealed partial class Simulation
                 var b = new CountryId(j);
                 // Without an attitude model, relations between peaceful pairs move 0.2 per day
                 // toward 0 and never cross it. For example, 0.3 becomes 0.1, then 0.
-                if (Diplomacy.Status(a, b) == DiplomacyStatus.Peace && !HasAttitude)
+                if (Diplomacy.Status(a, b) == PairStatus.Peace && !HasAttitude)
                 {
                     double r = Diplomacy.Relation(a, b);
                     if (r > 0) Diplomacy.SetRelation(a, b, Math.Max(0.0, r - 0.2));
@@ -97,7 +97,7 @@ public sealed partial class Simulation
             {
                 var target = new CountryId(r);
                 // Pairs already at peace have nothing to negotiate and are skipped.
-                if (r == x || Diplomacy.Status(owner, target) == DiplomacyStatus.Peace) continue;
+                if (r == x || Diplomacy.Status(owner, target) == PairStatus.Peace) continue;
                 bool humanTarget = IsHuman(target);
                 // AI–AI pairs are visited once, by the higher index. Every AI evaluates a human
                 // target on its own.
@@ -109,12 +109,12 @@ public sealed partial class Simulation
                     // applies only to AI targets, because a human decides for itself.
                     if (WarScore(owner, target) >= JuniorTolerance)
                     {
-                        DeclareWar(owner, target, forced: false);
+                        DeclareWar(owner, target, breakTreaty: false);
                         continue;
                     }
                     if (!humanTarget && WarScore(target, owner) >= JuniorTolerance)
                     {
-                        DeclareWar(target, owner, forced: false);
+                        DeclareWar(target, owner, breakTreaty: false);
                         continue;
                     }
                 }

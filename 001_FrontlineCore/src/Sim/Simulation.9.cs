@@ -221,7 +221,7 @@ namespace Frontline.Core.Sim
                 bool free = true;
                 foreach (var w in _buildings)
                 {
-                    if (w.Type == BuildingType.OilWell && !w.Destroyed && w.OilFieldId == o.Id)
+                    if (w.Type == BuildingType.OilWell && !w.Destroyed && w.OilFieldId == OilFieldIndex(o))
                     {
                         free = false;
                         break;
@@ -244,6 +244,19 @@ namespace Frontline.Core.Sim
             return best;
         }
 
+        // A well's OilFieldId is the field's index in World.Map.OilFields.
+        private int OilFieldIndex(OilField f)
+        {
+            for (int i = 0; i < World.Map.OilFields.Count; i++)
+            {
+                if (World.Map.OilFields[i] == f)
+                {
+                    return i;
+                }
+            }
+            return -1;
+        }
+
         private void OnBuildingAdded(Building b)
         {
             if (b.Type == BuildingType.OilWell)
@@ -254,7 +267,7 @@ namespace Frontline.Core.Sim
                 if (f != null)
                 {
                     b.Position = f.Position;
-                    b.OilFieldId = f.Id;
+                    b.OilFieldId = OilFieldIndex(f);
                 }
             }
             else if (b.Type == BuildingType.PowerPlant && InfrastructureEnabled && !SuppressAutoLine && FindGridNode(b.Owner, b.Position, out int code, out _, out _, b))
@@ -429,9 +442,9 @@ namespace Frontline.Core.Sim
                     int tgt = -1;
                     switch (b.Type)
                     {
-                        case BuildingType.Fort:
+                        case BuildingType.Factory:
                             mw = 100.0;
-                            // A fort draws 100, but only from its own city's component, and only
+                            // A factory draws 100, but only from its own city's component, and only
                             // if that city is held. Otherwise it has no target and is rated 0.
                             if (b.City != CityId.None && idx.ContainsKey(b.City.Value))
                             {

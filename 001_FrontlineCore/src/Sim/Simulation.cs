@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Clipper2Lib;
-using Frontline.Core.Combat;
 using Frontline.Core.Save;
 using Frontline.Core.Geometry;
 using Frontline.Core.Territory;
@@ -39,7 +38,6 @@ public sealed partial class Simulation
     public int Difficulty = 1;
     public string AiLastPlan = "";
 
-    enum WarGoal { Capital, Border, Annex }
     readonly Dictionary<long, WarGoal> _warGoals = new();
     readonly Dictionary<int, Dictionary<long, double>> _aiLastSectorPower = new();
     readonly Dictionary<long, long> _aiGoalTreatyLast = new();
