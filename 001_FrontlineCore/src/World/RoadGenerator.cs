@@ -329,7 +329,7 @@ namespace Frontline.Core.World
             return true;
         }
 
-        private static Path64 Smooth(WorldMap map, Grid g, List<int> cells, Point64 pa, Point64 pb, DeterministicRandom rng)
+        internal static Path64 Smooth(WorldMap map, Grid g, List<int> cells, Point64 pa, Point64 pb, DeterministicRandom rng)
         {
             // The first and last cells are replaced by the exact city positions instead of cell
             // centres.
