@@ -31,7 +31,7 @@ namespace Frontline.Core.World
                 foreach (var f in fields)
                     if (Geo.Dist2(f.Position, p) < minCm * minCm) { far = false; break; }
                 if (!far) continue;
-                fields.Add(new OilField { Position = p, CapacityTonsPerDay = capacity });
+                fields.Add(new OilField { Id = fields.Count, Position = p, CapacityTonsPerDay = capacity });
             }
             return fields;
         }
