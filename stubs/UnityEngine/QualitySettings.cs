@@ -1,0 +1,16 @@
+// Stand-in for Unity's UnityEngine.QualitySettings: the project renders in linear colour space.
+namespace UnityEngine
+{
+    public enum ColorSpace
+    {
+        Uninitialized = -1,
+        Gamma = 0,
+        Linear = 1
+    }
+
+    public static class QualitySettings
+    {
+        public static int vSyncCount { get; set; } = 1;
+        public static ColorSpace activeColorSpace => ColorSpace.Linear;
+    }
+}
