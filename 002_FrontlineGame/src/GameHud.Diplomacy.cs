@@ -93,7 +93,7 @@ namespace Frontline.Game
                 money.Button.interactable = !s.Demanded;
                 UiFactory.Place(money.Background.rectTransform, 0, y, 152, 28);
                 // Trading the secret for a hook: their ruler accepts one proposal of our choosing.
-                var hook = UiFactory.TextButton(page, "Рычаг", ButtonStyle.Normal, () =>
+                var hook = UiFactory.TextButton(page, "Рычаг", ButtonStyle.Neutral, () =>
                     CourtDone(sim.TakeHook(Me, s.Id) == ActionResult.Ok,
                         "Теперь их правитель у нас в руках: одно соглашение он примет без спора"),
                     () => "Обменять компромат на рычаг: правитель согласится на одно предложение по нашему "
@@ -170,7 +170,7 @@ namespace Frontline.Game
                     SetT(sub, "осталось " + Math.Max(0, (active.EndTick - sim.Tick + 240 - 1) / 240)
                         + " дн. · шанс успеха " + Math.Round(sim.SchemeChance(Me, target, active.Kind)) + " %");
                 });
-                UiFactory.Place(UiFactory.TextButton(frame.transform, "Отменить", ButtonStyle.Normal,
+                UiFactory.Place(UiFactory.TextButton(frame.transform, "Отменить", ButtonStyle.Neutral,
                     () => CourtDone(sim.CancelScheme(active.Id), "Операция свёрнута"),
                     () => "Потраченные деньги не вернутся").Background.rectTransform, rw - 122, 11, 112, 30);
                 sy += 58;

@@ -122,7 +122,7 @@ namespace Frontline.Game
                 // placed, so there is no gap where it is skipped.
                 if (j == Me.Value) continue;
                 var id = new CountryId(j);
-                var b = UiFactory.TextButton(page, sim.World.Countries[j].Name, id == _courtTarget ? ButtonStyle.Primary : ButtonStyle.Default,
+                var b = UiFactory.TextButton(page, sim.World.Countries[j].Name, id == _courtTarget ? ButtonStyle.Primary : ButtonStyle.Neutral,
                     () => { _courtTarget = id; _courtMsg = ""; _marryTheirs = -1; _courtUseHook = false; RefreshCourt(); });
                 b.Label.overflowMode = TextOverflowModes.Ellipsis;
                 UiFactory.Place(b.Background.rectTransform, pos * (w + 6f), 0, w, 32);
@@ -220,7 +220,7 @@ namespace Frontline.Game
                     if (cid != realm.Ruler)
                     {
                         bool endorsed = realm.Endorsed == cid;
-                        UiFactory.Place(UiFactory.TextButton(page, endorsed ? "Поддержан" : "Поддержать", endorsed ? ButtonStyle.Primary : ButtonStyle.Default,
+                        UiFactory.Place(UiFactory.TextButton(page, endorsed ? "Поддержан" : "Поддержать", endorsed ? ButtonStyle.Primary : ButtonStyle.Neutral,
                             () => CourtDone(sim.Endorse(Me, endorsed ? -1 : candidate), ""), () =>
                                 "Поддержка правящей партии добавляет кандидату 6 пунктов. Число слева — ожидаемая поддержка без учёта случайностей кампании.",
                             null).Background.rectTransform, 354, y, 120, 26);
