@@ -428,7 +428,7 @@ namespace Frontline.Game
 
         private void CourtDone(bool ok, string? message)
         {
-            UiSound.Play(ok ? UiSfx.Confirm : UiSfx.Deny);
+            UiSound.Play(ok ? UiSfx.Confirm : UiSfx.Error);
             _courtMsg = message ?? "";
             game.PumpEvents();
             RefreshCourt();

@@ -435,7 +435,7 @@ namespace Frontline.Game
                 // This mirrors BridgeAction.
                 bool done = game.Sim.BridgeIntact(bridge.Id) ? game.Sim.DemolishBridge(player, bridge.Id) : game.Sim.RepairBridge(player, bridge.Id);
                 if (!done) game.Flash("Действие недоступно");
-                UiSound.Play(done ? UiSfx.Confirm : UiSfx.Deny);
+                UiSound.Play(done ? UiSfx.Confirm : UiSfx.Error);
                 // Only the bridge path pumps events here.
                 game.PumpEvents();
                 return;
@@ -445,7 +445,7 @@ namespace Frontline.Game
             Core.World.CountryId player2 = new(game.PlayerCountry);
             bool ok = game.Sim.UpgradeCity(player2, city.Id);
             if (!ok) game.Flash("Улучшение недоступно");
-            UiSound.Play(ok ? UiSfx.Confirm : UiSfx.Deny);
+            UiSound.Play(ok ? UiSfx.Confirm : UiSfx.Error);
         }
 
         private static string Spaced(double value)

@@ -98,7 +98,7 @@ namespace Frontline.Game
         private void DoTrade(CountryId buyer, CountryId seller)
         {
             TradeResult result = game.Sim.Trade(buyer, seller, _tradeGood, 1);
-            UiSound.Play(result == TradeResult.Ok ? UiSfx.Deal : UiSfx.Reject);
+            UiSound.Play(result == TradeResult.Ok ? UiSfx.Confirm : UiSfx.Error);
             _tradeStatus.text = TradeText(result);
             RefreshTradeWindow();
         }

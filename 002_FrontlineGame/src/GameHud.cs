@@ -219,7 +219,7 @@ namespace Frontline.Game
             if (!_hasTarget) { _strikeResult = "Сначала выберите цель"; RefreshStrikePanel(); return; }
             LaunchResult r = game.Sim.LaunchStrike(Me, _strikeWeapon, _strikeCount, _strikeTarget);
             _strikeResult = LaunchText(r);
-            UiSound.Play(r == LaunchResult.Ok ? UiSfx.Confirm : UiSfx.Reject);   // launch confirms or rejects
+            UiSound.Play(r == LaunchResult.Ok ? UiSfx.Confirm : UiSfx.Error);   // launch confirms or rejects
             // Events raised by the launch are processed before the panel redraws, so the panel
             // shows the new stocks.
             game.PumpEvents();

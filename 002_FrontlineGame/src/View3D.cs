@@ -887,7 +887,7 @@ public sealed class View3D : MonoBehaviour
             var tp = hull == "howitzer" ? pos : turretPos;
             var muzzle = new Vector3(tp.x + Mathf.Sin(y) * fwdOff, terrainKm + upOff, tp.y + Mathf.Cos(y) * fwdOff);
             Flash(muzzle, hull == "howitzer" ? 0.08f : 0.06f);
-            WorldSound.PlayAt(hull == "tank" ? WorldSfx.WeaponTank : hull == "ifv" ? WorldSfx.WeaponAutoCannon : WorldSfx.WeaponHowitzer, pos);
+            WorldSound.PlayAt(hull == "tank" ? WorldSfx.TankShot : hull == "ifv" ? WorldSfx.Autocannon : WorldSfx.Howitzer, pos);
             if (hull == "howitzer") Smoke(muzzle, 0.1f, 2f);
         }
         if (UnityEngine.Random.value < 0.004f && TryToken(uid))

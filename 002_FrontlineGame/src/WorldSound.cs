@@ -17,13 +17,13 @@ namespace Frontline.Game
         // otherwise sounds like a gatling on every big flip.
         static readonly float[] MinGap =
         {
-            0.18f, // Cannon
-            0.30f, // MissileLaunch
-            0.25f, // HeavyHit
-            0.15f, // LightHit
+            0.18f, // TankShot
+            0.30f, // Autocannon
+            0.25f, // Howitzer
+            0.15f, // Impact
             0.12f, // Explosion
-            0.10f, // Capture
-            0.20f, // Threshold
+            0.10f, // AirBurst
+            0.20f, // SamLaunch
         };
         /// <summary>
         /// Base loudness per WorldSfx, indexed the same way as MinGap.

@@ -22,4 +22,20 @@ namespace Frontline.Game.Ui
         Tooltip,
         TopBar
     }
+
+    /// <summary>
+    /// UI sound kinds; UiSound indexes its arrays of nine by this value, in this order.
+    /// </summary>
+    public enum UiSfx
+    {
+        Hover,
+        Click,
+        Toggle,
+        Open,
+        Close,
+        Confirm,
+        Error,
+        Notify,
+        Alert
+    }
 }
