@@ -6,7 +6,6 @@ using System.Linq;
 using System.Text;
 using Frontline.Core.Geometry;
 using Frontline.Core.Sim;
-using Frontline.Game.Input;
 using Frontline.Game.Ui;
 using Clipper2Lib;
 using TMPro;

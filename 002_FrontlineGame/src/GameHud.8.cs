@@ -6,7 +6,6 @@ using System.Globalization;
 using System.Text;
 using Frontline.Core.Sim;
 using Frontline.Core.World;
-using Frontline.Game.Render;
 using Frontline.Game.Ui;
 using TMPro;
 using UnityEngine;
@@ -403,7 +402,7 @@ namespace Frontline.Game
             ActionVisible = owns && (intact || repair == null);
             // Demolition is always clickable. Repair needs the 20 shown in the label.
             ActionInteractable = intact || sim.Economy(player).Money >= 20d;
-            InfoActionKind = intact ? InfoActionKind.DemolishBridge : InfoActionKind.RepairBridge;
+            InfoActionKind = intact ? InfoActionKind.Demolish : InfoActionKind.Repair;
             InfoActionLabel = intact
                 ? "Взорвать мост"
                 : $"Восстановить — {Spaced(20d)} млн, {Spaced(5d)} дн.";

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using Frontline.Engine.World.View;
 using Frontline.Game.Ui;
 
 namespace Frontline.Game

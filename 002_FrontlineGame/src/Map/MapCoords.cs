@@ -2,7 +2,7 @@ using System;
 using Frontline.Core.World;
 using UnityEngine;
 
-namespace Frontline.Game.Map
+namespace Frontline.Game
 {
     // Преобразование целочисленных координат ядра (сантиметры) в мировые координаты Unity.
     // 1 единица Unity = 100 000 см.
