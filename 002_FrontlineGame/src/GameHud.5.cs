@@ -257,7 +257,7 @@ namespace Frontline.Game
                                 sim.Diplomacy.AdjustOpinion(d.Id, Me, OpinionKind.SharedEnemy, IntrigueRules.DenounceFriend);
                         Say(RealmText.Name(their.Name, their.Id.Value) + " осуждён. Их друзья стали к нам теплее.");
                     }, sim.CanDenounce(Me, o) == ActionResult.Cooldown ? "Мы уже осуждали их в этом году" : "Союзников не осуждают.");
-                ay = Diplomatic(page, x, w, ay, IconAtlas.Icon.TradeGold, "Потребовать дань",
+                ay = Diplomatic(page, x, w, ay, IconAtlas.Icon.Money, "Потребовать дань",
                     "15 % их дохода в течение года; отказ даст нам повод для войны",
                     sim.CanDemandTribute(Me, o) ? Pending(ProposalKind.TributeDemand) : null,
                     Mark(ProposalKind.TributeDemand), "Потребовать", ButtonStyle.Neutral, sim.CanDemandTribute(Me, o),

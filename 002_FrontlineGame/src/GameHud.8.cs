@@ -507,7 +507,7 @@ namespace Frontline.Game
             _toastShown = target;
             if (target.Length == 0)
             {
-                UiAnim.Alpha(_toastGroup, 0f, 0.3f, ease: Ease.OutCubic);
+                UiAnim.Alpha(_toastGroup, 0f, 0.3f, e: Ease.OutCubic);
                 return;
             }
             _toastText.text = target;
@@ -516,7 +516,7 @@ namespace Frontline.Game
             // height.
             rt.sizeDelta = new Vector2(_toastText.GetPreferredValues(target, 2000f, 36f).x + 44f, 36f);
             rt.anchoredPosition = new Vector2(0f, -(UiScale.TopBar + 84f));
-            UiAnim.Alpha(_toastGroup, 1f, 0.15f, ease: Ease.OutCubic);
+            UiAnim.Alpha(_toastGroup, 1f, 0.15f, e: Ease.OutCubic);
         }
 
         private void UpdateInfoAction()

@@ -193,9 +193,9 @@ namespace Frontline.Game
                 bool bad = kind == SchemeKind.ArmedRising || kind == SchemeKind.FundRebels;
                 // A warning icon for the dangerous schemes — colour alone is not a signal.
                 var icon = UiFactory.Icon(row.transform,
-                    bad ? IconAtlas.Icon.Warning
+                    bad ? IconAtlas.Icon.Alert
                         : kind == SchemeKind.Sabotage ? IconAtlas.Icon.Economy
-                        : kind == SchemeKind.Infiltrate ? IconAtlas.Icon.Intrigue : IconAtlas.Icon.Diplomacy,
+                        : kind == SchemeKind.Infiltrate ? IconAtlas.Icon.Spy : IconAtlas.Icon.Diplomacy,
                     18, bad ? UiTheme.Danger : UiTheme.TextDim);
                 icon.rectTransform.anchorMin = icon.rectTransform.anchorMax = new Vector2(0, 0.5f);
                 icon.rectTransform.pivot = new Vector2(0, 0.5f);

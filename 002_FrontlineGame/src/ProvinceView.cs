@@ -2,7 +2,7 @@ using UnityEngine;
 
 namespace Frontline.Game
 {
-    public enum GameEventCategory { Casualty, Capture, ProvinceBroken, Broadcast, Ai, Attack, AttackFoiled, UnitSpotted }
+    public enum GameEventCategory { War, Diplomacy, Economy, Air, Construction, Casualty, Capture, ProvinceBroken, Broadcast, Ai, Attack, AttackFoiled, UnitSpotted }
 
     /// <summary>
     /// One message for the event feed; Position is meaningful only when HasPosition is true.

@@ -26,7 +26,7 @@ namespace Frontline.Game.Ui
             ChevronLeft, ChevronRight, ChevronUp, ChevronDown,
             Plus, Minus, Check, Info, Lock, Eye, Siren, Calendar, Trash, Exit,
             RealTime,
-            Crown, Spy, Gift, Dagger, Ring,
+            Crown, Spy, Gift, Dagger, Ring, Voice,
         }
 
         /// <summary>
@@ -256,6 +256,10 @@ namespace Frontline.Game.Ui
                     return Mathf.Max(Soft(Mathf.Max(Mathf.Abs(x) - 0.7f, Mathf.Max(y - 0.8f, -y - 0.85f + Mathf.Abs(x) * 0.9f))) * (1f - Box(x, y - 0.1f, 0.5f, 0.55f) * 0.75f),
                                      Disc(x, y - 0.2f, 0.4f) - Disc(x, y - 0.2f, 0.28f),                      // radar dish ring
                                      Box(x, y - 0.15f, 0.06f, 0.4f));                                          // mast + foot
+                // Voice: megaphone, horn opening to the right.
+                case Icon.Voice:
+                    return Mathf.Max(Soft(Mathf.Max(Mathf.Abs(y) - (0.18f + (x + 0.4f) * 0.5f), Mathf.Abs(x - 0.15f) - 0.55f)),
+                                     Box(x + 0.6f, y, 0.2f, 0.12f), Box(x + 0.2f, y + 0.35f, 0.07f, 0.2f));   // mouthpiece + grip
                 default:
                     return Mathf.Max(Disc(x - 0.15f, y + 0.15f, 0.5f) - Disc(x - 0.15f, y + 0.15f, 0.36f),
                                      Box(x + 0.45f, y - 0.45f, 0.1f, 0.4f) * 0f);                              // magnifier ring

@@ -33,7 +33,7 @@ namespace Frontline.Game.Ui
         private GameEvent _lastTop;
 
         // лог
-        private readonly bool[] _filter = { true, true, true, true, true, true };
+        private readonly bool[] _filter = Array.ConvertAll((GameEventCategory[])Enum.GetValues(typeof(GameEventCategory)), _ => true);
         private RectTransform _logWindow, _logContent;
         private UiWindow _logWin;
         private int _lastLogCount = -1;
@@ -221,8 +221,7 @@ namespace Frontline.Game.Ui
             for (int i = log.Count - 1; i >= 0 && shown < 120; i--)
             {
                 var ev = log[i];
-                // Indexes the filter by the enum's integer value, so the categories must be 0..5
-                // to fit the six-entry _filter array.
+                // Indexes the filter by the enum's integer value: one entry per category.
                 if (!_filter[(int)ev.Category]) continue;
                 var go = new GameObject("Line");
                 go.transform.SetParent(_logContent, false);

@@ -676,10 +676,10 @@ public sealed class Panels : MonoBehaviour
             bool allied = _game.Sim.Diplomacy.Allied(playerId, oId);
             // War is checked before alliance, so a pair at war shows the war icon even if Allied
             // also returns true; armistice is checked only for non-allies.
-            r.Status.sprite = IconAtlas.Get(status == PairStatus.War ? IconAtlas.Icon.AlertTriangle
-                : allied ? IconAtlas.Icon.ShieldPlus
+            r.Status.sprite = IconAtlas.Get(status == PairStatus.War ? IconAtlas.Icon.Alert
+                : allied ? IconAtlas.Icon.Alliance
                 : status == PairStatus.Armistice ? IconAtlas.Icon.Handshake
-                : IconAtlas.Icon.CircleMinus);
+                : IconAtlas.Icon.Minus);
             r.Status.color = status == PairStatus.War ? UiTheme.Danger
                 : allied ? UiTheme.Accent
                 : status == PairStatus.Armistice ? UiTheme.Warn : UiTheme.TextDim;

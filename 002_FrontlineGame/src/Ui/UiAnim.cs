@@ -13,7 +13,8 @@ namespace Frontline.Game.Ui {
     OutCubic,
     OutQuint,
     InCubic,
-    OutBack
+    OutBack,
+    Linear
   }
 
   public static class UiAnim {
