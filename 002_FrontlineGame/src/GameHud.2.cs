@@ -27,12 +27,13 @@ namespace Frontline.Game
         }
 
         static TextMeshProUGUI Txt(Transform parent, string text, float size, Color color, float x, float y,
-            float w, float h, TextAlignmentOptions align = TextAlignmentOptions.MidlineLeft, bool mono = false)
+            float w, float h, TextAlignmentOptions align = TextAlignmentOptions.MidlineLeft, bool mono = false, bool bold = false)
         {
             // The monospaced number factory takes no text argument, so the text is assigned on the
             // next line and only on that path.
             var t = mono ? UiFactory.Number(parent, size, color, align) : UiFactory.Label(parent, text, size, color, align);
             if (mono) t.text = text;
+            if (bold) t.fontStyle = FontStyles.Bold;
             t.overflowMode = TextOverflowModes.Ellipsis;
             UiFactory.Place(t.rectTransform, x, y, w, h);
             return t;

@@ -426,7 +426,7 @@ namespace Frontline.Game
             RefreshCourt();
         }
 
-        private void CourtDone(bool ok, string? message)
+        private void CourtDone(bool ok, string? message = null)
         {
             UiSound.Play(ok ? UiSfx.Confirm : UiSfx.Error);
             _courtMsg = message ?? "";

@@ -194,7 +194,7 @@ namespace Frontline.Game
                         {
                             sim.Diplomacy.AdjustOpinion(Me, o, OpinionKind.UnjustImmigration, OpinionRules.BrokeAgreement);
                             sim.RemoveTrade(Me, o);
-                            Say("Торговое соглашение расторгнуто.");
+                            CourtDone(true, "Торговое соглашение расторгнуто.");
                         }, "Отношения −10");
                 else ay = Diplomatic(page, x, w, ay, IconAtlas.Icon.Money, "Торговое соглашение",
                     "налоги +4 % обеим, скидка в торговле, отношения +10",
@@ -220,7 +220,7 @@ namespace Frontline.Game
                             // is lowered.
                             sim.Breaches.Add(new GuaranteeBreach { By = Me });
                             sim.Diplomacy.AdjustOpinion(Me, o, OpinionKind.BrokenPromises, OpinionRules.BrokeAgreement);
-                            Say("Гарантии сняты. Отношения ухудшились.");
+                            CourtDone(true, "Гарантии сняты. Отношения ухудшились.");
                         }, "Отношения −10");
                 else
                     ay = Diplomatic(page, x, w, ay, IconAtlas.Icon.ShieldRadar,
@@ -229,12 +229,12 @@ namespace Frontline.Game
                         {
                             sim.Guarantees(Me, o);
                             sim.Diplomacy.AdjustOpinion(Me, o, OpinionKind.GuaranteesHonoured, IntrigueRules.GuaranteeStanding);
-                            Say("Вы обещали " + RealmText.Name(their.Name, their.Id.Value) + " помощь при нападении.");
+                            CourtDone(true, "Вы обещали " + RealmText.Name(their.Name, their.Id.Value) + " помощь при нападении.");
                         }, "Нужны неотрицательные отношения. Отказ выполнить обещание стоит 20 отношений.");
                 if (sim.HasEmbargo(Me, o))
                     ay = Diplomatic(page, x, w, ay, IconAtlas.Icon.Lock, "Эмбарго",
                         "мы не торгуем с ними", null, UiTheme.Text, "Снять", ButtonStyle.Neutral, true, () =>
-                        { sim.RemoveEmbargo(Me, o); Say("Эмбарго снято."); }, null);
+                        { sim.RemoveEmbargo(Me, o); CourtDone(true, "Эмбарго снято."); }, null);
                 else
                     ay = Diplomatic(page, x, w, ay, IconAtlas.Icon.Lock, "Эмбарго",
                         "никакой торговли, их налоги −3 %, отношения " + (-25),
@@ -242,7 +242,7 @@ namespace Frontline.Game
                         {
                             sim.AddEmbargo(Me, o);
                             sim.Diplomacy.AdjustOpinion(Me, o, OpinionKind.BrokenPromises, IntrigueRules.EmbargoStanding);
-                            Say("Эмбарго введено. Отношения ухудшились.");
+                            CourtDone(true, "Эмбарго введено. Отношения ухудшились.");
                         }, "Торговое соглашение будет расторгнуто.");
                 ay = Diplomatic(page, x, w, ay, IconAtlas.Icon.Voice,
                     "Публично осудить", "отношения " + (-20) + " на год; их враги станут к нам теплее", null,
@@ -255,7 +255,7 @@ namespace Frontline.Game
                         foreach (var d in sim.Diplomacy.Countries)
                             if (d.Id != Me && d.Id != o)
                                 sim.Diplomacy.AdjustOpinion(d.Id, Me, OpinionKind.SharedEnemy, IntrigueRules.DenounceFriend);
-                        Say(RealmText.Name(their.Name, their.Id.Value) + " осуждён. Их друзья стали к нам теплее.");
+                        CourtDone(true, RealmText.Name(their.Name, their.Id.Value) + " осуждён. Их друзья стали к нам теплее.");
                     }, sim.CanDenounce(Me, o) == ActionResult.Cooldown ? "Мы уже осуждали их в этом году" : "Союзников не осуждают.");
                 ay = Diplomatic(page, x, w, ay, IconAtlas.Icon.Money, "Потребовать дань",
                     "15 % их дохода в течение года; отказ даст нам повод для войны",

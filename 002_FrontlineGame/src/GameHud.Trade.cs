@@ -134,7 +134,7 @@ namespace Frontline.Game
                 || _tradeRows.Count != game.Sim.World.Countries.Count - 1) RebuildTradeRows();
 
             CountryEconomy eco = game.Sim.Economy(Me);
-            _tradeSeg.Refresh(force: false);
+            _tradeSeg.Refresh(false);
             SetT(_tradeOwn, "у нас "
                 + Spaced(_tradeGood == TradeGood.Oil ? eco.Crude : eco.Fuel)
                 + " т · казна " + Spaced(eco.Money) + " млн · цены в млн");

@@ -23,7 +23,7 @@ namespace Frontline.Game
         private void BuildEditor(Transform canvas)
         {
             _treatyWin = UiWindow.Create(_windowsCanvas.transform, "TreatyEditor", Icon.Treaty,
-                "Мирный договор", new Vector2(EditorWidth, 600f), () => CloseTreatyEditor(notify: true), "Esc");
+                "Мирный договор", new Vector2(EditorWidth, 600f), () => CloseTreatyEditor(true), "Esc");
             _treatyWin.DockRight(EditorWidth, 60f, 8f);
 
             Transform body = _treatyWin.Body;
@@ -181,7 +181,7 @@ namespace Frontline.Game
             _trAsk = UiFactory.TextButton(body, "Спросить их условия", ButtonStyle.Neutral, OnAskTerms,
                 () => "Подобрать самые мягкие для нас условия, на которые согласится другая сторона", Icon.Search);
             _trPropose = UiFactory.TextButton(body, "Предложить", ButtonStyle.Primary, OnPropose, null, Icon.Treaty);
-            _trCancel = UiFactory.TextButton(body, "Отмена", ButtonStyle.Neutral, () => CloseTreatyEditor(notify: true), null, Icon.Close);
+            _trCancel = UiFactory.TextButton(body, "Отмена", ButtonStyle.Neutral, () => CloseTreatyEditor(true), null, Icon.Close);
             _trAccept = UiFactory.TextButton(body, "Принять", ButtonStyle.Primary, OnIncomingAccept, null, Icon.Check);
             _trDecline = UiFactory.TextButton(body, "Отклонить", ButtonStyle.Danger, OnIncomingDecline, null, Icon.Close);
             _trCounter = UiFactory.TextButton(body, "Встречное предложение", ButtonStyle.Neutral, OnIncomingCounter,
@@ -208,10 +208,10 @@ namespace Frontline.Game
             // Values are taken from a fixed array; a current value missing from the array is
             // treated through IndexOf, and the result is clamped to the first or last entry.
             return UiFactory.Stepper(parent, width, () => text(get()),
-                () => set(values[Math.Max(0, IndexOf(values, get()) - 1)]),
-                () => set(values[Math.Min(values.Length - 1, IndexOf(values, get()) + 1)]),
-                () => TreatyEditable && IndexOf(values, get()) > 0,
-                () => TreatyEditable && IndexOf(values, get()) < values.Length - 1);
+                () => set(values[Math.Max(0, Array.IndexOf(values, get()) - 1)]),
+                () => set(values[Math.Min(values.Length - 1, Array.IndexOf(values, get()) + 1)]),
+                () => TreatyEditable && Array.IndexOf(values, get()) > 0,
+                () => TreatyEditable && Array.IndexOf(values, get()) < values.Length - 1);
         }
 
         private void SetRepMode(int mode)
@@ -287,7 +287,7 @@ namespace Frontline.Game
             if (_treaty == null || index >= _treaty.Districts.Count) return;
             _selectedDistrict = index;
             CentreOnDistrict(_treaty.Districts[index]);
-            RefreshEditor(refreshDistricts: false);
+            RefreshEditor(recompute: false);
         }
 
         private void SetDistrictAction(int index, int action)
@@ -295,7 +295,7 @@ namespace Frontline.Game
             if (!TreatyEditable || index >= _treaty.Districts.Count) return;
             // Any action value other than 1 counts as Return.
             _treaty.Districts[index].Action = action == 1 ? DistrictAction.Cede : DistrictAction.Return;
-            RefreshEditor(refreshDistricts: true);
+            RefreshEditor(recompute: true);
         }
 
         private void HoverDistrict(int index)

@@ -53,7 +53,7 @@ namespace Frontline.Game.Ui {
 
     private string _last;
 
-    public void Refresh(bool pop) {
+    public void Refresh(bool pop = false) {
       string t = Text();
       if (t != _last) {
         bool first = _last == null;
