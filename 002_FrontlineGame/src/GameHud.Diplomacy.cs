@@ -93,7 +93,7 @@ namespace Frontline.Game
                 money.Button.interactable = !s.Demanded;
                 UiFactory.Place(money.Background.rectTransform, 0, y, 152, 28);
                 // Trading the secret for a hook: their ruler accepts one proposal of our choosing.
-                var hook = UiFactory.TextButton(page, "Рычаг", ButtonStyle.Normal, () =>
+                var hook = UiFactory.TextButton(page, "Рычаг", ButtonStyle.Neutral, () =>
                     CourtDone(sim.TakeHook(Me, s.Id) == ActionResult.Ok,
                         "Теперь их правитель у нас в руках: одно соглашение он примет без спора"),
                     () => "Обменять компромат на рычаг: правитель согласится на одно предложение по нашему "
@@ -170,7 +170,7 @@ namespace Frontline.Game
                     SetT(sub, "осталось " + Math.Max(0, (active.EndTick - sim.Tick + 240 - 1) / 240)
                         + " дн. · шанс успеха " + Math.Round(sim.SchemeChance(Me, target, active.Kind)) + " %");
                 });
-                UiFactory.Place(UiFactory.TextButton(frame.transform, "Отменить", ButtonStyle.Normal,
+                UiFactory.Place(UiFactory.TextButton(frame.transform, "Отменить", ButtonStyle.Neutral,
                     () => CourtDone(sim.CancelScheme(active.Id), "Операция свёрнута"),
                     () => "Потраченные деньги не вернутся").Background.rectTransform, rw - 122, 11, 112, 30);
                 sy += 58;
@@ -193,9 +193,9 @@ namespace Frontline.Game
                 bool bad = kind == SchemeKind.ArmedRising || kind == SchemeKind.FundRebels;
                 // A warning icon for the dangerous schemes — colour alone is not a signal.
                 var icon = UiFactory.Icon(row.transform,
-                    bad ? IconAtlas.Icon.Warning
+                    bad ? IconAtlas.Icon.Alert
                         : kind == SchemeKind.Sabotage ? IconAtlas.Icon.Economy
-                        : kind == SchemeKind.Infiltrate ? IconAtlas.Icon.Intrigue : IconAtlas.Icon.Diplomacy,
+                        : kind == SchemeKind.Infiltrate ? IconAtlas.Icon.Spy : IconAtlas.Icon.Diplomacy,
                     18, bad ? UiTheme.Danger : UiTheme.TextDim);
                 icon.rectTransform.anchorMin = icon.rectTransform.anchorMax = new Vector2(0, 0.5f);
                 icon.rectTransform.pivot = new Vector2(0, 0.5f);
