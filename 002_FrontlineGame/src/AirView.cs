@@ -66,7 +66,7 @@ namespace Frontline.Game {
             var col = selected ? new Color32(255, 255, 255, 220) : new Color32(120, 200, 255, 170);
             // Long-range sites get a dashed ring and short-range sites a solid 64-segment ring, so
             // the two types can be told apart.
-            if (b.Type == BuildingType.SamSiteLR) DashedRing(c, r, col);
+            if (b.Type == BuildingType.SamLong) DashedRing(c, r, col);
             else _batch.Ring(c, r, 0.75f, col, 64);
         }
 
@@ -81,12 +81,12 @@ namespace Frontline.Game {
 
             // Статичные символы: выделенная площадка и — в режиме F6 — все свои.
             var sel = selection.SelectedBuilding;
-            if (sel != null && (sel.Type == BuildingType.SamSite || sel.Type == BuildingType.SamSiteLR) &&
+            if (sel != null && (sel.Type == BuildingType.SamShort || sel.Type == BuildingType.SamLong) &&
                 !sel.Destroyed) SiteRing(sel, selected: true);
             if (OverlayVisible) {
                 foreach (var b in sim.Buildings) {
                     if (b.Owner.Value == game.PlayerCountry && !b.Destroyed &&
-                        (b.Type == BuildingType.SamSite || b.Type == BuildingType.SamSiteLR))
+                        (b.Type == BuildingType.SamShort || b.Type == BuildingType.SamLong))
                         SiteRing(b, selected: false);
                 }
             }
@@ -94,16 +94,16 @@ namespace Frontline.Game {
             int p = game.PlayerCountry;
             foreach (var w in sim.AirWings) {
                 // Idle wings and wings with no aircraft left have nothing to draw.
-                if (w.Mission == AirMission.Idle || w.Aircraft <= 0) continue;
+                if (w.Mission == AirMission.None || w.Aircraft <= 0) continue;
                 bool own = w.Owner.Value == p;
                 // Enemy wings are shown only if the player can see their mission centre.
                 if (!own && !sim.IsVisible(new CountryId(p), w.MissionCenter)) continue;
                 var c = MapCoords.ToUnity(w.MissionCenter);
-                var accent = w.Mission == AirMission.Cap ? new Color32(90, 160, 255, 230)
+                var accent = w.Mission == AirMission.Patrol ? new Color32(90, 160, 255, 230)
                     : w.Mission == AirMission.Strike ? new Color32(255, 150, 40, 230)
                     : new Color32(90, 220, 120, 230);
                 if (!own) accent = new Color32(255, 80, 80, 200); // чужое — заметный красный
-                if (w.Mission == AirMission.Transfer) {
+                if (w.Mission == AirMission.Strike) {
                     if (own) { // переброска: линия и маркер на цели
                         // AirfieldId is used as an index into sim.Buildings, so it must be a valid
                         // index into that list.
@@ -133,12 +133,12 @@ namespace Frontline.Game {
                 if (!pj.Alive || !salvoById.TryGetValue(pj.Salvo, out var s) || !Visible(s)) continue;
                 Vector2 pos = MapCoords.ToUnity(pj.Position);
                 Vector2 from = MapCoords.ToUnity(pj.Start); // трасса от точки пуска
-                Color32 cc = s.Weapon == StrikeWeapon.Sam ? new Color32(255, 150, 40, 90)
+                Color32 cc = s.Weapon == StrikeWeapon.Drone ? new Color32(255, 150, 40, 90)
                     : s.Weapon == StrikeWeapon.Cruise ? new Color32(255, 255, 255, 90)
                     : new Color32(255, 70, 60, 120);
                 _batch.Segment(from, pos, 0.5f, cc);
                 switch (s.Weapon) {
-                    case StrikeWeapon.Sam:
+                    case StrikeWeapon.Drone:
                         _batch.Quad(pos, -4, -4, 4, 4, black);
                         _batch.Quad(pos, -3, -3, 3, 3, new Color32(255, 140, 30, 255));
                         _batch.Quad(pos, -1, 0, 1, 4, black); // дымный столбик

@@ -24,9 +24,9 @@ namespace Frontline.Game {
         /// Any type not listed falls through to "Radar".
         /// </summary>
         public static string BuildingName(BuildingType t) => t switch {
-            BuildingType.Factory => "Завод", BuildingType.Base => "База", BuildingType.Roadblock => "Блокпост",
+            BuildingType.Factory => "Завод", BuildingType.Base => "База", BuildingType.Checkpoint => "Блокпост",
             BuildingType.PowerPlant => "ТЭС", BuildingType.OilWell => "Нефтепромысел",
-            BuildingType.SamSite => "ЗРК МД", BuildingType.SamSiteLR => "ЗРК БД",
+            BuildingType.SamShort => "ЗРК МД", BuildingType.SamLong => "ЗРК БД",
             BuildingType.Airfield => "Аэродром", BuildingType.Refinery => "НПЗ",
             _ => "Радар",
         };
@@ -38,15 +38,15 @@ namespace Frontline.Game {
             PlacementResult.Ok => "Можно строить",
             PlacementResult.NotLand => "Только на суше",
             PlacementResult.NotOwnTerritory => "Только на своей территории",
-            PlacementResult.NoConnection => "Территория в окружении",
+            PlacementResult.InPocket => "Территория в окружении",
             PlacementResult.TooClose => "Слишком близко к другой постройке (5 км)",
-            PlacementResult.NoOwnCity => "Нет своего города в радиусе 50 км",
-            PlacementResult.NoFactorySpot => "Нет свободных мест для заводов у ближайших городов",
-            PlacementResult.RoadblockFrontOnly => "Блокпост — только у границы (10 км)",
-            PlacementResult.NoDemilitarized => "Нельзя в демилитаризованной зоне",
+            PlacementResult.NoCityNearby => "Нет своего города в радиусе 50 км",
+            PlacementResult.NoFactorySlots => "Нет свободных мест для заводов у ближайших городов",
+            PlacementResult.NotNearBorder => "Блокпост — только у границы (10 км)",
+            PlacementResult.InDemilitarizedZone => "Нельзя в демилитаризованной зоне",
             PlacementResult.NoOilField => "Нет месторождения нефти в радиусе 5 км",
             PlacementResult.OilFieldTaken => "На месторождении уже есть скважина",
-            PlacementResult.PowerTooFar => "Нет своего города или ТЭС в радиусе 150 км для линии",
+            PlacementResult.NoGridNode => "Нет своего города или ТЭС в радиусе 150 км для линии",
             _ => "Недостаточно денег",
         };
 
@@ -163,12 +163,12 @@ namespace Frontline.Game {
             // The ring radii are in the same km units as the map and mirror the building rules,
             // for example 150 km for the power line reach.
             if (Type == BuildingType.PowerPlant) _batch.Ring(c, 150f, 0.75f, new Color32(255, 255, 255, 190));
-            else if (Type == BuildingType.Roadblock) _batch.Ring(c, 40f, 0.75f, new Color32(255, 255, 255, 190));
+            else if (Type == BuildingType.Checkpoint) _batch.Ring(c, 40f, 0.75f, new Color32(255, 255, 255, 190));
             else if (Type == BuildingType.Base) {
                 _batch.Ring(c, 150f, 0.75f, new Color32(255, 255, 255, 190)); // источник снабжения
                 _batch.Ring(c, 100f, 0.75f, new Color32(255, 230, 120, 190)); // под базой линии связи к городам
-            } else if (Type == BuildingType.SamSite) _batch.Ring(c, 40f, 0.75f, new Color32(255, 255, 255, 190));
-            else if (Type == BuildingType.SamSiteLR) { // дальний ЗРК: внешняя дуга = рабочая зона
+            } else if (Type == BuildingType.SamShort) _batch.Ring(c, 40f, 0.75f, new Color32(255, 255, 255, 190));
+            else if (Type == BuildingType.SamLong) { // дальний ЗРК: внешняя дуга = рабочая зона
                 _batch.Ring(c, 60f, 0.75f, new Color32(255, 255, 255, 190));
                 _batch.Ring(c, 150f, 0.75f, new Color32(255, 230, 120, 150));
             } else _batch.Ring(c, 50f, 0.75f, new Color32(255, 255, 255, 140));

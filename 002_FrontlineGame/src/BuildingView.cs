@@ -70,15 +70,15 @@ public sealed class BuildingView : MonoBehaviour
     /// </summary>
     public static string Letter(BuildingType t) => t switch
     {
-        BuildingType.Airfield => "ЗВД",
-        BuildingType.BallisticMissileBase => "ВБ",
-        BuildingType.BorderCheckpoint => "КПП",
+        BuildingType.Factory => "ЗВД",
+        BuildingType.Base => "ВБ",
+        BuildingType.Checkpoint => "КПП",
         BuildingType.PowerPlant => "ТЭС",
-        BuildingType.Fort => "НФТ",
-        BuildingType.CruiseMissileBase => "ЗМД",
-        BuildingType.CoastalBattery => "ЗБД",
-        BuildingType.AntiAirRadar => "АЭР",
-        BuildingType.OilRefinery => "НПЗ",
+        BuildingType.OilWell => "НФТ",
+        BuildingType.SamShort => "ЗМД",
+        BuildingType.SamLong => "ЗБД",
+        BuildingType.Airfield => "АЭР",
+        BuildingType.Refinery => "НПЗ",
         _ => "РЛС",
     };
     /// <summary>
@@ -247,11 +247,11 @@ public sealed class BuildingView : MonoBehaviour
             case BuildingType.Radar:
                 _batch.Ring(p, 150f, 0.75f, teal, 64);
                 break;
-            case BuildingType.BorderCheckpoint:
+            case BuildingType.Checkpoint:
                 _batch.Ring(p, 40f, 0.75f, teal, 64);
                 _batch.Ring(p, 15f, 0.75f, gold, 64);
                 break;
-            case BuildingType.BallisticMissileBase:
+            case BuildingType.Base:
                 _batch.Ring(p, 150f, 0.75f, teal, 64);
                 _batch.Ring(p, 100f, 0.75f, gold, 64);
                 break;

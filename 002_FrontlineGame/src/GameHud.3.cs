@@ -420,9 +420,9 @@ public sealed partial class GameHud : MonoBehaviour
 
     private static Color MissionColor(AirMission m) =>
         m == AirMission.Strike ? UiTheme.Accent :
-        m == AirMission.Escort ? UiTheme.Good :
-        m == AirMission.Intercept ? UiTheme.Danger :
-        m == AirMission.AirCover ? UiTheme.TextDim : UiTheme.TextMute;
+        m == AirMission.CloseSupport ? UiTheme.Good :
+        m == AirMission.Patrol ? UiTheme.Danger :
+        m == AirMission.Recon ? UiTheme.TextDim : UiTheme.TextMute;
 
     private static IconAtlas.Icon WingIcon(WingType t) =>
         t == WingType.Bomber ? IconAtlas.Icon.Bomber :
@@ -432,7 +432,7 @@ public sealed partial class GameHud : MonoBehaviour
     private string WingDetail(AirWing w)
     {
         var sim = game.Sim;
-        if (w.Mission == AirMission.Intercept)
+        if (w.Mission == AirMission.Strike)
         {
             // An intercept names its target only while the target still has a position; otherwise
             // nothing is shown.

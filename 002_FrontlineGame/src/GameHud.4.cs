@@ -164,11 +164,11 @@ namespace Frontline.Game
             AviationResult.AirfieldInactive => "Аэродром не работает (окружён или не достроен)",
             AviationResult.AirfieldFull => "Аэродром заполнен (4 авиаполка)",
             AviationResult.NotEnoughMoney => "Недостаточно денег (10 млн)",
-            AviationResult.NoAircraft => "На складе нет 12 самолётов этого типа",
+            AviationResult.NotEnoughAircraft => "На складе нет 12 самолётов этого типа",
             AviationResult.NoWing => "Авиаполк не выбран",
             AviationResult.OutOfRange => "Цель вне радиуса действия",
-            AviationResult.WrongMission => "Эта задача не подходит типу авиаполка",
-            AviationResult.BadTarget => "Недопустимая цель",
+            AviationResult.InvalidMission => "Эта задача не подходит типу авиаполка",
+            AviationResult.InvalidTarget => "Недопустимая цель",
             _ => "Нельзя: вы не воюете с владельцем цели",
         };
 
@@ -221,7 +221,7 @@ namespace Frontline.Game
                 // Bombers need a struck target and get BadTarget on empty ground; other types take
                 // a map point and the mission implied by their type.
                 AviationResult r = wing.Type == WingType.Bomber
-                    ? (hasTarget ? game.Sim.SetAirMission(Me, wing.Id, target) : AviationResult.BadTarget)
+                    ? (hasTarget ? game.Sim.SetAirMission(Me, wing.Id, target) : AviationResult.InvalidTarget)
                     : game.Sim.SetAirMission(Me, wing.Id, AviationRules.MissionFor(wing.Type),
                         MapCoords.ToCore(cameraController.ScreenToWorld(cursor)));
                 _aviationMessage = WingResultText(r);
@@ -279,11 +279,11 @@ namespace Frontline.Game
             UiFactory.Place(_bdDebtBar.Root, 0, 446, cw, 6);
             string kStep = Spaced(50d);
             _bdBorrow = UiFactory.TextButton(cx, "Взять " + kStep + " млн", ButtonStyle.Neutral,
-                () => { game.Sim.Borrow(Me, BudgetStep); RefreshBudgetWindow(); },
+                () => { game.Sim.TakeLoan(Me, BudgetStep); RefreshBudgetWindow(); },
                 () => "Заём увеличивает долг и расходы на проценты. Предел долга — доход за 30 дней", Icon.Plus);
             UiFactory.Place(_bdBorrow.Background.rectTransform, 0, 462, 262, 36);
             _bdRepay = UiFactory.TextButton(cx, "Вернуть " + kStep + " млн", ButtonStyle.Primary,
-                () => { game.Sim.RepayDebt(Me, BudgetStep); RefreshBudgetWindow(); }, null, Icon.Minus);
+                () => { game.Sim.RepayLoan(Me, BudgetStep); RefreshBudgetWindow(); }, null, Icon.Minus);
             UiFactory.Place(_bdRepay.Background.rectTransform, 270, 462, 262, 36);
             _bdStatus = Txt(cx, "", 12, Theme.Danger, 0, 500, cw, 18, TextAlignmentOptions.MidlineLeft, false);
             _budgetWin.SetHeight(588);

@@ -41,11 +41,11 @@ namespace Frontline.Game
             // buttons drawn on the page, so a tier becoming affordable or unavailable forces a
             // redraw.
             for (int t = 0; t < 3; t++) b.Append((int)sim.CanGift(Me, o, t));
-            b.Append(sim.WouldAccept(ProposalKind.AllianceOffer, Me, o))
+            b.Append(sim.WouldAccept(ProposalKind.Alliance, Me, o))
                 .Append(sim.WouldAccept(ProposalKind.TradeAgreement, Me, o))
                 .Append(sim.WouldAccept(ProposalKind.NonAggression, Me, o))
-                .Append(sim.WouldAccept(ProposalKind.TributeDemand, Me, o))
-                .Append(sim.WouldAccept(ProposalKind.MarriageOffer, Me, o))
+                .Append(sim.WouldAccept(ProposalKind.Tribute, Me, o))
+                .Append(sim.WouldAccept(ProposalKind.Marriage, Me, o))
                 .Append((int)sim.CanDenounce(Me, o))
                 .Append((int)sim.CanGuarantee(Me, o))
                 .Append(sim.CanDemandTribute(Me, o));
@@ -63,29 +63,29 @@ namespace Frontline.Game
         void BuildDiplomacyPage(Simulation sim, RectTransform page)
         {
             var o = _courtTarget;
-            var their = sim.RealmOf(o);
+            var their = sim.World.Countries[o.Value];
             var chipY = CountryChips(sim, page);
 
             // ---- Левая колонка: страна ----
             float y = RulerCard(sim, page, o, 0, chipY, CourtColW);
 
             y = CourtBar(page, 0, y, CourtColW, "Отношения",
-                () => (CourtLevel(sim.Diplomacy.Opinion(Me, o)),
+                () => (CourtLevel(sim.Diplomacy.Relation(Me, o)),
                     sim.Diplomacy.Allied(Me, o) ? UiTheme.Good
                         : sim.Diplomacy.Status(Me, o) == PairStatus.War ? UiTheme.Danger : UiTheme.Text,
                     sim.Diplomacy.Allied(Me, o) ? "военный союз"
                         : sim.Diplomacy.Status(Me, o) == PairStatus.War ? "война"
-                        : sim.Diplomacy.Status(Me, o) == PairStatus.Armistice ? "перемирие"
-                        : LabelOf(sim.Diplomacy.Opinion(Me, o)).ToLowerInvariant()),
+                        : sim.Diplomacy.Status(Me, o) == PairStatus.Truce ? "перемирие"
+                        : LabelOf(sim.Diplomacy.Relation(Me, o)).ToLowerInvariant()),
                 "От −100 до +100. Для союза нужно " + System.Math.Round(sim.AllianceThreshold(Me, o))
                     + " (умелый дипломат и брак между дворами снижают порог).");
             var state = Txt(page, "", 12, UiTheme.TextDim, 0, y, CourtColW, 18, TextAlignmentOptions.MidlineLeft);
-            _courtLive.Add(() => state.text = RealmText.OpinionState(sim.Diplomacy.Opinion(Me, o)) + ".");
+            _courtLive.Add(() => state.text = RealmText.OpinionState(sim.Diplomacy.Relation(Me, o)) + ".");
             y += 24;
 
             y = CourtHeader(page, "Из чего складываются отношения", 0, y, CourtColW);
             var baseValue = OpinionRow(page, y, "Память о прошлом (войны, договоры, союзы)", "");
-            _courtLive.Add(() => baseValue.text = Signed(sim.Diplomacy.BaseOpinion(Me, o)));
+            _courtLive.Add(() => baseValue.text = Signed(sim.Diplomacy.BaseRelation(Me, o)));
             y += 22;
             // Only the first seven matching modifiers get a row, which keeps the list above the
             // facts block. Further modifiers still count toward the key but are not drawn.
@@ -110,7 +110,7 @@ namespace Frontline.Game
             var facts = new List<string>();
             var status = sim.Diplomacy.Status(Me, o);
             if (status == PairStatus.War) facts.Add("Идёт война");
-            if (status == PairStatus.Armistice) facts.Add("Перемирие");
+            if (status == PairStatus.Truce) facts.Add("Перемирие");
             if (sim.Diplomacy.Allied(Me, o)) facts.Add("Военный союз");
             if (sim.Tick < sim.Diplomacy.NonAggressionUntil(Me, o))
                 facts.Add("Пакт о ненападении до " + DateText(sim.Diplomacy.NonAggressionUntil(Me, o)));
@@ -180,7 +180,7 @@ namespace Frontline.Game
                     // DiplomacyKey trigger.
                     var can = sim.CanGift(Me, o, tier);
                     var b = UiFactory.TextButton(gift.transform, IntrigueRules.GiftAmounts[tier] + " млн",
-                        ButtonStyle.Neutral, () => { If(sim.StartGift(Me, o, t)); RefreshCourt(); },
+                        ButtonStyle.Neutral, () => { If(sim.SendGift(Me, o, t)); RefreshCourt(); },
                         () => Unavailable(can, () => Rich(sim.TradeRank(Me, o))));
                     b.Button.interactable = can == ActionResult.Ok;
                     // Three 86-wide buttons are placed 92 apart, starting 276 from the right edge.
@@ -192,8 +192,7 @@ namespace Frontline.Game
                     ay = Diplomatic(page, x, w, ay, IconAtlas.Icon.Money, "Торговое соглашение",
                         "действует", null, UiTheme.Text, "Расторгнуть", ButtonStyle.Warn, true, () =>
                         {
-                            sim.Diplomacy.AdjustOpinion(Me, o, OpinionKind.UnjustImmigration, OpinionRules.BrokeAgreement);
-                            sim.RemoveTrade(Me, o);
+                            sim.CancelTradeAgreement(Me, o);
                             CourtDone(true, "Торговое соглашение расторгнуто.");
                         }, "Отношения −10");
                 else ay = Diplomatic(page, x, w, ay, IconAtlas.Icon.Money, "Торговое соглашение",
@@ -209,17 +208,14 @@ namespace Frontline.Game
                 if (!sim.Diplomacy.Allied(Me, o))
                     ay = Diplomatic(page, x, w, ay, IconAtlas.Icon.Treaty, "Военный союз",
                         "нужны отношения от " + System.Math.Round(sim.AllianceThreshold(Me, o)),
-                        called ? Pending(ProposalKind.AllianceOffer) : null, Mark(ProposalKind.AllianceOffer), "Предложить", ButtonStyle.Primary,
-                        called, () => SendTrade(ProposalKind.AllianceOffer, "alliance"), "Союзники вступают в войны друг друга.");
+                        called ? Pending(ProposalKind.Alliance) : null, Mark(ProposalKind.Alliance), "Предложить", ButtonStyle.Primary,
+                        called, () => SendTrade(ProposalKind.Alliance, "alliance"), "Союзники вступают в войны друг друга.");
                 if (sim.Guarantees(Me, o))
                     ay = Diplomatic(page, x, w, ay, IconAtlas.Icon.ShieldRadar,
                         "Гарантии независимости", "мы обещали вступить в войну за них", null, UiTheme.Text, "Отозвать",
                         ButtonStyle.Warn, true, () =>
                         {
-                            // Withdrawing a guarantee is recorded as a breach by us before opinion
-                            // is lowered.
-                            sim.Breaches.Add(new GuaranteeBreach { By = Me });
-                            sim.Diplomacy.AdjustOpinion(Me, o, OpinionKind.BrokenPromises, OpinionRules.BrokeAgreement);
+                            sim.RevokeGuarantee(Me, o);
                             CourtDone(true, "Гарантии сняты. Отношения ухудшились.");
                         }, "Отношения −10");
                 else
@@ -227,21 +223,19 @@ namespace Frontline.Game
                         "Гарантии независимости", "вступим в войну против того, кто на них нападёт; отношения +15",
                         null, UiTheme.Text, "Дать", ButtonStyle.Neutral, sim.CanGuarantee(Me, o) == ActionResult.Ok, () =>
                         {
-                            sim.Guarantees(Me, o);
-                            sim.Diplomacy.AdjustOpinion(Me, o, OpinionKind.GuaranteesHonoured, IntrigueRules.GuaranteeStanding);
+                            sim.Guarantee(Me, o);
                             CourtDone(true, "Вы обещали " + RealmText.Name(their.Name, their.Id.Value) + " помощь при нападении.");
                         }, "Нужны неотрицательные отношения. Отказ выполнить обещание стоит 20 отношений.");
                 if (sim.HasEmbargo(Me, o))
                     ay = Diplomatic(page, x, w, ay, IconAtlas.Icon.Lock, "Эмбарго",
                         "мы не торгуем с ними", null, UiTheme.Text, "Снять", ButtonStyle.Neutral, true, () =>
-                        { sim.RemoveEmbargo(Me, o); CourtDone(true, "Эмбарго снято."); }, null);
+                        { sim.LiftEmbargo(Me, o); CourtDone(true, "Эмбарго снято."); }, null);
                 else
                     ay = Diplomatic(page, x, w, ay, IconAtlas.Icon.Lock, "Эмбарго",
                         "никакой торговли, их налоги −3 %, отношения " + (-25),
                         null, UiTheme.Text, "Ввести", ButtonStyle.Warn, sim.CanEmbargo(Me, o) == ActionResult.Ok, () =>
                         {
-                            sim.AddEmbargo(Me, o);
-                            sim.Diplomacy.AdjustOpinion(Me, o, OpinionKind.BrokenPromises, IntrigueRules.EmbargoStanding);
+                            sim.Embargo(Me, o);
                             CourtDone(true, "Эмбарго введено. Отношения ухудшились.");
                         }, "Торговое соглашение будет расторгнуто.");
                 ay = Diplomatic(page, x, w, ay, IconAtlas.Icon.Voice,
@@ -249,19 +243,13 @@ namespace Frontline.Game
                     UiTheme.Text, "Осудить", ButtonStyle.Warn, sim.CanDenounce(Me, o) == ActionResult.Ok, () =>
                     {
                         sim.Denounce(Me, o);
-                        sim.Diplomacy.AdjustOpinion(Me, o, OpinionKind.InsultingGestures, IntrigueRules.DenounceStanding);
-                        // Every country other than the two involved warms toward us. Both the
-                        // denounced country and we ourselves are excluded.
-                        foreach (var d in sim.Diplomacy.Countries)
-                            if (d.Id != Me && d.Id != o)
-                                sim.Diplomacy.AdjustOpinion(d.Id, Me, OpinionKind.SharedEnemy, IntrigueRules.DenounceFriend);
                         CourtDone(true, RealmText.Name(their.Name, their.Id.Value) + " осуждён. Их друзья стали к нам теплее.");
                     }, sim.CanDenounce(Me, o) == ActionResult.Cooldown ? "Мы уже осуждали их в этом году" : "Союзников не осуждают.");
                 ay = Diplomatic(page, x, w, ay, IconAtlas.Icon.Money, "Потребовать дань",
                     "15 % их дохода в течение года; отказ даст нам повод для войны",
-                    sim.CanDemandTribute(Me, o) ? Pending(ProposalKind.TributeDemand) : null,
-                    Mark(ProposalKind.TributeDemand), "Потребовать", ButtonStyle.Neutral, sim.CanDemandTribute(Me, o),
-                    () => SendTrade(ProposalKind.TributeDemand, "tribute"),
+                    sim.CanDemandTribute(Me, o) ? Pending(ProposalKind.Tribute) : null,
+                    Mark(ProposalKind.Tribute), "Потребовать", ButtonStyle.Neutral, sim.CanDemandTribute(Me, o),
+                    () => SendTrade(ProposalKind.Tribute, "tribute"),
                     "Соглашаются, когда наша армия в " + 2.5 + " раза сильнее их армии вместе с союзниками. Отношения " + (-30) + ".");
 
                 // The marriage selections are checked again against the current candidate lists on
@@ -285,7 +273,7 @@ namespace Frontline.Game
                 Txt(marry.transform, "Династический брак", 13, UiTheme.Text, 38, 3, 200, 20);
                 // The pending marker is shown only when both sides have a candidate.
                 if (own.Count > 0 && theirs.Count > 0)
-                    Txt(marry.transform, Pending(ProposalKind.MarriageOffer), 11, Mark(ProposalKind.MarriageOffer), 230, 3, 110, 20, TextAlignmentOptions.MidlineRight).fontStyle = FontStyles.Bold;
+                    Txt(marry.transform, Pending(ProposalKind.Marriage), 11, Mark(ProposalKind.Marriage), 230, 3, 110, 20, TextAlignmentOptions.MidlineRight).fontStyle = FontStyles.Bold;
                 Txt(marry.transform, "наш двор", 11, UiTheme.TextDim, 10, 30, 70, 30, TextAlignmentOptions.MidlineLeft);
                 Txt(marry.transform, "их двор", 11, UiTheme.TextDim, 10, 64, 70, 30, TextAlignmentOptions.MidlineLeft);
                 var spouse = UiFactory.Stepper(marry.transform, 250, () => Label(own, _marryOwn),
@@ -300,7 +288,7 @@ namespace Frontline.Game
                 spouse.Refresh(false);
                 partner.Refresh(false);
                 var arrange = UiFactory.TextButton(marry.transform, "Сватать", ButtonStyle.Primary,
-                    () => If(sim.ProposeMarriage(Me, o, _marryOwn, _marryTheirs)),
+                    () => If(sim.ProposeMarriage(Me, _marryOwn, o, _marryTheirs)),
                     () => "Слева наш жених или невеста, справа — их. Избранник переезжает к нашему двору. "
                         + "Отношения +20, порог союза ниже на 15, пока оба живы. "
                         + "Нужны неотрицательные отношения.");

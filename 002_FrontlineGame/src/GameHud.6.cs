@@ -39,7 +39,7 @@ namespace Frontline.Game
                     _countryActions[1] = CountryAction.ProposeAlliance;
                 }
             }
-            else if (status == PairStatus.Wartime)
+            else if (status == PairStatus.War)
             {
                 _countryActions[0] = CountryAction.ProposeCeasefire;
                 _countryActions[1] = CountryAction.PeaceTreaty;
@@ -90,12 +90,12 @@ namespace Frontline.Game
                 // Elapsed days come from the tick difference since the war started, so the count
                 // grows without a rebuild.
                 string days = w != null ? Days(game.Sim.Tick - w.StartTick) + " дн." : "";
-                string text = status == PairStatus.Wartime ? "Война" + (w != null ? " · " + days : "")
-                    : status == PairStatus.Ceasefire ? "Перемирие" + (w != null ? " · война шла " + days : "")
+                string text = status == PairStatus.War ? "Война" + (w != null ? " · " + days : "")
+                    : status == PairStatus.Truce ? "Перемирие" + (w != null ? " · война шла " + days : "")
                     : "Мир";
                 if (text == pillShown) return;
                 pillShown = text;
-                UiFactory.SetPill(pill, pillText, text, status == PairStatus.Wartime ? UiTheme.War : status == PairStatus.Ceasefire ? UiTheme.Warn : UiTheme.Good);
+                UiFactory.SetPill(pill, pillText, text, status == PairStatus.War ? UiTheme.War : status == PairStatus.Truce ? UiTheme.Warn : UiTheme.Good);
             };
             refreshPill();
             _countryLive.Add(refreshPill);
@@ -285,11 +285,11 @@ namespace Frontline.Game
         };
         static string WarResultText(DeclareWarResult r) => r switch
         {
-            DeclareWarResult.Declared => "Война объявлена",
-            DeclareWarResult.NoNeedToWar => "Нельзя: вы союзники",
-            DeclareWarResult.LockedByAgreement => "Нельзя: действует пакт о ненападении",
+            DeclareWarResult.Ok => "Война объявлена",
+            DeclareWarResult.Allied => "Нельзя: вы союзники",
+            DeclareWarResult.NonAggressionPact => "Нельзя: действует пакт о ненападении",
             DeclareWarResult.AlreadyAtWar => "Вы уже воюете",
-            DeclareWarResult.ResumedFromCeasefire => "Война возобновлена",
+            DeclareWarResult.ResumedFromTruce => "Война возобновлена",
             _ => "Нельзя",
         };
         void OnCountryAction(int slot)
@@ -324,9 +324,9 @@ namespace Frontline.Game
                     switch (sim.ProposeAlliance(Me, other, false))
                     {
                         case AllianceAnswer.Accepted: _countryMessage = "Союз заключён"; break;
-                        case AllianceAnswer.Sent: _countryMessage = "Предложение отправлено"; break;
+                        case AllianceAnswer.Pending: _countryMessage = "Предложение отправлено"; break;
                         case AllianceAnswer.LowRelations: _countryMessage = "Отказ: отношения ниже 25"; break;
-                        case AllianceAnswer.NotAtPeace: _countryMessage = "Нельзя: идёт война или перемирие"; break;
+                        case AllianceAnswer.AtWar: _countryMessage = "Нельзя: идёт война или перемирие"; break;
                         default: _countryMessage = "Вы уже союзники"; break;
                     }
                     break;
@@ -338,8 +338,8 @@ namespace Frontline.Game
                     switch (sim.ProposeCeasefire(Me, other))
                     {
                         case CeasefireAnswer.Accepted: _countryMessage = "Перемирие заключено"; break;
-                        case CeasefireAnswer.Declined: _countryMessage = "Отказ: они хотят продолжать войну"; break;
-                        case CeasefireAnswer.Sent: _countryMessage = "Предложение отправлено"; break;
+                        case CeasefireAnswer.Rejected: _countryMessage = "Отказ: они хотят продолжать войну"; break;
+                        case CeasefireAnswer.Pending: _countryMessage = "Предложение отправлено"; break;
                         default: _countryMessage = "Вы не воюете"; break;
                     }
                     break;
@@ -362,11 +362,11 @@ namespace Frontline.Game
             EvalTerm.Territory => "Территория",
             EvalTerm.Cities => "Города",
             EvalTerm.Reparations => "Репарации",
-            EvalTerm.DemilitarizedZone => "ДМЗ",
+            EvalTerm.Dmz => "ДМЗ",
             EvalTerm.NonAggression => "Пакт о ненападении",
             EvalTerm.ArmyLimit => "Ограничение армии",
             EvalTerm.Guarantor => "Гарант",
-            EvalTerm.WarMomentum => "Ход войны",
+            EvalTerm.WarScore => "Ход войны",
             EvalTerm.Exhaustion => "Истощение",
             EvalTerm.Relations => "Отношения",
             _ => "Союзники",
@@ -383,7 +383,7 @@ namespace Frontline.Game
             _incoming = false;
             _incomingProposal = null;
             _treatyOther = other;
-            _treaty = initial ?? sim.NewTreaty(Me, other);
+            _treaty = initial ?? sim.NewTreaty(Me, other, TreatyPreset.StatusQuo);
             _selectedDistrict = -1;
             _editorMessage = "";
             _districtCities.Clear();
@@ -486,10 +486,10 @@ namespace Frontline.Game
         }
         static string RefusalText(TreatyRefusal r) => r switch
         {
-            TreatyRefusal.UnfairTerms => "Условия невыгодны",
-            TreatyRefusal.NotInvolved => "Некорректные стороны",
-            TreatyRefusal.WithoutAlly => "Гарант не согласен",
-            TreatyRefusal.AllyRefuses => "Союзник не согласен",
+            TreatyRefusal.NotWorthIt => "Условия невыгодны",
+            TreatyRefusal.InvalidParties => "Некорректные стороны",
+            TreatyRefusal.GuarantorRefused => "Гарант не согласен",
+            TreatyRefusal.AllyRefused => "Союзник не согласен",
             _ => "",
         };
         void OnPropose()
@@ -502,16 +502,16 @@ namespace Frontline.Game
             ProposeResult r = sim.ProposePeace(_treaty.Clone());
             switch (r)
             {
-                case ProposeResult.Accepted:
+                case ProposeResult.Signed:
                     CloseTreatyEditor(); game.PumpEvents(); game.Flash("Мирный договор подписан");
                     break;
-                case ProposeResult.Sent:
+                case ProposeResult.Pending:
                     CloseTreatyEditor(); game.PumpEvents(); game.Flash("Предложение отправлено");
                     break;
                 default:
                     TreatyEvaluation ev = sim.LastEvaluation;
                     string reason = ev != null ? RefusalText(ev.Refusal) : "";
-                    if (ev != null && ev.Refusal == TreatyRefusal.AllyRefuses) reason += " (" + CountryName(ev.Evaluator) + ")";
+                    if (ev != null && ev.Refusal == TreatyRefusal.AllyRefused) reason += " (" + CountryName(ev.Evaluator) + ")";
                     _editorMessage = "Отказ" + (reason.Length > 0 ? ": " + reason : "");
                     RefreshEditor(false);
                     break;

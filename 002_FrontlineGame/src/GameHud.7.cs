@@ -71,10 +71,10 @@ namespace Frontline.Game
         {
             return k switch
             {
-                ProposalKind.Truce => "Предложение перемирия",
+                ProposalKind.Ceasefire => "Предложение перемирия",
                 ProposalKind.Peace => "Предложение мира",
                 ProposalKind.Alliance => "Предложение союза",
-                ProposalKind.Trade => "Торговое соглашение",
+                ProposalKind.TradeAgreement => "Торговое соглашение",
                 ProposalKind.NonAggression => "Пакт о ненападении",
                 ProposalKind.Marriage => "Предложение брака",
                 ProposalKind.Tribute => "Требование дани",
@@ -87,10 +87,10 @@ namespace Frontline.Game
         {
             return k switch
             {
-                ProposalKind.Truce => IconAtlas.Icon.Truce,
+                ProposalKind.Ceasefire => IconAtlas.Icon.Truce,
                 ProposalKind.Peace => IconAtlas.Icon.Treaty,
                 ProposalKind.Alliance => IconAtlas.Icon.Alliance,
-                ProposalKind.Trade => IconAtlas.Icon.Money,
+                ProposalKind.TradeAgreement => IconAtlas.Icon.Money,
                 ProposalKind.NonAggression => IconAtlas.Icon.Shield,
                 ProposalKind.Marriage => IconAtlas.Icon.Ring,
                 ProposalKind.Tribute => IconAtlas.Icon.Alert,
@@ -437,11 +437,11 @@ namespace Frontline.Game
             double km = default;
             bool siteFlag = default;
             // A target that the simulation can no longer place is treated the same as no target.
-            if (_hasTarget && sim.TargetPosition(_strikeTarget, ref p))
+            if (_hasTarget && sim.TargetPosition(_strikeTarget, out p))
             {
                 SetT(_targetName, TargetName(sim, _strikeTarget));
                 _targetName.color = UiTheme.Text;
-                if (sim.FindLaunchSite(Me, p, _strikeWeapon, ref site, ref km, ref siteFlag))
+                if (sim.FindLaunchSite(Me, p, _strikeWeapon, out site, out km, out siteFlag))
                 {
                     SetT(_targetSub, "База пуска: " + Math.Round(km) + " км · полёт "
                                                     + (sim.FlightHours(_strikeWeapon, km) * 60).ToString("F0", CultureInfo.InvariantCulture) + " мин");
@@ -485,11 +485,11 @@ namespace Frontline.Game
         {
             return r switch
             {
-                TradeResult.Success => "",
-                TradeResult.PeaceOnly => "Торговля возможна только в мирное время",
-                TradeResult.Relations => "Отношения слишком плохие (ниже " + (-25d).ToString() + ")",
+                TradeResult.Ok => "",
+                TradeResult.NotAtPeace => "Торговля возможна только в мирное время",
+                TradeResult.PoorRelations => "Отношения слишком плохие (ниже " + (-25d).ToString() + ")",
                 TradeResult.NoStock => "У продавца нет свободного запаса",
-                TradeResult.NoBudget => "У покупателя не хватает денег",
+                TradeResult.NoMoney => "У покупателя не хватает денег",
                 _ => "Сделка невозможна",
             };
         }

@@ -70,7 +70,7 @@ namespace Frontline.Game
 
                 entry.Action = UiFactory.Segmented(row.transform,
                     district.Unoccupied ? new[] { "Оставить", "Уступить" } : new[] { "Вернуть", "Передать" },
-                    () => _treaty!.Districts[index].Transfer ? 1 : 0,
+                    () => _treaty!.Districts[index].Action == DistrictAction.Transfer ? 1 : 0,
                     choice =>
                     {
                         // Incoming offers are read-only. The click is ignored and the control
@@ -330,7 +330,7 @@ namespace Frontline.Game
             bool accepts = evaluation.Accepts;
             string verdict = (_incoming ? "Наша оценка" : CountryName(other)) + " · "
                 + (_incoming ? (accepts ? "выгодно" : "невыгодно") : (accepts ? "согласится" : "откажется"));
-            if (evaluation.Refusal == TreatyRefusal.Guarantor)
+            if (evaluation.Refusal == TreatyRefusal.GuarantorRefused)
                 verdict += " · гарант не согласен";
             // A refusing ally overrides a positive evaluation. The colour shows a refusal even
             // when the total is positive.

@@ -149,7 +149,7 @@ namespace Frontline.Game
         {
             switch (a)
             {
-                case PactAnswer.Refused:
+                case PactAnswer.Rejected:
                     return "Они отказались";
                 case PactAnswer.Accepted:
                     return "Они согласились";
@@ -197,7 +197,7 @@ namespace Frontline.Game
 
         private string _launchReason = "";
 
-        private TradeGood _tradeGood = TradeGood.Electronics;
+        private TradeGood _tradeGood = TradeGood.Crude;
         private readonly List<Action> _tradeLive = new();
         private readonly List<GameObject> _tradeRows = new();
         private int _tradeRowsFor = -1;

@@ -42,7 +42,7 @@ namespace Frontline.Game
                         "Скромное · " + IntrigueRules.FundingPerDay[(int)SpyFunding.Modest].ToString("0.0", RuC),
                         "Щедрое · " + IntrigueRules.FundingPerDay[(int)SpyFunding.Lavish].ToString("0.0", RuC) },
                 () => (int)sim.SpyFunding(Me, target),
-                i => { sim.SetSpyFunding(Me, target, (SpyFunding)i); sim.RefreshEconomyRates();
+                i => { sim.SetSpyFunding(Me, target, i); sim.RefreshEconomyRates();
                        CourtDone(true); }, 320).Root, 154, y, 320, 32);
             y += 44;
             y = CourtHeader(page, "Контрразведка", 0, y, CourtColW);
@@ -52,7 +52,7 @@ namespace Frontline.Game
                         "Обычная · " + IntrigueRules.CounterIntelPerDay[(int)CounterIntel.Basic].ToString("0.00", RuC),
                         "Усиленная · " + IntrigueRules.CounterIntelPerDay[(int)CounterIntel.Strong].ToString("0.0", RuC) },
                 () => (int)sim.CounterIntel(Me),
-                i => { sim.SetCounterIntel(Me, (CounterIntel)i); sim.RefreshEconomyRates();
+                i => { sim.SetCounterIntel(Me, i); sim.RefreshEconomyRates();
                        CourtDone(true); }, 320).Root, 154, y, 320, 32);
             y += 36;
             var cost = Txt(page, "", 12, UiTheme.TextDim, 0, y, CourtColW, 18);
@@ -83,7 +83,7 @@ namespace Frontline.Game
                         var r = sim.BlackmailForMoney(Me, s.Id);
                         CourtDone(r == ActionResult.Ok,
                             r == ActionResult.Ok ? "Они заплатили за молчание"
-                            : r == ActionResult.TooPoor
+                            : r == ActionResult.NoMoney
                                 ? "Платить отказались: казна не позволяет. Компромат остаётся у нас"
                                 : "Сейчас это невозможно");
                     }, () => "Потребовать плату за молчание. Платят, если в казне хотя бы в "
@@ -134,7 +134,7 @@ namespace Frontline.Game
             // including the case where they exist but were all cut off by the height limit.
             if (!any)
                 Txt(page, "Пока ничего. Компромат добывают операцией «" +
-                    RealmText.SchemeName[(int)SchemeKind.GatherSecrets] + "».",
+                    RealmText.SchemeName[(int)SchemeKind.DigSecret] + "».",
                     13, UiTheme.TextMute, 0, y, CourtColW, 20);
             // The status message sits at a fixed height near the bottom of the page, whatever the
             // left column has used.
@@ -190,12 +190,12 @@ namespace Frontline.Game
                 // scheme index rather than the final value of k.
                 int index = k;                   // plain text for this scheme
                 Tooltip.Attach(row.gameObject, () => RealmText.SchemeTip[index]);
-                bool bad = kind == SchemeKind.ArmedRising || kind == SchemeKind.FundRebels;
+                bool bad = kind == SchemeKind.SupportCoup || kind == SchemeKind.InciteUnrest;
                 // A warning icon for the dangerous schemes — colour alone is not a signal.
                 var icon = UiFactory.Icon(row.transform,
                     bad ? IconAtlas.Icon.Alert
                         : kind == SchemeKind.Sabotage ? IconAtlas.Icon.Economy
-                        : kind == SchemeKind.Infiltrate ? IconAtlas.Icon.Spy : IconAtlas.Icon.Diplomacy,
+                        : kind == SchemeKind.StealFunds ? IconAtlas.Icon.Spy : IconAtlas.Icon.Diplomacy,
                     18, bad ? UiTheme.Danger : UiTheme.TextDim);
                 icon.rectTransform.anchorMin = icon.rectTransform.anchorMax = new Vector2(0, 0.5f);
                 icon.rectTransform.pivot = new Vector2(0, 0.5f);
@@ -221,11 +221,11 @@ namespace Frontline.Game
                 // The tooltip text is chosen once, when the page is built. If the start state
                 // changes, it is only updated when the page is rebuilt, for example by CourtDone.
                 string why = start == SchemeStart.WeakNetwork
-                    ? "Сеть слишком слаба" : start == SchemeStart.TooPoor ? "Не хватает денег"
-                    : start == SchemeStart.TooMany ? "Одновременно можно вести не больше " + 3 + " операций"
+                    ? "Сеть слишком слаба" : start == SchemeStart.NoMoney ? "Не хватает денег"
+                    : start == SchemeStart.AtLimit ? "Одновременно можно вести не больше " + 3 + " операций"
                     : start == SchemeStart.Busy ? "Против этой страны уже идёт операция"
-                    : start == SchemeStart.Unavailable
-                        ? (kind == SchemeKind.ArmedRising ? "Их стабильность слишком высока для переворота"
+                    : start == SchemeStart.NotPossible
+                        ? (kind == SchemeKind.SupportCoup ? "Их стабильность слишком высока для переворота"
                            : kind == SchemeKind.FabricateClaim ? "Повод уже есть или мы не в мире"
                            : "Подходящей цели нет")
                     : "Шанс зависит от силы сети, интриги обеих сторон и их контрразведки";

@@ -183,7 +183,7 @@ namespace Frontline.Game
                 var why = sim.CanReform(Me, next);
                 // Clicking the current form does nothing. A blocked reform reports its reason
                 // instead of opening the confirmation.
-                if (why == ReformResult.Already) return;
+                if (why == ReformResult.Same) return;
                 if (why != ReformResult.Ok) { CourtDone(false, why == ReformResult.AtWar ? "Во время войны форму правления не меняют"
                     : "Со времени прошлой реформы должно пройти два года"); return; }
                 ConfirmDialog.Show("Сменить форму правления", "Новая форма: " + RealmRules.GovernmentName(next).ToLowerInvariant() + ". Легитимность −" + 25

@@ -136,7 +136,7 @@ namespace Frontline.Game
             CountryEconomy eco = game.Sim.Economy(Me);
             _tradeSeg.Refresh(false);
             SetT(_tradeOwn, "у нас "
-                + Spaced(_tradeGood == TradeGood.Oil ? eco.Crude : eco.Fuel)
+                + Spaced(_tradeGood == TradeGood.Crude ? eco.Crude : eco.Fuel)
                 + " т · казна " + Spaced(eco.Money) + " млн · цены в млн");
             foreach (var refresh in _tradeLive) refresh();
         }

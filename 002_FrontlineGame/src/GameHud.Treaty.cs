@@ -47,7 +47,7 @@ namespace Frontline.Game
                 "Каждая сторона оставляет себе всё, что заняла",
                 "Мы оставляем занятое нами, они возвращают занятое ими",
             };
-            TreatyPreset[] presets = { TreatyPreset.StatusQuo, TreatyPreset.KeepOccupation, TreatyPreset.SwapOccupations };
+            TreatyPreset[] presets = { TreatyPreset.StatusQuo, TreatyPreset.RecognizeLine, TreatyPreset.KeepMineReturnTheirs };
             // Three preset buttons share 736 units with an 8 gap after each, giving about 245
             // units per button.
             float presetWidth = 736f / 3f;
@@ -294,7 +294,7 @@ namespace Frontline.Game
         {
             if (!TreatyEditable || index >= _treaty.Districts.Count) return;
             // Any action value other than 1 counts as Return.
-            _treaty.Districts[index].Action = action == 1 ? DistrictAction.Cede : DistrictAction.Return;
+            _treaty.Districts[index].Action = action == 1 ? DistrictAction.Transfer : DistrictAction.Return;
             RefreshEditor(recompute: true);
         }
 

@@ -190,7 +190,7 @@ namespace Frontline.Game
                 }
                 case StrikeTargetKind.Bridge:
                     return sim.World.Map.Bridges[t.Id].Kind == BridgeKind.Rail ? "железнодорожный мост" : "автомобильный мост";
-                case StrikeTargetKind.Wire:
+                case StrikeTargetKind.PowerLine:
                     return "ЛЭП";
                 default:
                     {
@@ -205,10 +205,10 @@ namespace Frontline.Game
             switch (r)
             {
                 case LaunchResult.Ok: return "Залп запущен";
-                case LaunchResult.BadTarget: return "Недопустимая цель";
+                case LaunchResult.InvalidTarget: return "Недопустимая цель";
                 case LaunchResult.NotAtWar: return "Нельзя: вы не воюете с владельцем цели";
-                case LaunchResult.NoStock: return "Недостаточно боеприпасов на складе";
-                case LaunchResult.NoBase: return "Нет действующей базы для запуска";
+                case LaunchResult.NotEnoughWeapons: return "Недостаточно боеприпасов на складе";
+                case LaunchResult.NoLaunchSite: return "Нет действующей базы для запуска";
                 default: return "Цель вне радиуса действия";
             }
         }
@@ -295,7 +295,7 @@ namespace Frontline.Game
             Point64 p = default(Point64);
             // Several targets are shown as a count. A single target is named only when the
             // simulation can still place it, and shows "?" otherwise.
-            string where = hitTargets.Count > 1 ? (hitTargets.Count + " " + GameController.Plural(hitTargets.Count, "цель", "цели", "целей")) : (sim.TargetPosition(first.Target, ref p) ? TargetName(sim, first.Target) : "?");
+            string where = hitTargets.Count > 1 ? (hitTargets.Count + " " + GameController.Plural(hitTargets.Count, "цель", "цели", "целей")) : (sim.TargetPosition(first.Target, out p) ? TargetName(sim, first.Target) : "?");
             return "ВОЗДУШНАЯ ТРЕВОГА: " + String.Join(", ", parts) + " → " + where;
         }
 
@@ -387,14 +387,14 @@ namespace Frontline.Game
                 float pick = (a + seg * t - cursor).magnitude;
                 // A wire must be within 8 pixels, tighter than the 12-pixel radius for point
                 // targets. It only wins if it is also nearer than every point target found so far.
-                if (pick < wireRadius && pick < bestD) { bestD = pick; best = new StrikeTarget(StrikeTargetKind.Wire, pl.Id); found = true; }
+                if (pick < wireRadius && pick < bestD) { bestD = pick; best = new StrikeTarget(StrikeTargetKind.PowerLine, pl.Id); found = true; }
             }
             if (_wingPicking)
             {
                 AirWing w = game.Sim.GetWing(_selectedWing);
                 // Only a long-range wing passes the picked enemy object. Any other wing type gets
                 // the bare cursor position with no target.
-                if (w != null && w.Type != WingType.LongRange) { ApplyWingPick(cursor, false, new StrikeTarget()); return; }
+                if (w != null && w.Type != WingType.Bomber) { ApplyWingPick(cursor, false, new StrikeTarget()); return; }
                 ApplyWingPick(cursor, found, best);
                 return;
             }
@@ -533,11 +533,11 @@ namespace Frontline.Game
         {
             switch (r)
             {
-                case QueueResult.Queued: return "Дивизия поставлена на обучение (" + 10 + " дн.)";
+                case QueueResult.Ok: return "Дивизия поставлена на обучение (" + 10 + " дн.)";
                 case QueueResult.NoTemplate: return "Шаблон не сохранён";
-                case QueueResult.SizeCap: return "Лимит армии по договору";
-                case QueueResult.NoMoney: return "Недостаточно денег (" + 10d + " млн)";
-                case QueueResult.NoReserves: return "Недостаточно резервов";
+                case QueueResult.ArmyLimit: return "Лимит армии по договору";
+                case QueueResult.NotEnoughMoney: return "Недостаточно денег (" + 10d + " млн)";
+                case QueueResult.NotEnoughManpower: return "Недостаточно резервов";
                 default:
                     {
                         // The result line names each equipment category that falls short.

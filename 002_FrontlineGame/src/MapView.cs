@@ -273,7 +273,7 @@ namespace Frontline.Game
             if (game != null && game.Sim != null && game.Sim.Diplomacy.AnyConflict)
             {
                 Func<CountryId, CountryId, bool> atWar
-                    = (a, b) => game.Sim.Diplomacy.Status(a, b) != DiplomaticStatus.Peace;
+                    = (a, b) => game.Sim.Diplomacy.Status(a, b) != Frontline.Core.Sim.PairStatus.Peace;
                 var lineCache = new Dictionary<ChunkKey, List<FrontLine>>();
                 Rect64 rectGrid = Control.GetChunkRect(key);
                 foreach (FrontLine f in Control.GetFrontLines(key, atWar))
@@ -582,8 +582,8 @@ namespace Frontline.Game
                 {
                     case TerrainType.Forest: c = new Color32(52, 80, 62, 150); break;
                     case TerrainType.Hills: c = new Color32(60, 84, 80, 130); break;
-                    case TerrainType.Water: c = new Color32(58, 115, 173, 200); break;
-                    case TerrainType.Swamp: c = new Color32(34, 62, 62, 175); break;
+                    case TerrainType.River: c = new Color32(58, 115, 173, 200); break;
+                    case TerrainType.Marsh: c = new Color32(34, 62, 62, 175); break;
                     case TerrainType.Tundra: c = new Color32(116, 132, 142, 115); break;
                     case TerrainType.Desert: c = new Color32(124, 114, 66, 105); break;
                     case TerrainType.Steppe: c = new Color32(160, 130, 78, 150); break;

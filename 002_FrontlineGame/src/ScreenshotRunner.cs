@@ -487,7 +487,7 @@ namespace Frontline.Game
             City capital = s.GetCity(s.World.Countries[me.Value].Capital);
             yield return Shot("rich-b-capital-300km", MapCoords.ToUnity(capital.Position), 300f);
 
-            TerrainType[] biomes = { TerrainType.Jungle, TerrainType.Tundra, TerrainType.Steppe, TerrainType.Swamp, TerrainType.Desert };
+            TerrainType[] biomes = { TerrainType.Forest, TerrainType.Tundra, TerrainType.Steppe, TerrainType.Marsh, TerrainType.Desert };
             foreach (TerrainType biome in biomes)
             {
                 Vector2 at;
@@ -1821,7 +1821,7 @@ namespace Frontline.Game
             Building target = null;
             foreach (Building b in sim.Buildings)
             {
-                if (b.Owner == alvaria && !b.Destroyed && b.Completed && b.Type != BuildingType.Fortification
+                if (b.Owner == alvaria && !b.Destroyed && b.Completed && b.Type != BuildingType.Checkpoint
                     && (target == null || Geo.Distance(b.Position, capital.Position) < Geo.Distance(target.Position, capital.Position)))
                     target = b;
             }
@@ -1829,7 +1829,7 @@ namespace Frontline.Game
             sim.Economy(alvaria).Stock[9] = 120d;
             LaunchResult launch = target != null
                 ? sim.LaunchStrike(kass, StrikeWeapon.Drone, 12, new StrikeTarget(StrikeTargetKind.Building, target.Id.Value))
-                : LaunchResult.NoTarget;
+                : LaunchResult.InvalidTarget;
             Line("aviation: drones at " + (target == null ? "none" : target.Type.ToString()) + " -> " + launch);
 
             bool interceptShot = false;
@@ -1886,7 +1886,7 @@ namespace Frontline.Game
             }
             if (attack != null)
                 Line("aviation: attack wing CAS over " + (engaged > 0 ? "engaged units" : "capital") + " -> "
-                    + sim.SetAirMission(alvaria, attack.Id, AirMission.CloseAirSupport, centre));
+                    + sim.SetAirMission(alvaria, attack.Id, AirMission.CloseSupport, centre));
             double aircraftBefore = attack != null ? attack.Aircraft : 0d;
             yield return RunTicks(120);
             double after = 0d;
@@ -2048,7 +2048,7 @@ namespace Frontline.Game
             Building victim = null;
             foreach (Building b in sim.Buildings)
             {
-                if (b.Owner == alvaria && !b.Destroyed && b.Type != BuildingType.Fortification && b.Completed
+                if (b.Owner == alvaria && !b.Destroyed && b.Type != BuildingType.Checkpoint && b.Completed
                     && (victim == null || Geo.Distance(b.Position, capital.Position) < Geo.Distance(victim.Position, capital.Position)))
                     victim = b;
             }
@@ -2222,7 +2222,7 @@ namespace Frontline.Game
             Stopwatch sw = Stopwatch.StartNew();
             hud.OpenTreatyEditor(borea, null);
             Treaty draft = hud.EditorTreaty;
-            draft.ApplyPreset(TreatyPreset.Moderate);
+            draft.ApplyPreset(TreatyPreset.RecognizeLine);
             draft.DmzOnB = true;
             draft.NonAggressionYears = 2;
             hud.SelectDistrict(0);
@@ -2251,7 +2251,7 @@ namespace Frontline.Game
             Treaty proposal = draft.Clone();
             ProposeResult result = sim.ProposePeace(proposal);
             Line("ProposePeace result " + result + " (Borea total " + (sim.LastEvaluation != null ? F(sim.LastEvaluation.Total, "F1") : "-") + ")");
-            if (result != ProposeResult.Accepted)
+            if (result != ProposeResult.Signed)
             {
                 sim.SignTreaty(proposal);
                 Line("treaty forced for the screenshot");

@@ -214,7 +214,7 @@ public sealed class UnitView : MonoBehaviour
         var world = MapCoords.ToUnity(u.Position);
         // Encircled units are drawn at 60% opacity (153 of 255), and the same alpha is reused for
         // every part of the counter so that the whole counter fades together.
-        byte alpha = u.State == UnitState.Encircled ? (byte)153 : (byte)255; // 60%
+        byte alpha = u.State == UnitState.Retreating ? (byte)153 : (byte)255; // 60%
         var fill = WithAlpha(map.CountryColor(u.Owner), alpha);
 
         // movement direction = toward the first path waypoint
@@ -257,7 +257,7 @@ public sealed class UnitView : MonoBehaviour
         var sym = new Color32(255, 255, 255, alpha);
         var nato = u.Template.Stats.Nato;
         // The crossed diagonals are drawn for every type except RecceSF.
-        if (nato != NatoType.RecceSF)
+        if (nato != NatoType.Armor)
         {
             PixelSegment(world, new Vector2(-7, -5), new Vector2(7, 5), 0.6f, sym);
             PixelSegment(world, new Vector2(-7, 5), new Vector2(7, -5), 0.6f, sym);

@@ -489,7 +489,7 @@ public sealed class View3D : MonoBehaviour
                 {
                     // Farmland, and any zone type whose value is 0, is skipped because 0 already
                     // fills the new array; TerrainAt's 0 then means open ground with fields.
-                    byte code = zone.Type == TerrainType.Farmland ? (byte)0 : (byte)zone.Type;
+                    byte code = zone.Type == TerrainType.Plains ? (byte)0 : (byte)zone.Type;
                     if (code == 0) continue;
                     Raster.Fill(zone.Area, rel.Bounds.left, rel.Bounds.top, rel.CellKm * 100000.0, rel.Cols, rel.Rows,
                         (r, c0, c1) => { for (int c = c0; c <= c1; c++) grid[r * rel.Cols + c] = code; });
@@ -581,7 +581,7 @@ public sealed class View3D : MonoBehaviour
         float p = Mathf.Clamp01((pos - start).magnitude / total);
         // Drones fly at a fixed 0.30 km and cruise missiles at 0.10 km. Other weapons follow a
         // parabola 32·p·(1-p) above the ground, peaking at 8.05 km halfway along.
-        float y = s.Weapon == StrikeWeapon.Drone ? 0.30f : s.Weapon == StrikeWeapon.CruiseMissile ? 0.10f : 32f * p * (1f - p) + 0.05f;
+        float y = s.Weapon == StrikeWeapon.Drone ? 0.30f : s.Weapon == StrikeWeapon.Cruise ? 0.10f : 32f * p * (1f - p) + 0.05f;
         return new Vector3(pos.x, HeightKm(pos.x, pos.y) + y, pos.y);
     }
 
@@ -598,11 +598,11 @@ public sealed class View3D : MonoBehaviour
         // shared _curTint.
         _curTint = 1.7f;
         AddModelY(s.Weapon == StrikeWeapon.Drone ? "drone" : "cruise",
-            p3.x, p3.z, hdg, s.Weapon == StrikeWeapon.BallisticMissile ? 120f : 60f, p3.y);
+            p3.x, p3.z, hdg, s.Weapon == StrikeWeapon.Ballistic ? 120f : 60f, p3.y);
         _curTint = 1f;
         if (UnityEngine.Random.value < 0.5f)
             AddFx(p3, Vector3.zero, 1.6f, 0.04f, 0.11f,
-                (s.Weapon == StrikeWeapon.BallisticMissile ? new Color32(255,150,90,220) : new Color32(240,240,240,210)),
+                (s.Weapon == StrikeWeapon.Ballistic ? new Color32(255,150,90,220) : new Color32(240,240,240,210)),
                 new Color32(110,108,104,0));
         float dPlayer = new Vector2(p3.x - controller.Center.x, p3.z - controller.Center.y).magnitude;
         // NearestProjectileKm is reset at the start of BuildAir and only lowered here, so it holds
@@ -672,7 +672,7 @@ public sealed class View3D : MonoBehaviour
             var start = MapCoords.ToUnity(p.Start);
             var target = b;
             Point64 exact = default;
-            if (sim.TargetPosition(s.Target, ref exact)) target = MapCoords.ToUnity(exact);
+            if (sim.TargetPosition(s.Target, out exact)) target = MapCoords.ToUnity(exact);
             ProjectilesDrawn++;
             // b + (b - a) extends the heading one step past b, so a zero-length segment still
             // keeps the projectile's last direction.
@@ -695,7 +695,7 @@ public sealed class View3D : MonoBehaviour
             float endFrac = Mathf.Min((float)p.EndFraction, 0.97f);
             var target = dest;
             Point64 exactEnd = default;
-            if (sim.TargetPosition(s.Target, ref exactEnd)) target = MapCoords.ToUnity(exactEnd);
+            if (sim.TargetPosition(s.Target, out exactEnd)) target = MapCoords.ToUnity(exactEnd);
             var endPos = ProjectileAltitudePos(s, b, start, target);
             if (phase < endFrac)
             {
@@ -754,7 +754,7 @@ public sealed class View3D : MonoBehaviour
         if (_launchSounded.Count > 4000) _launchSounded.Clear();
         foreach (var w in sim.AirWings)
         {
-            if (w.Mission == AirMission.Rtb || w.Aircraft <= 0) continue;
+            if (w.Mission == AirMission.None || w.Aircraft <= 0) continue;
             var mine = w.Owner.Value == player; var mc = MapCoords.ToUnity(w.MissionCenter);
             if (!(mine || sim.IsVisible(new CountryId(player), w.MissionCenter))) continue;
             string model = w.Type switch { WingType.Fighter => "fighter", WingType.Bomber => "bomber", _ => "attack" };
@@ -765,7 +765,7 @@ public sealed class View3D : MonoBehaviour
             // = 3 models.
             int craft = Mathf.Clamp(Mathf.CeilToInt((float)w.Aircraft / 4f), 2, 4);
             _curTint = 2.2f;
-            if (w.Mission == AirMission.Ferry)
+            if (w.Mission == AirMission.Strike)
             {
                 // Ferry flights fly directly between the airfield and the mission
                 // center, back and forth every ~50 s.
@@ -974,17 +974,17 @@ public sealed class View3D : MonoBehaviour
         switch (type)
         {
             case BuildingType.Factory: parts.Add(new ModelPart("factory", 0, 0, 0, false, bs)); break;
-            case BuildingType.Barracks:
+            case BuildingType.Base:
                 parts.Add(new ModelPart("base_barracks", 0, 0, 0, false, bs));
                 parts.Add(new ModelPart("base_fence", 0, .12f, 0, false, bs));
                 break;
-            case BuildingType.Outpost: parts.Add(new ModelPart("checkpoint", 0, 0, 0, false, bs * 2f)); break;
-            case BuildingType.RadarStation: parts.Add(new ModelPart("radar", 0, 0, 0, false, bs * 1.5f)); break;
+            case BuildingType.Checkpoint: parts.Add(new ModelPart("checkpoint", 0, 0, 0, false, bs * 2f)); break;
+            case BuildingType.Radar: parts.Add(new ModelPart("radar", 0, 0, 0, false, bs * 1.5f)); break;
             case BuildingType.PowerPlant: parts.Add(new ModelPart("powerplant", 0, 0, 0, false, bs)); break;
-            case BuildingType.Refinery: parts.Add(new ModelPart("pumpjack", 0, 0, 0, false, bs * 3f)); break;
-            case BuildingType.FuelDepot: parts.Add(new ModelPart("refinery", 0, 0, 0, false, bs)); break;
-            case BuildingType.AirDefense: parts.Add(new ModelPart("sam", 0, 0, 0, false, bs * 3f)); break;
-            case BuildingType.AirDefenseRadar:
+            case BuildingType.OilWell: parts.Add(new ModelPart("pumpjack", 0, 0, 0, false, bs * 3f)); break;
+            case BuildingType.Refinery: parts.Add(new ModelPart("refinery", 0, 0, 0, false, bs)); break;
+            case BuildingType.SamShort: parts.Add(new ModelPart("sam", 0, 0, 0, false, bs * 3f)); break;
+            case BuildingType.SamLong:
                 parts.Add(new ModelPart("sam", 0, 0, 0, false, bs * 3f));
                 // The radar part uses AbsoluteYaw, so it keeps its own heading instead of
                 // following the building's yaw.
@@ -1234,7 +1234,7 @@ public sealed class View3D : MonoBehaviour
                 var text = sym.AddComponent<Text>(); text.font = _font; text.fontSize = 14; text.fontStyle = FontStyle.Bold;
                 text.alignment = TextAnchor.UpperCenter; text.color = Color.white; text.raycastTarget = false;
                 var srt = text.rectTransform; srt.anchorMin = Vector2.zero; srt.anchorMax = Vector2.one; srt.offsetMin = Vector2.zero; srt.offsetMax = Vector2.zero;
-                text.text = u.Template.Stats.Nato == NatoType.Quarter ? "( )" : u.Template.Stats.Nato == NatoType.Company ? "(X)" : "X";
+                text.text = u.Template.Stats.Nato == NatoType.Armor ? "( )" : u.Template.Stats.Nato == NatoType.Mechanized ? "(X)" : "X";
                 var num = new GameObject("Number"); num.transform.SetParent(go.transform, false);
                 var nt = num.AddComponent<Text>(); nt.font = _font; nt.fontSize = 10; nt.alignment = TextAnchor.LowerCenter; nt.color = Color.white; nt.raycastTarget = false;
                 var nrt = nt.rectTransform; nrt.anchorMin = Vector2.zero; nrt.anchorMax = Vector2.one; nrt.offsetMin = Vector2.zero; nrt.offsetMax = Vector2.zero;

@@ -2,6 +2,7 @@ using System;
 using System.Threading.Tasks;
 using UnityEngine;
 using Frontline.Core.Sim;
+using Frontline.Core.World;
 using Frontline.Game.Ui;
 
 namespace Frontline.Game
@@ -230,7 +231,7 @@ namespace Frontline.Game
             float battle = 0;
             foreach (Unit u in sim.Units)
             {
-                if (u.Destroyed || u.State != UnitState.Fighting) continue;
+                if (u.Destroyed || u.State != UnitState.Engaged) continue;
                 if (!_game.CanSee(u)) continue;
                 float dist = (MapCoords.ToUnity(u.Position) - c).magnitude / height;
                 battle += 1f / (1f + 1.7f * dist * dist);

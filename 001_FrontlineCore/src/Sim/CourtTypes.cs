@@ -42,6 +42,22 @@ namespace Frontline.Core.Sim
         RefusedDemand
     }
 
+    /// Spy network funding; the value indexes IntrigueRules.FundingPerDay.
+    public enum SpyFunding
+    {
+        None,
+        Modest,
+        Lavish
+    }
+
+    /// Counter-intelligence level; the value indexes IntrigueRules.CounterIntelPerDay.
+    public enum CounterIntel
+    {
+        None,
+        Basic,
+        Strong
+    }
+
     public enum SchemeKind
     {
         StealFunds,

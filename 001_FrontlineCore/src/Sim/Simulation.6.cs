@@ -490,6 +490,10 @@ public sealed partial class Simulation
         return t;
     }
 
+    /// <summary>Hands a district to its occupier (transfer) or back to its sovereign.</summary>
+    public void SetDistrictTransfer(Treaty t, int index, bool transfer)
+        => t.Districts[index].Action = transfer ? DistrictAction.Transfer : DistrictAction.Return;
+
     /// <summary>Allies of either main power who are not at peace with the other one; NPCs only.</summary>
     public void CoalitionCandidates(CountryId a, CountryId b, List<CountryId> alliesA, List<CountryId> alliesB)
     {

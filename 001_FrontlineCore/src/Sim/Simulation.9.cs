@@ -1006,6 +1006,17 @@ namespace Frontline.Core.Sim
             return ActionResult.Ok;
         }
 
+        // The place of `to` among all countries by treasury, 1 being the richest; `from` is the
+        // asking court and is ranked like any other.
+        public int TradeRank(CountryId from, CountryId to)
+        {
+            int rank = 1;
+            double money = Economy(to).Money;
+            for (int i = 0; i < World.Countries.Count; i++)
+                if (Economy(new CountryId(i)).Money > money) rank++;
+            return rank;
+        }
+
         public ActionResult CanDenounce(CountryId from, CountryId to)
         {
             if (!ValidCountry(from) || !ValidCountry(to) || from == to || Diplomacy.Allied(from, to))

@@ -14,6 +14,8 @@ public sealed partial class Simulation
     public Diplomacy Diplomacy { get; }
     public NavGrid Nav { get; }
     public long Tick { get; private set; }
+    /// Game date: a tick is six minutes from SimRules.StartDate, 240 ticks a day.
+    public DateTime Date => SimRules.StartDate.AddMinutes(Tick * 6);
     public bool CombatEnabled { get; set; } = true;
     public IReadOnlyList<Unit> Units => _units;
     public IReadOnlyList<KeyValuePair<UnitId, UnitId>> Engagements => _engagements;
@@ -66,6 +68,8 @@ public sealed partial class Simulation
     readonly List<ActiveTreaty> _treaties = new();
     int _nextProposalId = 1, _nextTreatyId = 1;
     const long ProposalLifeDays = 7, CallToArmsLifeDays = 3;
+    /// Lifetime of an ordinary proposal, the full span of its expiry bar.
+    public const long ProposalExpiryTicks = ProposalLifeDays * TicksPerDay;
     const long NeverProposed = long.MinValue / 4;
 
     List<DivisionTemplate>[] _templates;

@@ -364,7 +364,7 @@ public static class BuildingFacts
         m.Icon = IconAtlas.Icon.City;
         // Regional cities show only their level. Other kinds append their kind name.
         m.StatusText = "Уровень " + city.Level +
-                       (city.Kind == CityKind.Regional ? "" : " · " + CityKindName(city.Kind));
+                       (city.Kind == CityKind.Town ? "" : " · " + CityKindName(city.Kind));
         m.StatusColor = occupied ? UiTheme.Warn : UiTheme.Accent;
 
         // pop is the remaining share of population, 1 minus the loss fraction.
@@ -381,7 +381,7 @@ public static class BuildingFacts
               (city.Kind == CityKind.Agrarian ? 1.5 : 1)
             : 0;
 
-        if (city.Kind != CityKind.Regional)
+        if (city.Kind != CityKind.Town)
             m.Rows.Add(new InfoRow("Особенность", CityKindEffect(city.Kind), UiTheme.Accent));
         m.Rows.Add(new InfoRow("Основатель", CountryName(sim, city.Founder)));
         int trend = sim.PopulationTrend(city);
@@ -468,7 +468,7 @@ public static class BuildingFacts
         }
 
         m.Rows.Add(new InfoRow("Тип",
-            bridge.Kind == BridgeKind.Railway ? "Железнодорожный" : "Автомобильный"));
+            bridge.Kind == BridgeKind.Rail ? "Железнодорожный" : "Автомобильный"));
         return m;
     }
 }

@@ -32,9 +32,9 @@ namespace Frontline.Game.Ui
         // Порядок карточек в рядах.
         private static readonly BuildingType[][] Groups =
         {
-            new[] { BuildingType.Factory, BuildingType.Mine, BuildingType.PowerPlant, BuildingType.University },
-            new[] { BuildingType.Base, BuildingType.Garrison, BuildingType.AirBase },
-            new[] { BuildingType.AaBattery, BuildingType.Radar, BuildingType.Fort },
+            new[] { BuildingType.Factory, BuildingType.OilWell, BuildingType.PowerPlant, BuildingType.Refinery },
+            new[] { BuildingType.Base, BuildingType.Checkpoint, BuildingType.Airfield },
+            new[] { BuildingType.SamShort, BuildingType.Radar, BuildingType.SamLong },
         };
 
         private readonly Dictionary<BuildingType, DockCard> _cards = new Dictionary<BuildingType, DockCard>();

@@ -133,8 +133,8 @@ public sealed class Panels : MonoBehaviour
     static string TerrainName(Frontline.Core.World.TerrainType t) => t switch
     {
         Frontline.Core.World.TerrainType.Forest => "лес",
-        Frontline.Core.World.TerrainType.Swamp => "болото",
-        Frontline.Core.World.TerrainType.Mountain => "горы",
+        Frontline.Core.World.TerrainType.Marsh => "болото",
+        Frontline.Core.World.TerrainType.Mountains => "горы",
         Frontline.Core.World.TerrainType.River => "река",
         Frontline.Core.World.TerrainType.Hills => "холмы",
         Frontline.Core.World.TerrainType.Taiga => "тайга",
@@ -678,11 +678,11 @@ public sealed class Panels : MonoBehaviour
             // also returns true; armistice is checked only for non-allies.
             r.Status.sprite = IconAtlas.Get(status == PairStatus.War ? IconAtlas.Icon.Alert
                 : allied ? IconAtlas.Icon.Alliance
-                : status == PairStatus.Armistice ? IconAtlas.Icon.Handshake
+                : status == PairStatus.Truce ? IconAtlas.Icon.Handshake
                 : IconAtlas.Icon.Minus);
             r.Status.color = status == PairStatus.War ? UiTheme.Danger
                 : allied ? UiTheme.Accent
-                : status == PairStatus.Armistice ? UiTheme.Warn : UiTheme.TextDim;
+                : status == PairStatus.Truce ? UiTheme.Warn : UiTheme.TextDim;
             // Отношения знаковые (−100…100) — двунаправленная полоска.
             double rel = _game.Sim.Diplomacy.Relation(playerId, oId);
             // Relations in −100…100 map to −1…1 for the bipolar bar; for example, 40 gives 0.4.

@@ -55,7 +55,7 @@ namespace Frontline.Game.Ui
         public static string TraitTip(Trait t)
         {
             var sb = new System.Text.StringBuilder();
-            for (int s = 0; s < (int)Skill.Count; s++)
+            for (int s = 0; s < RealmRules.SkillCount; s++)
             {
                 int v = RealmRules.TraitSkill(t, (Skill)s);
                 // Skills the trait does not change are left out. If no skill changes, the text
@@ -68,7 +68,7 @@ namespace Frontline.Game.Ui
             }
             // Stability effects are not in RealmRules.TraitSkill, so they are added here by hand
             // for Just, Charming and Cruel.
-            string extra = t == Trait.Just || t == Trait.Charming ? "; стабильность выше"
+            string extra = t == Trait.Just || t == Trait.Charismatic ? "; стабильность выше"
                           : t == Trait.Cruel ? "; стабильность ниже" : "";
             // The tooltip always starts with the masculine trait name, whatever the ruler's
             // gender.
@@ -82,7 +82,7 @@ namespace Frontline.Game.Ui
         public static bool TraitGood(Trait t)
         {
             int sum = 0;
-            for (int s = 0; s < (int)Skill.Count; s++) sum += RealmRules.TraitSkill(t, (Skill)s);
+            for (int s = 0; s < RealmRules.SkillCount; s++) sum += RealmRules.TraitSkill(t, (Skill)s);
             return sum > 0;
         }
 
@@ -122,19 +122,19 @@ namespace Frontline.Game.Ui
             // shows that label until it gets its own case.
             return k switch
             {
-                OpinionKind.Drift => "Правители и их нравы",
+                OpinionKind.RulerCharacter => "Правители и их нравы",
                 OpinionKind.Gift => "Подарок",
-                OpinionKind.Denounce => "Публичное осуждение",
+                OpinionKind.Denounced => "Публичное осуждение",
                 OpinionKind.Marriage => "Династический брак",
-                OpinionKind.Trade => "Торговое соглашение",
+                OpinionKind.TradeAgreement => "Торговое соглашение",
                 OpinionKind.Embargo => "Эмбарго",
                 OpinionKind.Guarantee => "Гарантии независимости",
                 OpinionKind.Tribute => "Дань",
-                OpinionKind.Exposed => "Разоблачённые шпионы",
-                OpinionKind.Sabotage => "Раскрытая операция",
+                OpinionKind.SpyExposed => "Разоблачённые шпионы",
+                OpinionKind.PlotTraced => "Раскрытая операция",
                 OpinionKind.Blackmail => "Шантаж",
-                OpinionKind.Coverup => "Обнародованный компромат",
-                OpinionKind.Bribe => "Помощь в приходе к власти",
+                OpinionKind.SecretExposed => "Обнародованный компромат",
+                OpinionKind.CoupBacked => "Помощь в приходе к власти",
                 _ => "Отвергнутое требование",
             };
         }
@@ -199,8 +199,8 @@ namespace Frontline.Game.Ui
             // Any cause other than Purge or Murdered is shown as an ordinary death.
             return c switch
             {
-                DeathCause.Purge => "свергнут",
-                DeathCause.Murdered => "убит заговорщиками",
+                DeathCause.Coup => "свергнут",
+                DeathCause.Assassinated => "убит заговорщиками",
                 _ => "умер",
             };
         }

@@ -293,7 +293,7 @@ public sealed class TopBar : MonoBehaviour
             case 0:
                 return "<b>Деньги</b>: " + N(e.Money) + " млн, " + Sign(e.MoneyPerDay) + " млн/день"
                     + "\nГорода: " + cities + " (налоги по уровням, сумма " + lvl + ")"
-                    + "\nЗаводы: " + Count(me, BuildingType.MilitaryPlant) + "\nСодержание: дивизий " + units
+                    + "\nЗаводы: " + Count(me, BuildingType.Factory) + "\nСодержание: дивизий " + units
                     + ", зданий " + sim.Buildings.Count
                     + "\nРасходы на производство и строительство вычитаются сразу"
                     + "\n<color=#94A3B8>Щелчок — бюджет: налоги, расходы, долг</color>";
@@ -303,17 +303,17 @@ public sealed class TopBar : MonoBehaviour
                     + "\nОбучение дивизий тратит резервы";
             case 2:
                 return "<b>Производство</b>: " + N(e.ProductionPerDay) + " ед./день"
-                    + "\nЗаводы: " + Count(me, BuildingType.MilitaryPlant) + " × мощность по электричеству"
+                    + "\nЗаводы: " + Count(me, BuildingType.Factory) + " × мощность по электричеству"
                     + "\nПлюс столица";
             case 3:
                 return "<b>Энергия</b>: " + N(sim.PowerGeneration(me)) + " / " + N(sim.PowerDemand(me)) + " МВт"
                     + "\nЭлектростанций: " + Count(me, BuildingType.PowerPlant)
-                    + "\nПотребители: города, заводы " + Count(me, BuildingType.MilitaryPlant)
-                    + ", НПЗ " + Count(me, BuildingType.Refinery) + ", РЛС " + Count(me, BuildingType.RadarStation)
+                    + "\nПотребители: города, заводы " + Count(me, BuildingType.Factory)
+                    + ", НПЗ " + Count(me, BuildingType.Refinery) + ", РЛС " + Count(me, BuildingType.Radar)
                     + ", аэродромы " + Count(me, BuildingType.Airfield);
             case 4:
                 return "<b>Нефть</b>: " + N(e.Crude) + " т, " + Sign(e.CrudePerDay) + "/день"
-                    + "\nНефтепромыслов: " + Count(me, BuildingType.OilField)
+                    + "\nНефтепромыслов: " + Count(me, BuildingType.OilWell)
                     + "\nНПЗ: " + Count(me, BuildingType.Refinery) + " перерабатывают нефть в топливо";
             default:
                 return "<b>Топливо</b>: " + N(e.Fuel) + " т, " + Sign(e.FuelProducedPerDay - e.FuelConsumedPerDay) + "/день"
