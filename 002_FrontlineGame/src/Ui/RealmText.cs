@@ -139,6 +139,11 @@ namespace Frontline.Game.Ui
             };
         }
 
+        /// <summary>Как их двор относится к нам при отношениях −100…100.</summary>
+        public static string OpinionState(double opinion) =>
+            opinion >= 60 ? "Их двор считает нас другом" : opinion >= 20 ? "Их двор к нам расположен"
+            : opinion > -20 ? "Их двор держится с нами ровно" : opinion > -50 ? "Их двор к нам холоден" : "Их двор видит в нас врага";
+
         /// <summary>«34 года», «71 год» — согласование с числительным.</summary>
         public static string Years(double age)
         {
