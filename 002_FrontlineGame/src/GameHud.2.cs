@@ -213,7 +213,7 @@ namespace Frontline.Game
                 seg.color = BattalionColors[i];
                 // The tooltip text is built on demand, so it always shows the current draft count,
                 // not the count at build time.
-                Tooltip.Attach(seg.gameObject, () => UnitIcons.BattalionName[t] + ": " + _draftCounts[t], null);
+                Tooltip.Attach(seg.gameObject, () => BattalionNames[t] + ": " + _draftCounts[t], null);
                 _compSegs[i] = seg;
             }
             _saveBtn = UiFactory.TextButton(page, "Сохранить шаблон", ButtonStyle.Primary, OnSaveTemplate, null, IconAtlas.Icon.Save);
