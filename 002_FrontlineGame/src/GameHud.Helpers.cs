@@ -87,6 +87,10 @@ namespace Frontline.Game
             RefreshCourt();
         }
 
+        /// <summary>A marriage candidate as the stepper shows them: name and age.</summary>
+        string Label(List<int> people, int id) => people.Count == 0 || id < 0 ? "нет кандидатов"
+            : RealmText.PersonName(game.Sim, id) + ", " + RealmText.Years(game.Sim.AgeOf(game.Sim.Person(id)));
+
         /// <summary>Reports a court action's result and rebuilds the page.</summary>
         void If(ActionResult r) => CourtDone(r == ActionResult.Ok, Unavailable(r, () => ""));
 
