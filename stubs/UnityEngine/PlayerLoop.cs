@@ -21,9 +21,9 @@ namespace UnityEngine
         static readonly Dictionary<(Type, string), MethodInfo> _messages = new Dictionary<(Type, string), MethodInfo>();
         static bool _endOfFrame;
 
-        /// <summary>Frames run so far, and seconds of frame time since boot.</summary>
-        internal static int frame;
-        internal static float time;
+        /// <summary>Frames run so far, and seconds of frame time since boot, from the clock that Time keeps.</summary>
+        internal static int frame => Time.frameCount;
+        static float time => Time.unscaledTime;
 
         internal static void Register(GameObject go) => _objects.Add(go);
 
@@ -32,10 +32,10 @@ namespace UnityEngine
         /// <summary>Runs work at the start of the next frame (scene loads).</summary>
         internal static void AtNextFrame(Action work) => _pending.Add(work);
 
-        internal static void RunFrame(float dt)
+        internal static void RunFrame()
         {
-            frame++;
-            time += dt;
+            Time.Advance();
+            float dt = Time.unscaledDeltaTime;
             _endOfFrame = false;
             var work = _pending.ToArray();
             _pending.Clear();
@@ -50,6 +50,7 @@ namespace UnityEngine
             StepCoroutines(false);
             foreach (var s in _scripts.ToArray())
                 if (s.started && s.isActiveAndEnabled) Send(s, "LateUpdate");
+            UI.Graphic.RebuildDirty();
             _endOfFrame = true;
             StepCoroutines(true);
 
@@ -91,7 +92,7 @@ namespace UnityEngine
             return null;
         }
 
-        internal static void LogException(Exception e) => Debug.LogException(e);
+        internal static void LogException(Exception e) => Application.LogException(e);
 
         // ---- activation ----
 
