@@ -11,6 +11,9 @@ namespace Frontline.Game
     /// <summary>Small builders and texts shared by the court, budget and tray parts.</summary>
     public sealed partial class GameHud
     {
+        /// <summary>One borrow or repay click moves the debt by this many millions, as the buttons say.</summary>
+        const double BudgetStep = 50d;
+
         /// <summary>
         /// One diplomatic action row on the court page: icon, title, a note under it, an optional
         /// forecast in <paramref name="markColor"/> and the action button. Returns the y under it.
