@@ -2,6 +2,7 @@ using System;
 using System.Threading.Tasks;
 using UnityEngine;
 using Frontline.Core.Sim;
+using Frontline.Core.World;
 using Frontline.Game.Ui;
 
 namespace Frontline.Game
