@@ -221,7 +221,7 @@ namespace Frontline.Core.Sim
                 bool free = true;
                 foreach (var w in _buildings)
                 {
-                    if (w.Type == BuildingType.OilWell && !w.Destroyed && w.OilFieldId == OilFieldIndex(o))
+                    if (w.Type == BuildingType.OilWell && !w.Destroyed && w.OilFieldId == o.Id)
                     {
                         free = false;
                         break;
@@ -244,19 +244,6 @@ namespace Frontline.Core.Sim
             return best;
         }
 
-        // A well's OilFieldId is the field's index in World.Map.OilFields.
-        private int OilFieldIndex(OilField f)
-        {
-            for (int i = 0; i < World.Map.OilFields.Count; i++)
-            {
-                if (World.Map.OilFields[i] == f)
-                {
-                    return i;
-                }
-            }
-            return -1;
-        }
-
         private void OnBuildingAdded(Building b)
         {
             if (b.Type == BuildingType.OilWell)
@@ -267,7 +254,7 @@ namespace Frontline.Core.Sim
                 if (f != null)
                 {
                     b.Position = f.Position;
-                    b.OilFieldId = OilFieldIndex(f);
+                    b.OilFieldId = f.Id;
                 }
             }
             else if (b.Type == BuildingType.PowerPlant && InfrastructureEnabled && !SuppressAutoLine && FindGridNode(b.Owner, b.Position, out int code, out _, out _, b))
