@@ -142,8 +142,7 @@ public sealed class NavGrid
             Station(legs, stations, rail.A.Value, first);
             Station(legs, stations, rail.B.Value, _railNodes.Count - 1);
         }
-        _railLegs = new List<int>[legs.Count];
-        for (int i = 0; i < legs.Count; i++) _railLegs[i] = legs[i];
+        _railLegs = legs.ToArray();
 
         world.Control.ChunkChanged += ForgetOwners;
     }
