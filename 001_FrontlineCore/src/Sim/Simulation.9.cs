@@ -429,9 +429,9 @@ namespace Frontline.Core.Sim
                     int tgt = -1;
                     switch (b.Type)
                     {
-                        case BuildingType.Fort:
+                        case BuildingType.Factory:
                             mw = 100.0;
-                            // A fort draws 100, but only from its own city's component, and only
+                            // A factory draws 100, but only from its own city's component, and only
                             // if that city is held. Otherwise it has no target and is rated 0.
                             if (b.City != CityId.None && idx.ContainsKey(b.City.Value))
                             {
