@@ -42,7 +42,8 @@ namespace UnityEngine.EventSystems
         public GameObject pointerEnter { get; set; }
         public GameObject pointerPress { get; set; }
         public GameObject pointerDrag { get; set; }
-        public GameObject pointerCurrentRaycast { get; set; }
+        public GameObject pointerClick { get; set; }
+        public bool eligibleForClick { get; set; }
     }
 
     /// <summary>
@@ -128,7 +129,17 @@ namespace UnityEngine.EventSystems
                 if (e.pointerDrag != null && controls[b].isPressed && (delta.x != 0f || delta.y != 0f))
                 {
                     float dx = pos.x - e.pressPosition.x, dy = pos.y - e.pressPosition.y;
-                    if (e.dragging || dx * dx + dy * dy >= DragThreshold * DragThreshold || forcedTarget != null) e.dragging = true;
+                    if (!e.dragging && (dx * dx + dy * dy >= DragThreshold * DragThreshold || forcedTarget != null))
+                    {
+                        e.dragging = true;
+                        // Dragging away from what was pressed releases it without a click.
+                        if (e.pointerPress != null && e.pointerPress != e.pointerDrag)
+                        {
+                            SendTo<IPointerUpHandler>(e.pointerPress, h => h.OnPointerUp(e));
+                            e.eligibleForClick = false;
+                            e.pointerPress = null;
+                        }
+                    }
                     if (e.dragging) Send<IDragHandler>(e.pointerDrag, h => h.OnDrag(e));
                 }
                 if (controls[b].wasReleasedThisFrame) Release(e);
@@ -158,12 +169,15 @@ namespace UnityEngine.EventSystems
             var hit = _hit;
             var selectable = hit != null ? hit.GetComponentInParent<Selectable>() : null;
             if (left) SetSelectedGameObject(selectable != null && selectable.IsInteractable() ? selectable.gameObject : null);
-            var pressed = Send<IPointerDownHandler>(hit, h => h.OnPointerDown(e)) ?? Handler<IPointerClickHandler>(hit);
+            var click = Handler<IPointerClickHandler>(hit);
+            var pressed = Send<IPointerDownHandler>(hit, h => h.OnPointerDown(e)) ?? click;
             float now = Time.unscaledTime;
             if (pressed != null && pressed == e.pointerPress && now - e.clickTime < DoubleClickTime) e.clickCount++;
             else e.clickCount = 1;
             e.clickTime = now;
             e.pointerPress = pressed;
+            e.pointerClick = click;
+            e.eligibleForClick = true;
             e.pointerDrag = Handler<IDragHandler>(hit);
         }
 
@@ -172,8 +186,10 @@ namespace UnityEngine.EventSystems
             var pressed = e.pointerPress;
             if (pressed != null) SendTo<IPointerUpHandler>(pressed, h => h.OnPointerUp(e));
             var clickHandler = Handler<IPointerClickHandler>(_hit);
-            if (pressed != null && pressed == clickHandler && !e.dragging)
-                SendTo<IPointerClickHandler>(pressed, h => h.OnPointerClick(e));
+            if (e.pointerClick != null && e.pointerClick == clickHandler && e.eligibleForClick)
+                SendTo<IPointerClickHandler>(e.pointerClick, h => h.OnPointerClick(e));
+            e.eligibleForClick = false;
+            e.pointerClick = null;
             e.pointerDrag = null;
             e.dragging = false;
         }

@@ -82,6 +82,7 @@ namespace UnityEngine
             r = new RectTransform { gameObject = this };
             r.CopyFrom(old);
             components[0] = r;
+            old.destroyed = true;
             return r;
         }
 
