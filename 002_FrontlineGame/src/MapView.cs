@@ -7,6 +7,7 @@ using Frontline.Core.Rendering;
 using Frontline.Core.Territory;
 using Frontline.Core.World;
 using UnityEngine;
+using Debug = UnityEngine.Debug;
 
 namespace Frontline.Game
 {
