@@ -6,7 +6,6 @@ using System.Globalization;
 using System.Text;
 using Frontline.Core.Sim;
 using Frontline.Core.World;
-using Frontline.Game.Render;
 using Frontline.Game.Ui;
 using TMPro;
 using UnityEngine;
@@ -71,7 +70,7 @@ namespace Frontline.Game
 
                 entry.Action = UiFactory.Segmented(row.transform,
                     district.Unoccupied ? new[] { "Оставить", "Уступить" } : new[] { "Вернуть", "Передать" },
-                    () => _treaty!.Districts[index].Transfer ? 1 : 0,
+                    () => _treaty!.Districts[index].Action == DistrictAction.Transfer ? 1 : 0,
                     choice =>
                     {
                         // Incoming offers are read-only. The click is ignored and the control
@@ -331,7 +330,7 @@ namespace Frontline.Game
             bool accepts = evaluation.Accepts;
             string verdict = (_incoming ? "Наша оценка" : CountryName(other)) + " · "
                 + (_incoming ? (accepts ? "выгодно" : "невыгодно") : (accepts ? "согласится" : "откажется"));
-            if (evaluation.Refusal == TreatyRefusal.Guarantor)
+            if (evaluation.Refusal == TreatyRefusal.GuarantorRefused)
                 verdict += " · гарант не согласен";
             // A refusing ally overrides a positive evaluation. The colour shows a refusal even
             // when the total is positive.
@@ -403,7 +402,7 @@ namespace Frontline.Game
             ActionVisible = owns && (intact || repair == null);
             // Demolition is always clickable. Repair needs the 20 shown in the label.
             ActionInteractable = intact || sim.Economy(player).Money >= 20d;
-            InfoActionKind = intact ? InfoActionKind.DemolishBridge : InfoActionKind.RepairBridge;
+            InfoActionKind = intact ? InfoActionKind.Demolish : InfoActionKind.Repair;
             InfoActionLabel = intact
                 ? "Взорвать мост"
                 : $"Восстановить — {Spaced(20d)} млн, {Spaced(5d)} дн.";
@@ -435,7 +434,7 @@ namespace Frontline.Game
                 // This mirrors BridgeAction.
                 bool done = game.Sim.BridgeIntact(bridge.Id) ? game.Sim.DemolishBridge(player, bridge.Id) : game.Sim.RepairBridge(player, bridge.Id);
                 if (!done) game.Flash("Действие недоступно");
-                UiSound.Play(done ? UiSfx.Confirm : UiSfx.Deny);
+                UiSound.Play(done ? UiSfx.Confirm : UiSfx.Error);
                 // Only the bridge path pumps events here.
                 game.PumpEvents();
                 return;
@@ -445,7 +444,7 @@ namespace Frontline.Game
             Core.World.CountryId player2 = new(game.PlayerCountry);
             bool ok = game.Sim.UpgradeCity(player2, city.Id);
             if (!ok) game.Flash("Улучшение недоступно");
-            UiSound.Play(ok ? UiSfx.Confirm : UiSfx.Deny);
+            UiSound.Play(ok ? UiSfx.Confirm : UiSfx.Error);
         }
 
         private static string Spaced(double value)
@@ -508,7 +507,7 @@ namespace Frontline.Game
             _toastShown = target;
             if (target.Length == 0)
             {
-                UiAnim.Alpha(_toastGroup, 0f, 0.3f, ease: Ease.OutCubic);
+                UiAnim.Alpha(_toastGroup, 0f, 0.3f, e: Ease.OutCubic);
                 return;
             }
             _toastText.text = target;
@@ -517,7 +516,7 @@ namespace Frontline.Game
             // height.
             rt.sizeDelta = new Vector2(_toastText.GetPreferredValues(target, 2000f, 36f).x + 44f, 36f);
             rt.anchoredPosition = new Vector2(0f, -(UiScale.TopBar + 84f));
-            UiAnim.Alpha(_toastGroup, 1f, 0.15f, ease: Ease.OutCubic);
+            UiAnim.Alpha(_toastGroup, 1f, 0.15f, e: Ease.OutCubic);
         }
 
         private void UpdateInfoAction()

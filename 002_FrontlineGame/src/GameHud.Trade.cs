@@ -98,7 +98,7 @@ namespace Frontline.Game
         private void DoTrade(CountryId buyer, CountryId seller)
         {
             TradeResult result = game.Sim.Trade(buyer, seller, _tradeGood, 1);
-            UiSound.Play(result == TradeResult.Ok ? UiSfx.Deal : UiSfx.Reject);
+            UiSound.Play(result == TradeResult.Ok ? UiSfx.Confirm : UiSfx.Error);
             _tradeStatus.text = TradeText(result);
             RefreshTradeWindow();
         }
@@ -134,9 +134,9 @@ namespace Frontline.Game
                 || _tradeRows.Count != game.Sim.World.Countries.Count - 1) RebuildTradeRows();
 
             CountryEconomy eco = game.Sim.Economy(Me);
-            _tradeSeg.Refresh(force: false);
+            _tradeSeg.Refresh(false);
             SetT(_tradeOwn, "у нас "
-                + Spaced(_tradeGood == TradeGood.Oil ? eco.Crude : eco.Fuel)
+                + Spaced(_tradeGood == TradeGood.Crude ? eco.Crude : eco.Fuel)
                 + " т · казна " + Spaced(eco.Money) + " млн · цены в млн");
             foreach (var refresh in _tradeLive) refresh();
         }

@@ -2,6 +2,7 @@ using System;
 using System.Threading.Tasks;
 using UnityEngine;
 using Frontline.Core.Sim;
+using Frontline.Core.World;
 using Frontline.Game.Ui;
 
 namespace Frontline.Game
@@ -17,13 +18,13 @@ namespace Frontline.Game
         // otherwise sounds like a gatling on every big flip.
         static readonly float[] MinGap =
         {
-            0.18f, // Cannon
-            0.30f, // MissileLaunch
-            0.25f, // HeavyHit
-            0.15f, // LightHit
+            0.18f, // TankShot
+            0.30f, // Autocannon
+            0.25f, // Howitzer
+            0.15f, // Impact
             0.12f, // Explosion
-            0.10f, // Capture
-            0.20f, // Threshold
+            0.10f, // AirBurst
+            0.20f, // SamLaunch
         };
         /// <summary>
         /// Base loudness per WorldSfx, indexed the same way as MinGap.
@@ -230,7 +231,7 @@ namespace Frontline.Game
             float battle = 0;
             foreach (Unit u in sim.Units)
             {
-                if (u.Destroyed || u.State != UnitState.Fighting) continue;
+                if (u.Destroyed || u.State != UnitState.Engaged) continue;
                 if (!_game.CanSee(u)) continue;
                 float dist = (MapCoords.ToUnity(u.Position) - c).magnitude / height;
                 battle += 1f / (1f + 1.7f * dist * dist);

@@ -221,7 +221,7 @@ namespace Frontline.Core.Sim
                 bool free = true;
                 foreach (var w in _buildings)
                 {
-                    if (w.Type == BuildingType.OilWell && !w.Destroyed && w.OilFieldId == o.Id)
+                    if (w.Type == BuildingType.OilWell && !w.Destroyed && w.OilFieldId == OilFieldIndex(o))
                     {
                         free = false;
                         break;
@@ -244,6 +244,19 @@ namespace Frontline.Core.Sim
             return best;
         }
 
+        // A well's OilFieldId is the field's index in World.Map.OilFields.
+        private int OilFieldIndex(OilField f)
+        {
+            for (int i = 0; i < World.Map.OilFields.Count; i++)
+            {
+                if (World.Map.OilFields[i] == f)
+                {
+                    return i;
+                }
+            }
+            return -1;
+        }
+
         private void OnBuildingAdded(Building b)
         {
             if (b.Type == BuildingType.OilWell)
@@ -254,7 +267,7 @@ namespace Frontline.Core.Sim
                 if (f != null)
                 {
                     b.Position = f.Position;
-                    b.OilFieldId = f.Id;
+                    b.OilFieldId = OilFieldIndex(f);
                 }
             }
             else if (b.Type == BuildingType.PowerPlant && InfrastructureEnabled && !SuppressAutoLine && FindGridNode(b.Owner, b.Position, out int code, out _, out _, b))
@@ -991,6 +1004,17 @@ namespace Frontline.Core.Sim
                 730);
             EmitD(SimEventType.GiftSent, from, to, tier, a);
             return ActionResult.Ok;
+        }
+
+        // The place of `to` among all countries by treasury, 1 being the richest; `from` is the
+        // asking court and is ranked like any other.
+        public int TradeRank(CountryId from, CountryId to)
+        {
+            int rank = 1;
+            double money = Economy(to).Money;
+            for (int i = 0; i < World.Countries.Count; i++)
+                if (Economy(new CountryId(i)).Money > money) rank++;
+            return rank;
         }
 
         public ActionResult CanDenounce(CountryId from, CountryId to)
