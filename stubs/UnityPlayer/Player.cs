@@ -94,6 +94,8 @@ namespace UnityPlayer
         static void Keys(string[] names)
         {
             if (names.Length == 0) throw new FormatException();
+            // Releasing keys that are up changes nothing; it checks every name before any key goes down.
+            foreach (var name in names) StandIn.KeyUp(name);
             foreach (var name in names) StandIn.KeyDown(name);
             Frames(1);
             foreach (var name in names) StandIn.KeyUp(name);
