@@ -20,7 +20,7 @@ namespace UnityPlayer
 
         static int Main(string[] args)
         {
-            StandIn.Scenes = new[] { MatchScene.Name };
+            StandIn.Scenes = new[] { "Match" }; // the one scene, built in code; the game loads it by index 0
             StandIn.SceneBuilder = _ => BuildScene();
             StandIn.Boot(typeof(MenuSystem).Assembly);
             if (Array.IndexOf(args, "-frontline-shots") >= 0)
@@ -34,7 +34,7 @@ namespace UnityPlayer
             return Application.ExitCode;
         }
 
-        /// <summary>The match scene as the editor saved it, with the scene's event system.</summary>
+        /// <summary>The match scene's objects, and the event system that a Unity scene carries beside them.</summary>
         static void BuildScene()
         {
             MatchScene.Build();
