@@ -224,7 +224,7 @@ namespace Frontline.Game
                         null, UiTheme.Text, "Дать", ButtonStyle.Neutral, sim.CanGuarantee(Me, o) == ActionResult.Ok, () =>
                         {
                             sim.Guarantee(Me, o);
-                            CourtDone(true, "Вы обещали " + RealmText.Name(their.Name, their.Id.Value) + " помощь при нападении.");
+                            CourtDone(true, "Вы обещали " + their.Name + " помощь при нападении.");
                         }, "Нужны неотрицательные отношения. Отказ выполнить обещание стоит 20 отношений.");
                 if (sim.HasEmbargo(Me, o))
                     ay = Diplomatic(page, x, w, ay, IconAtlas.Icon.Lock, "Эмбарго",
@@ -243,7 +243,7 @@ namespace Frontline.Game
                     UiTheme.Text, "Осудить", ButtonStyle.Warn, sim.CanDenounce(Me, o) == ActionResult.Ok, () =>
                     {
                         sim.Denounce(Me, o);
-                        CourtDone(true, RealmText.Name(their.Name, their.Id.Value) + " осуждён. Их друзья стали к нам теплее.");
+                        CourtDone(true, their.Name + " осуждён. Их друзья стали к нам теплее.");
                     }, sim.CanDenounce(Me, o) == ActionResult.Cooldown ? "Мы уже осуждали их в этом году" : "Союзников не осуждают.");
                 ay = Diplomatic(page, x, w, ay, IconAtlas.Icon.Money, "Потребовать дань",
                     "15 % их дохода в течение года; отказ даст нам повод для войны",

@@ -359,19 +359,19 @@ namespace Frontline.Game
             foreach (Building b in sim.Buildings)
             {
                 if (b.Destroyed || !sim.Diplomacy.AtWar(Me, b.Owner)) continue;
-                float d = (cameraController.WorldToScreen(MapCoords.ToUnity3(b.Position)) - cursor).magnitude;
+                float d = ((Vector2)cameraController.WorldToScreen(MapCoords.ToUnity3(b.Position)) - cursor).magnitude;
                 if (d < bestD) { bestD = d; best = new StrikeTarget(StrikeTargetKind.Building, b.Id.Value); found = true; }
             }
             foreach (Unit u in sim.Units)
             {
                 if (!sim.Diplomacy.AtWar(Me, u.Owner) || !game.CanSee(u)) continue;
-                float d = (cameraController.WorldToScreen(MapCoords.ToUnity3(u.Position)) - cursor).magnitude;
+                float d = ((Vector2)cameraController.WorldToScreen(MapCoords.ToUnity3(u.Position)) - cursor).magnitude;
                 if (d < bestD) { bestD = d; best = new StrikeTarget(StrikeTargetKind.Unit, u.Id.Value); found = true; }
             }
             foreach (Frontline.Core.World.Bridge g in sim.World.Map.Bridges)
             {
                 if (!sim.BridgeIntact(g.Id) || !sim.Diplomacy.AtWar(Me, sim.World.Control.OwnerAt(g.Position))) continue;
-                float d = (cameraController.WorldToScreen(MapCoords.ToUnity3(g.Position)) - cursor).magnitude;
+                float d = ((Vector2)cameraController.WorldToScreen(MapCoords.ToUnity3(g.Position)) - cursor).magnitude;
                 if (d < bestD) { bestD = d; best = new StrikeTarget(StrikeTargetKind.Bridge, g.Id); found = true; }
             }
             float wireRadius = 8f;
@@ -379,7 +379,7 @@ namespace Frontline.Game
             {
                 if (pl.Destroyed || !sim.Diplomacy.AtWar(Me, sim.World.Control.OwnerAt(pl.Line[0]))) continue;
                 Vector2 a = cameraController.WorldToScreen(MapCoords.ToUnity3(pl.Line[0]));
-                Vector2 seg = cameraController.WorldToScreen(MapCoords.ToUnity3(pl.Line[1])) - a;
+                Vector2 seg = (Vector2)cameraController.WorldToScreen(MapCoords.ToUnity3(pl.Line[1])) - a;
                 // Projects the cursor onto the power line's screen segment and clamps to its ends.
                 // A line that collapses to a point on screen (squared length under 0.001) uses its
                 // first end, so there is no division by zero.

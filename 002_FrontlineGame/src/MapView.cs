@@ -193,7 +193,7 @@ namespace Frontline.Game
             bandMaterial.SetFloat("_Opacity", 1f - far);
         }
 
-        public Color32 CountryColor(CountryId id, byte alpha)
+        public Color32 CountryColor(CountryId id, byte alpha = 255)
         {
             Country c = World.Countries[id.Value];
             return new Color32(c.R, c.G, c.B, alpha);

@@ -117,7 +117,7 @@ public sealed class UnitView : MonoBehaviour
                 p0 = p1;
             }
             // spotting radius
-            float r = (float)(10 * TerrainRules.Get(u.Terrain).Spotting);
+            float r = (float)(30.0 + u.Template.Stats.VisionBonusKm);
             var center = MapCoords.ToUnity(u.Position);
             var prev = center + new Vector2(r, 0);
             for (int i = 1; i <= RingSegments; i++)
