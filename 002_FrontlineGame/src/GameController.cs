@@ -150,7 +150,7 @@ namespace Frontline.Game
             foreach (Unit u in Sim.Units) if (!u.Destroyed) units++;
             foreach (Building b in Sim.Buildings) if (!b.Destroyed) buildings++;
             return "chunks " + map.ChunkCount + ", vertices " + map.TotalVertices + ", units " + units
-                + ", buildings " + buildings + ", events " + EventLog.Count;
+                + ", buildings " + buildings;
         }
 
         /// <summary>Russian plural: 1 цель, 3 цели, 5 целей, 11 целей, 21 цель.</summary>

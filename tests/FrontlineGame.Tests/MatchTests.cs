@@ -1,0 +1,175 @@
+using System;
+using System.IO;
+using System.Linq;
+using Clipper2Lib;
+using Frontline.Core.Save;
+using Frontline.Core.Sim;
+using Frontline.Core.World;
+using Frontline.Game;
+using UnityEngine;
+using Xunit;
+
+// The stand-in and the game keep their state in statics: one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Frontline.Game.Tests
+{
+    /// <summary>The match scene run through the stand-in as the player program runs it.</summary>
+    public class MatchTests
+    {
+        static readonly string Data = Path.Combine(Path.GetTempPath(), "frontline-game-tests-" + Environment.ProcessId);
+        static bool _booted;
+
+        static void Frames(int n)
+        {
+            for (int i = 0; i < n; i++) StandIn.Frame();
+        }
+
+        static GameController Game => UnityEngine.Object.FindFirstObjectByType<GameController>();
+
+        /// <summary>Runs frames until the scene was loaded again and its controller has a game.</summary>
+        static GameController NextScene(GameController before)
+        {
+            for (int i = 0; i < 5 && (Game == before || Game == null); i++) StandIn.Frame();
+            Frames(3);
+            // A load not asked for through the menu brings the main menu up over the game.
+            if (MenuSystem.Instance.MainOpen) MenuSystem.Instance.Close();
+            Assert.NotSame(before, Game);
+            Assert.NotNull(Game.Sim);
+            return Game;
+        }
+
+        /// <summary>Boots once, then starts a new game from the main menu that a plain launch shows.</summary>
+        static GameController Running()
+        {
+            if (!_booted)
+            {
+                _booted = true;
+                Environment.SetEnvironmentVariable("FRONTLINE_DATA", Data);
+                StandIn.Scenes = new[] { "Match" };
+                StandIn.SceneBuilder = _ => MatchScene.Build();
+                StandIn.Boot(typeof(GameController).Assembly);
+                Frames(3);
+                Assert.True(MenuSystem.Instance.MainOpen);
+                GameController menuGame = Game;
+                MenuSystem.Instance.SelectCountry(1);
+                MenuSystem.Instance.StartNewGame();
+                GameController game = NextScene(menuGame);
+                Assert.False(MenuSystem.Instance.MainOpen);
+                Assert.Equal(1, game.PlayerCountry);
+                Assert.True(game.Sim.IsHuman(new CountryId(1)));
+            }
+            GameController g = Game;
+            g.Paused = true;
+            return g;
+        }
+
+        [Fact]
+        public void TheClockRunsBySpeedAndStopsWhenPaused()
+        {
+            GameController game = Running();
+            game.SetSpeed(1);
+            long t0 = game.Sim.Tick;
+            Frames(60); // one second
+            long atOne = game.Sim.Tick - t0;
+            game.SetSpeed(5);
+            Frames(60);
+            long atFive = game.Sim.Tick - t0 - atOne;
+            Assert.InRange(atOne, 9, 11);
+            Assert.InRange(atFive, 48, 51);
+            game.Paused = true;
+            long paused = game.Sim.Tick;
+            Frames(30);
+            Assert.Equal(paused, game.Sim.Tick);
+        }
+
+        [Fact]
+        public void ASavedGameLoadsBackAlike()
+        {
+            GameController game = Running();
+            game.SetSpeed(5);
+            Frames(20);
+            game.Paused = true;
+            Frames(5);
+            string path = Path.Combine(Data, "saves", "проверка.fls");
+            game.SaveGame(path);
+            ulong hash = game.Sim.StateHash();
+            string counts = game.ViewCounts();
+            long tick = game.Sim.Tick;
+            using (FileStream s = File.OpenRead(path))
+            {
+                SaveMeta meta = SaveGame.ReadMetaOnly(s);
+                Assert.Equal("проверка", meta.Name);
+                Assert.Equal(tick, meta.Tick);
+                Assert.Equal(game.Player.Name, meta.CountryName);
+            }
+
+            game.LoadGame(path);
+            GameController loaded = NextScene(game);
+            Assert.Equal(hash, loaded.Sim.StateHash());
+            Assert.Equal(counts, loaded.ViewCounts());
+            Assert.Equal(game.PlayerCountry, loaded.PlayerCountry);
+            Assert.Null(GameSession.PendingSim);
+
+            // A file that is no save is refused before the scene goes.
+            string bad = Path.Combine(Data, "bad.fls");
+            File.WriteAllText(bad, "not a save");
+            Assert.Throws<SaveFormatException>(() => loaded.LoadGame(bad));
+            Frames(3);
+            Assert.Same(loaded, Game);
+        }
+
+        [Fact]
+        public void AUnitPickedAndOrderedByMouseMovesThere()
+        {
+            GameController game = Running();
+            CameraController cam = UnityEngine.Object.FindFirstObjectByType<CameraController>();
+            CountryId me = new CountryId(game.PlayerCountry);
+            Unit unit = null;
+            Point64 target = default;
+            foreach (Unit u in game.Sim.Units.Where(u => u.Owner == me && !u.Destroyed && !u.HasMovementIntent))
+            {
+                var to = new Point64(u.Position.X + 600_000, u.Position.Y);
+                if (game.Sim.World.Control.OwnerAt(to) != me) continue;
+                unit = u;
+                target = to;
+                break;
+            }
+            Assert.NotNull(unit);
+            cam.SetView(MapCoords.ToUnity(unit.Position), 100f);
+            Frames(2);
+            Vector3 at = cam.WorldToScreen(MapCoords.ToUnity3(unit.Position));
+            StandIn.Click(new Vector2(at.x, at.y));
+            Frames(2);
+            UnitSelection selection = UnityEngine.Object.FindFirstObjectByType<UnitSelection>();
+            Assert.Equal(new[] { unit }, selection.Selected);
+            Vector3 there = cam.WorldToScreen(MapCoords.ToUnity3(target));
+            StandIn.Click(new Vector2(there.x, there.y), 1);
+            Frames(2);
+            Assert.True(unit.HasMovementIntent);
+
+            game.SetSpeed(5);
+            for (int i = 0; i < 600 && unit.HasMovementIntent; i++) StandIn.Frame();
+            game.Paused = true;
+            Assert.False(unit.HasMovementIntent);
+            Assert.InRange(Frontline.Core.Geometry.Geo.Distance(unit.Position, target), 0, 100_000);
+        }
+
+        [Fact]
+        public void EventsReachTheLog()
+        {
+            GameController game = Running();
+            CountryId me = new CountryId(game.PlayerCountry);
+            CountryId other = new CountryId(game.PlayerCountry == 0 ? 2 : 0);
+            int before = game.EventLog.Count;
+            Assert.Equal(DeclareWarResult.Ok, game.Sim.DeclareWar(me, other, true));
+            game.SetSpeed(1);
+            Frames(10);
+            game.Paused = true;
+            GameEvent war = game.EventLog.Skip(before).First(e => e.Category == GameEventCategory.War);
+            Assert.Contains(game.Sim.World.Countries[other.Value].Name, war.Text);
+            Assert.True(game.EventCounts[SimEventType.WarDeclared] >= 1);
+            Assert.Contains(war.Text, game.Messages);
+        }
+    }
+}
