@@ -23,7 +23,9 @@ namespace UnityPlayer
             StandIn.Scenes = new[] { "Match" }; // the one scene, built in code; the game loads it by index 0
             StandIn.SceneBuilder = _ => BuildScene();
             StandIn.Boot(typeof(MenuSystem).Assembly);
-            if (Array.IndexOf(args, "-frontline-shots") >= 0)
+            // The series runs only when the switch names a folder (ScreenshotRunner); then nothing is read from stdin.
+            int shots = Array.IndexOf(args, "-frontline-shots");
+            if (shots >= 0 && shots < args.Length - 1)
             {
                 while (!Application.QuitRequested) StandIn.Frame();
                 return Application.ExitCode;
