@@ -70,6 +70,8 @@ namespace Frontline.Game
                 _hoursBefore = _loadedMeta.PlayHours;
                 GameSession.PendingSim = null;
                 GameSession.PendingMeta = null;
+                // A loaded game waits for the player, so it resumes exactly as it was saved.
+                Paused = true;
             }
             else
             {

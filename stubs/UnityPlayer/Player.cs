@@ -20,9 +20,7 @@ namespace UnityPlayer
 
         static int Main(string[] args)
         {
-            StandIn.Scenes = new[] { "Match" }; // the one scene, built in code; the game loads it by index 0
-            StandIn.SceneBuilder = _ => BuildScene();
-            StandIn.Boot(typeof(MenuSystem).Assembly);
+            Boot();
             // The series runs only when the switch names a folder (ScreenshotRunner); then nothing is read from stdin.
             int shots = Array.IndexOf(args, "-frontline-shots");
             if (shots >= 0 && shots < args.Length - 1)
@@ -36,6 +34,14 @@ namespace UnityPlayer
             return Application.ExitCode;
         }
 
+        /// <summary>Loads the game as the player does: the scene list, its builder, then the stand-in's boot.</summary>
+        public static void Boot()
+        {
+            StandIn.Scenes = new[] { "Match" }; // the one scene, built in code; the game loads it by index 0
+            StandIn.SceneBuilder = _ => BuildScene();
+            StandIn.Boot(typeof(MenuSystem).Assembly);
+        }
+
         /// <summary>The match scene's objects, and the event system that a Unity scene carries beside them.</summary>
         static void BuildScene()
         {
@@ -44,7 +50,7 @@ namespace UnityPlayer
         }
 
         /// <summary>Carries out one command line; false for quit.</summary>
-        static bool Run(string line)
+        public static bool Run(string line)
         {
             if (line.Length == 0) return true;
             int space = line.IndexOf(' ');
@@ -156,16 +162,20 @@ namespace UnityPlayer
         }
 
         /// <summary>Each root canvas's name, then its texts indented by their depth; line breaks inside a text show as \n.</summary>
-        static void PrintScreen()
+        static void PrintScreen() => Console.Write(Screen());
+
+        public static string Screen()
         {
+            var screen = new System.Text.StringBuilder();
             foreach (var canvas in RootCanvases())
             {
                 var texts = Texts(canvas);
                 if (texts.Count == 0) continue;
-                Console.WriteLine(canvas.name);
+                screen.AppendLine(canvas.name);
                 foreach (var (_, text, depth) in texts)
-                    Console.WriteLine(new string(' ', 2 * depth) + text.Replace("\r", "").Replace("\n", "\\n"));
+                    screen.AppendLine(new string(' ', 2 * depth) + text.Replace("\r", "").Replace("\n", "\\n"));
             }
+            return screen.ToString();
         }
 
         /// <summary>

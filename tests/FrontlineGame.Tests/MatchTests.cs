@@ -17,7 +17,7 @@ namespace Frontline.Game.Tests
     /// <summary>The match scene run through the stand-in as the player program runs it.</summary>
     public class MatchTests
     {
-        static readonly string Data = Path.Combine(Path.GetTempPath(), "frontline-game-tests-" + Environment.ProcessId);
+        static string Data => Session.Data;
         static bool _booted;
 
         static void Frames(int n)
@@ -40,15 +40,12 @@ namespace Frontline.Game.Tests
         }
 
         /// <summary>Boots once, then starts a new game from the main menu that a plain launch shows.</summary>
-        static GameController Running()
+        internal static GameController Running()
         {
             if (!_booted)
             {
                 _booted = true;
-                Environment.SetEnvironmentVariable("FRONTLINE_DATA", Data);
-                StandIn.Scenes = new[] { "Match" };
-                StandIn.SceneBuilder = _ => MatchScene.Build();
-                StandIn.Boot(typeof(GameController).Assembly);
+                Session.Boot();
                 Frames(3);
                 Assert.True(MenuSystem.Instance.MainOpen);
                 GameController menuGame = Game;

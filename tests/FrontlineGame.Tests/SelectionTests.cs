@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Reflection;
 using Frontline.Core.Sim;
 using Frontline.Core.World;
 using UnityEngine;
@@ -11,8 +10,7 @@ namespace Frontline.Game.Tests
     public class SelectionTests
     {
         // The stand-in boots once per process, so the game MatchTests started is shared.
-        static GameController Running() =>
-            (GameController)typeof(MatchTests).GetMethod("Running", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+        static GameController Running() => MatchTests.Running();
 
         static void Frames(int n)
         {
