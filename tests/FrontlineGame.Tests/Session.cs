@@ -27,5 +27,23 @@ namespace Frontline.Game.Tests
 
         /// <summary>The texts the UI shows now, as the player's screen command prints them.</summary>
         public static string Screen() => Player.Screen();
+
+        public static GameController Game => UnityEngine.Object.FindFirstObjectByType<GameController>();
+
+        /// <summary>
+        /// A fresh match of the given world seed and country, loaded through the game's own NewGame, with the main
+        /// menu that such a load brings up closed again and the clock paused.
+        /// </summary>
+        public static GameController NewGame(ulong seed = 3, int country = 1)
+        {
+            Boot();
+            GameController before = Game;
+            GameController.NewGame(seed, country);
+            for (int i = 0; i < 10 && (Game == before || Game == null || Game.Sim == null); i++) Player.Run("frames 1");
+            Player.Run("frames 3");
+            if (MenuSystem.Instance.MainOpen) MenuSystem.Instance.Close();
+            Game.Paused = true;
+            return Game;
+        }
     }
 }
