@@ -423,8 +423,8 @@ namespace Frontline.Game
                 case SimEventType.TributeRefused: return a + " отказывается платить дань: " + b;
                 case SimEventType.SchemeSucceeded: return "Тайная операция удалась: " + a + " → " + b;
                 case SimEventType.SchemeFailed: return "Тайная операция провалилась: " + a + " → " + b;
-                case SimEventType.SpyExposed: return "Разоблачён шпион: " + a + " в " + b;
-                case SimEventType.PlotTraced: return "Заговор раскрыт: " + a + " → " + b;
+                case SimEventType.SpyExposed: return "Разоблачён шпион: " + b + " в " + a;
+                case SimEventType.PlotTraced: return "Заговор раскрыт: " + b + " → " + a;
                 case SimEventType.Blackmailed: return a + " шантажирует: " + b;
                 case SimEventType.BlackmailRefused: return b + " отвергает шантаж: " + a;
                 case SimEventType.SecretExposed: return "Тайна раскрыта: " + b;
