@@ -147,6 +147,8 @@ namespace UnityPlayer
             if (canvas != null && !canvas.enabled) return;
             var group = go.GetComponent<CanvasGroup>();
             if (group != null && group.enabled && group.alpha <= 0f) return;
+            var mask = go.GetComponent<RectMask2D>();
+            if (mask != null && mask.enabled && t is RectTransform rt && (rt.rect.width <= 0f || rt.rect.height <= 0f)) return;
             string text = TextOf(go);
             if (!string.IsNullOrWhiteSpace(text)) texts.Add((go, text, depth));
             for (int i = 0; i < t.childCount; i++) Walk(t.GetChild(i), depth + 1, texts);
