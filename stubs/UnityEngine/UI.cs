@@ -395,8 +395,32 @@ namespace UnityEngine.UI
         public bool childControlHeight { get; set; } = true;
     }
 
+    /// <summary>
+    /// Stacks its active children from the top after the frame's updates: each as high as its LayoutElement asks (else
+    /// its own height), as wide as the group when it controls widths; a ContentSizeFitter beside it takes the total height.
+    /// </summary>
     public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup
     {
+        void LateUpdate()
+        {
+            var rt = (RectTransform)transform;
+            float y = 0f;
+            for (int i = 0; i < rt.childCount; i++)
+            {
+                if (!(rt.GetChild(i) is RectTransform c) || !c.gameObject.activeSelf) continue;
+                var le = c.GetComponent<LayoutElement>();
+                if (le != null && le.ignoreLayout) continue;
+                float h = le == null ? c.rect.height : le.preferredHeight >= 0f ? le.preferredHeight : le.minHeight >= 0f ? le.minHeight : c.rect.height;
+                float w = childControlWidth ? rt.rect.width : c.rect.width;
+                if (y > 0f) y += spacing;
+                c.anchorMin = c.anchorMax = new Vector2(0f, 1f);
+                c.sizeDelta = new Vector2(w, h);
+                c.anchoredPosition = new Vector2(w * c.pivot.x, -y - h * (1f - c.pivot.y));
+                y += h;
+            }
+            var fitter = GetComponent<ContentSizeFitter>();
+            if (fitter != null && fitter.verticalFit == ContentSizeFitter.FitMode.PreferredSize) rt.sizeDelta = new Vector2(rt.sizeDelta.x, y);
+        }
     }
 
     [RequireComponent(typeof(RectTransform))]

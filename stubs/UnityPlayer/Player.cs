@@ -66,9 +66,9 @@ namespace UnityPlayer
                     case "click": ClickText(rest); break;
                     case "type": StandIn.Type(rest); Frames(1 + SettleFrames); break;
                     case "mouse": StandIn.MoveMouse(Point(words, 0, 2)); Frames(1 + SettleFrames); break;
-                    case "lclick": StandIn.Click(Point(words, 0, 2), 0); Frames(1 + SettleFrames); break;
-                    case "rclick": StandIn.Click(Point(words, 0, 2), 1); Frames(1 + SettleFrames); break;
-                    case "drag": Drag(Point(words, 0, 4), Point(words, 2, 4)); break;
+                    case "lclick": Holding(words, 2, w => { StandIn.Click(Point(w, 0, 2), 0); Frames(1 + SettleFrames); }); break;
+                    case "rclick": Holding(words, 2, w => { StandIn.Click(Point(w, 0, 2), 1); Frames(1 + SettleFrames); }); break;
+                    case "drag": Holding(words, 4, w => Drag(Point(w, 0, 4), Point(w, 2, 4))); break;
                     case "scroll": StandIn.Scroll(new Vector2(0f, Number(words.Single()))); Frames(1 + SettleFrames); break;
                     case "screen": PrintScreen(); break;
                     case "quit": return false;
@@ -108,6 +108,16 @@ namespace UnityPlayer
             Frames(1);
             foreach (var name in names) StandIn.KeyUp(name);
             Frames(SettleFrames);
+        }
+
+        /// <summary>Holds the keys named after a mouse command's first n words (Shift, Ctrl) down while it runs.</summary>
+        static void Holding(string[] words, int n, Action<string[]> command)
+        {
+            var keys = words.Skip(n).ToArray();
+            foreach (var name in keys) StandIn.KeyUp(name);
+            foreach (var name in keys) StandIn.KeyDown(name);
+            command(words.Take(n).ToArray());
+            foreach (var name in keys) StandIn.KeyUp(name);
         }
 
         /// <summary>A left-button drag on the map: press at one point, move to the other in the next frame, release in the one after.</summary>
