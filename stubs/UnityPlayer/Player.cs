@@ -63,7 +63,6 @@ namespace UnityPlayer
                 {
                     case "frames": Frames(int.Parse(words.Single(), CultureInfo.InvariantCulture)); break;
                     case "key": Keys(words); break;
-                    case "hold": foreach (var name in words) StandIn.KeyDown(name); Frames(SettleFrames); break;
                     case "click": ClickText(rest); break;
                     case "type": StandIn.Type(rest); Frames(1 + SettleFrames); break;
                     case "mouse": StandIn.MoveMouse(Point(words, 0, 2)); Frames(1 + SettleFrames); break;

@@ -67,7 +67,7 @@ namespace Frontline.Game.Tests
             Session.Run("frames 1");
             Vector3 a = cam.WorldToScreen(MapCoords.ToUnity3(home.Position));
             Vector3 b = cam.WorldToScreen(MapCoords.ToUnity3(far.Position));
-            Session.Run("hold leftCtrl", $"drag {a.x:F0} {a.y:F0} {b.x:F0} {b.y:F0}", "key leftCtrl");
+            Session.Run($"drag {a.x:F0} {a.y:F0} {b.x:F0} {b.y:F0} leftCtrl");
             Assert.Equal(me, world.Control.OwnerAt(far.Position));
         }
     }
