@@ -18,7 +18,6 @@ namespace Frontline.Game.Tests
     public class MatchTests
     {
         static string Data => Session.Data;
-        static bool _booted;
 
         static void Frames(int n)
         {
@@ -39,26 +38,13 @@ namespace Frontline.Game.Tests
             return Game;
         }
 
-        /// <summary>Boots once, then starts a new game from the main menu that a plain launch shows.</summary>
+        /// <summary>A fresh match for country 1, whatever an earlier test left running.</summary>
         internal static GameController Running()
         {
-            if (!_booted)
-            {
-                _booted = true;
-                Session.Boot();
-                Frames(3);
-                Assert.True(MenuSystem.Instance.MainOpen);
-                GameController menuGame = Game;
-                MenuSystem.Instance.SelectCountry(1);
-                MenuSystem.Instance.StartNewGame();
-                GameController game = NextScene(menuGame);
-                Assert.False(MenuSystem.Instance.MainOpen);
-                Assert.Equal(1, game.PlayerCountry);
-                Assert.True(game.Sim.IsHuman(new CountryId(1)));
-            }
-            GameController g = Game;
-            g.Paused = true;
-            return g;
+            GameController game = Session.NewGame(3, 1);
+            Assert.Equal(1, game.PlayerCountry);
+            Assert.True(game.Sim.IsHuman(new CountryId(1)));
+            return game;
         }
 
         [Fact]

@@ -40,7 +40,7 @@ namespace Frontline.Game.Tests
             GameController before = Game;
             GameController.NewGame(seed, country);
             for (int i = 0; i < 10 && (Game == before || Game == null || Game.Sim == null); i++) Player.Run("frames 1");
-            Player.Run("frames 3");
+            Player.Run("frames 5");
             if (MenuSystem.Instance.MainOpen) MenuSystem.Instance.Close();
             Game.Paused = true;
             return Game;
