@@ -1,0 +1,53 @@
+using System.Globalization;
+using System.Linq;
+using Frontline.Core.Sim;
+using Frontline.Core.World;
+using Frontline.Game.Ui;
+using UnityEngine;
+using Xunit;
+
+namespace Frontline.Game.Tests
+{
+    /// <summary>The peace treaty editor and the F5 strike panel, worked from the player's input.</summary>
+    public class TreatyStrikeJobTests
+    {
+        static string Name(GameController game, int country) => game.Sim.World.Countries[country].Name;
+
+        /// <summary>Left-clicks the n-th shown toggle under a parent of that name, at its place on the screen.</summary>
+        static void ClickToggle(string parent, int n = 0)
+        {
+            UiShape toggle = Object.FindObjectsByType<UiShape>(FindObjectsSortMode.None)
+                .Where(s => s.name == "Toggle" && s.transform.parent.name == parent).ElementAt(n);
+            Vector2 at = StandIn.ScreenCenter(toggle.gameObject);
+            Session.Run(string.Format(CultureInfo.InvariantCulture, "lclick {0} {1}", at.x, at.y));
+        }
+
+        [Fact]
+        public void ACoalitionPeaceWithADemilitarisedZoneIsSignedFromTheEditor()
+        {
+            GameController game = Session.NewGame(41, 0);
+            CountryId me = new CountryId(0), ally = new CountryId(1), enemy = new CountryId(2);
+            // The HUD's panels come up a few frames after the match.
+            Session.Run("frames 5", "click " + Name(game, 1), "click Предложить союз", "key escape");
+            // The enemy attacks; the ally is called to arms against it.
+            game.Sim.DeclareWar(enemy, me);
+            Session.Run("frames 2", "click " + Name(game, 2), "click Мирный договор…", "frames 20");
+            GameObject districts = GameObject.Find("TreatyDistricts");
+            Assert.True(districts.GetComponent<MeshFilter>().sharedMesh.vertexCount > 0);
+
+            ClickToggle("Body");
+            Assert.Contains("Коалиционный мир · с нами: " + Name(game, 1), Session.Screen());
+            Session.Run("click Спросить их условия");
+            ClickToggle("Clauses"); // ДМЗ у нас
+            Session.Run("click Предложить", "frames 5");
+
+            Assert.Contains("Мирный договор подписан", Session.Screen());
+            Assert.Equal(PairStatus.Peace, game.Sim.Diplomacy.Status(me, enemy));
+            Assert.Equal(PairStatus.Peace, game.Sim.Diplomacy.Status(ally, enemy));
+            ActiveTreaty signed = Assert.Single(game.Sim.Treaties);
+            Assert.True(signed.HasDmz);
+            Assert.False(districts.activeSelf);
+            Assert.True(Object.FindFirstObjectByType<TreatyOverlay>().DmzVertices > 0);
+        }
+    }
+}
