@@ -49,5 +49,35 @@ namespace Frontline.Game.Tests
             Assert.False(districts.activeSelf);
             Assert.True(Object.FindFirstObjectByType<TreatyOverlay>().DmzVertices > 0);
         }
+
+        [Fact]
+        public void ACruiseMissileStrikeOnAPickedFactoryHitsIt()
+        {
+            GameController game = Session.NewGame(41, 0);
+            CountryId me = new CountryId(0);
+            Session.Run("frames 5", "click " + Name(game, 1), "click Объявить войну", "key escape");
+            Building factory = game.Sim.Buildings.First(b => b.Owner.Value == 1 && b.Type == BuildingType.Factory
+                && game.Sim.FindLaunchSite(me, b.Position, StrikeWeapon.Cruise, out _, out _, out _));
+            // The factory to the left of the strike window, which covers the middle of the screen.
+            CameraController cam = Object.FindFirstObjectByType<CameraController>();
+            cam.SetView(MapCoords.ToUnity(factory.Position) + new Vector2(60f, 0f), 100f);
+            Session.Run("frames 2");
+            Vector3 at = cam.WorldToScreen(MapCoords.ToUnity3(factory.Position));
+            double[] stock = game.Sim.Economy(me).Stock;
+            double missiles = stock[(int)AirRules.Equipment(StrikeWeapon.Cruise)];
+
+            Session.Run("key f5", "click Выбрать на карте",
+                string.Format(CultureInfo.InvariantCulture, "lclick {0} {1}", at.x, at.y),
+                "click Крылатые ракеты", "click 3", "click ЗАПУСТИТЬ");
+            string screen = Session.Screen();
+            Assert.Contains(GameHud.TargetName(game.Sim, new StrikeTarget(StrikeTargetKind.Building, factory.Id.Value)), screen);
+            Assert.Contains("Залп запущен", screen);
+            Assert.Equal(missiles - 3, stock[(int)AirRules.Equipment(StrikeWeapon.Cruise)]);
+
+            game.SetSpeed(5);
+            for (int i = 0; i < 600 && game.Sim.Salvos.Any(s => !s.Finished); i++) Session.Run("frames 1");
+            game.Paused = true;
+            Assert.Contains("Попадание: " + BuildPlacement.BuildingName(BuildingType.Factory), Session.Screen());
+        }
     }
 }
