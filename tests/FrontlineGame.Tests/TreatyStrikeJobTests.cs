@@ -13,11 +13,11 @@ namespace Frontline.Game.Tests
     {
         static string Name(GameController game, int country) => game.Sim.World.Countries[country].Name;
 
-        /// <summary>Left-clicks the n-th shown toggle under a parent of that name, at its place on the screen.</summary>
-        static void ClickToggle(string parent, int n = 0)
+        /// <summary>Left-clicks the first shown toggle under a parent of that name, at its place on the screen.</summary>
+        static void ClickToggle(string parent)
         {
             UiShape toggle = Object.FindObjectsByType<UiShape>(FindObjectsSortMode.None)
-                .Where(s => s.name == "Toggle" && s.transform.parent.name == parent).ElementAt(n);
+                .First(s => s.name == "Toggle" && s.transform.parent.name == parent);
             Vector2 at = StandIn.ScreenCenter(toggle.gameObject);
             Session.Run(string.Format(CultureInfo.InvariantCulture, "lclick {0} {1}", at.x, at.y));
         }
