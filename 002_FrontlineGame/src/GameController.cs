@@ -420,7 +420,7 @@ namespace Frontline.Game
                 case SimEventType.TradeAgreementCancelled: return "Торговое соглашение расторгнуто: " + a + " — " + b;
                 case SimEventType.NonAggressionSigned: return "Пакт о ненападении: " + a + " — " + b;
                 case SimEventType.TributeAgreed: return "Дань: " + a + " → " + b;
-                case SimEventType.TributeRefused: return a + " отказывается платить дань: " + b;
+                case SimEventType.TributeRefused: return b + " отказывается платить дань: " + a;
                 case SimEventType.SchemeSucceeded: return "Тайная операция удалась: " + a + " → " + b;
                 case SimEventType.SchemeFailed: return "Тайная операция провалилась: " + a + " → " + b;
                 case SimEventType.SpyExposed: return "Разоблачён шпион: " + a + " в " + b;
