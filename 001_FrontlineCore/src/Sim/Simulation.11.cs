@@ -94,10 +94,10 @@ namespace Frontline.Core.Sim
                     for (int o = 0; o < n; o++)                 // treaties and money to good neighbours
                     {
                         CountryId oid = new CountryId(o);
-                        // A human counterpart is considered only every 120 days, on the day where
-                        // day % 120 equals c * 30 % 120. For country 5 that is 150 % 120 = 30, so
-                        // days 30, 150, 270 and so on.
-                        if (oid == id || !Peaceful(id, oid) || (IsHuman(oid) && day % 120 != c * 30 % 120)) continue;
+                        // A human counterpart is considered only every 120 days, on the pass day where
+                        // day % 120 equals (c + c * 30) % 120. For country 5 that is 155 % 120 = 35, so
+                        // days 35, 155, 275 and so on.
+                        if (oid == id || !Peaceful(id, oid) || (IsHuman(oid) && day % 120 != (c + c * 30) % 120)) continue;
                         double rel = Diplomacy.Relation(id, oid);
                         if (rel >= 15 && CanOfferTradeAgreement(id, oid)
                             && TradeAgreementCount(id) < 3 && FindProposal(ProposalKind.TradeAgreement, id, oid) == null)
@@ -129,7 +129,7 @@ namespace Frontline.Core.Sim
                             {
                                 CountryId oid = new CountryId(o);
                                 if (oid == id || !Peaceful(id, oid) || Diplomacy.Relation(id, oid) < 10 || FindProposal(ProposalKind.Marriage, id, oid) != null) continue;
-                                if (IsHuman(oid) && day % 120 != c * 30 % 120) continue;   // the human gets a marriage offer every four months
+                                if (IsHuman(oid) && day % 120 != (c + c * 30) % 120) continue;   // the human gets a marriage offer every four months
                                 foreach (int w in RealmOf(oid).Court)
                                 {
                                     if (!CanOfferMarriage(id, heir, oid, w)) continue;
