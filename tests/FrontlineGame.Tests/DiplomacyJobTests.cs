@@ -18,24 +18,23 @@ namespace Frontline.Game.Tests
             Simulation sim = game.Sim;
             CountryId me = new CountryId(0), friend = new CountryId(1), foe = new CountryId(3);
 
-            // War from the country window. The frames let the panels come up again after the menu that the
-            // load brought closed.
-            Session.Run("frames 10", "click " + Name(game, foe.Value), "click Объявить войну");
+            // A month on, the neighbour's own offer of a trade agreement waits in the tray and is accepted
+            // there. The frames let the panels come up again after the menu that the load brought closed.
+            while (sim.Tick < 32 * RealmRules.TicksPerDay) sim.Step();
+            Session.Run("frames 10");
+            Assert.Contains("Торговое соглашение", Session.Screen());
+            Session.Run("click Принять");
+            Assert.True(sim.HasTradeAgreement(me, friend));
+            Assert.DoesNotContain(sim.Proposals, p => p.To == me);
+
+            // War from the country window.
+            Session.Run("click " + Name(game, foe.Value), "click Объявить войну");
             Assert.Equal(PairStatus.War, sim.Diplomacy.Status(me, foe));
             Assert.Contains("Война объявлена", Session.Screen());
 
-            // Their own offer comes to the tray and is accepted there.
-            Assert.Equal(CeasefireAnswer.Pending, sim.ProposeCeasefire(foe, me));
-            Session.Run("frames 5"); // the card fades in
-            Assert.Contains("Предложение перемирия", Session.Screen());
-            Session.Run("click Принять", "frames 40");
-            Assert.Equal(PairStatus.Truce, sim.Diplomacy.Status(me, foe));
-            Assert.DoesNotContain(sim.Proposals, p => p.To == me);
-            Assert.Contains("Перемирие · война шла", Session.Screen());
-
             // A pact offered from the court's diplomacy page, reached through the country window.
             Session.Run("click " + Name(game, friend.Value), "click Дипломатия и договоры", "click Предложить");
-            Assert.True(sim.HasTradeAgreement(me, friend));
+            Assert.True(sim.Tick < sim.Diplomacy.NonAggressionUntil(me, friend));
             Assert.Contains("Они согласились", Session.Screen());
 
             // A demand they refuse: the refusal is shown, and the notice names them as the ones who refuse.
