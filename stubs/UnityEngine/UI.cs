@@ -1,4 +1,5 @@
-// Stand-in for Unity's UGUI: graphics, selectables and layout components. They hold what is set on them; no layout pass, no drawing.
+// Stand-in for Unity's UGUI: graphics, selectables and layout components. They hold what is set on them; no drawing,
+// and the one layout pass is the vertical group's.
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -395,8 +396,36 @@ namespace UnityEngine.UI
         public bool childControlHeight { get; set; } = true;
     }
 
+    /// <summary>
+    /// Stacks its active children top down, spacing apart, after the frame's updates: as wide as the group when it
+    /// controls and expands width, as tall as their LayoutElement (or text) asks when it controls height; a
+    /// ContentSizeFitter on it takes the stack's height.
+    /// </summary>
     public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup
     {
+        void LateUpdate()
+        {
+            var rt = (RectTransform)transform;
+            float y = 0f, width = rt.rect.width;
+            for (int i = 0; i < transform.childCount; i++)
+            {
+                if (!(transform.GetChild(i) is RectTransform child) || !child.gameObject.activeSelf) continue;
+                var element = child.GetComponent<LayoutElement>();
+                if (element != null && element.ignoreLayout) continue;
+                float h = child.rect.height;
+                child.anchorMin = child.anchorMax = new Vector2(0f, 1f);
+                if (childControlWidth && childForceExpandWidth) child.sizeDelta = new Vector2(width, h);
+                var text = child.GetComponent<TMPro.TMP_Text>();
+                if (childControlHeight && element != null && element.preferredHeight >= 0f) h = element.preferredHeight;
+                else if (childControlHeight && text != null) h = text.preferredHeight;
+                child.sizeDelta = new Vector2(child.sizeDelta.x, h);
+                child.anchoredPosition = new Vector2(child.sizeDelta.x * child.pivot.x, -y - h * (1f - child.pivot.y));
+                y += h + spacing;
+            }
+            var fitter = GetComponent<ContentSizeFitter>();
+            if (fitter != null && fitter.verticalFit != ContentSizeFitter.FitMode.Unconstrained)
+                rt.sizeDelta = new Vector2(rt.sizeDelta.x, Math.Max(0f, y - spacing));
+        }
     }
 
     [RequireComponent(typeof(RectTransform))]
