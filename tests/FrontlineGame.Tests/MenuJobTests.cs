@@ -146,6 +146,127 @@ namespace Frontline.Game.Tests
             finally { GameSettings.Set("autosave", autosave); }
         }
 
+        [Fact]
+        public void SavesAreMadeUnderANameOverwrittenWhenConfirmedLoadedFromTheListAndDeleted()
+        {
+            GameController game = Session.NewGame(47, 1);
+            string path = Path.Combine(Directory.CreateDirectory(MenuSystem.SaveDir).FullName, "job5.fls");
+            File.Delete(path);
+            Step(game, 480);
+            Session.Run("key escape", "click Сохранить");
+            Press(MenuSystem.Instance.GetComponentsInChildren<TMP_InputField>().Single().gameObject);
+            Session.Run("type " + Erase + "job5", "click Сохранить");
+            Assert.Equal(480, TickIn(path));
+
+            Step(game, 240);
+            Session.Run("click Сохранить");
+            Assert.Contains("Сохранение «job5» уже существует. Перезаписать его?", Session.Screen());
+            Assert.Equal(480, TickIn(path));
+            Session.Run("click Перезаписать");
+            Assert.Equal(720, TickIn(path));
+
+            Step(game, 240);
+            Session.Run("key escape", "click Загрузить", "click job5", "click job5", "click Загрузить", "frames 15");
+            GameController loaded = NextScene(game);
+            Assert.Equal(720, loaded.Sim.Tick);
+
+            Session.Run("key escape", "click Загрузить");
+            Press(Shown(Shown(Menu, "Slot job5").transform, "IconButton Trash"));
+            Session.Run("click Удалить", "frames 15");
+            Assert.False(File.Exists(path));
+            Assert.DoesNotContain("job5", Session.Screen());
+        }
+
+        [Fact]
+        public void ABadSaveShowsTheErrorDialogAndAnEmptyNameSavesNothing()
+        {
+            GameController game = Session.NewGame(47, 1);
+            string whole = NewSave(game, "job5-whole");
+            string bad = Path.Combine(MenuSystem.SaveDir, "job5-cut.fls");
+            File.WriteAllBytes(bad, File.ReadAllBytes(whole).Take(3000).ToArray());
+            File.Delete(whole);
+            MenuSystem.Instance.ShowMain();
+            Session.Run("frames 40", "click Продолжить", "frames 3");
+            Assert.Contains("Не удалось загрузить: сохранение повреждено или обрезано", Session.Screen());
+            Assert.Same(game, Session.Game);
+            Session.Run("click Понятно", "frames 15");
+            File.Delete(bad);
+
+            MenuSystem.Instance.Close();
+            string[] before = Directory.GetFiles(MenuSystem.SaveDir);
+            Session.Run("key escape", "click Сохранить");
+            Press(MenuSystem.Instance.GetComponentsInChildren<TMP_InputField>().Single().gameObject);
+            Session.Run("type " + Erase + "  ", "click Сохранить");
+            Assert.Equal(before, Directory.GetFiles(MenuSystem.SaveDir));
+            Assert.False(ConfirmDialog_IsOpen());
+            Assert.Contains("Сохранения", Session.Screen());
+        }
+
+        static long TickIn(string path)
+        {
+            using (var stream = File.OpenRead(path)) return SaveGame.ReadMetaOnly(stream).Tick;
+        }
+
+        static bool ConfirmDialog_IsOpen() => Frontline.Game.Ui.ConfirmDialog.IsOpen;
+
+        [Fact]
+        public void TheSettingsTabsShowTheirRowsAndAChangedValueHoldsInANewPlayer()
+        {
+            Session.NewGame(59, 0);
+            MenuSystem.Instance.ShowMain();
+            Session.Run("frames 40", "click Настройки");
+            foreach (var (tab, row) in new[] {("Графика", "Пикселизация 3D"), ("Интерфейс", "Масштаб интерфейса"), ("Игра", "Автосохранение"), ("Экран", "Лимит кадров")})
+            {
+                Session.Run("click " + tab);
+                Assert.Contains(row, Session.Screen());
+            }
+            Assert.DoesNotContain("Автосохранение", Session.Screen());
+            Press(Shown(Shown(Menu, "Setting Лимит кадров").transform, "IconButton Plus"));
+            Assert.Contains("30 к/с", Session.Screen());
+            try
+            {
+                // A restart is a new player process on the same data folder; Выход (Application.Quit) ends it.
+                var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+                start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "UnityPlayer.dll"));
+                start.Environment["FRONTLINE_DATA"] = Session.Data;
+                using Process player = Process.Start(start);
+                var stdout = player.StandardOutput.ReadToEndAsync();
+                var stderr = player.StandardError.ReadToEndAsync();
+                player.StandardInput.WriteLine("frames 30\nclick Настройки\nscreen\nkey escape\nframes 30\nclick Выход");
+                player.StandardInput.Flush();
+                Assert.True(player.WaitForExit(120_000), "the player did not quit");
+                Assert.Equal(0, player.ExitCode);
+                Assert.Contains("30 к/с", stdout.GetAwaiter().GetResult());
+            }
+            finally { GameSettings.Set("fpscap", 0); }
+        }
+
+        [Fact]
+        public void EscapeOpensThePauseMenuWhosePagesComeBackToItAndExitToMenuShowsTheMainMenu()
+        {
+            GameController game = Session.NewGame(53, 1);
+            game.SetSpeed(2);
+            Session.Run("key escape");
+            Assert.True(game.Paused);
+            Assert.Contains("1 ЯНВ 2030 · " + game.Player.Name.ToUpperInvariant(), Session.Screen());
+            foreach (var (button, shows) in new[] {("Сохранить", "Сохранения"), ("Загрузить", "Загрузка"), ("Настройки", "Готово")})
+            {
+                Session.Run("click " + button);
+                Assert.Contains(shows, Session.Screen());
+                Session.Run("key escape");
+                Assert.Contains("Выйти в меню", Session.Screen());
+            }
+            Session.Run("click Продолжить");
+            Assert.False(MenuSystem.Instance.Open);
+
+            Session.Run("key escape", "click Выйти в меню", "click Выйти");
+            GameController menu = NextScene(game);
+            Assert.True(MenuSystem.Instance.MainOpen);
+            Assert.Equal(1UL, menu.map.seed);
+            Session.Run("frames 40");
+            Assert.Contains("Новая игра", Session.Screen());
+        }
+
         static Transform TopBar_() => Frontline.Game.Ui.TopBar.Instance.transform;
     }
 }
