@@ -5,6 +5,7 @@ using System.Linq;
 using Frontline.Core.Save;
 using Frontline.Core.Sim;
 using Frontline.Core.World;
+using Frontline.Game.Ui;
 using TMPro;
 using UnityEngine;
 using Xunit;
@@ -124,7 +125,7 @@ namespace Frontline.Game.Tests
             try
             {
                 Session.Run("frames 3");
-                Transform bar = TopBar_();
+                Transform bar = TopBar.Instance.transform;
                 Press(Shown(bar, "Pip5"));
                 Assert.False(game.Paused);
                 Assert.Equal(5, game.Speed);
@@ -198,7 +199,7 @@ namespace Frontline.Game.Tests
             Press(MenuSystem.Instance.GetComponentsInChildren<TMP_InputField>().Single().gameObject);
             Session.Run("type " + Erase + "  ", "click Сохранить");
             Assert.Equal(before, Directory.GetFiles(MenuSystem.SaveDir));
-            Assert.False(ConfirmDialog_IsOpen());
+            Assert.False(ConfirmDialog.IsOpen);
             Assert.Contains("Сохранения", Session.Screen());
         }
 
@@ -206,8 +207,6 @@ namespace Frontline.Game.Tests
         {
             using (var stream = File.OpenRead(path)) return SaveGame.ReadMetaOnly(stream).Tick;
         }
-
-        static bool ConfirmDialog_IsOpen() => Frontline.Game.Ui.ConfirmDialog.IsOpen;
 
         [Fact]
         public void TheSettingsTabsShowTheirRowsAndAChangedValueHoldsInANewPlayer()
@@ -266,7 +265,5 @@ namespace Frontline.Game.Tests
             Session.Run("frames 40");
             Assert.Contains("Новая игра", Session.Screen());
         }
-
-        static Transform TopBar_() => Frontline.Game.Ui.TopBar.Instance.transform;
     }
 }
