@@ -103,6 +103,14 @@ namespace Frontline.Game
 
         void Update()
         {
+            // The keys the help page and the clock's tooltips name: Space pauses, 1–5 set the speed, 0 is real time.
+            var kb = Ui.UiInput.Kb;
+            if (kb != null && Sim != null)
+            {
+                if (kb.spaceKey.wasPressedThisFrame) Paused = !Paused;
+                var speeds = new[] { kb.digit0Key, kb.digit1Key, kb.digit2Key, kb.digit3Key, kb.digit4Key, kb.digit5Key };
+                for (int i = 0; i < speeds.Length; i++) if (speeds[i].wasPressedThisFrame) SetSpeed(i);
+            }
             if (Sim == null || Paused) return;
             _owed += Time.unscaledDeltaTime * TicksPerSecond[Speed];
             int steps = Math.Min((int)_owed, MaxStepsPerFrame);

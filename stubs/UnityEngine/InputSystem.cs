@@ -59,7 +59,8 @@ namespace UnityEngine.InputSystem
         {
             "escape", "enter", "numpadEnter", "leftShift", "rightShift", "leftCtrl", "rightCtrl", "home",
             "upArrow", "downArrow", "leftArrow", "rightArrow", "a", "b", "d", "e", "q", "s", "w",
-            "f1", "f2", "f3", "f4", "f5", "f6", "f7", "f8", "f12"
+            "f1", "f2", "f3", "f4", "f5", "f6", "f7", "f8", "f12",
+            "space", "digit0", "digit1", "digit2", "digit3", "digit4", "digit5"
         };
 
         readonly Dictionary<string, KeyControl> _keys = new Dictionary<string, KeyControl>();
@@ -104,6 +105,13 @@ namespace UnityEngine.InputSystem
         public KeyControl f7Key => _keys["f7"];
         public KeyControl f8Key => _keys["f8"];
         public KeyControl f12Key => _keys["f12"];
+        public KeyControl spaceKey => _keys["space"];
+        public KeyControl digit0Key => _keys["digit0"];
+        public KeyControl digit1Key => _keys["digit1"];
+        public KeyControl digit2Key => _keys["digit2"];
+        public KeyControl digit3Key => _keys["digit3"];
+        public KeyControl digit4Key => _keys["digit4"];
+        public KeyControl digit5Key => _keys["digit5"];
     }
 
     /// <summary>The mouse: position in screen pixels (origin bottom left), three buttons and the frame's scroll.</summary>

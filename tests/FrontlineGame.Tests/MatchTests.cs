@@ -48,19 +48,21 @@ namespace Frontline.Game.Tests
         }
 
         [Fact]
-        public void TheClockRunsBySpeedAndStopsWhenPaused()
+        public void TheClockRunsBySpeedAndStopsWhenPausedByItsKeys()
         {
             GameController game = Running();
-            game.SetSpeed(1);
+            Session.Run("key digit1");
             long t0 = game.Sim.Tick;
             Frames(60); // one second
             long atOne = game.Sim.Tick - t0;
-            game.SetSpeed(5);
+            Session.Run("key digit5");
+            long t1 = game.Sim.Tick;
             Frames(60);
-            long atFive = game.Sim.Tick - t0 - atOne;
+            long atFive = game.Sim.Tick - t1;
             Assert.InRange(atOne, 9, 11);
             Assert.InRange(atFive, 48, 51);
-            game.Paused = true;
+            Session.Run("key space");
+            Assert.True(game.Paused);
             long paused = game.Sim.Tick;
             Frames(30);
             Assert.Equal(paused, game.Sim.Tick);
