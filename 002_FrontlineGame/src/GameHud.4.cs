@@ -265,12 +265,12 @@ namespace Frontline.Game
             UiFactory.Place(UiFactory.SectionHeader(cx, "Политика").rectTransform, 0, 238, cw, 18);
             Txt(cx, "Налоги", 14, Theme.Text, 0, 264, 170, 34, TextAlignmentOptions.MidlineLeft, false);
             _bdTaxSeg = UiFactory.Segmented(cx, new[] { "Низкие", "Обычные", "Высокие" },
-                () => game.Sim.Economy(Me).TaxLevel, v => { game.Sim.SetTaxLevel(Me, v); RefreshBudgetWindow(); }, 340);
+                () => game.Sim.Economy(Me).TaxLevel + 1, v => { game.Sim.SetTaxLevel(Me, v - 1); RefreshBudgetWindow(); }, 340);
             UiFactory.Place(_bdTaxSeg.Root, 192, 264, 340, 34);
             _bdTaxHint = Txt(cx, "", 12, Theme.TextDim, 0, 300, cw, 18, TextAlignmentOptions.MidlineRight, false);
             Txt(cx, "Финансирование армии", 14, Theme.Text, 0, 326, 190, 34, TextAlignmentOptions.MidlineLeft, false);
             _bdFundSeg = UiFactory.Segmented(cx, new[] { "Урезанное", "Обычное", "Усиленное" },
-                () => game.Sim.Economy(Me).ArmyFunding, v => { game.Sim.SetArmyFunding(Me, v); RefreshBudgetWindow(); }, 340);
+                () => game.Sim.Economy(Me).ArmyFunding + 1, v => { game.Sim.SetArmyFunding(Me, v - 1); RefreshBudgetWindow(); }, 340);
             UiFactory.Place(_bdFundSeg.Root, 192, 326, 340, 34);
             _bdFundHint = Txt(cx, "", 12, Theme.TextDim, 0, 362, cw, 18, TextAlignmentOptions.MidlineRight, false);
             UiFactory.Place(UiFactory.SectionHeader(cx, "Государственный долг").rectTransform, 0, 394, cw, 18);

@@ -141,6 +141,13 @@ namespace Frontline.Game.Tests
             Assert.Equal(0, eco.Debt);
             Assert.Equal(money, eco.Money, 6);
             Assert.Contains("0 млн из ", Session.Screen());
+
+            Session.Run("click Низкие", "click Урезанное");
+            Assert.Equal(-1, eco.TaxLevel);
+            Assert.Equal(-1, eco.ArmyFunding);
+            shown = Session.Screen();
+            Assert.Contains("доход с городов −25 % · прирост резервов +15 %", shown);
+            Assert.Contains("содержание −40 % · скорость пополнения −50 %", shown);
         }
     }
 }
