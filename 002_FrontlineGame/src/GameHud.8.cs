@@ -35,11 +35,7 @@ namespace Frontline.Game
                 Button button = row.gameObject.AddComponent<Button>();
                 button.transition = Selectable.Transition.None;
                 button.targetGraphic = row;
-                button.onClick.AddListener(() =>
-                {
-                    _selectedDistrict = index;
-                    RefreshEditor(false);
-                });
+                button.onClick.AddListener(() => OnDistrictRow(index));
                 entry.Ui.Button = button;
                 row.gameObject.AddComponent<UiHover>().Changed = on =>
                 {

@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Linq;
+using Clipper2Lib;
 using Frontline.Core.Sim;
 using Frontline.Core.World;
 using Frontline.Game.Ui;
@@ -34,6 +35,16 @@ namespace Frontline.Game.Tests
             Session.Run("frames 2", "click " + Name(game, 2), "click Мирный договор…", "frames 20");
             GameObject districts = GameObject.Find("TreatyDistricts");
             Assert.True(districts.GetComponent<MeshFilter>().sharedMesh.vertexCount > 0);
+
+            // A clicked district row brings that district into view, left of the editor.
+            Rect64 bounds = Clipper.GetBounds(game.Sim.NewTreaty(me, enemy, TreatyPreset.StatusQuo).Districts[0].Area);
+            Vector3 centre = MapCoords.ToUnity3(new Point64((bounds.left + bounds.right) / 2, (bounds.top + bounds.bottom) / 2));
+            CameraController camera = Object.FindFirstObjectByType<CameraController>();
+            Vector2 row = StandIn.ScreenCenter(GameObject.Find("District 0"));
+            Session.Run(string.Format(CultureInfo.InvariantCulture, "lclick {0} {1}", row.x, row.y));
+            Vector3 seen = camera.WorldToScreen(centre);
+            Assert.InRange(seen.x, 0f, Screen.width - 796f * UiScale.Current);
+            Assert.Equal(Screen.height / 2f, seen.y, 1f);
 
             ClickToggle("Body");
             Assert.Contains("Коалиционный мир · с нами: " + Name(game, 1), Session.Screen());
