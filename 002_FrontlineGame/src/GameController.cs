@@ -57,6 +57,8 @@ namespace Frontline.Game
         float _startTime;
         SaveMeta _loadedMeta;
         FogView _fog;
+        // Names of the units as they stood before the frame's steps: a unit destroyed in a step is gone before its line.
+        readonly Dictionary<UnitId, string> _unitNames = new Dictionary<UnitId, string>();
 
         // MapView's Awake has made the world by now: the scene wakes the map first.
         void Awake()
@@ -114,6 +116,7 @@ namespace Frontline.Game
             if (Sim == null || Paused) return;
             _owed += Time.unscaledDeltaTime * TicksPerSecond[Speed];
             int steps = Math.Min((int)_owed, MaxStepsPerFrame);
+            foreach (Unit u in Sim.Units) _unitNames[u.Id] = u.Name;
             for (int i = 0; i < steps; i++) Sim.Step();
             _owed = Mathf.Min(_owed - steps, 0.999f);
             if (steps > 0) AfterTicks();
@@ -356,7 +359,7 @@ namespace Frontline.Game
         {
             string a = Name(e.A), b = Name(e.B);
             Unit u = e.U != UnitId.None ? Sim.GetUnit(e.U) : null;
-            string unit = u != null ? u.Name : "дивизия";
+            string unit = u != null ? u.Name : _unitNames.TryGetValue(e.U, out string name) ? name : "дивизия";
             string place = e.Building != BuildingId.None && e.Building.Value < Sim.Buildings.Count
                 ? BuildPlacement.BuildingName(Sim.Buildings[e.Building.Value].Type)
                 : e.City != CityId.None && Sim.GetCity(e.City) != null ? Sim.GetCity(e.City).Name : "";
@@ -380,7 +383,7 @@ namespace Frontline.Game
                 case SimEventType.TreatyViolated: return a + " нарушает договор с " + b;
                 case SimEventType.AllianceFormed: return "Союз: " + a + " — " + b;
                 case SimEventType.AllianceBroken: return "Союз расторгнут: " + a + " — " + b;
-                case SimEventType.AllyJoinedWar: return a + " вступает в войну на стороне союзника: " + b;
+                case SimEventType.AllyJoinedWar: return a + " вступает в войну против " + b;
                 case SimEventType.AllyDeclined: return a + " отказывается воевать за союзника: " + b;
                 case SimEventType.ProposalReceived: return "Предложение: " + a + " → " + b;
                 case SimEventType.ProposalExpired: return "Предложение истекло: " + a + " → " + b;
@@ -394,7 +397,7 @@ namespace Frontline.Game
                 case SimEventType.BridgeDestroyed: return "Мост разрушен (" + a + ")";
                 case SimEventType.BridgeRepaired: return "Мост восстановлен (" + a + ")";
                 case SimEventType.BridgeRepairCancelled: return "Ремонт моста отменён (" + a + ")";
-                case SimEventType.BuildingCaptured: return a + " захватывает: " + place + " (" + b + ")";
+                case SimEventType.BuildingCaptured: return b + " захватывает: " + place + " (" + a + ")";
                 case SimEventType.PowerShortage: return "Нехватка электроэнергии: " + a;
                 case SimEventType.FuelShortage: return "Нехватка топлива: " + a;
                 case SimEventType.FuelRestored: return "Снабжение топливом восстановлено: " + a;
@@ -427,7 +430,7 @@ namespace Frontline.Game
                 case SimEventType.TradeAgreementSigned: return "Торговое соглашение: " + a + " — " + b;
                 case SimEventType.TradeAgreementCancelled: return "Торговое соглашение расторгнуто: " + a + " — " + b;
                 case SimEventType.NonAggressionSigned: return "Пакт о ненападении: " + a + " — " + b;
-                case SimEventType.TributeAgreed: return "Дань: " + a + " → " + b;
+                case SimEventType.TributeAgreed: return "Дань: " + b + " → " + a;
                 case SimEventType.TributeRefused: return b + " отказывается платить дань: " + a;
                 case SimEventType.SchemeSucceeded: return "Тайная операция удалась: " + a + " → " + b;
                 case SimEventType.SchemeFailed: return "Тайная операция провалилась: " + a + " → " + b;

@@ -155,6 +155,21 @@ namespace Frontline.Game.Tests
             Assert.Contains(game.Sim.World.Countries[other.Value].Name, war.Text);
             Assert.True(game.EventCounts[SimEventType.WarDeclared] >= 1);
             Assert.Contains(war.Text, game.Messages);
+
+            // A foreign power plant under the player's brush goes over with the player named as the capturer, and a
+            // division of too few men, destroyed by the next step, keeps its name in its line.
+            Building plant = game.Sim.Buildings.First(b => !b.Destroyed && b.Owner != me && b.Owner != other && b.Type == BuildingType.PowerPlant);
+            CameraController cam = UnityEngine.Object.FindFirstObjectByType<CameraController>();
+            cam.SetView(MapCoords.ToUnity(plant.Position), 100f);
+            Frames(1);
+            Vector3 at = cam.WorldToScreen(MapCoords.ToUnity3(plant.Position));
+            Session.Run($"drag {at.x - 100:F0} {at.y:F0} {at.x:F0} {at.y:F0} leftCtrl");
+            game.Sim.SpawnUnit(me, plant.Position, "Проверочная дивизия", game.Sim.CreateTemplate(me, "Разведка", new[] { 0, 0, 0, 0, 0, 1, 0 }));
+            game.SetSpeed(1);
+            Frames(120);
+            game.Paused = true;
+            Assert.Contains(game.EventLog, e => e.Text.StartsWith(game.Player.Name + " захватывает: "));
+            Assert.Contains(game.EventLog, e => e.Text == "Проверочная дивизия (" + game.Player.Name + ") уничтожена");
         }
     }
 }
