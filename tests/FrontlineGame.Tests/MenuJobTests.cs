@@ -241,6 +241,29 @@ namespace Frontline.Game.Tests
         }
 
         [Fact]
+        public void TheSoakStartRunsTheMatchWithNoMainMenuAndAPauseMenuSettingTakesEffectWithNoPlayerPrefsWritten()
+        {
+            string data = Directory.CreateTempSubdirectory("frontline-soak-").FullName;
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "UnityPlayer.dll"));
+            start.ArgumentList.Add("-frontline-soak");
+            start.Environment["FRONTLINE_DATA"] = data;
+            using Process player = Process.Start(start);
+            var stdout = player.StandardOutput.ReadToEndAsync();
+            var stderr = player.StandardError.ReadToEndAsync();
+            // 1119 634 is the minus of the Автосохранение row: every 10 days instead of 30, so 10 days at speed 5 autosave once.
+            player.StandardInput.WriteLine("frames 30\nscreen\nkey escape\nclick Настройки\nclick Игра\nlclick 1119 634\nclick Готово\nclick Продолжить\nkey digit5\nframes 2900\nkey escape\nclick Загрузить\nscreen\nquit");
+            player.StandardInput.Flush();
+            Assert.True(player.WaitForExit(120_000), "the player did not quit");
+            Assert.Equal(0, player.ExitCode);
+            string screens = stdout.GetAwaiter().GetResult();
+            Assert.DoesNotContain("Новая игра", screens);
+            Assert.Contains("11 ЯНВ 2030", screens);
+            Assert.Contains("autosave-1", screens);
+            Assert.False(File.Exists(Path.Combine(data, "playerprefs.txt")));
+        }
+
+        [Fact]
         public void EscapeOpensThePauseMenuWhosePagesComeBackToItAndExitToMenuShowsTheMainMenu()
         {
             GameController game = Session.NewGame(53, 1);
