@@ -71,25 +71,7 @@ namespace Frontline.Core.Rendering
                 float ex, ey;
                 if (i > 0 && i < segCount)
                 {
-                    var mix = nxs[i - 1] + nxs[i];
-                    var miy = nys[i - 1] + nys[i];
-                    var mlen = (float)Math.Sqrt(mix * mix + miy * miy);
-                    if (mlen < 1e-4f)
-                    {
-                        // Exactly reversed spike: fall back to one normal.
-                        ex = nxs[i];
-                        ey = nys[i];
-                    }
-                    else
-                    {
-                        mix /= mlen;
-                        miy /= mlen;
-                        // 1/cos of half the turn keeps the band's width, clamped at maxMiter.
-                        var denom = mix * nxs[i] + miy * nys[i];
-                        var miter = denom > 1f / maxMiter ? 1f / denom : maxMiter;
-                        ex = mix * miter;
-                        ey = miy * miter;
-                    }
+                    MeshBuilder.Miter(nxs, nys, i - 1, i, maxMiter, out ex, out ey);
                 }
                 else
                 {

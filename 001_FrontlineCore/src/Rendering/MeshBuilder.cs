@@ -242,30 +242,7 @@ namespace Frontline.Core.Rendering
                 {
                     // For a closed ring at i = 0 this wraps to the last segment, and segment i
                     // starts at point i.
-                    var s0 = (i - 1 + segCount) % segCount;
-                    var s1 = i % segCount;
-                    var mix = nxs[s0] + nxs[s1];
-                    var miy = nys[s0] + nys[s1];
-                    var mlen = (float)Math.Sqrt(mix * mix + miy * miy);
-                    if (mlen < 1e-4f)
-                    {
-                        // Exactly reversed spike: fall back to one normal.
-                        ex = nxs[s1];
-                        ey = nys[s1];
-                    }
-                    else
-                    {
-                        mix /= mlen;
-                        miy /= mlen;
-                        // This is the cosine of half the turn angle, and 1/cos stretches the miter
-                        // so the edges keep a constant width.
-                        var denom = mix * nxs[s1] + miy * nys[s1];
-                        // At a 90-degree turn denom is about 0.707 and miter about 1.41; below
-                        // 0.25 the miter is clamped to 4.
-                        var miter = denom > 1f / MaxMiter ? 1f / denom : MaxMiter;
-                        ex = mix * miter;
-                        ey = miy * miter;
-                    }
+                    Miter(nxs, nys, (i - 1 + segCount) % segCount, i % segCount, MaxMiter, out ex, out ey);
                 }
                 else
                 {
@@ -292,6 +269,36 @@ namespace Frontline.Core.Rendering
                 var b1 = b0 + 1;
                 m.AddTriangle(a0, a1, b0);
                 m.AddTriangle(a1, b1, b0);
+            }
+        }
+
+        /// <summary>
+        /// The mitred normal at the point where segment s0 ends and segment s1 begins, from their
+        /// left normals; the miter is clamped at maxMiter.
+        /// </summary>
+        internal static void Miter(float[] nxs, float[] nys, int s0, int s1, float maxMiter, out float ex, out float ey)
+        {
+            var mix = nxs[s0] + nxs[s1];
+            var miy = nys[s0] + nys[s1];
+            var mlen = (float)Math.Sqrt(mix * mix + miy * miy);
+            if (mlen < 1e-4f)
+            {
+                // Exactly reversed spike: fall back to one normal.
+                ex = nxs[s1];
+                ey = nys[s1];
+            }
+            else
+            {
+                mix /= mlen;
+                miy /= mlen;
+                // This is the cosine of half the turn angle, and 1/cos stretches the miter
+                // so the edges keep a constant width.
+                var denom = mix * nxs[s1] + miy * nys[s1];
+                // At a 90-degree turn denom is about 0.707 and miter about 1.41; below
+                // 1/maxMiter the miter is clamped to maxMiter.
+                var miter = denom > 1f / maxMiter ? 1f / denom : maxMiter;
+                ex = mix * miter;
+                ey = miy * miter;
             }
         }
 
