@@ -116,7 +116,7 @@ namespace Frontline.Game
             if (Sim == null || Paused) return;
             _owed += Time.unscaledDeltaTime * TicksPerSecond[Speed];
             int steps = Math.Min((int)_owed, MaxStepsPerFrame);
-            foreach (Unit u in Sim.Units) _unitNames[u.Id] = u.Name;
+            if (steps > 0) foreach (Unit u in Sim.Units) _unitNames[u.Id] = u.Name;
             for (int i = 0; i < steps; i++) Sim.Step();
             _owed = Mathf.Min(_owed - steps, 0.999f);
             if (steps > 0) AfterTicks();
