@@ -52,6 +52,23 @@ namespace Frontline.Game.Tests
             return path;
         }
 
+        /// <summary>Runs a player process on a data folder with these input commands; it must end with 0. Returns its screens.</summary>
+        static string RunPlayer(string data, string commands, params string[] args)
+        {
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "UnityPlayer.dll"));
+            foreach (string arg in args) start.ArgumentList.Add(arg);
+            start.Environment["FRONTLINE_DATA"] = data;
+            using Process player = Process.Start(start);
+            var stdout = player.StandardOutput.ReadToEndAsync();
+            var stderr = player.StandardError.ReadToEndAsync();
+            player.StandardInput.WriteLine(commands);
+            player.StandardInput.Flush();
+            Assert.True(player.WaitForExit(120_000), "the player did not quit");
+            Assert.Equal(0, player.ExitCode);
+            return stdout.GetAwaiter().GetResult();
+        }
+
         [Fact]
         public void TheMainMenuShowsItsButtonsAndContinueLoadsTheNewestSave()
         {
@@ -225,17 +242,7 @@ namespace Frontline.Game.Tests
             try
             {
                 // A restart is a new player process on the same data folder; Выход (Application.Quit) ends it.
-                var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-                start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "UnityPlayer.dll"));
-                start.Environment["FRONTLINE_DATA"] = Session.Data;
-                using Process player = Process.Start(start);
-                var stdout = player.StandardOutput.ReadToEndAsync();
-                var stderr = player.StandardError.ReadToEndAsync();
-                player.StandardInput.WriteLine("frames 30\nclick Настройки\nscreen\nkey escape\nframes 30\nclick Выход");
-                player.StandardInput.Flush();
-                Assert.True(player.WaitForExit(120_000), "the player did not quit");
-                Assert.Equal(0, player.ExitCode);
-                Assert.Contains("30 к/с", stdout.GetAwaiter().GetResult());
+                Assert.Contains("30 к/с", RunPlayer(Session.Data, "frames 30\nclick Настройки\nscreen\nkey escape\nframes 30\nclick Выход"));
             }
             finally { GameSettings.Set("fpscap", 0); }
         }
@@ -244,19 +251,8 @@ namespace Frontline.Game.Tests
         public void TheSoakStartRunsTheMatchWithNoMainMenuAndAPauseMenuSettingTakesEffectWithNoPlayerPrefsWritten()
         {
             string data = Directory.CreateTempSubdirectory("frontline-soak-").FullName;
-            var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "UnityPlayer.dll"));
-            start.ArgumentList.Add("-frontline-soak");
-            start.Environment["FRONTLINE_DATA"] = data;
-            using Process player = Process.Start(start);
-            var stdout = player.StandardOutput.ReadToEndAsync();
-            var stderr = player.StandardError.ReadToEndAsync();
             // 1119 634 is the minus of the Автосохранение row: every 10 days instead of 30, so 10 days at speed 5 autosave once.
-            player.StandardInput.WriteLine("frames 30\nscreen\nkey escape\nclick Настройки\nclick Игра\nlclick 1119 634\nclick Готово\nclick Продолжить\nkey digit5\nframes 2900\nkey escape\nclick Загрузить\nscreen\nquit");
-            player.StandardInput.Flush();
-            Assert.True(player.WaitForExit(120_000), "the player did not quit");
-            Assert.Equal(0, player.ExitCode);
-            string screens = stdout.GetAwaiter().GetResult();
+            string screens = RunPlayer(data, "frames 30\nscreen\nkey escape\nclick Настройки\nclick Игра\nlclick 1119 634\nclick Готово\nclick Продолжить\nkey digit5\nframes 2900\nkey escape\nclick Загрузить\nscreen\nquit", "-frontline-soak");
             Assert.DoesNotContain("Новая игра", screens);
             Assert.Contains("11 ЯНВ 2030", screens);
             Assert.Contains("autosave-1", screens);

@@ -38,7 +38,7 @@ namespace Frontline.Game.Tests
 
             // A clicked district row brings that district into view, left of the editor.
             Rect64 bounds = Clipper.GetBounds(game.Sim.NewTreaty(me, enemy, TreatyPreset.StatusQuo).Districts[0].Area);
-            Vector3 centre = MapCoords.ToUnity3(new Point64((bounds.left + bounds.right) / 2, (bounds.top + bounds.bottom) / 2));
+            Vector3 centre = MapCoords.ToUnity3(bounds.MidPoint());
             CameraController camera = Object.FindFirstObjectByType<CameraController>();
             Vector2 row = StandIn.ScreenCenter(GameObject.Find("District 0"));
             Session.Run(string.Format(CultureInfo.InvariantCulture, "lclick {0} {1}", row.x, row.y));
