@@ -716,6 +716,7 @@ public sealed partial class Simulation
         // Reinforce / re-equip every idle own unit.
         foreach (var u in _units)
         {
+            if (u.Destroyed) continue;
             var e = _economies[u.Owner.Value];
             // Reinforcement needs money of 0 or more, no contact and at least half supply.
             if (e.Money < 0.0) continue;
