@@ -124,7 +124,9 @@ public sealed class CameraController : MonoBehaviour
         {
             var cursor = mouse.position.ReadValue();
             float scroll = mouse.scroll.ReadValue().y;
-            if (Mathf.Abs(scroll) > 0.01f)
+            bool ui = UnityEngine.EventSystems.EventSystem.current != null
+                      && UnityEngine.EventSystems.EventSystem.current.IsPointerOverGameObject();
+            if (Mathf.Abs(scroll) > 0.01f && !ui)
             {
                 // Values of 10 or more are taken as 120-per-notch wheel deltas and made into
                 // notches; smaller ones are used as is.
@@ -138,8 +140,6 @@ public sealed class CameraController : MonoBehaviour
                 if (!View3D.Active) _position += before - after; // keep the world point under the cursor
             }
 
-            bool ui = UnityEngine.EventSystems.EventSystem.current != null
-                      && UnityEngine.EventSystems.EventSystem.current.IsPointerOverGameObject();
             if (mouse.rightButton.wasPressedThisFrame && !ui)
             {
                 _rmbDown = true; _rmbPanning = false; _rmbStart = cursor; _grab = Grab(cursor);

@@ -29,6 +29,10 @@ namespace Frontline.Game.Tests
 
             Session.Run("scroll 3");
             Assert.InRange(cam.ViewHeightKm, fit / 1.53f, fit / 1.51f);
+            float zoomed = cam.ViewHeightKm;
+            // The wheel over the top bar leaves the map's zoom alone.
+            Session.Run("mouse 960 1070", "scroll 3", "mouse 960 540");
+            Assert.Equal(zoomed, cam.ViewHeightKm);
             Session.Run("scroll 9", "scroll 9", "scroll 9", "scroll 9");
             for (int i = 0; i < 300 && !View3D.Active; i++) Session.Run("frames 1");
             Assert.True(View3D.Active);
