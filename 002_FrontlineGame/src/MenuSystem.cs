@@ -401,6 +401,8 @@ namespace Frontline.Game
 
         public void Close()
         {
+            // Only the pause menu resumes the game; other pages leave its pause as it is.
+            bool resume = _kind == PageKind.Pause;
             if (_page != null) Destroy(_page);
             _page = null;
             _kind = PageKind.None;
@@ -417,6 +419,7 @@ namespace Frontline.Game
             _driftPaused = false;
             _gliding = false;
             _backTo = "";
+            if (resume && _game != null) _game.Paused = false;
         }
 
         static Color32 CountryColor(GameController g, int country) =>

@@ -276,6 +276,7 @@ namespace Frontline.Game.Tests
             }
             Session.Run("click Продолжить");
             Assert.False(MenuSystem.Instance.Open);
+            Assert.False(game.Paused);
 
             Session.Run("key escape", "click Выйти в меню", "click Выйти");
             GameController menu = NextScene(game);
