@@ -1304,6 +1304,7 @@ namespace Frontline.Game
             Line("chunk_rebuild_ms_per_frame avg " + F(Average(map.RebuildFrameMs), "F3") + " max " + F(Max(map.RebuildFrameMs), "F3") + " frames " + map.RebuildFrameMs.Count);
             Line("rebuild_ms_per_batch avg " + F(Average(_rebuildMs), "F3") + " max " + F(Max(_rebuildMs), "F3") + " count " + _rebuildMs.Count);
             Line("fog_rebuild_ms avg " + F(Average(fog.RebuildMs), "F2") + " max " + F(Max(fog.RebuildMs), "F2") + " count " + fog.RebuildMs.Count);
+            sim = game.Sim;
             Line("final_tick " + sim.Tick + " date " + sim.Date.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture));
 
             StringBuilder counts = new StringBuilder("event_counts:");
