@@ -116,8 +116,8 @@ namespace Frontline.Game.Ui
                                      Box(x, y, 0.1f, 0.5f));
                 // Manpower: filled head over chest slab.
                 case Icon.Manpower:
-                    return Mathf.Max(Disc(x, y + 0.45f, 0.28f),
-                                     Box(x, y - 0.3f, 0.5f, 0.35f));
+                    return Mathf.Max(Disc(x, y - 0.45f, 0.28f),
+                                     Box(x, y + 0.3f, 0.5f, 0.35f));
                 // Production: factory body with roof tooth.
                 case Icon.Production:
                     return Mathf.Max(Box(x, y, 0.75f, 0.3f),
@@ -242,8 +242,8 @@ namespace Frontline.Game.Ui
                 // Fixed-wing plane, nose up.
                 case Icon.Plane:
                     return Mathf.Max(Box(x, y, 0.1f, 0.85f), Box(x, y + 0.1f, 0.85f, 0.12f),     // wings+fuselage
-                                     Box(x, y - 0.7f, 0.35f, 0.08f),                              // stabilizer
-                                     Disc(x, y + 0.75f, 0.12f));                                  // nose cap
+                                     Box(x, y + 0.7f, 0.35f, 0.08f),                              // stabilizer
+                                     Disc(x, y - 0.75f, 0.12f));                                  // nose cap
                 // Missile, nose up.
                 case Icon.Missile:
                     return Mathf.Max(Box(x, y, 0.14f, 0.7f),                              // body
