@@ -278,12 +278,12 @@ namespace Frontline.Game.Ui
                 int day = (int)(ev.Tick % 240 / 10);
                 int hh = (int)(ev.Tick % 10) * 6;
                 _rowTime[shown].text = day.ToString("00") + ":" + hh.ToString("00");
-                // Alpha is reset only when a row turns on again, because a row that faded and was
-                // hidden would otherwise come back transparent.
+                // Alpha is reset every frame outside the fade window, because a row that faded and
+                // was hidden, or a slot a faded card left, would otherwise stay transparent.
                 if (!_rowBg[shown].gameObject.activeSelf) { _rowGroup[shown].alpha = 1f; _rowBg[shown].gameObject.SetActive(true); }
                 // Fades only in the last 0.6 seconds: at age 19.7 the alpha is (20 - 19.7) / 0.6 =
                 // 0.5.
-                if (age > Lifetime - 0.6f) _rowGroup[shown].alpha = Mathf.Clamp01((Lifetime - age) / 0.6f);
+                _rowGroup[shown].alpha = age > Lifetime - 0.6f ? Mathf.Clamp01((Lifetime - age) / 0.6f) : 1f;
                 shown++;
             }
             // The _lastTop != null guard skips the sound and slide on the first frame with events,
@@ -312,7 +312,7 @@ namespace Frontline.Game.Ui
                     }
                 }
             }
-            _lastTop = newest;
+            if (newest != null) _lastTop = newest;
             // Rows past the live count are hidden every frame; when an event expires, the cards
             // below it disappear from the bottom of the stack.
             for (int i = shown; i < Rows; i++) _rowBg[i].gameObject.SetActive(false);
