@@ -288,13 +288,15 @@ public sealed class TopBar : MonoBehaviour
         foreach (var c in sim.World.Cities)
             if (sim.World.Control.OwnerAt(c.Position) == me) { cities++; lvl += c.Level; }
         foreach (var u in sim.Units) if (u.Owner == me && !u.Destroyed) units++;
+        int blds = 0;
+        foreach (var b in sim.Buildings) if (b.Owner == me && !b.Destroyed) blds++;
         switch (i)
         {
             case 0:
                 return "<b>Деньги</b>: " + N(e.Money) + " млн, " + Sign(e.MoneyPerDay) + " млн/день"
                     + "\nГорода: " + cities + " (налоги по уровням, сумма " + lvl + ")"
                     + "\nЗаводы: " + Count(me, BuildingType.Factory) + "\nСодержание: дивизий " + units
-                    + ", зданий " + sim.Buildings.Count
+                    + ", зданий " + blds
                     + "\nРасходы на производство и строительство вычитаются сразу"
                     + "\n<color=#94A3B8>Щелчок — бюджет: налоги, расходы, долг</color>";
             case 1:
