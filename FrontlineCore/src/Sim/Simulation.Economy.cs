@@ -107,12 +107,12 @@ public sealed partial class Simulation
                 {
                     // The owner checks first whether to reopen the war. The reverse check below
                     // applies only to AI targets, because a human decides for itself.
-                    if (WarScore(owner, target) >= JuniorTolerance)
+                    if (WarScore(owner, target) >= 20)
                     {
                         DeclareWar(owner, target, breakTreaty: false);
                         continue;
                     }
-                    if (!humanTarget && WarScore(target, owner) >= JuniorTolerance)
+                    if (!humanTarget && WarScore(target, owner) >= 20)
                     {
                         DeclareWar(target, owner, breakTreaty: false);
                         continue;
@@ -722,7 +722,7 @@ public sealed partial class Simulation
             if (e.Money < 0.0) continue;
             if (u.Contacts.Count > 0) continue;
             if (u.Supply < 0.5) continue;
-            bool district = ActiveBaseWithin(u.Owner, u.Position, DistrictCutoffM2, cores);
+            bool district = ActiveBaseWithin(u.Owner, u.Position, 100, cores);
 
             if (u.Strength < u.MaxStrength)
             {

@@ -110,7 +110,7 @@ public sealed partial class Simulation
     private void FormAlliance(CountryId a, CountryId b)
     {
         Diplomacy.SetAllied(a, b, true);
-        Diplomacy.AddRelation(a, b, JuniorTolerance);
+        Diplomacy.AddRelation(a, b, 20);
         EmitD(SimEventType.AllianceFormed, a, b);
     }
 

@@ -19,7 +19,7 @@ namespace Frontline.Core.Sim {
             // Legitimacy drops by 25 and is then clamped to the new government's cap, never below
             // zero; for example 60 under a cap of 50 ends at 35.
             realm.Legitimacy = Math.Max(0d, Math.Min(RealmRules.LegitimacyCap(g), realm.Legitimacy - 25d));
-            realm.Stability = Math.Max(0d, realm.Stability - JuniorTolerance);
+            realm.Stability = Math.Max(0d, realm.Stability - 20d);
             // The reform cooldown is two in-game years and the first election under the new
             // government comes after one year.
             realm.ReformCooldownUntil = Tick + 730L * TicksPerDay;
@@ -356,7 +356,7 @@ namespace Frontline.Core.Sim {
                 double stabilityTarget = StabilityTarget(country);
                 // Stability moves at most 0.5 toward the target each pass.
                 realm.Stability += Math.Max(-0.5, Math.Min(0.5, stabilityTarget - realm.Stability));
-                if (realm.Stability < JuniorTolerance && RealmRoll(i, 63L).NextDouble() < 0.005 * RealmRules.CoupRisk(realm.Government)) Coup(country, CountryId.None);
+                if (realm.Stability < 20d && RealmRoll(i, 63L).NextDouble() < 0.005 * RealmRules.CoupRisk(realm.Government)) Coup(country, CountryId.None);
                 if (!IsHuman(country)) {
                     FillCouncil(country);
                     Character current = Person(realm.Ruler);

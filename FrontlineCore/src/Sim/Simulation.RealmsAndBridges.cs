@@ -109,7 +109,7 @@ namespace Frontline.Core.Sim
                         }
                         else if (rel >= 5 && rel < AllianceThreshold(id, oid) && !Diplomacy.Allied(id, oid) && eco.Money > 250 && Attitude(id, oid) > 0 && CanGift(id, oid, 0) == ActionResult.Ok)
                             SendGift(id, oid, 0);
-                        else if (rel >= 30 && eco.Money > DistrictCutoffM2 && UnitStrengthSum(id) > 1.5 * UnitStrengthSum(oid) && CanGuarantee(id, oid) == ActionResult.Ok && rng.NextDouble() < 0.3)
+                        else if (rel >= 30 && eco.Money > 100 && UnitStrengthSum(id) > 1.5 * UnitStrengthSum(oid) && CanGuarantee(id, oid) == ActionResult.Ok && rng.NextDouble() < 0.3)
                             Guarantee(id, oid);
                         else if (rel < 0 && Personality(id) == 2 && CanDemandTribute(id, oid) && WouldAccept(ProposalKind.Tribute, id, oid) && rng.NextDouble() < 0.4)
                             DemandTribute(id, oid, false);

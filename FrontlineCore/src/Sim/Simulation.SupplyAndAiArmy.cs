@@ -82,7 +82,7 @@ namespace Frontline.Core.Sim
                     for (int p = 0; p < comp.Parts.Count; p++)
                     {
                         // Tiny pockets are grown slightly before being handed over.
-                        Paths64 slice = islet ? Clipper.InflatePaths(comp.Parts[p], DistrictCutoffM2, JoinType.Round, EndType.Polygon, 2.0, MinDistrictAreaKm2) : comp.Parts[p];
+                        Paths64 slice = islet ? Clipper.InflatePaths(comp.Parts[p], 100.0, JoinType.Round, EndType.Polygon, 2.0, 25.0) : comp.Parts[p];
                         // Only land still owned by c is reassigned, so land another country
                         // already took is left alone.
                         Control.Assign(slice, surr, o => o == c);
@@ -108,7 +108,7 @@ namespace Frontline.Core.Sim
             {
                 // Growing each part by 20 km makes it overlap its neighbours' land. The 3x3 chunk
                 // window assumes that overlap stays within one chunk of the part.
-                Paths64 probe = Clipper.InflatePaths(c.Parts[p], 20_000.0, JoinType.Round, EndType.Polygon, 2.0, DistrictCutoffM2);
+                Paths64 probe = Clipper.InflatePaths(c.Parts[p], 20_000.0, JoinType.Round, EndType.Polygon, 2.0, 100.0);
                 ChunkKey ch = c.PartChunks[p];
                 for (int dy = -1; dy <= 1; dy++) for (int dx = -1; dx <= 1; dx++)
                         foreach (KeyValuePair<CountryId, Paths64> piece in Control.GetPieces(new ChunkKey(ch.X + dx, ch.Y + dy)))

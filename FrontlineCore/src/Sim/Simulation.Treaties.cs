@@ -88,7 +88,7 @@ public sealed partial class Simulation
                 // The payer weighs the total against its own income, the payee
                 // against the payer's.
                 if (evaluator == t.ReparationsPayer)
-                    vt[(int)EvalTerm.Reparations] -= DistrictCutoffM2 * t.ReparationsTotal / (60.0 * Income(evaluator));
+                    vt[(int)EvalTerm.Reparations] -= 100.0 * t.ReparationsTotal / (60.0 * Income(evaluator));
                 else
                     vt[(int)EvalTerm.Reparations] += 80.0 * t.ReparationsTotal / (60.0 * Income(payee));
             }
@@ -131,7 +131,7 @@ public sealed partial class Simulation
                 double nU = Math.Max(1, UnitCount(t.ArmyLimited));
                 // The cost shrinks as the cap approaches the present unit count; a cap at or above
                 // it leaves only the base cost.
-                double L = (JuniorTolerance + DistrictCutoffM2 * Math.Max(0.0, 1.0 - t.ArmyLimitDivisions / nU)) * MonthFactor(t.ArmyLimitMonths);
+                double L = (20.0 + 100.0 * Math.Max(0.0, 1.0 - t.ArmyLimitDivisions / nU)) * MonthFactor(t.ArmyLimitMonths);
                 vt[(int)EvalTerm.ArmyLimit] += evaluator == t.ArmyLimited ? -L : 0.5 * L;
             }
         }
@@ -185,7 +185,7 @@ public sealed partial class Simulation
                 // Reparations are signed from x's side: positive means y pays, negative means x
                 // pays, so one pair of moves covers both directions.
                 double amt = t.ReparationsPayer == y ? t.ReparationsTotal : t.ReparationsPayer == x ? -t.ReparationsTotal : 0;
-                amt += k == 0 ? MinDistrictAreaKm2 : -MinDistrictAreaKm2;
+                amt += k == 0 ? 25 : -25;
                 // Beyond ±1000 the move is refused, so the search cannot step further in that
                 // direction.
                 if (amt > 1000 || amt < -1000) return false;

@@ -86,7 +86,7 @@ public sealed partial class Simulation
     double[] _sovereignCity;
     long[,] _lastProposal;
     List<ChunkKey> _sortedChunks;
-    const double MinDistrictAreaKm2 = 25, DistrictCutoffM2 = 100, JuniorTolerance = 20;
+    const double MinDistrictAreaKm2 = 25, DistrictCutoffM2 = 100;
     const long TicksPerDay = 240L, EarlyWarTicks = 14 * TicksPerDay;
     const double EarlyWarDesire = 50;
 
