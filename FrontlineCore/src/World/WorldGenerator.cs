@@ -138,7 +138,7 @@ namespace Frontline.Core.World
             }
             // Pangaea gets lower roughness (0.10). The minimum segment length of 2 km limits how
             // finely Geo.Displace subdivides.
-            var ring = DisplaceClosed(pts, shape == MapShape.Pangaea ? 0.10 : MinCountryShare, Units.KmToCm(2), rng);
+            var ring = DisplaceClosed(pts, shape == MapShape.Pangaea ? 0.10 : 0.18, Units.KmToCm(2), rng);
             Paths64 land = new Paths64(); land.Add(ring);
 
             if (shape == MapShape.Bays)
@@ -803,7 +803,7 @@ namespace Frontline.Core.World
                 double r = 1 + rng.Range(-0.08, 0.08);
                 pts.Add(new Point64((long)Math.Round(cx + Math.Cos(t) * rx * r), (long)Math.Round(cy + Math.Sin(t) * ry * r)));
             }
-            Path64 ring = DisplaceClosed(pts, MinCountryShare, Units.KmToCm(2), rng);
+            Path64 ring = DisplaceClosed(pts, 0.18, Units.KmToCm(2), rng);
             Paths64 land = new Paths64(); land.Add(ring);
             return LargestPiece(land);
         }
