@@ -7,7 +7,7 @@ using Frontline.Core.Territory;
 
 namespace Frontline.Core.World
 {
-    /// Фаза B.2: сборка World — млада земля, Вороной-страны, города, дороги, рельсы, нефтянка.
+    /// Сборка World — млада земля, Вороной-страны, города, дороги, рельсы, нефтянка.
     public static class WorldGenerator
     {
         public static readonly string[] CountryNamePool = {
@@ -20,7 +20,7 @@ namespace Frontline.Core.World
             new byte[]{146,92,200}, new byte[]{222,122,46}, new byte[]{44,168,170}, new byte[]{190,98,140}
         };
 
-        // Фаза A.2: фиксированные имена и цвета.
+        // Фиксированные имена и цвета.
         private static readonly string[] CountryNames = { "Альвария", "Борейская Республика", "Кассандрия", "Дорнийское Королевство" };
         private static readonly byte[][] CountryColors =
         {
@@ -735,7 +735,7 @@ namespace Frontline.Core.World
             }
         }
 
-        /// Фаза B.2: сборка World.
+        /// Сборка World.
         public static World Generate(WorldGenSettings settings)
         {
             // A null settings object falls back to defaults instead of failing.
@@ -771,7 +771,7 @@ namespace Frontline.Core.World
                 var cityList = new List<City>();
                 if (!PlaceCities(geometry, attemptSeed, countryList, cityList)) continue;
 
-                // Фаза B.3: рельеф рисуется ДО дорог.
+                // Рельеф рисуется ДО дорог.
                 WorldMap terrainMap = GenerateTerrain(bounds, land, attemptSeed);
                 var rivers = terrainMap.RiverLines;
 
