@@ -395,8 +395,7 @@ namespace Frontline.Core.World
 
             // Belts extend 60 km beyond the map so wiggled cut lines never leave gaps at the
             // edges.
-            Paths64 r4 = new Paths64(); r4.Add(new Rect64(bounds.left - clipMargin, bounds.top - clipMargin, bounds.right + clipMargin, bounds.bottom + clipMargin).AsPath());
-            Paths64 full = r4;
+            Paths64 full = new Paths64(); full.Add(new Rect64(bounds.left - clipMargin, bounds.top - clipMargin, bounds.right + clipMargin, bounds.bottom + clipMargin).AsPath());
 
             double[] cuts = ClimateCuts(settings.Climate);
             Paths64[] bands = new Paths64[4];
