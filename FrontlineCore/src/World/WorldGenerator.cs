@@ -484,7 +484,7 @@ namespace Frontline.Core.World
             for (int m = 0; m < shaveCount; m++)
                 ridgeCore.AddRange(BlobAt(RandomLandPoint(land, lb, rng), Units.KmToCm(rng.Range(15, 40)), rng, rng.Range(1.0, 2.0), rng.Range(0, Math.PI)));
 
-            Paths64 hills = new Paths64(), taiga = new Paths64(), ferment = new Paths64();
+            Paths64 forest = new Paths64(), marsh = new Paths64(), ferment = new Paths64();
             // One blob roll per 14000 landKm2. Blobs land in belt 2 always and in belt 3 in a
             // quarter of cases at 40% size. Other belts get none.
             int blobCount = (int)Math.Round(landKm2 / 14000.0);
@@ -494,8 +494,8 @@ namespace Frontline.Core.World
                 int b = beltAt(at);
                 double roll = rng.NextDouble();
                 double radius = rng.Range(20, 60), stretch = rng.Range(1.0, 1.7), angle = rng.Range(0, Math.PI);
-                if (b == 2) hills.AddRange(BlobAt(at, Units.KmToCm(radius), rng, stretch, angle));
-                else if (b == 3 && roll < 0.25) hills.AddRange(BlobAt(at, Units.KmToCm(radius * 0.4), rng, stretch, angle));
+                if (b == 2) forest.AddRange(BlobAt(at, Units.KmToCm(radius), rng, stretch, angle));
+                else if (b == 3 && roll < 0.25) forest.AddRange(BlobAt(at, Units.KmToCm(radius * 0.4), rng, stretch, angle));
             }
             int fCount = (int)Math.Round(landKm2 / 40000.0);
             for (int m = 0; m < fCount; m++)
@@ -513,7 +513,7 @@ namespace Frontline.Core.World
                 Point64 at = RandomLandPoint(land, lb, rng);
                 double radius = rng.Range(10, 30);
                 if ((beltAt(at) <= 2 && m % 3 == 0) || beltAt(at) == 1)
-                    taiga.AddRange(BlobAt(at, Units.KmToCm(radius), rng, rng.Range(1.0, 1.6), rng.Range(0, Math.PI)));
+                    marsh.AddRange(BlobAt(at, Units.KmToCm(radius), rng, rng.Range(1.0, 1.6), rng.Range(0, Math.PI)));
             }
 
             Paths64 blockerSource = new Paths64();
@@ -556,8 +556,8 @@ namespace Frontline.Core.World
             TerrainType[] precedence = TerrainRules.RichPrecedence;
             // This order must match TerrainRules.RichPrecedence entry by entry, because position
             // decides which terrain wins an overlap.
-            Paths64[] raws = { Clip(blockerSource, land), Clip(ridge, land), Clip(ridgeCore, land), Clip(taiga, land),
-                               Clip(hills, land),
+            Paths64[] raws = { Clip(blockerSource, land), Clip(ridge, land), Clip(ridgeCore, land), Clip(marsh, land),
+                               Clip(forest, land),
                                Clip(Clipper.Difference(belt[1], Clipper.Union(ferment, FillRule.NonZero), FillRule.NonZero), land),
                                Clip(belt[0], land), Clip(belt[3], land), Clip(belt[4], land) };
             var zones = new List<TerrainZone>();
