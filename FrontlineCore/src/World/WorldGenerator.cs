@@ -484,7 +484,7 @@ namespace Frontline.Core.World
             for (int m = 0; m < shaveCount; m++)
                 ridgeCore.AddRange(BlobAt(RandomLandPoint(land, lb, rng), Units.KmToCm(rng.Range(15, 40)), rng, rng.Range(1.0, 2.0), rng.Range(0, Math.PI)));
 
-            Paths64 forest = new Paths64(), marsh = new Paths64(), ferment = new Paths64();
+            Paths64 forest = new Paths64(), marsh = new Paths64(), clearings = new Paths64();
             // One blob roll per 14000 landKm2. Blobs land in belt 2 always and in belt 3 in a
             // quarter of cases at 40% size. Other belts get none.
             int blobCount = (int)Math.Round(landKm2 / 14000.0);
@@ -503,7 +503,7 @@ namespace Frontline.Core.World
                 Point64 at = RandomLandPoint(land, lb, rng);
                 double radius = rng.Range(15, 45), stretch = rng.Range(1.0, 1.8), angle = rng.Range(0, Math.PI);
                 // Blobs are only kept when the point falls in belt 1, so the count is a ceiling.
-                if (beltAt(at) == 1) ferment.AddRange(BlobAt(at, Units.KmToCm(radius), rng, stretch, angle));
+                if (beltAt(at) == 1) clearings.AddRange(BlobAt(at, Units.KmToCm(radius), rng, stretch, angle));
             }
             int tCount = (int)Math.Round(landKm2 / 90000.0 + rng.Range(1, 3));
             // Three rolls per target. Belt 1 takes every roll, while belts 0 and 2 take only every
@@ -558,7 +558,7 @@ namespace Frontline.Core.World
             // decides which terrain wins an overlap.
             Paths64[] raws = { Clip(blockerSource, land), Clip(ridge, land), Clip(ridgeCore, land), Clip(marsh, land),
                                Clip(forest, land),
-                               Clip(Clipper.Difference(belt[1], Clipper.Union(ferment, FillRule.NonZero), FillRule.NonZero), land),
+                               Clip(Clipper.Difference(belt[1], Clipper.Union(clearings, FillRule.NonZero), FillRule.NonZero), land),
                                Clip(belt[0], land), Clip(belt[3], land), Clip(belt[4], land) };
             var zones = new List<TerrainZone>();
             Paths64 claimed = new Paths64();
