@@ -452,7 +452,7 @@ namespace Frontline.Core.World
             // them by 1.8.
             double mtnMul = settings.Mountains <= 0 ? 0.5 : settings.Mountains == 1 ? 1.0 : 1.8;
 
-            Paths64 ridge = new Paths64(), ridgeCore = new Paths64();
+            Paths64 ridge = new Paths64(), hills = new Paths64();
             List<Path64> ridgePaths = new List<Path64>();
             // One range per 300000 landKm2, scaled, with a small random offset, and always at
             // least one.
@@ -473,16 +473,16 @@ namespace Frontline.Core.World
                     ridgePaths.Add(wig);
                     long halfW = Units.KmToCm(rng.Range(15, 30));
                     ridge.AddRange(Geo.BufferPolyline(wig, halfW));
-                    // The core buffer is 12–26 km wider than the ridge itself, and extra blobs are
+                    // The hills buffer is 12–26 km wider than the ridge itself, and extra blobs are
                     // added to it below.
-                    ridgeCore.AddRange(Geo.BufferPolyline(wig, halfW + Units.KmToCm(rng.Range(12, 26))));
+                    hills.AddRange(Geo.BufferPolyline(wig, halfW + Units.KmToCm(rng.Range(12, 26))));
                     break;
                 }
             }
 
-            int shaveCount = (int)Math.Round(landKm2 / 150000.0 * mtnMul + rng.Range(0, 2));
-            for (int m = 0; m < shaveCount; m++)
-                ridgeCore.AddRange(BlobAt(RandomLandPoint(land, lb, rng), Units.KmToCm(rng.Range(15, 40)), rng, rng.Range(1.0, 2.0), rng.Range(0, Math.PI)));
+            int hillBlobCount = (int)Math.Round(landKm2 / 150000.0 * mtnMul + rng.Range(0, 2));
+            for (int m = 0; m < hillBlobCount; m++)
+                hills.AddRange(BlobAt(RandomLandPoint(land, lb, rng), Units.KmToCm(rng.Range(15, 40)), rng, rng.Range(1.0, 2.0), rng.Range(0, Math.PI)));
 
             Paths64 forest = new Paths64(), marsh = new Paths64(), clearings = new Paths64();
             // One blob roll per 14000 landKm2. Blobs land in belt 2 always and in belt 3 in a
@@ -556,7 +556,7 @@ namespace Frontline.Core.World
             TerrainType[] precedence = TerrainRules.RichPrecedence;
             // This order must match TerrainRules.RichPrecedence entry by entry, because position
             // decides which terrain wins an overlap.
-            Paths64[] raws = { Clip(blockerSource, land), Clip(ridge, land), Clip(ridgeCore, land), Clip(marsh, land),
+            Paths64[] raws = { Clip(blockerSource, land), Clip(ridge, land), Clip(hills, land), Clip(marsh, land),
                                Clip(forest, land),
                                Clip(Clipper.Difference(belt[1], Clipper.Union(clearings, FillRule.NonZero), FillRule.NonZero), land),
                                Clip(belt[0], land), Clip(belt[3], land), Clip(belt[4], land) };
