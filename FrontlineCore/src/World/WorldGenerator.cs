@@ -1236,8 +1236,8 @@ namespace Frontline.Core.World
 
             Paths64 water = new Paths64();
             List<Path64> lines = new List<Path64>();
-            int lakeCount = (int)rng.Range(4, 7);
-            for (int m = 0; m < lakeCount; m++)
+            int riverCount = (int)rng.Range(4, 7);
+            for (int m = 0; m < riverCount; m++)
             {
                 Point64 seed;
                 bool found = false;
