@@ -708,7 +708,7 @@ namespace Frontline.Core.World
                 // Distance is measured to the nearest vertex of any land ring, so lake shores also
                 // count as coast within 35 km.
                 bool coastal = Geo.Distance(NearestShore(map.Land, p, 0), p) <= Units.KmToCm(35);
-                int mountainCount = 0, plainsCount = 0, ownRing = 0;
+                int mountainCount = 0, plainsCount = 0, foreignCount = 0;
                 double sampleCm = Units.KmToCm(22);
                 // Twelve samples on a 22 km circle count rough and open terrain. A 50 km circle
                 // counts land held by another country.
@@ -722,13 +722,13 @@ namespace Frontline.Core.World
                     Point64 far = new Point64(p.X + (long)(Math.Cos(a) * Units.KmToCm(50)), p.Y + (long)(Math.Sin(a) * Units.KmToCm(50)));
                     // Founder.Value indexes countries, which relies on country ids being 0..n-1 in
                     // geometry order.
-                    if (map.IsLand(far) && !Geo.Contains(countries[(int)city.Founder.Value].Territory, far)) ownRing++;
+                    if (map.IsLand(far) && !Geo.Contains(countries[(int)city.Founder.Value].Territory, far)) foreignCount++;
                 }
                 // Tests run in priority order. Port wins over Mining, Fortress and Agrarian.
                 // Otherwise level 2 and up becomes Industrial and level 1 becomes Town.
                 if (coastal && roll < 0.8) city.Kind = CityKind.Port;
                 else if (mountainCount >= 3) city.Kind = CityKind.Mining;
-                else if (ownRing >= 2 && roll < 0.7) city.Kind = CityKind.Fortress;
+                else if (foreignCount >= 2 && roll < 0.7) city.Kind = CityKind.Fortress;
                 else if (plainsCount >= 9 && roll < 0.6) city.Kind = CityKind.Agrarian;
                 else city.Kind = city.Level >= 2 ? CityKind.Industrial : CityKind.Town;
             }
