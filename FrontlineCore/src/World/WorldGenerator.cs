@@ -722,7 +722,7 @@ namespace Frontline.Core.World
                     Point64 far = new Point64(p.X + (long)(Math.Cos(a) * Units.KmToCm(50)), p.Y + (long)(Math.Sin(a) * Units.KmToCm(50)));
                     // Founder.Value indexes countries, which relies on country ids being 0..n-1 in
                     // geometry order.
-                    if (map.IsLand(far) && !Geo.Contains(countries[(int)city.Founder.Value].Territory, far)) foreignCount++;
+                    if (map.IsLand(far) && !Geo.Contains(countries[city.Founder.Value].Territory, far)) foreignCount++;
                 }
                 // Tests run in priority order. Port wins over Mining, Fortress and Agrarian.
                 // Otherwise level 2 and up becomes Industrial and level 1 becomes Town.
