@@ -24,7 +24,7 @@ namespace Frontline.Core.Geometry
 
         public static double CmToMeters(double cm) => cm / CmPerMeter;
 
-        public static double CmToKm(double cm) => cm / (double)CmPerKm;
+        public static double CmToKm(double cm) => cm / CmPerKm;
 
         /// <summary>Areas: cm^2 / 10,000 = m^2.</summary>
         public static double SqCmToSqM(double sqCm) => sqCm / 10_000.0;
