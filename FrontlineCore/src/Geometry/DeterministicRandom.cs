@@ -79,7 +79,7 @@ namespace Frontline.Core.Geometry
             ulong span = (ulong)(max - min);
             // Computes 2^64 mod span; values below it are rejected so that every residue is
             // equally likely.
-            ulong limit = (ulong)(0 - span) % span;
+            ulong limit = (0 - span) % span;
             ulong r;
             do
             {
