@@ -88,17 +88,17 @@ namespace Frontline.Core.World
                     // Squared distances are compared throughout; the square root is taken once,
                     // only for the stored length.
                     double dab = Geo.Dist2(cities[ai].Position, cities[bi].Position);
-                    bool empty = false;
+                    bool blocked = false;
                     // This is O(n³) over cities. A strictly closer third city removes the pair, so
                     // with ties on the distance both edges are kept.
-                    for (int k = 0; k < n && !empty; k++)
+                    for (int k = 0; k < n && !blocked; k++)
                     {
                         if (k == ai || k == bi) continue;
                         if (Math.Max(Geo.Dist2(cities[ai].Position, cities[k].Position),
                                      Geo.Dist2(cities[bi].Position, cities[k].Position)) < dab)
-                            empty = true;
+                            blocked = true;
                     }
-                    if (empty) continue;
+                    if (blocked) continue;
                     bool major = cities[ai].IsCapital || cities[bi].IsCapital
                         || (cities[ai].Level >= 2 && cities[bi].Level >= 2);
                     edges.Add(new Edge
