@@ -305,7 +305,7 @@ namespace Frontline.Core.Territory
             }
             var taken = new Paths64();
             bool changedAny = false;
-            var lostTo = new List<CountryId>();
+            var losers = new List<CountryId>();
             foreach (var other in new List<CountryId>(owners.Keys))
             {
                 if (other == newOwner) continue;
@@ -324,7 +324,7 @@ namespace Frontline.Core.Territory
                 if (keep.Count == 0) owners.Remove(other);
                 else owners[other] = keep;
                 taken.AddRange(overlap);
-                lostTo.Add(other);
+                losers.Add(other);
                 changedAny = true;
             }
             // Land in the area that nobody owns is claimed only when there is no loser filter.
@@ -356,7 +356,7 @@ namespace Frontline.Core.Territory
             // RepairGaps gives any unowned land near the area to the new owner.
             if (loserFilter != null) RepairGaps(chunk, owners, local, newOwner);
             _dirty.Add(key);
-            NotifyChanged(key, newOwner, lostTo);
+            NotifyChanged(key, newOwner, losers);
         }
 
         static void RepairGaps(ChunkStatic chunk, Dictionary<CountryId, Paths64> owners, Paths64 local, CountryId newOwner)
