@@ -442,10 +442,10 @@ namespace Frontline.Core.Territory
             var result = new List<Paths64>();
             var paths = CollectPieces(owner);
             if (paths.Count == 0) return result;
-            var closed = new Clipper64();
-            closed.AddSubject(paths);
+            var clipper = new Clipper64();
+            clipper.AddSubject(paths);
             var tree = new PolyTree64();
-            closed.Execute(ClipType.Union, FillRule.NonZero, tree);
+            clipper.Execute(ClipType.Union, FillRule.NonZero, tree);
             for (int i = 0; i < tree.Count; i++) CollectComponents(tree[i], result);
             return result;
         }
