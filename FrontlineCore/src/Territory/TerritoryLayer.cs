@@ -454,9 +454,9 @@ namespace Frontline.Core.Territory
         {
             // Each outer ring is grouped with its holes. Islands inside the holes are walked as
             // separate components.
-            var ring = new Paths64 { outer.Polygon };
-            for (int i = 0; i < outer.Count; i++) ring.Add(outer[i].Polygon);
-            result.Add(ring);
+            var component = new Paths64 { outer.Polygon };
+            for (int i = 0; i < outer.Count; i++) component.Add(outer[i].Polygon);
+            result.Add(component);
             for (int i = 0; i < outer.Count; i++)
             {
                 var child = outer[i];
