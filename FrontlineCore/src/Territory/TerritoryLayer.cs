@@ -267,13 +267,13 @@ namespace Frontline.Core.Territory
             while (changed && pts.Count > 3)
             {
                 changed = false;
-                var firstIndex = new Dictionary<Point64, int>();
+                var lastIndex = new Dictionary<Point64, int>();
                 for (int i = 0; i < pts.Count && !changed; i++)
                 {
                     // A point that repeats an earlier one closes a loop from j to i. Only the
                     // latest position of each point is stored, so the loop that is checked is the
                     // shortest one.
-                    if (!firstIndex.TryGetValue(pts[i], out int j)) { firstIndex[pts[i]] = i; continue; }
+                    if (!lastIndex.TryGetValue(pts[i], out int j)) { lastIndex[pts[i]] = i; continue; }
                     double twice = 0;
                     for (int k = j; k < i; k++)
                     {
@@ -291,7 +291,7 @@ namespace Frontline.Core.Territory
                         pts.RemoveRange(j + 1, i - j);
                         changed = true;
                     }
-                    else firstIndex[pts[i]] = i;
+                    else lastIndex[pts[i]] = i;
                 }
             }
         }
