@@ -44,7 +44,7 @@ public sealed class ReliefMap
     public static ReliefMap Build(WorldMap map, ulong seed, double cellKm = 1.0)
     {
         Rect64 b = map.Bounds;
-        double cell = cellKm * 100_000; // km → world centimetres
+        double cell = cellKm * Units.CmPerKm; // km → world centimetres
         // Cells are rounded up so the grid covers the whole bounds; the last column and row may
         // reach past them.
         int cols = (int)Math.Ceiling((b.right - b.left) / cell);
