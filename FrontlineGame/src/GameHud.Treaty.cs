@@ -238,8 +238,8 @@ namespace Frontline.Game
                 // current count, with a floor of 1. For example, 9 units gives 4 and 3 units gives
                 // 2.
                 _treaty.ArmyLimitDivisions = Math.Max(1, Math.Min(cur, Math.Max(2, cur / 2)));
-                // A term shorter than MaxEvalTerms months is reset to 24.
-                if (_treaty.ArmyLimitMonths < MaxEvalTerms) _treaty.ArmyLimitMonths = 24;
+                // A term shorter than 12 months is reset to 24.
+                if (_treaty.ArmyLimitMonths < 12) _treaty.ArmyLimitMonths = 24;
             }
             RefreshEditor(true);
         }
