@@ -45,7 +45,7 @@ namespace Frontline.Game
                     // Each airfield heads its group of wing rows.
                     RectTransform head = Transparent(_avContent, "Field", 0, 0, 0, 30);
                     head.gameObject.AddComponent<LayoutElement>().preferredHeight = 30;
-                    UiFactory.Place(UiFactory.SectionHeader(head, "АЭР №" + (field.Id.Value + 1)).rectTransform, 0, 8, TradeWidth, 18);
+                    UiFactory.Place(UiFactory.SectionHeader(head, "АЭР №" + (field.Id.Value + 1)).rectTransform, 0, 8, 640, 18);
                     RectTransform hp = UiFactory.Pill(head, out TextMeshProUGUI hc);
                     // Four wings per field is the cap the warning colour and the AirfieldFull
                     // check both use; at 4/4 the pill switches to Theme.Warn.

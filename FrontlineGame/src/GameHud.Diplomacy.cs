@@ -308,7 +308,7 @@ namespace Frontline.Game
                 _windowsCanvas.transform.SetParent(transform, false);
             }
             _countryWin = UiWindow.Create(_windowsCanvas.transform, "CountryWindow",
-                                           IconAtlas.Icon.Diplomacy, "", new Vector2(TradeWidth, 420),
+                                           IconAtlas.Icon.Diplomacy, "", new Vector2(640, 420),
                                            CloseCountryWindow, "Esc");
             _countryWindow = _countryWin.Root.gameObject;
         }

@@ -155,7 +155,7 @@ namespace Frontline.Game
         private void BuildAirUi(Transform canvas)
         {
             // The alert is a banner over the top edge.
-            UiShape bannerFrame = UiFactory.Frame(canvas, "AirAlert", FrameStyle.Card, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), new Vector2(0f, -64f), new Vector2(TradeWidth, 64f));
+            UiShape bannerFrame = UiFactory.Frame(canvas, "AirAlert", FrameStyle.Card, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), new Vector2(0f, -64f), new Vector2(640f, 64f));
             bannerFrame.color = new Color(UiTheme.DangerDeep.r, UiTheme.DangerDeep.g, UiTheme.DangerDeep.b, 0.92f);
             bannerFrame.BorderColor = UiTheme.Danger;
             bannerFrame.BorderWidth = 1.5f;
