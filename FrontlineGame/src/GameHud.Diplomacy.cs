@@ -339,7 +339,7 @@ namespace Frontline.Game
             UpdateTreatyUi();
             // Full refreshes of the country window and tray run at most twice a second. In
             // between, the tray only gets the light update.
-            if (Time.unscaledTime - _diplomacyTimer >= 0.5f)
+            if (Time.unscaledTime - _diplomacyTimer >= DiplomacyRefreshSeconds)
             {
                 _diplomacyTimer = Time.unscaledTime;
                 if (CountryWindowOpen) RefreshCountryWindow();
