@@ -277,7 +277,7 @@ namespace Frontline.Game
             _bdDebt = Txt(cx, "", 14, Theme.Text, 0, 418, cw, 24, TextAlignmentOptions.MidlineLeft, true);
             _bdDebtBar = UiFactory.Bar(cx, cw, 6);
             UiFactory.Place(_bdDebtBar.Root, 0, 446, cw, 6);
-            string kStep = Spaced(50d);
+            string kStep = Spaced(BudgetStep);
             _bdBorrow = UiFactory.TextButton(cx, "Взять " + kStep + " млн", ButtonStyle.Neutral,
                 () => { game.Sim.TakeLoan(Me, BudgetStep); RefreshBudgetWindow(); },
                 () => "Заём увеличивает долг и расходы на проценты. Предел долга — доход за 30 дней", Icon.Plus);
@@ -341,7 +341,7 @@ namespace Frontline.Game
                 eco.Debt > limit * 0.8 ? Theme.Danger : Theme.Warn);
             // Borrowing is allowed only while one more 50 step fits under the limit; the tiny
             // tolerance keeps exact equality from failing on floating rounding.
-            _bdBorrow.Button.interactable = eco.Debt + 50 <= limit + 1e-9;
+            _bdBorrow.Button.interactable = eco.Debt + BudgetStep <= limit + 1e-9;
             // Repaying needs both debt to pay and positive money in the treasury.
             _bdRepay.Button.interactable = eco.Debt > 0 && eco.Money > 0;
             SetT(_bdStatus, eco.Money < 0 ? "Казна пуста: производство техники и пополнение дивизий остановлены" : "");
