@@ -234,7 +234,7 @@ public sealed partial class GameHud : MonoBehaviour
         int total = DraftTotal();
         // The cap is 24 battalions; the pill turns to the warning colour once the total reaches
         // it.
-        UiFactory.SetPill(_capPill, _capText, total + " / " + 24, total >= 24 ? UiTheme.Warn : UiTheme.TextDim);
+        UiFactory.SetPill(_capPill, _capText, total + " / " + ArmyRules.MaxBattalions, total >= ArmyRules.MaxBattalions ? UiTheme.Warn : UiTheme.TextDim);
         UiFactory.Place(_capPill, 666, 46, 80, 22);
         for (int i = 0; i < 7; i++) _batSteppers[i].Refresh();
         // Сегменты состава — пропорционально числу батальонов.
@@ -308,7 +308,7 @@ public sealed partial class GameHud : MonoBehaviour
         SetT(_costVal[2], Spaced(stats.Men) + " чел.");
         // Training time is shown as a fixed 10 days, the same span the training tab uses for its
         // progress bar.
-        SetT(_costVal[3], 10 + " дн.");
+        SetT(_costVal[3], ArmyRules.DivisionTrainingDays + " дн.");
 
         // Сообщение о результате 4 с с мягким исчезанием.
         if (_armyResult != _statusShown)
@@ -336,12 +336,12 @@ public sealed partial class GameHud : MonoBehaviour
         for (int t = 0; t < 14; t++) total += own.Share[t];
         // Spending is 0.1 money per production unit, and nothing is spent while every share is
         // zero.
-        double spend = total > 0 ? own.ProductionPerDay * 0.1 : 0;
+        double spend = total > 0 ? own.ProductionPerDay * ArmyRules.MoneyPerProductionPoint : 0;
         SetT(_tileProd, Spaced(own.ProductionPerDay) + " ед./день");
         SetT(_tileSpend, spend.ToString("0.0", RuC) + " млн/день");
         int produced = 0;
         for (int t = 0; t < 14; t++) if (own.Share[t] > 0) produced++;
-        SetT(_tileShare, produced + " из " + 14);
+        SetT(_tileShare, produced + " из " + ArmyRules.EquipmentCount);
         _tileShare.color = produced == 0 ? UiTheme.Warn : UiTheme.Text;
 
         // Нехватка: сколько снаряжения не хватает дивизиям в формации.
@@ -369,7 +369,7 @@ public sealed partial class GameHud : MonoBehaviour
             _stShareBar[t].rectTransform.sizeDelta = new Vector2(Mathf.Max(1f, 150f * (float)pct / 100f), 3);
             SetT(_stSharePct[t], own.Share[t] > 0 ? Math.Round(pct) + " %" : "—");
             _stSharePct[t].color = own.Share[t] > 0 ? UiTheme.Text : UiTheme.TextMute;
-            SetT(_stCost[t], cost.ToString("0.##", RuC) + " ед. · " + (cost * 0.1).ToString("0.###", RuC) + " млн");
+            SetT(_stCost[t], cost.ToString("0.##", RuC) + " ед. · " + (cost * ArmyRules.MoneyPerProductionPoint).ToString("0.###", RuC) + " млн");
         }
     }
 
@@ -411,7 +411,7 @@ public sealed partial class GameHud : MonoBehaviour
             // A day is 240 ticks; progress counts down from a 10-day span, so with 480 ticks left
             // the bar is 80% full and shows 2 days.
             double days = Math.Max(0, row.Key.ReadyTick - sim.Tick) / 240.0;
-            UiFactory.SetBar(row.Value.Key, (float)(1 - Math.Min(1, days / 10)), UiTheme.Accent);
+            UiFactory.SetBar(row.Value.Key, (float)(1 - Math.Min(1, days / ArmyRules.DivisionTrainingDays)), UiTheme.Accent);
             SetT(row.Value.Value, "осталось " + Math.Ceiling(days).ToString("F0", CultureInfo.InvariantCulture) + " дн.");
         }
     }

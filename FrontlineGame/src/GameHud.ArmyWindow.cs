@@ -190,7 +190,7 @@ namespace Frontline.Game
                 // is the cap on the whole division, not on each type.
                 _batSteppers[i] = UiFactory.Stepper(page, 150f, () => _draftCounts[t].ToString(),
                     () => OnBattalion(t, -1), () => OnBattalion(t, +1),
-                    () => _draftCounts[t] > 0, () => DraftTotal() < 24);
+                    () => _draftCounts[t] > 0, () => DraftTotal() < ArmyRules.MaxBattalions);
                 UiFactory.Place(_batSteppers[i].Root, ex + ew - 150f, ry + 8f, 150f, 32f);
 
                 var rule = UiFactory.Panel(page, "Line", Vector2.zero, Vector2.zero, Vector2.zero, Vector2.zero,
@@ -272,7 +272,7 @@ namespace Frontline.Game
             var stats = ArmyRules.Compute(_draftCounts);
             return "Стоимость: " + stats.ProductionCost.ToString("0.#", RuC) + " ед. производства, "
                  + stats.MoneyCost.ToString("0.#", RuC) + " млн, " + Spaced(stats.Men) + " чел.\n"
-                 + "Обучение " + 10 + " дн.";
+                 + "Обучение " + ArmyRules.DivisionTrainingDays + " дн.";
         }
 
         void AskDeleteTemplate()

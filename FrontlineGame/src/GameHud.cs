@@ -488,7 +488,7 @@ namespace Frontline.Game
             foreach (int c in _draftCounts) total += c;
             // A draft holds at most 24 battalions in total. Only increases are blocked at the cap,
             // so the player can always lower a count.
-            if (delta > 0 && total >= 24) return;
+            if (delta > 0 && total >= ArmyRules.MaxBattalions) return;
             // A count is never taken below zero.
             _draftCounts[type] = Math.Max(0, _draftCounts[type] + delta);
             _saveArmed = false;
@@ -506,7 +506,7 @@ namespace Frontline.Game
                 // Passes a copy of the draft counts, so later edits in the window do not change
                 // the saved template.
                 DivisionTemplate fresh = sim.CreateTemplate(Me, name, (int[])_draftCounts.Clone());
-                if (fresh == null) _armyResult = "Нельзя сохранить: пустой шаблон или больше " + 24 + " батальонов";
+                if (fresh == null) _armyResult = "Нельзя сохранить: пустой шаблон или больше " + ArmyRules.MaxBattalions + " батальонов";
                 else { _draftTemplateId = fresh.Id; _armyResult = "Шаблон сохранён"; }
                 RefreshArmyWindow();
                 return;
@@ -525,7 +525,7 @@ namespace Frontline.Game
                 return;
             }
             _saveArmed = false;
-            _armyResult = sim.UpdateTemplate(Me, _draftTemplateId, name, (int[])_draftCounts.Clone()) ? "Шаблон обновлён" : "Нельзя сохранить: пустой шаблон или больше " + 24 + " батальонов";
+            _armyResult = sim.UpdateTemplate(Me, _draftTemplateId, name, (int[])_draftCounts.Clone()) ? "Шаблон обновлён" : "Нельзя сохранить: пустой шаблон или больше " + ArmyRules.MaxBattalions + " батальонов";
             RefreshArmyWindow();
         }
 
@@ -533,10 +533,10 @@ namespace Frontline.Game
         {
             switch (r)
             {
-                case QueueResult.Ok: return "Дивизия поставлена на обучение (" + 10 + " дн.)";
+                case QueueResult.Ok: return "Дивизия поставлена на обучение (" + ArmyRules.DivisionTrainingDays + " дн.)";
                 case QueueResult.NoTemplate: return "Шаблон не сохранён";
                 case QueueResult.ArmyLimit: return "Лимит армии по договору";
-                case QueueResult.NotEnoughMoney: return "Недостаточно денег (" + 10d + " млн)";
+                case QueueResult.NotEnoughMoney: return "Недостаточно денег (" + ArmyRules.DivisionFormationMoney + " млн)";
                 case QueueResult.NotEnoughManpower: return "Недостаточно резервов";
                 default:
                     {
