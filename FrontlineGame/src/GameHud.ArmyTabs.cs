@@ -97,7 +97,7 @@ public sealed partial class GameHud : MonoBehaviour
         var f = list[((_newWingField % list.Count) + list.Count) % list.Count];
         // Ids are shown one-based; the right side is the number of wings already at this field out
         // of the fixed limit of 4.
-        return "АЭР №" + (f.Id.Value + 1) + " · " + game.Sim.WingsAt(f.Id.Value) + "/" + 4;
+        return "АЭР №" + (f.Id.Value + 1) + " · " + game.Sim.WingsAt(f.Id.Value) + "/" + AviationRules.AirfieldCapacity;
     }
 
     private void AskDisbandWing()

@@ -50,7 +50,7 @@ namespace Frontline.Game
                     // Four wings per field is the cap the warning colour and the AirfieldFull
                     // check both use; at 4/4 the pill switches to Theme.Warn.
                     int wingsThere = sim.WingsAt(field.Id.Value);
-                    UiFactory.SetPill(hp, hc, $"{wingsThere}/4", wingsThere >= 4 ? Theme.Warn : Theme.Accent);
+                    UiFactory.SetPill(hp, hc, $"{wingsThere}/4", wingsThere >= AviationRules.AirfieldCapacity ? Theme.Warn : Theme.Accent);
                     UiFactory.Place(hp, 656, 6, 60, 20);
                     foreach (AirWing w in wings)
                     {
@@ -71,12 +71,12 @@ namespace Frontline.Game
                         ic.rectTransform.anchorMin = ic.rectTransform.anchorMax = new Vector2(0, 0.5f);
                         ic.rectTransform.anchoredPosition = new Vector2(28, 0);
                         Txt(row.transform, AviationRules.TypeName(w.Type), 14, Theme.Text, 52, 0, 190, 52, TextAlignmentOptions.MidlineLeft, false);
-                        Txt(row.transform, Math.Round(w.Aircraft) + "/" + 12, 13, Theme.Text, 246, 0, 60, 52, TextAlignmentOptions.MidlineLeft, true);
+                        Txt(row.transform, Math.Round(w.Aircraft) + "/" + AviationRules.WingSize, 13, Theme.Text, 246, 0, 60, 52, TextAlignmentOptions.MidlineLeft, true);
                         UiFactory.BarRef hp2 = UiFactory.Bar(row.transform, 90, 6);
                         UiFactory.Place(hp2.Root, 312, 23, 90, 6);
                         // Aircraft is divided by 12, the full wing size; a wing of 6 fills half
                         // the bar.
-                        UiFactory.SetBar(hp2, (float)(w.Aircraft / 12d), Theme.Accent);
+                        UiFactory.SetBar(hp2, (float)(w.Aircraft / AviationRules.WingSize), Theme.Accent);
                         RectTransform mp = UiFactory.Pill(row.transform, out TextMeshProUGUI mc);
                         string task = w.Mission == AirMission.None ? "Нет задачи" : AviationRules.MissionName(w.Mission);
                         UiFactory.SetPill(mp, mc, task, MissionColor(w.Mission));
@@ -117,9 +117,9 @@ namespace Frontline.Game
                 // the end; with 3 fields, -1 maps to 2 and 4 maps to 1.
                 Building field = fields[((_newWingField % fields.Count) + fields.Count) % fields.Count];
                 if (!sim.IsActive(field)) reason = WingResultText(AviationResult.AirfieldInactive);
-                else if (sim.WingsAt(field.Id.Value) >= 4) reason = WingResultText(AviationResult.AirfieldFull);
-                else if (stock < 12) reason = $"Не хватает самолётов: нужно 12, на складе {Math.Round(stock)}";
-                else if (eco.Money < 10) reason = WingResultText(AviationResult.NotEnoughMoney);
+                else if (sim.WingsAt(field.Id.Value) >= AviationRules.AirfieldCapacity) reason = WingResultText(AviationResult.AirfieldFull);
+                else if (stock < AviationRules.WingSize) reason = $"Не хватает самолётов: нужно 12, на складе {Math.Round(stock)}";
+                else if (eco.Money < AviationRules.WingMoney) reason = WingResultText(AviationResult.NotEnoughMoney);
             }
             _avCreate.Button.interactable = reason == null;
             SetT(_avReason, reason ?? "");
