@@ -178,7 +178,7 @@ namespace Frontline.Game
             // Scheme kinds are taken as the integers 0..6. RealmText.SchemeName, SchemeTip and the
             // IntrigueRules arrays are indexed the same way, so all of them must hold at least
             // seven entries in SchemeKind order.
-            for (int k = 0; k < 7; k++)
+            for (int k = 0; k < IntrigueRules.SchemeKinds; k++)
             {
                 var kind = (SchemeKind)k;
                 var start = sim.CanStartScheme(Me, target, kind);
@@ -222,7 +222,7 @@ namespace Frontline.Game
                 // changes, it is only updated when the page is rebuilt, for example by CourtDone.
                 string why = start == SchemeStart.WeakNetwork
                     ? "Сеть слишком слаба" : start == SchemeStart.NoMoney ? "Не хватает денег"
-                    : start == SchemeStart.AtLimit ? "Одновременно можно вести не больше " + 3 + " операций"
+                    : start == SchemeStart.AtLimit ? "Одновременно можно вести не больше " + IntrigueRules.MaxSchemes + " операций"
                     : start == SchemeStart.Busy ? "Против этой страны уже идёт операция"
                     : start == SchemeStart.NotPossible
                         ? (kind == SchemeKind.SupportCoup ? "Их стабильность слишком высока для переворота"

@@ -232,14 +232,14 @@ namespace Frontline.Game
                         { sim.LiftEmbargo(Me, o); CourtDone(true, "Эмбарго снято."); }, null);
                 else
                     ay = Diplomatic(page, x, w, ay, IconAtlas.Icon.Lock, "Эмбарго",
-                        "никакой торговли, их налоги −3 %, отношения " + (-25),
+                        "никакой торговли, их налоги −3 %, отношения " + IntrigueRules.EmbargoOpinion,
                         null, UiTheme.Text, "Ввести", ButtonStyle.Warn, sim.CanEmbargo(Me, o) == ActionResult.Ok, () =>
                         {
                             sim.Embargo(Me, o);
                             CourtDone(true, "Эмбарго введено. Отношения ухудшились.");
                         }, "Торговое соглашение будет расторгнуто.");
                 ay = Diplomatic(page, x, w, ay, IconAtlas.Icon.Voice,
-                    "Публично осудить", "отношения " + (-20) + " на год; их враги станут к нам теплее", null,
+                    "Публично осудить", "отношения " + IntrigueRules.DenounceOpinion + " на год; их враги станут к нам теплее", null,
                     UiTheme.Text, "Осудить", ButtonStyle.Warn, sim.CanDenounce(Me, o) == ActionResult.Ok, () =>
                     {
                         sim.Denounce(Me, o);
@@ -250,7 +250,7 @@ namespace Frontline.Game
                     sim.CanDemandTribute(Me, o) ? Pending(ProposalKind.Tribute) : null,
                     Mark(ProposalKind.Tribute), "Потребовать", ButtonStyle.Neutral, sim.CanDemandTribute(Me, o),
                     () => SendTrade(ProposalKind.Tribute, "tribute"),
-                    "Соглашаются, когда наша армия в " + 2.5 + " раза сильнее их армии вместе с союзниками. Отношения " + (-30) + ".");
+                    "Соглашаются, когда наша армия в " + IntrigueRules.TributeStrengthRatio + " раза сильнее их армии вместе с союзниками. Отношения " + IntrigueRules.TributeOpinion + ".");
 
                 // The marriage selections are checked again against the current candidate lists on
                 // every build. A stale index from another country or from a changed court falls
@@ -324,7 +324,7 @@ namespace Frontline.Game
             // changes the key.
             b.Append(mine == null ? -1 : mine.Id).Append('|');
             // The availability of all seven scheme kinds is written, cast from the loop index.
-            for (int k = 0; k < 7; k++) b.Append((int)sim.CanStartScheme(Me, o, (SchemeKind)k));
+            for (int k = 0; k < IntrigueRules.SchemeKinds; k++) b.Append((int)sim.CanStartScheme(Me, o, (SchemeKind)k));
             b.Append('|');
             // 'd' or 'f' follows each held secret's id, so demanding a secret changes the key even
             // when the set of secrets stays the same.
