@@ -170,7 +170,7 @@ namespace Frontline.Game
                 // small drift does not make it flicker.
                 var arrow = target > realm.Stability + 0.5 ? " ▲" : target < realm.Stability - 0.5 ? " ▼" : "";
                 return ((float)realm.Stability / 100f, LevelColor(realm.Stability), Math.Round(realm.Stability).ToString() + arrow);
-            }, "Порядок в стране: налоги и прирост резервов от −15 % (при нуле) до +5 % (при ста). Ниже " + 20 + " возможен переворот. Стремится к уровню, который задают легитимность, форма правления, усталость от войны и налоги.");
+            }, "Порядок в стране: налоги и прирост резервов от −15 % (при нуле) до +5 % (при ста). Ниже " + RealmRules.CoupStability + " возможен переворот. Стремится к уровню, который задают легитимность, форма правления, усталость от войны и налоги.");
             var effect = Txt(page, "", 12, UiTheme.TextDim, 0f, y, CourtColW, 18);
             _courtLive.Add(() => SetT(effect, "Налоги и резервы от стабильности: " + Percent(RealmRules.StabilityFactor(realm.Stability))
                 + " · управление: " + Percent(sim.SkillFactor(Me, Skill.Stewardship)) + " · бой: " + Percent(sim.SkillFactor(Me, Skill.Martial))));
@@ -186,8 +186,8 @@ namespace Frontline.Game
                 if (why == ReformResult.Same) return;
                 if (why != ReformResult.Ok) { CourtDone(false, why == ReformResult.AtWar ? "Во время войны форму правления не меняют"
                     : "Со времени прошлой реформы должно пройти два года"); return; }
-                ConfirmDialog.Show("Сменить форму правления", "Новая форма: " + RealmRules.GovernmentName(next).ToLowerInvariant() + ". Легитимность −" + 25
-                    + ", стабильность −" + 20 + ". Следующая реформа возможна через два года.\n\n" + RealmText.GovernmentTip(next),
+                ConfirmDialog.Show("Сменить форму правления", "Новая форма: " + RealmRules.GovernmentName(next).ToLowerInvariant() + ". Легитимность −" + RealmRules.ReformLegitimacyCost
+                    + ", стабильность −" + RealmRules.ReformStabilityCost + ". Следующая реформа возможна через два года.\n\n" + RealmText.GovernmentTip(next),
                     "Сменить", ButtonStyle.Warn, () => CourtDone(sim.ReformGovernment(Me, next) == ReformResult.Ok, ""), true);
                 // The refresh runs straight after the dialog opens, not after it is confirmed. It
                 // returns the segmented control to the current form until the reform actually
@@ -205,7 +205,7 @@ namespace Frontline.Game
             {
                 var when = Txt(page, "", 13, UiTheme.Text, 0f, y, CourtColW, 20);
                 _courtLive.Add(() => SetT(when, "Следующие выборы: " + DateText(realm.NextElection)
-                    + " · срок правителя: " + (realm.Terms + 1) + " из " + 2));
+                    + " · срок правителя: " + (realm.Terms + 1) + " из " + RealmRules.MaxTerms));
                 y += 22f + 2f;
                 foreach (var cid in sim.ElectionCandidates(Me))
                 {
@@ -249,9 +249,9 @@ namespace Frontline.Game
                 y += 40f;
             }
 
-            var address = UiFactory.TextButton(page, "Обращение к нации — " + 30 + " млн", ButtonStyle.Primary,
-                () => CourtDone(sim.AddressNation(Me), ""), () => "Празднества и речь правителя: легитимность +" + 10
-                    + ", стабильность +3. Не чаще раза в " + 180 + " дней.",
+            var address = UiFactory.TextButton(page, "Обращение к нации — " + RealmRules.AddressCost + " млн", ButtonStyle.Primary,
+                () => CourtDone(sim.AddressNation(Me), ""), () => "Празднества и речь правителя: легитимность +" + RealmRules.AddressLegitimacy
+                    + ", стабильность +3. Не чаще раза в " + RealmRules.AddressCooldownDays + " дней.",
                 IconAtlas.Icon.Crown);
             address.Button.interactable = sim.CanAddressNation(Me);
             UiFactory.Place(address.Background.rectTransform, 0f, 544, 290f, 36);
