@@ -167,7 +167,7 @@ namespace Frontline.Game
                     // Days left are rounded up at 240 ticks per day, so any partial day still
                     // shows as one. With 241 ticks left this gives (241 + 239) / 240 = 2 days.
                     // Max(0, …) keeps an overrun scheme from showing a negative count.
-                    SetT(sub, "осталось " + Math.Max(0, (active.EndTick - sim.Tick + 240 - 1) / 240)
+                    SetT(sub, "осталось " + Math.Max(0, (active.EndTick - sim.Tick + RealmRules.TicksPerDay - 1) / RealmRules.TicksPerDay)
                         + " дн. · шанс успеха " + Math.Round(sim.SchemeChance(Me, target, active.Kind)) + " %");
                 });
                 UiFactory.Place(UiFactory.TextButton(frame.transform, "Отменить", ButtonStyle.Neutral,
@@ -277,7 +277,7 @@ namespace Frontline.Game
         {
             // One tick is six minutes of game time, so 240 ticks make one day, matching Days and
             // the countdown on the active scheme. Tick 480 is the start date plus two days.
-            var d = SimRules.StartDate.AddMinutes(tick * 6);
+            var d = SimRules.StartDate.AddMinutes(tick * SimRules.TickMinutes);
             return $"{d.Day} {Months[d.Month - 1]} {d.Year}";
         }
 
@@ -285,7 +285,7 @@ namespace Frontline.Game
         /// Whole days only, truncated toward zero. Negative tick counts clamp to 0, so 239 ticks
         /// reads as 0 days.
         /// </summary>
-        static int Days(long ticks) => (int)Math.Max(0, ticks / 240);
+        static int Days(long ticks) => (int)Math.Max(0, ticks / RealmRules.TicksPerDay);
 
         CountryId Me => new CountryId(game.PlayerCountry);
 

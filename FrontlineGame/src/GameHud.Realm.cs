@@ -39,7 +39,7 @@ namespace Frontline.Game
             // Each ruler tick is six minutes of game time after SimRules.StartDate, so RulerSince
             // is multiplied by 6 before the year is read. The line names the dynasty only for the
             // first ruler; from the second ruler on it shows the count instead.
-            _courtLive.Add(() => SetT(sub, RealmText.Years(sim.AgeOf(ruler)) + " · у власти с " + SimRules.StartDate.AddMinutes(realm.RulerSince * 6).Year + " года · "
+            _courtLive.Add(() => SetT(sub, RealmText.Years(sim.AgeOf(ruler)) + " · у власти с " + SimRules.StartDate.AddMinutes(realm.RulerSince * SimRules.TickMinutes).Year + " года · "
                                          + (realm.RulersSoFar > 1 ? realm.RulersSoFar + "-й правитель за игру" : "династия " + ruler.Dynasty)));
 
             float tx = 16;
