@@ -69,9 +69,9 @@ namespace Frontline.Game
                     double rel = sim.Diplomacy.Relation(Me, other);
                     // Trade is only offered at peace and with a relation of at least -25; the same
                     // threshold is printed in the message below.
-                    bool willing = atPeace && rel >= -25d;
+                    bool willing = atPeace && rel >= TradeRules.MinRelation;
                     SetT(terms, !atPeace ? "нет мира — торговля закрыта"
-                        : !willing ? "отношения " + Signed(rel) + " — слишком плохие для торговли (нужно от " + (-25d).ToString() + ")"
+                        : !willing ? "отношения " + Signed(rel) + " — слишком плохие для торговли (нужно от " + TradeRules.MinRelation.ToString() + ")"
                         : "готова продать " + Spaced(sim.TradeAvailable(other, _tradeGood)) + " т · отношения " + Signed(rel));
                     terms.color = willing ? UiTheme.TextDim : UiTheme.Danger;
 

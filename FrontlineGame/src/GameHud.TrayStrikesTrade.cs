@@ -487,7 +487,7 @@ namespace Frontline.Game
             {
                 TradeResult.Ok => "",
                 TradeResult.NotAtPeace => "Торговля возможна только в мирное время",
-                TradeResult.PoorRelations => "Отношения слишком плохие (ниже " + (-25d).ToString() + ")",
+                TradeResult.PoorRelations => "Отношения слишком плохие (ниже " + TradeRules.MinRelation.ToString() + ")",
                 TradeResult.NoStock => "У продавца нет свободного запаса",
                 TradeResult.NoMoney => "У покупателя не хватает денег",
                 _ => "Сделка невозможна",
@@ -509,7 +509,7 @@ namespace Frontline.Game
                 }, 240);
             UiFactory.Place(_tradeSeg.Root, 0, 0, 240, 34);
             _tradeOwn = Txt(b, "", 13, UiTheme.Text, 252, 0, 388, 34, TextAlignmentOptions.Right, true);
-            UiFactory.Place(UiFactory.SectionHeader(b, "Страны · сделка — " + Spaced(1000d) + " т").rectTransform, 0, 46, TradeWidth, 18);
+            UiFactory.Place(UiFactory.SectionHeader(b, "Страны · сделка — " + Spaced(TradeRules.LotTons) + " т").rectTransform, 0, 46, TradeWidth, 18);
             _tradeStatus = Txt(b, "", 13, UiTheme.Warn, 0, 0, TradeWidth, 20, TextAlignmentOptions.Left, false);
         }
     }
