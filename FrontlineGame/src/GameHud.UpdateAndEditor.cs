@@ -397,11 +397,11 @@ namespace Frontline.Game
             // under repair hides it.
             ActionVisible = owns && (intact || repair == null);
             // Demolition is always clickable. Repair needs the 20 shown in the label.
-            ActionInteractable = intact || sim.Economy(player).Money >= 20d;
+            ActionInteractable = intact || sim.Economy(player).Money >= SimRules.BridgeRepairMoney;
             InfoActionKind = intact ? InfoActionKind.Demolish : InfoActionKind.Repair;
             InfoActionLabel = intact
                 ? "Взорвать мост"
-                : $"Восстановить — {Spaced(20d)} млн, {Spaced(5d)} дн.";
+                : $"Восстановить — {Spaced(SimRules.BridgeRepairMoney)} млн, {Spaced(SimRules.BridgeRepairDays)} дн.";
         }
 
         private void CityAction(City city)
