@@ -391,7 +391,7 @@ public sealed partial class GameHud : MonoBehaviour
                 // The template can be missing, for example after deletion, so the row falls back
                 // to a generic icon and a "?" name.
                 var tpl = sim.GetTemplate(Me, t.TemplateId);
-                var r = (Component)ListRow(_trainContent, "Training", 56);
+                var r = ListRow(_trainContent, "Training", 56);
                 var icon = UiFactory.Icon(r.transform, tpl != null ? UnitIcons.ForCounts(tpl.Battalions) : IconAtlas.Icon.Division, 28, UiTheme.TextDim);
                 icon.rectTransform.anchorMin = icon.rectTransform.anchorMax = new Vector2(0, 0.5f);
                 icon.rectTransform.anchoredPosition = new Vector2(30, 0);

@@ -51,7 +51,7 @@ namespace Frontline.Game
             }
             UiWindow win = _countryWin;
             win.Title.text = CountryName(them).ToUpperInvariant();
-            win.TitleIcon.color = (Color)game.map.CountryColor(them);
+            win.TitleIcon.color = game.map.CountryColor(them);
             string clauses = ClausesText(them).TrimEnd('\n');
             // The cache key strips digits and spaces from the clause text so that changing numbers
             // alone do not force a full rebuild; live refreshers update those numbers in place.

@@ -24,7 +24,7 @@ namespace Frontline.Game
                 new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(0f, 1f), Vector2.zero, new Vector2(w, 128));
             var frame = card.rectTransform;
             UiFactory.Place(frame, x, y, w, 128);
-            var strip = (Graphic)UiFactory.NewShape(card.transform, "Strip");
+            var strip = UiFactory.NewShape(card.transform, "Strip");
             strip.color = game.map.CountryColor(c);
             strip.raycastTarget = false;
             UiFactory.Place(strip.rectTransform, 0, 0, 4, 128);
@@ -126,7 +126,7 @@ namespace Frontline.Game
                     () => { _courtTarget = id; _courtMsg = ""; _marryTheirs = -1; _courtUseHook = false; RefreshCourt(); });
                 b.Label.overflowMode = TextOverflowModes.Ellipsis;
                 UiFactory.Place(b.Background.rectTransform, pos * (w + 6f), 0, w, 32);
-                var strip = (Graphic)UiFactory.NewShape(b.Background.transform, "Strip");
+                var strip = UiFactory.NewShape(b.Background.transform, "Strip");
                 strip.color = game.map.CountryColor(id);
                 strip.raycastTarget = false;
                 UiFactory.Place(strip.rectTransform, 0, 0, 4, 32);

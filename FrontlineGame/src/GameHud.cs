@@ -243,7 +243,7 @@ namespace Frontline.Game
             foreach (Projectile pr in sim.Projectiles)
             {
                 if (!pr.Alive) continue;
-                sx += (double)pr.Position.X; sy += (double)pr.Position.Y; n++;
+                sx += pr.Position.X; sy += pr.Position.Y; n++;
             }
             // With no live projectile there is nowhere to look, so the camera is left as it is.
             if (n == 0) return;
