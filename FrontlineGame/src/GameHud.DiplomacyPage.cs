@@ -180,7 +180,7 @@ namespace Frontline.Game
                     // DiplomacyKey trigger.
                     var can = sim.CanGift(Me, o, tier);
                     var b = UiFactory.TextButton(gift.transform, IntrigueRules.GiftAmounts[tier] + " млн",
-                        ButtonStyle.Neutral, () => { If(sim.SendGift(Me, o, t)); RefreshCourt(); },
+                        ButtonStyle.Neutral, () => { Report(sim.SendGift(Me, o, t)); RefreshCourt(); },
                         () => Unavailable(can, () => Rich(sim.TradeRank(Me, o))));
                     b.Button.interactable = can == ActionResult.Ok;
                     // Three 86-wide buttons are placed 92 apart, starting 276 from the right edge.
@@ -288,7 +288,7 @@ namespace Frontline.Game
                 spouse.Refresh(false);
                 partner.Refresh(false);
                 var arrange = UiFactory.TextButton(marry.transform, "Сватать", ButtonStyle.Primary,
-                    () => If(sim.ProposeMarriage(Me, _marryOwn, o, _marryTheirs)),
+                    () => Report(sim.ProposeMarriage(Me, _marryOwn, o, _marryTheirs)),
                     () => "Слева наш жених или невеста, справа — их. Избранник переезжает к нашему двору. "
                         + "Отношения +20, порог союза ниже на 15, пока оба живы. "
                         + "Нужны неотрицательные отношения.");

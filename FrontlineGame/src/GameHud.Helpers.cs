@@ -78,7 +78,7 @@ namespace Frontline.Game
                 _ => PactAnswer.NotPossible,
             };
             Debug.Log("Court: " + what + " -> " + r);
-            If(r);
+            Report(r);
         }
 
         /// <summary>Steps a marriage choice through its candidate list, wrapping at both ends.</summary>
@@ -95,9 +95,9 @@ namespace Frontline.Game
             : RealmText.PersonName(game.Sim, id) + ", " + RealmText.Years(game.Sim.AgeOf(game.Sim.Person(id)));
 
         /// <summary>Reports a court action's result and rebuilds the page.</summary>
-        void If(ActionResult r) => CourtDone(r == ActionResult.Ok, Unavailable(r, () => ""));
+        void Report(ActionResult r) => CourtDone(r == ActionResult.Ok, Unavailable(r, () => ""));
 
-        void If(PactAnswer a) => CourtDone(a == PactAnswer.Accepted || a == PactAnswer.Pending, PactText(a));
+        void Report(PactAnswer a) => CourtDone(a == PactAnswer.Accepted || a == PactAnswer.Pending, PactText(a));
 
         /// <summary>Why an action is refused, or the <paramref name="otherwise"/> text when it is allowed.</summary>
         static string Unavailable(ActionResult r, Func<string> otherwise) => r switch
