@@ -198,18 +198,18 @@ namespace Frontline.Game
                 else ay = Diplomatic(page, x, w, ay, IconAtlas.Icon.Money, "Торговое соглашение",
                     "налоги +4 % обеим, скидка в торговле, отношения +10",
                     Pending(ProposalKind.TradeAgreement), Mark(ProposalKind.TradeAgreement), "Предложить", ButtonStyle.Primary,
-                    sim.CanOfferTradeAgreement(Me, o), () => SendTrade(ProposalKind.TradeAgreement, "trade"),
+                    sim.CanOfferTradeAgreement(Me, o), () => Propose(ProposalKind.TradeAgreement, "trade"),
                     "Нужны отношения от +10. Не больше 3 соглашений дают прибавку к налогам.");
                 ay = Diplomatic(page, x, w, ay, IconAtlas.Icon.Shield, "Пакт о ненападении",
                     "два года без войны между нами",
                     sim.CanOfferNonAggression(Me, o) ? Pending(ProposalKind.NonAggression) : null, Mark(ProposalKind.NonAggression), "Предложить", ButtonStyle.Primary,
-                    sim.CanOfferNonAggression(Me, o), () => SendTrade(ProposalKind.NonAggression, "pact"),
+                    sim.CanOfferNonAggression(Me, o), () => Propose(ProposalKind.NonAggression, "pact"),
                     "Нарушивший пакт получает −100 к отношениям и вражду остальных стран. Нужны отношения от −10.");
                 if (!sim.Diplomacy.Allied(Me, o))
                     ay = Diplomatic(page, x, w, ay, IconAtlas.Icon.Treaty, "Военный союз",
                         "нужны отношения от " + System.Math.Round(sim.AllianceThreshold(Me, o)),
                         called ? Pending(ProposalKind.Alliance) : null, Mark(ProposalKind.Alliance), "Предложить", ButtonStyle.Primary,
-                        called, () => SendTrade(ProposalKind.Alliance, "alliance"), "Союзники вступают в войны друг друга.");
+                        called, () => Propose(ProposalKind.Alliance, "alliance"), "Союзники вступают в войны друг друга.");
                 if (sim.Guarantees(Me, o))
                     ay = Diplomatic(page, x, w, ay, IconAtlas.Icon.ShieldRadar,
                         "Гарантии независимости", "мы обещали вступить в войну за них", null, UiTheme.Text, "Отозвать",
@@ -249,7 +249,7 @@ namespace Frontline.Game
                     "15 % их дохода в течение года; отказ даст нам повод для войны",
                     sim.CanDemandTribute(Me, o) ? Pending(ProposalKind.Tribute) : null,
                     Mark(ProposalKind.Tribute), "Потребовать", ButtonStyle.Neutral, sim.CanDemandTribute(Me, o),
-                    () => SendTrade(ProposalKind.Tribute, "tribute"),
+                    () => Propose(ProposalKind.Tribute, "tribute"),
                     "Соглашаются, когда наша армия в " + IntrigueRules.TributeStrengthRatio + " раза сильнее их армии вместе с союзниками. Отношения " + IntrigueRules.TributeOpinion + ".");
 
                 // The marriage selections are checked again against the current candidate lists on

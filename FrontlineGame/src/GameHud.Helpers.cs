@@ -57,7 +57,7 @@ namespace Frontline.Game
         }
 
         /// <summary>Offers a pact of this kind to the court target, spending the hook when it is set.</summary>
-        void SendTrade(ProposalKind kind, string what)
+        void Propose(ProposalKind kind, string what)
         {
             var sim = game.Sim;
             var o = _courtTarget;
