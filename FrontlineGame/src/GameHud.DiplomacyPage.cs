@@ -146,7 +146,7 @@ namespace Frontline.Game
             float ay = CourtHeader(page, "Действия", x, 44, w);
             // An alliance can only be proposed while the pair is at peace. Armistice and war both
             // leave the button disabled.
-            var called = status == PairStatus.Peace;
+            var atPeace = status == PairStatus.Peace;
 
             bool hook = sim.HasHook(Me, o);
             // Without a hook, the use-hook flag is forced off, so a choice made for another
@@ -208,8 +208,8 @@ namespace Frontline.Game
                 if (!sim.Diplomacy.Allied(Me, o))
                     ay = Diplomatic(page, x, w, ay, IconAtlas.Icon.Treaty, "Военный союз",
                         "нужны отношения от " + System.Math.Round(sim.AllianceThreshold(Me, o)),
-                        called ? Pending(ProposalKind.Alliance) : null, Mark(ProposalKind.Alliance), "Предложить", ButtonStyle.Primary,
-                        called, () => Propose(ProposalKind.Alliance, "alliance"), "Союзники вступают в войны друг друга.");
+                        atPeace ? Pending(ProposalKind.Alliance) : null, Mark(ProposalKind.Alliance), "Предложить", ButtonStyle.Primary,
+                        atPeace, () => Propose(ProposalKind.Alliance, "alliance"), "Союзники вступают в войны друг друга.");
                 if (sim.Guarantees(Me, o))
                     ay = Diplomatic(page, x, w, ay, IconAtlas.Icon.ShieldRadar,
                         "Гарантии независимости", "мы обещали вступить в войну за них", null, UiTheme.Text, "Отозвать",
