@@ -304,8 +304,8 @@ namespace Frontline.Game
         {
             UnityEngine.InputSystem.Keyboard kb = UiInput.Kb;
             // While the template name field has focus, F5 is not treated as a hotkey.
-            bool canvasBusy = _nameField != null && _nameField.isFocused;   // the name field owns the keys while it is focused
-            if (kb != null) { if (kb.f5Key.wasPressedThisFrame && !canvasBusy) ToggleStrikePanel(); }
+            bool nameFocused = _nameField != null && _nameField.isFocused;   // the name field owns the keys while it is focused
+            if (kb != null) { if (kb.f5Key.wasPressedThisFrame && !nameFocused) ToggleStrikePanel(); }
 
             // Escape cancels picking only when no other window is open to take that key.
             if (kb != null && kb.escapeKey.wasPressedThisFrame && !EditorOpen && !CountryWindowOpen && !ArmyWindowOpen)
