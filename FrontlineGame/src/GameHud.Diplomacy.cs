@@ -167,7 +167,7 @@ namespace Frontline.Game
                     // Days left are rounded up at 240 ticks per day, so any partial day still
                     // shows as one. With 241 ticks left this gives (241 + 239) / 240 = 2 days.
                     // Max(0, …) keeps an overrun scheme from showing a negative count.
-                    SetT(sub, "осталось " + Math.Max(0, (active.EndTick - sim.Tick + 240 - 1) / 240)
+                    SetT(sub, "осталось " + Math.Max(0, (active.EndTick - sim.Tick + RealmRules.TicksPerDay - 1) / RealmRules.TicksPerDay)
                         + " дн. · шанс успеха " + Math.Round(sim.SchemeChance(Me, target, active.Kind)) + " %");
                 });
                 UiFactory.Place(UiFactory.TextButton(frame.transform, "Отменить", ButtonStyle.Neutral,
@@ -178,7 +178,7 @@ namespace Frontline.Game
             // Scheme kinds are taken as the integers 0..6. RealmText.SchemeName, SchemeTip and the
             // IntrigueRules arrays are indexed the same way, so all of them must hold at least
             // seven entries in SchemeKind order.
-            for (int k = 0; k < 7; k++)
+            for (int k = 0; k < IntrigueRules.SchemeKinds; k++)
             {
                 var kind = (SchemeKind)k;
                 var start = sim.CanStartScheme(Me, target, kind);
@@ -222,7 +222,7 @@ namespace Frontline.Game
                 // changes, it is only updated when the page is rebuilt, for example by CourtDone.
                 string why = start == SchemeStart.WeakNetwork
                     ? "Сеть слишком слаба" : start == SchemeStart.NoMoney ? "Не хватает денег"
-                    : start == SchemeStart.AtLimit ? "Одновременно можно вести не больше " + 3 + " операций"
+                    : start == SchemeStart.AtLimit ? "Одновременно можно вести не больше " + IntrigueRules.MaxSchemes + " операций"
                     : start == SchemeStart.Busy ? "Против этой страны уже идёт операция"
                     : start == SchemeStart.NotPossible
                         ? (kind == SchemeKind.SupportCoup ? "Их стабильность слишком высока для переворота"
@@ -277,7 +277,7 @@ namespace Frontline.Game
         {
             // One tick is six minutes of game time, so 240 ticks make one day, matching Days and
             // the countdown on the active scheme. Tick 480 is the start date plus two days.
-            var d = SimRules.StartDate.AddMinutes(tick * 6);
+            var d = SimRules.StartDate.AddMinutes(tick * SimRules.TickMinutes);
             return $"{d.Day} {Months[d.Month - 1]} {d.Year}";
         }
 
@@ -285,7 +285,7 @@ namespace Frontline.Game
         /// Whole days only, truncated toward zero. Negative tick counts clamp to 0, so 239 ticks
         /// reads as 0 days.
         /// </summary>
-        static int Days(long ticks) => (int)Math.Max(0, ticks / 240);
+        static int Days(long ticks) => (int)Math.Max(0, ticks / RealmRules.TicksPerDay);
 
         CountryId Me => new CountryId(game.PlayerCountry);
 
@@ -308,7 +308,7 @@ namespace Frontline.Game
                 _windowsCanvas.transform.SetParent(transform, false);
             }
             _countryWin = UiWindow.Create(_windowsCanvas.transform, "CountryWindow",
-                                           IconAtlas.Icon.Diplomacy, "", new Vector2(TradeWidth, 420),
+                                           IconAtlas.Icon.Diplomacy, "", new Vector2(640, 420),
                                            CloseCountryWindow, "Esc");
             _countryWindow = _countryWin.Root.gameObject;
         }
@@ -339,7 +339,7 @@ namespace Frontline.Game
             UpdateTreatyUi();
             // Full refreshes of the country window and tray run at most twice a second. In
             // between, the tray only gets the light update.
-            if (Time.unscaledTime - _diplomacyTimer >= 0.5f)
+            if (Time.unscaledTime - _diplomacyTimer >= DiplomacyRefreshSeconds)
             {
                 _diplomacyTimer = Time.unscaledTime;
                 if (CountryWindowOpen) RefreshCountryWindow();

@@ -146,7 +146,7 @@ namespace Frontline.Game
             float ay = CourtHeader(page, "Действия", x, 44, w);
             // An alliance can only be proposed while the pair is at peace. Armistice and war both
             // leave the button disabled.
-            var called = status == PairStatus.Peace;
+            var atPeace = status == PairStatus.Peace;
 
             bool hook = sim.HasHook(Me, o);
             // Without a hook, the use-hook flag is forced off, so a choice made for another
@@ -180,7 +180,7 @@ namespace Frontline.Game
                     // DiplomacyKey trigger.
                     var can = sim.CanGift(Me, o, tier);
                     var b = UiFactory.TextButton(gift.transform, IntrigueRules.GiftAmounts[tier] + " млн",
-                        ButtonStyle.Neutral, () => { If(sim.SendGift(Me, o, t)); RefreshCourt(); },
+                        ButtonStyle.Neutral, () => { Report(sim.SendGift(Me, o, t)); RefreshCourt(); },
                         () => Unavailable(can, () => Rich(sim.TradeRank(Me, o))));
                     b.Button.interactable = can == ActionResult.Ok;
                     // Three 86-wide buttons are placed 92 apart, starting 276 from the right edge.
@@ -198,18 +198,18 @@ namespace Frontline.Game
                 else ay = Diplomatic(page, x, w, ay, IconAtlas.Icon.Money, "Торговое соглашение",
                     "налоги +4 % обеим, скидка в торговле, отношения +10",
                     Pending(ProposalKind.TradeAgreement), Mark(ProposalKind.TradeAgreement), "Предложить", ButtonStyle.Primary,
-                    sim.CanOfferTradeAgreement(Me, o), () => SendTrade(ProposalKind.TradeAgreement, "trade"),
+                    sim.CanOfferTradeAgreement(Me, o), () => Propose(ProposalKind.TradeAgreement, "trade"),
                     "Нужны отношения от +10. Не больше 3 соглашений дают прибавку к налогам.");
                 ay = Diplomatic(page, x, w, ay, IconAtlas.Icon.Shield, "Пакт о ненападении",
                     "два года без войны между нами",
                     sim.CanOfferNonAggression(Me, o) ? Pending(ProposalKind.NonAggression) : null, Mark(ProposalKind.NonAggression), "Предложить", ButtonStyle.Primary,
-                    sim.CanOfferNonAggression(Me, o), () => SendTrade(ProposalKind.NonAggression, "pact"),
+                    sim.CanOfferNonAggression(Me, o), () => Propose(ProposalKind.NonAggression, "pact"),
                     "Нарушивший пакт получает −100 к отношениям и вражду остальных стран. Нужны отношения от −10.");
                 if (!sim.Diplomacy.Allied(Me, o))
                     ay = Diplomatic(page, x, w, ay, IconAtlas.Icon.Treaty, "Военный союз",
                         "нужны отношения от " + System.Math.Round(sim.AllianceThreshold(Me, o)),
-                        called ? Pending(ProposalKind.Alliance) : null, Mark(ProposalKind.Alliance), "Предложить", ButtonStyle.Primary,
-                        called, () => SendTrade(ProposalKind.Alliance, "alliance"), "Союзники вступают в войны друг друга.");
+                        atPeace ? Pending(ProposalKind.Alliance) : null, Mark(ProposalKind.Alliance), "Предложить", ButtonStyle.Primary,
+                        atPeace, () => Propose(ProposalKind.Alliance, "alliance"), "Союзники вступают в войны друг друга.");
                 if (sim.Guarantees(Me, o))
                     ay = Diplomatic(page, x, w, ay, IconAtlas.Icon.ShieldRadar,
                         "Гарантии независимости", "мы обещали вступить в войну за них", null, UiTheme.Text, "Отозвать",
@@ -232,14 +232,14 @@ namespace Frontline.Game
                         { sim.LiftEmbargo(Me, o); CourtDone(true, "Эмбарго снято."); }, null);
                 else
                     ay = Diplomatic(page, x, w, ay, IconAtlas.Icon.Lock, "Эмбарго",
-                        "никакой торговли, их налоги −3 %, отношения " + (-25),
+                        "никакой торговли, их налоги −3 %, отношения " + IntrigueRules.EmbargoOpinion,
                         null, UiTheme.Text, "Ввести", ButtonStyle.Warn, sim.CanEmbargo(Me, o) == ActionResult.Ok, () =>
                         {
                             sim.Embargo(Me, o);
                             CourtDone(true, "Эмбарго введено. Отношения ухудшились.");
                         }, "Торговое соглашение будет расторгнуто.");
                 ay = Diplomatic(page, x, w, ay, IconAtlas.Icon.Voice,
-                    "Публично осудить", "отношения " + (-20) + " на год; их враги станут к нам теплее", null,
+                    "Публично осудить", "отношения " + IntrigueRules.DenounceOpinion + " на год; их враги станут к нам теплее", null,
                     UiTheme.Text, "Осудить", ButtonStyle.Warn, sim.CanDenounce(Me, o) == ActionResult.Ok, () =>
                     {
                         sim.Denounce(Me, o);
@@ -249,8 +249,8 @@ namespace Frontline.Game
                     "15 % их дохода в течение года; отказ даст нам повод для войны",
                     sim.CanDemandTribute(Me, o) ? Pending(ProposalKind.Tribute) : null,
                     Mark(ProposalKind.Tribute), "Потребовать", ButtonStyle.Neutral, sim.CanDemandTribute(Me, o),
-                    () => SendTrade(ProposalKind.Tribute, "tribute"),
-                    "Соглашаются, когда наша армия в " + 2.5 + " раза сильнее их армии вместе с союзниками. Отношения " + (-30) + ".");
+                    () => Propose(ProposalKind.Tribute, "tribute"),
+                    "Соглашаются, когда наша армия в " + IntrigueRules.TributeStrengthRatio + " раза сильнее их армии вместе с союзниками. Отношения " + IntrigueRules.TributeOpinion + ".");
 
                 // The marriage selections are checked again against the current candidate lists on
                 // every build. A stale index from another country or from a changed court falls
@@ -288,7 +288,7 @@ namespace Frontline.Game
                 spouse.Refresh(false);
                 partner.Refresh(false);
                 var arrange = UiFactory.TextButton(marry.transform, "Сватать", ButtonStyle.Primary,
-                    () => If(sim.ProposeMarriage(Me, _marryOwn, o, _marryTheirs)),
+                    () => Report(sim.ProposeMarriage(Me, _marryOwn, o, _marryTheirs)),
                     () => "Слева наш жених или невеста, справа — их. Избранник переезжает к нашему двору. "
                         + "Отношения +20, порог союза ниже на 15, пока оба живы. "
                         + "Нужны неотрицательные отношения.");
@@ -324,7 +324,7 @@ namespace Frontline.Game
             // changes the key.
             b.Append(mine == null ? -1 : mine.Id).Append('|');
             // The availability of all seven scheme kinds is written, cast from the loop index.
-            for (int k = 0; k < 7; k++) b.Append((int)sim.CanStartScheme(Me, o, (SchemeKind)k));
+            for (int k = 0; k < IntrigueRules.SchemeKinds; k++) b.Append((int)sim.CanStartScheme(Me, o, (SchemeKind)k));
             b.Append('|');
             // 'd' or 'f' follows each held secret's id, so demanding a secret changes the key even
             // when the set of secrets stays the same.

@@ -57,7 +57,7 @@ namespace Frontline.Game
         }
 
         /// <summary>Offers a pact of this kind to the court target, spending the hook when it is set.</summary>
-        void SendTrade(ProposalKind kind, string what)
+        void Propose(ProposalKind kind, string what)
         {
             var sim = game.Sim;
             var o = _courtTarget;
@@ -78,7 +78,7 @@ namespace Frontline.Game
                 _ => PactAnswer.NotPossible,
             };
             Debug.Log("Court: " + what + " -> " + r);
-            If(r);
+            Report(r);
         }
 
         /// <summary>Steps a marriage choice through its candidate list, wrapping at both ends.</summary>
@@ -95,9 +95,9 @@ namespace Frontline.Game
             : RealmText.PersonName(game.Sim, id) + ", " + RealmText.Years(game.Sim.AgeOf(game.Sim.Person(id)));
 
         /// <summary>Reports a court action's result and rebuilds the page.</summary>
-        void If(ActionResult r) => CourtDone(r == ActionResult.Ok, Unavailable(r, () => ""));
+        void Report(ActionResult r) => CourtDone(r == ActionResult.Ok, Unavailable(r, () => ""));
 
-        void If(PactAnswer a) => CourtDone(a == PactAnswer.Accepted || a == PactAnswer.Pending, PactText(a));
+        void Report(PactAnswer a) => CourtDone(a == PactAnswer.Accepted || a == PactAnswer.Pending, PactText(a));
 
         /// <summary>Why an action is refused, or the <paramref name="otherwise"/> text when it is allowed.</summary>
         static string Unavailable(ActionResult r, Func<string> otherwise) => r switch

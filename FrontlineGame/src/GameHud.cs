@@ -155,7 +155,7 @@ namespace Frontline.Game
         private void BuildAirUi(Transform canvas)
         {
             // The alert is a banner over the top edge.
-            UiShape bannerFrame = UiFactory.Frame(canvas, "AirAlert", FrameStyle.Card, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), new Vector2(0f, -64f), new Vector2(TradeWidth, 64f));
+            UiShape bannerFrame = UiFactory.Frame(canvas, "AirAlert", FrameStyle.Card, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), new Vector2(0f, -64f), new Vector2(640f, 64f));
             bannerFrame.color = new Color(UiTheme.DangerDeep.r, UiTheme.DangerDeep.g, UiTheme.DangerDeep.b, 0.92f);
             bannerFrame.BorderColor = UiTheme.Danger;
             bannerFrame.BorderWidth = 1.5f;
@@ -243,7 +243,7 @@ namespace Frontline.Game
             foreach (Projectile pr in sim.Projectiles)
             {
                 if (!pr.Alive) continue;
-                sx += (double)pr.Position.X; sy += (double)pr.Position.Y; n++;
+                sx += pr.Position.X; sy += pr.Position.Y; n++;
             }
             // With no live projectile there is nowhere to look, so the camera is left as it is.
             if (n == 0) return;
@@ -304,8 +304,8 @@ namespace Frontline.Game
         {
             UnityEngine.InputSystem.Keyboard kb = UiInput.Kb;
             // While the template name field has focus, F5 is not treated as a hotkey.
-            bool canvasBusy = _nameField != null && _nameField.isFocused;   // the name field owns the keys while it is focused
-            if (kb != null) { if (kb.f5Key.wasPressedThisFrame && !canvasBusy) ToggleStrikePanel(); }
+            bool nameFocused = _nameField != null && _nameField.isFocused;   // the name field owns the keys while it is focused
+            if (kb != null) { if (kb.f5Key.wasPressedThisFrame && !nameFocused) ToggleStrikePanel(); }
 
             // Escape cancels picking only when no other window is open to take that key.
             if (kb != null && kb.escapeKey.wasPressedThisFrame && !EditorOpen && !CountryWindowOpen && !ArmyWindowOpen)
@@ -488,7 +488,7 @@ namespace Frontline.Game
             foreach (int c in _draftCounts) total += c;
             // A draft holds at most 24 battalions in total. Only increases are blocked at the cap,
             // so the player can always lower a count.
-            if (delta > 0 && total >= 24) return;
+            if (delta > 0 && total >= ArmyRules.MaxBattalions) return;
             // A count is never taken below zero.
             _draftCounts[type] = Math.Max(0, _draftCounts[type] + delta);
             _saveArmed = false;
@@ -506,7 +506,7 @@ namespace Frontline.Game
                 // Passes a copy of the draft counts, so later edits in the window do not change
                 // the saved template.
                 DivisionTemplate fresh = sim.CreateTemplate(Me, name, (int[])_draftCounts.Clone());
-                if (fresh == null) _armyResult = "Нельзя сохранить: пустой шаблон или больше " + 24 + " батальонов";
+                if (fresh == null) _armyResult = "Нельзя сохранить: пустой шаблон или больше " + ArmyRules.MaxBattalions + " батальонов";
                 else { _draftTemplateId = fresh.Id; _armyResult = "Шаблон сохранён"; }
                 RefreshArmyWindow();
                 return;
@@ -525,7 +525,7 @@ namespace Frontline.Game
                 return;
             }
             _saveArmed = false;
-            _armyResult = sim.UpdateTemplate(Me, _draftTemplateId, name, (int[])_draftCounts.Clone()) ? "Шаблон обновлён" : "Нельзя сохранить: пустой шаблон или больше " + 24 + " батальонов";
+            _armyResult = sim.UpdateTemplate(Me, _draftTemplateId, name, (int[])_draftCounts.Clone()) ? "Шаблон обновлён" : "Нельзя сохранить: пустой шаблон или больше " + ArmyRules.MaxBattalions + " батальонов";
             RefreshArmyWindow();
         }
 
@@ -533,10 +533,10 @@ namespace Frontline.Game
         {
             switch (r)
             {
-                case QueueResult.Ok: return "Дивизия поставлена на обучение (" + 10 + " дн.)";
+                case QueueResult.Ok: return "Дивизия поставлена на обучение (" + ArmyRules.DivisionTrainingDays + " дн.)";
                 case QueueResult.NoTemplate: return "Шаблон не сохранён";
                 case QueueResult.ArmyLimit: return "Лимит армии по договору";
-                case QueueResult.NotEnoughMoney: return "Недостаточно денег (" + 10d + " млн)";
+                case QueueResult.NotEnoughMoney: return "Недостаточно денег (" + ArmyRules.DivisionFormationMoney + " млн)";
                 case QueueResult.NotEnoughManpower: return "Недостаточно резервов";
                 default:
                     {
