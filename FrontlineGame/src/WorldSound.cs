@@ -66,7 +66,7 @@ namespace Frontline.Game
         // Runs on a worker thread.
         static float[][] SynthesizeAll()
         {
-            var all = new float[Voices][];
+            var all = new float[WorldSynth.ShotCount + WorldSynth.LoopCount][];
             for (int i = 0; i < 7; i++) all[i] = WorldSynth.Shot((WorldSfx)i);
             for (int i = 0; i < 5; i++) all[7 + i] = WorldSynth.Loop((WorldLoop)i);
             return all;
