@@ -105,9 +105,8 @@ namespace Frontline.Game
             for (int i = 0; i < 5; i++)
             {
                 float[] s = all[7 + i];
-                int rate = 22050;
                 var clip = AudioClip.Create("loop-" + ((WorldLoop)i).ToString().ToLowerInvariant(),
-                                            s.Length, 1, rate, false);
+                                            s.Length, 1, 22050, false);
                 clip.SetData(s, 0);
                 _loops[i] = gameObject.AddComponent<AudioSource>();
                 _loops[i].playOnAwake = false;
