@@ -36,18 +36,18 @@ namespace Frontline.Game
         readonly AudioLowPassFilter[] _filters = new AudioLowPassFilter[Voices];
         readonly float[] _voiceEnd = new float[Voices];
         AudioClip[] _shots;
-        readonly AudioSource[] _loops = new AudioSource[5];
-        readonly float[] _loopLevel = new float[5];
+        readonly AudioSource[] _loops = new AudioSource[WorldSynth.LoopCount];
+        readonly float[] _loopLevel = new float[WorldSynth.LoopCount];
         Task<float[][]> _synth;
         /// <summary>
         /// Start far in the past, so the first play of each sound is never held back by MinGap.
         /// </summary>
-        readonly float[] _lastPlayed = new float[7];
+        readonly float[] _lastPlayed = new float[WorldSynth.ShotCount];
 
         // Test hooks: proof that sounds fire, and at what volume.
-        public static readonly int[] Requested = new int[7];
-        public static readonly int[] Played = new int[7];
-        public static readonly float[] MaxLoop = new float[5];
+        public static readonly int[] Requested = new int[WorldSynth.ShotCount];
+        public static readonly int[] Played = new int[WorldSynth.ShotCount];
+        public static readonly float[] MaxLoop = new float[WorldSynth.LoopCount];
 
         // The sliders in the settings screen drive these every frame.
         public static float WorldVolume { get { return Mathf.Clamp01(GameSettings.Get("world", 60) / 100f); } }
@@ -67,8 +67,8 @@ namespace Frontline.Game
         static float[][] SynthesizeAll()
         {
             var all = new float[WorldSynth.ShotCount + WorldSynth.LoopCount][];
-            for (int i = 0; i < 7; i++) all[i] = WorldSynth.Shot((WorldSfx)i);
-            for (int i = 0; i < 5; i++) all[7 + i] = WorldSynth.Loop((WorldLoop)i);
+            for (int i = 0; i < WorldSynth.ShotCount; i++) all[i] = WorldSynth.Shot((WorldSfx)i);
+            for (int i = 0; i < WorldSynth.LoopCount; i++) all[WorldSynth.ShotCount + i] = WorldSynth.Loop((WorldLoop)i);
             return all;
         }
 
@@ -93,20 +93,20 @@ namespace Frontline.Game
         {
             float[][] all = _synth.Result;
             _synth = null;
-            _shots = new AudioClip[7];
-            for (int i = 0; i < 7; i++)
+            _shots = new AudioClip[WorldSynth.ShotCount];
+            for (int i = 0; i < WorldSynth.ShotCount; i++)
             {
                 _shots[i] = AudioClip.Create("world-" + ((WorldSfx)i).ToString().ToLowerInvariant(),
-                                             all[i].Length, 1, 44100, false);
+                                             all[i].Length, 1, WorldSynth.ShotRate, false);
                 _shots[i].SetData(all[i], 0);
             }
 
             // Loops are synthesized at half the one-shot sample rate.
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < WorldSynth.LoopCount; i++)
             {
-                float[] s = all[7 + i];
+                float[] s = all[WorldSynth.ShotCount + i];
                 var clip = AudioClip.Create("loop-" + ((WorldLoop)i).ToString().ToLowerInvariant(),
-                                            s.Length, 1, 22050, false);
+                                            s.Length, 1, WorldSynth.LoopRate, false);
                 clip.SetData(s, 0);
                 _loops[i] = gameObject.AddComponent<AudioSource>();
                 _loops[i].playOnAwake = false;
@@ -152,7 +152,7 @@ namespace Frontline.Game
         {
             WorldSound w = _instance;
             if (w == null || !w.FindScene()) return -1;
-            for (int i = 0; i < 7; i++) Play((WorldSfx)i, w._camera.Center, 1f, true);
+            for (int i = 0; i < WorldSynth.ShotCount; i++) Play((WorldSfx)i, w._camera.Center, 1f, true);
             int busy = 0;
             foreach (var v in w._voices) if (v.isPlaying) busy++;
             return busy;
@@ -312,12 +312,12 @@ namespace Frontline.Game
         public static void DumpWavs(string dir)
         {
             System.IO.Directory.CreateDirectory(dir);
-            for (int i = 0; i < 7; i++)
+            for (int i = 0; i < WorldSynth.ShotCount; i++)
                 UiSound.WriteWav(System.IO.Path.Combine(dir, "world-" + ((WorldSfx)i).ToString().ToLowerInvariant() + ".wav"),
-                                 WorldSynth.Shot((WorldSfx)i), 44100);
-            for (int i = 0; i < 5; i++)
+                                 WorldSynth.Shot((WorldSfx)i), WorldSynth.ShotRate);
+            for (int i = 0; i < WorldSynth.LoopCount; i++)
                 UiSound.WriteWav(System.IO.Path.Combine(dir, "loop-" + ((WorldLoop)i).ToString().ToLowerInvariant() + ".wav"),
-                                 WorldSynth.Loop((WorldLoop)i), 22050);
+                                 WorldSynth.Loop((WorldLoop)i), WorldSynth.LoopRate);
         }
     }
 }
