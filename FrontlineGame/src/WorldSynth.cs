@@ -395,7 +395,7 @@ namespace Frontline.Game
         private static void Voice(float[] s, double hz, float amp, int part, int lfo, double lfoPhase)
         {
             int n = s.Length;
-            double period = n / 22050.0;
+            double period = (double)n / LoopRate;
             // Rounds the pitch to a whole number of cycles over the buffer, so each voice repeats
             // seamlessly; over 32 s the step is 1/32 Hz.
             double f1 = Math.Round(hz * period) / period;
@@ -407,7 +407,7 @@ namespace Frontline.Game
 
             for (int i = 0; i < n; i++)
             {
-                double t = (double)i / 22050.0;
+                double t = (double)i / LoopRate;
                 double p = Tau * i / n;
 
                 // Over one loop, half goes from 1 at both ends to 0 at the middle, so part 1 and
@@ -428,7 +428,7 @@ namespace Frontline.Game
         private static float[] Music(bool war)
         {
             // Music is fixed to 22050 Hz and 32 s.
-            var s = new float[22050 * 32];
+            var s = new float[LoopRate * 32];
             // Each pair pairs a part-1 voice with a part-2 voice, so the chord drifts between two
             // harmonies and returns by the loop point.
             if (!war)
@@ -471,13 +471,13 @@ namespace Frontline.Game
                     {
                         // Sixteen hits every 2 s fill the 32 s loop exactly; the second, quieter
                         // hit falls 0.36 s behind the first.
-                        int at = (int)((b * 2 + side * 0.36f) * 22050);
+                        int at = (int)((b * 2 + side * 0.36f) * LoopRate);
                         float amp = side == 0 ? 0.5f : 0.3f;
                         double ph = 0;
                         for (int i = 0; i < LoopRate; i++)
                         {
-                            float t = (float)i / 22050;
-                            ph += Tau * (38 + 20 * Exp(-t / 0.06f)) / 22050;
+                            float t = (float)i / LoopRate;
+                            ph += Tau * (38 + 20 * Exp(-t / 0.06f)) / LoopRate;
                             // The index is taken modulo the length, so the last second-hit rings
                             // over into the start of the loop.
                             s[(at + i) % s.Length] += amp * Sin(ph) * Math.Min(1f, t / 0.004f) * Exp(-t / 0.22f);
