@@ -157,7 +157,7 @@ public sealed class View3D : MonoBehaviour
         var camGo = new GameObject("Camera3D");
         camGo.transform.SetParent(transform, false);
         _cam3D = camGo.AddComponent<Camera>();
-        _cam3D.fieldOfView = 35f;
+        _cam3D.fieldOfView = FovDegrees;
         _cam3D.nearClipPlane = 0.05f;
         _cam3D.farClipPlane = 400f;
         _cam3D.clearFlags = CameraClearFlags.SolidColor;
