@@ -630,7 +630,7 @@ public sealed class View3D : MonoBehaviour
         Triangles += _fxBuilder.TriangleCount; DrawCalls++;
         _fxBuilder.Clear();
         // Bounded dedup.
-        if (_endSpawned.Count > MaxFx) _endSpawned.Clear();
+        if (_endSpawned.Count > 3000) _endSpawned.Clear();
     }
 
     void AddModelY(string name, float x, float z, float yawDeg, float scale, float yAbs, float rollDeg = 0f)
