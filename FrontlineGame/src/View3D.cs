@@ -1538,16 +1538,16 @@ public sealed class View3D : MonoBehaviour
                     int a = (int)(jx * 1000) + city.Id.Value * 31, b = (int)(jy * 1000);
                     var pt = MapCoords.ToCore(new Vector2(wx, wz));
                     if (!Geo.Contains(fp, pt)) continue;
-                    float u2 = Mathf.Sqrt(jx * jx + jy * jy);
+                    float dist = Mathf.Sqrt(jx * jx + jy * jy);
                     float r = Hash(a + 1, b + 2);
                     float baseY = HeightKm(wx, wz);
                     // Rings outward from the centre: towers in the core, then apartments, pairs of
                     // houses, a few factories on the outskirts, and clusters of small houses.
-                    if (u2 < slotHalf * .45f && r < 0.45f + 0.1f * city.Level)
+                    if (dist < slotHalf * .45f && r < 0.45f + 0.1f * city.Level)
                         { if (tower != null) d.Props.Model(tower, wx, baseY, wz, yawRad, HouseScale); }
-                    else if (u2 < slotHalf * .8f && r < 0.7f)
+                    else if (dist < slotHalf * .8f && r < 0.7f)
                         { if (apartment != null) d.Props.Model(apartment, wx, baseY, wz, yawRad + (r < .35f ? 0f : 1.5708f), HouseScale); }
-                    else if (u2 < slotHalf * 1.2f && r < 0.55f)
+                    else if (dist < slotHalf * 1.2f && r < 0.55f)
                     {
                         for (int h = 0; h < 2; h++)
                         {
@@ -1556,7 +1556,7 @@ public sealed class View3D : MonoBehaviour
                             if (house2 != null) d.Props.Model(house2, x2, HeightKm(x2, z2), z2, yawRad, HouseScale);
                         }
                     }
-                    else if (u2 > slotHalf * 1.3f && r > 0.96f)
+                    else if (dist > slotHalf * 1.3f && r > 0.96f)
                         { if (fac != null) d.Props.Model(fac, wx, baseY, wz, yawRad, HouseScale * .7f); }
                     else if (r < .85f)
                     {
