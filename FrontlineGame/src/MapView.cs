@@ -170,8 +170,8 @@ namespace Frontline.Game
 
         void Update()
         {
-            var pad = Ui.UiInput.Kb;
-            if (pad != null && pad.f3Key.wasPressedThisFrame && _grid != null)
+            var kb = Ui.UiInput.Kb;
+            if (kb != null && kb.f3Key.wasPressedThisFrame && _grid != null)
                 _grid.SetActive(!_grid.activeSelf);
             if (IsBuilt)
             {
