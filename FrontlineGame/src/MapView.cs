@@ -518,8 +518,8 @@ namespace Frontline.Game
             var data = new MeshData();
             MeshBuilder.AppendFill(data, footprint, origin, 255, 255, 255, 255, fieldAngle, jitter);
             FailedPolygons += data.FailedPolygons;
-            int old2;
-            if (_urbanVertices.TryGetValue(city.Id.Value, out old2)) TotalVertices -= old2;
+            int oldVertices;
+            if (_urbanVertices.TryGetValue(city.Id.Value, out oldVertices)) TotalVertices -= oldVertices;
             GameObject go = CreateMeshObject("Urban " + city.Name, origin, data, urbanMaterial);
             _urbanObjects[city.Id.Value] = go;
             _urbanVertices[city.Id.Value] = go.GetComponent<MeshFilter>().sharedMesh.vertexCount;
