@@ -276,7 +276,7 @@ namespace Frontline.Game
                 Func<CountryId, CountryId, bool> atWar
                     = (a, b) => game.Sim.Diplomacy.Status(a, b) != Frontline.Core.Sim.PairStatus.Peace;
                 var lineCache = new Dictionary<ChunkKey, List<FrontLine>>();
-                Rect64 rectGrid = Control.GetChunkRect(key);
+                Rect64 chunkRect = Control.GetChunkRect(key);
                 foreach (FrontLine f in Control.GetFrontLines(key, atWar))
                 {
                     BandRow[] rows = BandRows(game.BandColor(f.Owner),
@@ -286,7 +286,7 @@ namespace Frontline.Game
                     foreach (Path64 simplified in Geo.SimplifyOpenForDisplay(seamShaped, NearBandEpsilonCm))
                     {
                         if (simplified.Count < 2) continue;
-                        AppendBandWithSeams(bands, simplified, f, key, rectGrid, chunk.Origin, rows,
+                        AppendBandWithSeams(bands, simplified, f, key, chunkRect, chunk.Origin, rows,
                             NearBandEpsilonCm, atWar, lineCache);
                     }
                     var smooth = new Paths64();
@@ -294,7 +294,7 @@ namespace Frontline.Game
                     foreach (Path64 simplified in Geo.SimplifyOpenForDisplay(smooth, FarBandEpsilonCm))
                     {
                         if (simplified.Count < 2) continue;
-                        AppendBandWithSeams(bandsFar, simplified, f, key, rectGrid, chunk.Origin, rows,
+                        AppendBandWithSeams(bandsFar, simplified, f, key, chunkRect, chunk.Origin, rows,
                             FarBandEpsilonCm, atWar, lineCache);
                     }
                 }
