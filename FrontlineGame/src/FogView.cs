@@ -37,7 +37,7 @@ namespace Frontline.Game
         public readonly List<double> RebuildMs = new();
         void Start()
         {
-            _go = new GameObject("Fog"); _go.transform.SetParent(transform, false); _go.layer = 9;
+            _go = new GameObject("Fog"); _go.transform.SetParent(transform, false); _go.layer = View3D.LayerOverlay;
             var mf = _go.AddComponent<MeshFilter>();
             var mr = _go.AddComponent<MeshRenderer>();
             mr.sharedMaterials = new[] { fogMaterial, fogMaterial };

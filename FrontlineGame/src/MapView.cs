@@ -42,7 +42,7 @@ namespace Frontline.Game
 
         private static int LayerFor(string name)
             => name.StartsWith("Sea") || name.StartsWith("Urban") || name == "LandBase"
-               || name.StartsWith("Terrain ") ? 8 : 9;
+               || name.StartsWith("Terrain ") ? View3D.LayerBase : View3D.LayerOverlay;
 
         public static readonly Color32 SeaColor = new Color32(20, 34, 54, 255);
 
@@ -207,7 +207,7 @@ namespace Frontline.Game
             Rect64 r = Control.GetChunkRect(key);
             var origin = new Point64(r.left, r.top);
             var go = new GameObject("Chunk " + key.X + "," + key.Y);
-            go.layer = 9;
+            go.layer = View3D.LayerOverlay;
             go.transform.SetParent(transform, false);
             go.transform.localPosition = MapCoords.ToUnity3(origin);
             MeshFilter filter = go.AddComponent<MeshFilter>();

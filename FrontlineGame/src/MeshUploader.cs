@@ -261,7 +261,7 @@ namespace Frontline.Game
             go.transform.SetParent(transform, false);
             // The mesh goes on layer 9 so cameras and passes that filter by layer pick it up
             // together with the other pixel-space geometry.
-            go.layer = 9;
+            go.layer = View3D.LayerOverlay;
             var filter = go.AddComponent<MeshFilter>();
             var mr = go.AddComponent<MeshRenderer>();
             mr.sharedMaterial = pixelMaterial;
