@@ -232,7 +232,7 @@ public sealed class UnitView : MonoBehaviour
                 // included, then adds 1 pixel of gap. For example, moving straight right (n =
                 // (1,0)) gives min(9, 7/1e-4) + 1 = 10. The 1e-4 floor avoids dividing by zero on
                 // axis-aligned directions.
-                float extRight = Mathf.Min(9f / Mathf.Max(Mathf.Abs(n.x), 1e-4f), 7f / Mathf.Max(Mathf.Abs(n.y), 1e-4f)) + 1f;
+                float extRight = Mathf.Min(HalfW / Mathf.Max(Mathf.Abs(n.x), 1e-4f), HalfH / Mathf.Max(Mathf.Abs(n.y), 1e-4f)) + 1f;
                 // Two chevrons are drawn at 6 and 14 pixels past the box edge. Their tips sit 5
                 // pixels ahead of their arms, so they do not overlap.
                 foreach (float ext in new[] { extRight + 6, extRight + 14 })
