@@ -614,7 +614,7 @@ namespace Frontline.Game
             yield return Shot("ui-o-proposal-card", _frontCenter, 400f);
         }
 
-        IEnumerator UiShots11b()
+        IEnumerator UiWindowShots()
         {
             Simulation sim = game.Sim;
             selection.Clear();
@@ -1273,7 +1273,7 @@ namespace Frontline.Game
             yield return AviationScenario();
             yield return ThreeDScenario();
             yield return UiShotsInWar();
-            yield return UiShots11b();
+            yield return UiWindowShots();
             yield return UiRegression();
             yield return DockShots();
             yield return SaveLoadRoundTrip();
