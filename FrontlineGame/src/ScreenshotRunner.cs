@@ -1955,7 +1955,7 @@ namespace Frontline.Game
                     break;
                 }
             }
-            Unit bestA = null;
+            Unit frontTank = null;
             Vector2 front = cap;
             if (enemy != null)
             {
@@ -1972,7 +1972,7 @@ namespace Frontline.Game
                 }
                 Unit infantry = sim.SpawnUnit(kass, enemyPos, "front-inf", sim.Templates(kass)[0]);
                 Unit tank = sim.SpawnUnit(alvaria, start, "front-tank", sim.Templates(alvaria)[2]);
-                bestA = tank;
+                frontTank = tank;
                 sim.OrderMove(tank.Id, enemyPos, false);
                 // The spawned tank is stepped one tick at a time until it is within 1.65e6 units
                 // (16.5 km) of the infantry, or 900 steps have passed.
@@ -1993,12 +1993,12 @@ namespace Frontline.Game
             foreach (Unit u in sim.Units)
                 if (u.Name == "front-inf")
                     frontInf = u;
-            if (bestA != null && frontInf != null)
+            if (frontTank != null && frontInf != null)
             {
                 yield return RunTicks(40);
-                Vector2 battle = (MapCoords.ToUnity(bestA.Position) + MapCoords.ToUnity(frontInf.Position)) * 0.5f;
-                Line("3d battle: tank strength " + F(bestA.Strength, "F0") + " infantry strength " + F(frontInf.Strength, "F0")
-                    + " destroyed " + bestA.Destroyed + "/" + frontInf.Destroyed);
+                Vector2 battle = (MapCoords.ToUnity(frontTank.Position) + MapCoords.ToUnity(frontInf.Position)) * 0.5f;
+                Line("3d battle: tank strength " + F(frontTank.Strength, "F0") + " infantry strength " + F(frontInf.Strength, "F0")
+                    + " destroyed " + frontTank.Destroyed + "/" + frontInf.Destroyed);
                 yield return Shot3D("3d-h-battle-2km", battle, 2f, 0f, 150);
             }
 
@@ -2025,7 +2025,7 @@ namespace Frontline.Game
             }
             yield return Shot3D("3d-f-forest-2km", forest, 2f, 0f, 10);
 
-            Vector2 rotated = bestA != null ? MapCoords.ToUnity(bestA.Position) : cap;
+            Vector2 rotated = frontTank != null ? MapCoords.ToUnity(frontTank.Position) : cap;
             yield return Shot3D("3d-e-rotated-2km", rotated, 2f, 120f, 10);
 
             Vector2 open = cap;
