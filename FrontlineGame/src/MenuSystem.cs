@@ -236,7 +236,7 @@ namespace Frontline.Game
             // For example, AutosaveDays 30 saves every 7200 ticks. The autosave check keeps
             // running while a menu is open, but the game is paused then, so the tick does not
             // advance.
-            if (GameSettings.AutosaveDays > 0 && _game.Sim.Tick - _autosaveTickMark >= GameSettings.AutosaveDays * 240L)
+            if (GameSettings.AutosaveDays > 0 && _game.Sim.Tick - _autosaveTickMark >= GameSettings.AutosaveDays * RealmRules.TicksPerDay)
             { _autosaveTickMark = _game.Sim.Tick; _autosaveIndex = _autosaveIndex % 3 + 1;
               _game.SaveGame(System.IO.Path.Combine(SaveDir, "autosave-" + _autosaveIndex + ".fls")); }
         }
@@ -486,7 +486,7 @@ namespace Frontline.Game
             {
                 SaveMeta meta = ReadMeta(saves[0]);
                 if (meta != null)
-                    latest = meta.CountryName + " · день " + (meta.Tick / 240L) + " · "
+                    latest = meta.CountryName + " · день " + (meta.Tick / RealmRules.TicksPerDay) + " · "
                         + new System.DateTime(meta.SavedAtUtcTicks, System.DateTimeKind.Utc).ToLocalTime()
                             .ToString("dd.MM.yy HH:mm", System.Globalization.CultureInfo.InvariantCulture);
             }
@@ -1139,7 +1139,7 @@ namespace Frontline.Game
                 // PlayHours is shown as whole hours and minutes, so it can exceed 24, for example
                 // 26.5 h gives "26:30".
                 System.TimeSpan played = System.TimeSpan.FromHours(meta.PlayHours);
-                info = meta.CountryName + " · день " + (meta.Tick / 240L) + " · в игре "
+                info = meta.CountryName + " · день " + (meta.Tick / RealmRules.TicksPerDay) + " · в игре "
                     + (int)played.TotalHours + ":" + played.Minutes.ToString("00");
             }
             else info = "повреждено";
