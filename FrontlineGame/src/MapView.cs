@@ -42,7 +42,7 @@ namespace Frontline.Game
 
         private static int LayerFor(string name)
             => name.StartsWith("Sea") || name.StartsWith("Urban") || name == "LandBase"
-               || name.StartsWith("Terrain ") ? 8 : 9;
+               || name.StartsWith("Terrain ") ? View3D.LayerBase : View3D.LayerOverlay;
 
         public static readonly Color32 SeaColor = new Color32(20, 34, 54, 255);
 
@@ -170,8 +170,8 @@ namespace Frontline.Game
 
         void Update()
         {
-            var pad = Ui.UiInput.Kb;
-            if (pad != null && pad.f3Key.wasPressedThisFrame && _grid != null)
+            var kb = Ui.UiInput.Kb;
+            if (kb != null && kb.f3Key.wasPressedThisFrame && _grid != null)
                 _grid.SetActive(!_grid.activeSelf);
             if (IsBuilt)
             {
@@ -207,7 +207,7 @@ namespace Frontline.Game
             Rect64 r = Control.GetChunkRect(key);
             var origin = new Point64(r.left, r.top);
             var go = new GameObject("Chunk " + key.X + "," + key.Y);
-            go.layer = 9;
+            go.layer = View3D.LayerOverlay;
             go.transform.SetParent(transform, false);
             go.transform.localPosition = MapCoords.ToUnity3(origin);
             MeshFilter filter = go.AddComponent<MeshFilter>();
@@ -276,7 +276,7 @@ namespace Frontline.Game
                 Func<CountryId, CountryId, bool> atWar
                     = (a, b) => game.Sim.Diplomacy.Status(a, b) != Frontline.Core.Sim.PairStatus.Peace;
                 var lineCache = new Dictionary<ChunkKey, List<FrontLine>>();
-                Rect64 rectGrid = Control.GetChunkRect(key);
+                Rect64 chunkRect = Control.GetChunkRect(key);
                 foreach (FrontLine f in Control.GetFrontLines(key, atWar))
                 {
                     BandRow[] rows = BandRows(game.BandColor(f.Owner),
@@ -286,7 +286,7 @@ namespace Frontline.Game
                     foreach (Path64 simplified in Geo.SimplifyOpenForDisplay(seamShaped, NearBandEpsilonCm))
                     {
                         if (simplified.Count < 2) continue;
-                        AppendBandWithSeams(bands, simplified, f, key, rectGrid, chunk.Origin, rows,
+                        AppendBandWithSeams(bands, simplified, f, key, chunkRect, chunk.Origin, rows,
                             NearBandEpsilonCm, atWar, lineCache);
                     }
                     var smooth = new Paths64();
@@ -294,7 +294,7 @@ namespace Frontline.Game
                     foreach (Path64 simplified in Geo.SimplifyOpenForDisplay(smooth, FarBandEpsilonCm))
                     {
                         if (simplified.Count < 2) continue;
-                        AppendBandWithSeams(bandsFar, simplified, f, key, rectGrid, chunk.Origin, rows,
+                        AppendBandWithSeams(bandsFar, simplified, f, key, chunkRect, chunk.Origin, rows,
                             FarBandEpsilonCm, atWar, lineCache);
                     }
                 }
@@ -518,8 +518,8 @@ namespace Frontline.Game
             var data = new MeshData();
             MeshBuilder.AppendFill(data, footprint, origin, 255, 255, 255, 255, fieldAngle, jitter);
             FailedPolygons += data.FailedPolygons;
-            int old2;
-            if (_urbanVertices.TryGetValue(city.Id.Value, out old2)) TotalVertices -= old2;
+            int oldVertices;
+            if (_urbanVertices.TryGetValue(city.Id.Value, out oldVertices)) TotalVertices -= oldVertices;
             GameObject go = CreateMeshObject("Urban " + city.Name, origin, data, urbanMaterial);
             _urbanObjects[city.Id.Value] = go;
             _urbanVertices[city.Id.Value] = go.GetComponent<MeshFilter>().sharedMesh.vertexCount;
