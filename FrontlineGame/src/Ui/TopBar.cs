@@ -331,9 +331,9 @@ public sealed class TopBar : MonoBehaviour
         // _value[0] is filled only by Build, so this guard also covers the frames before Start has
         // finished its one-frame wait.
         if (_game == null || _game.Sim == null || _value[0] == null) return;
-        bool mainOpen = MenuSystem.Instance == null || !MenuSystem.Instance.MainOpen;
+        bool mainClosed = MenuSystem.Instance == null || !MenuSystem.Instance.MainOpen;
         // The bar is hidden while the main menu is open, but Update still refreshes its values.
-        BarCanvas.gameObject.SetActive(mainOpen);
+        BarCanvas.gameObject.SetActive(mainClosed);
         var sim = _game.Sim; var me = new CountryId(_game.PlayerCountry);
         var e = sim.Economy(me);
 
