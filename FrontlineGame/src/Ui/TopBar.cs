@@ -386,8 +386,7 @@ public sealed class TopBar : MonoBehaviour
         // d.Month runs 1..12, while Months is indexed from zero.
         _date.text = d.Day + " " + Months[d.Month - 1] + " " + d.Year;
         // The invariant culture keeps the 24-hour HH:mm form whatever culture the machine uses.
-        string hm = d.ToString("HH:mm", CultureInfo.InvariantCulture);
-        _time.text = hm;
+        _time.text = d.ToString("HH:mm", CultureInfo.InvariantCulture);
 
         UiFactory.SetActive(_pause, _game.Paused);
         UiFactory.SetActive(_realTime, !_game.Paused && _game.Speed == 0);
