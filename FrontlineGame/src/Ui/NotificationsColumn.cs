@@ -275,9 +275,9 @@ namespace Frontline.Game.Ui
                 if (_rowText[shown].text != ev.Text) _rowText[shown].text = ev.Text;
                 // The time label takes Tick % 240 / 10 and (Tick % 10) * 6, so Tick 1253 shows
                 // 05:18; the log window shows the day number Tick / 240 instead.
-                int day = (int)(ev.Tick % 240 / 10);
-                int hh = (int)(ev.Tick % 10) * 6;
-                _rowTime[shown].text = day.ToString("00") + ":" + hh.ToString("00");
+                int hh = (int)(ev.Tick % 240 / 10);
+                int mm = (int)(ev.Tick % 10) * 6;
+                _rowTime[shown].text = hh.ToString("00") + ":" + mm.ToString("00");
                 // Alpha is reset every frame outside the fade window, because a row that faded and
                 // was hidden, or a slot a faded card left, would otherwise stay transparent.
                 if (!_rowBg[shown].gameObject.activeSelf) { _rowGroup[shown].alpha = 1f; _rowBg[shown].gameObject.SetActive(true); }
