@@ -229,7 +229,7 @@ namespace Frontline.Game.Ui
                 t.font = UiTheme.Body;
                 t.fontSize = 14f;
                 t.color = CategoryColor(ev.Category);
-                t.text = "<color=#93A1B5>д." + (ev.Tick / 240) + "</color>  " + ev.Text;
+                t.text = "<color=#93A1B5>д." + (ev.Tick / RealmRules.TicksPerDay) + "</color>  " + ev.Text;
                 t.textWrappingMode = TextWrappingModes.Normal;
                 t.raycastTarget = false;
                 shown++;
@@ -275,8 +275,8 @@ namespace Frontline.Game.Ui
                 if (_rowText[shown].text != ev.Text) _rowText[shown].text = ev.Text;
                 // The time label takes Tick % 240 / 10 and (Tick % 10) * 6, so Tick 1253 shows
                 // 05:18; the log window shows the day number Tick / 240 instead.
-                int hh = (int)(ev.Tick % 240 / 10);
-                int mm = (int)(ev.Tick % 10) * 6;
+                int hh = (int)(ev.Tick % RealmRules.TicksPerDay / SimRules.TicksPerHour);
+                int mm = (int)(ev.Tick % SimRules.TicksPerHour) * SimRules.TickMinutes;
                 _rowTime[shown].text = hh.ToString("00") + ":" + mm.ToString("00");
                 // Alpha is reset every frame outside the fade window, because a row that faded and
                 // was hidden, or a slot a faded card left, would otherwise stay transparent.
