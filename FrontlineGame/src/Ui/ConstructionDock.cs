@@ -130,17 +130,17 @@ namespace Frontline.Game.Ui
                 var icon = UiFactory.Icon(tab.transform, TabIcons[i], 16, UiTheme.CategoryColor(TabCats[i]));
                 icon.rectTransform.anchorMin = icon.rectTransform.anchorMax = new Vector2(0f, 0.5f);
                 icon.rectTransform.anchoredPosition = new Vector2(18f, 0f);
-                var mov = UiFactory.Label(tab.transform, TabNames[i], 12, UiTheme.TextDim, TextAlignmentOptions.MidlineLeft, true, true);
-                mov.characterSpacing = 2f;
-                mov.overflowMode = TextOverflowModes.Ellipsis;
-                UiFactory.Place(mov.rectTransform, 34, 0, 112, 30);
+                var label = UiFactory.Label(tab.transform, TabNames[i], 12, UiTheme.TextDim, TextAlignmentOptions.MidlineLeft, true, true);
+                label.characterSpacing = 2f;
+                label.overflowMode = TextOverflowModes.Ellipsis;
+                UiFactory.Place(label.rectTransform, 34, 0, 112, 30);
                 var under = UiFactory.NewShape(tab.transform, "Underline");
                 under.color = UiTheme.CategoryColor(TabCats[i]);
                 under.raycastTarget = false;
                 UiFactory.Place(under.rectTransform, 0, 28, 148, 2);
                 under.gameObject.SetActive(false);
 
-                _tabs.Fill[i] = tab; _tabs.Ui[i] = ui; _tabs.Label[i] = mov;
+                _tabs.Fill[i] = tab; _tabs.Ui[i] = ui; _tabs.Label[i] = label;
                 _tabs.Icon[i] = icon; _tabs.Underline[i] = under;
             }
 
