@@ -771,10 +771,10 @@ public sealed class Panels : MonoBehaviour
         // Layout is forced first because preferredHeight of freshly shown text is stale until the
         // canvas updates.
         Canvas.ForceUpdateCanvases();
-        float text = Mathf.Max(_helpLeft.preferredHeight, _helpRight.preferredHeight);
+        float textH = Mathf.Max(_helpLeft.preferredHeight, _helpRight.preferredHeight);
         // The extra 40 + 28 + 4 is added on top of the taller column to give the window's total
         // height; for example, a 400-unit column gives a 472-unit window.
-        _helpWin.SetHeight(text + 40 + 28 + 4);
+        _helpWin.SetHeight(textH + 40 + 28 + 4);
     }
 
     void Column(string text, float x)
