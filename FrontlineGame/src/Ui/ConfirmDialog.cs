@@ -41,8 +41,8 @@ namespace Frontline.Game.Ui
 
             // Window height is 68 chrome + text + 20 gap + 40 button row; with textH 54 that is
             // 182.
-            var win = new Vector2(440f, 68f + textH + 20f + 40f);
-            _win = UiWindow.Create(_canvas.transform, "ConfirmWindow", icon, title, win, Cancel, "Esc");
+            var size = new Vector2(440f, 68f + textH + 20f + 40f);
+            _win = UiWindow.Create(_canvas.transform, "ConfirmWindow", icon, title, size, Cancel, "Esc");
             var body = UiFactory.Label(_win.Body, text, 14f, UiTheme.Text);
             body.textWrappingMode = TextWrappingModes.Normal;
             UiFactory.Place(body.rectTransform, 0f, 0f, 412f, textH);
