@@ -70,11 +70,11 @@ public static class BuildingFacts
     /// <summary>Потребление/дефицит мощности здания: ТЭС — плюс, остальные — минус.</summary>
     public static double PowerMw(BuildingType t) => t switch
     {
-        BuildingType.PowerPlant => 600,
-        BuildingType.Factory => -100,
-        BuildingType.Refinery => -150,
-        BuildingType.Airfield => -50,
-        BuildingType.Radar or BuildingType.SamShort or BuildingType.SamLong => -20,
+        BuildingType.PowerPlant => InfraRules.PlantMegawatts,
+        BuildingType.Factory => -InfraRules.FactoryMegawatts,
+        BuildingType.Refinery => -InfraRules.RefineryMegawatts,
+        BuildingType.Airfield => -InfraRules.AirfieldMegawatts,
+        BuildingType.Radar or BuildingType.SamShort or BuildingType.SamLong => -InfraRules.RadarMegawatts,
         _ => 0,
     };
 
@@ -103,53 +103,53 @@ public static class BuildingFacts
         {
             case BuildingType.Factory:
                 rows.Add(new InfoRow("Производство",
-                    "+" + Num(10) + "/день"));
+                    "+" + Num(EconomyRules.FactoryProductionPerDay) + "/день"));
                 rows.Add(new InfoRow("Доход",
-                    "+" + Dec(2) + " млн/день"));
+                    "+" + Dec(EconomyRules.FactoryMoneyPerDay) + " млн/день"));
                 break;
             case BuildingType.Base:
-                rows.Add(new InfoRow("Снабжение", Num(150) + " км"));
+                rows.Add(new InfoRow("Снабжение", Num(EconomyRules.BaseSupplyRadiusKm) + " км"));
                 rows.Add(new InfoRow("Пополнение",
-                    "×" + Num(4) + " в " +
-                    Num(100) + " км"));
-                rows.Add(new InfoRow("Обзор", Num(30) + " км"));
+                    "×" + Num(EconomyRules.BaseReinforceMultiplier) + " в " +
+                    Num(EconomyRules.BaseReinforceRadiusKm) + " км"));
+                rows.Add(new InfoRow("Обзор", Num(EconomyRules.BaseVisionKm) + " км"));
                 break;
             case BuildingType.Checkpoint:
                 rows.Add(new InfoRow("Замедление врага",
-                    "×" + Dec(0.5) + " в " +
-                    Num(15) + " км"));
-                rows.Add(new InfoRow("Обзор", Num(40) + " км"));
+                    "×" + Dec(EconomyRules.CheckpointSlowFactor) + " в " +
+                    Num(EconomyRules.CheckpointSlowRadiusKm) + " км"));
+                rows.Add(new InfoRow("Обзор", Num(EconomyRules.CheckpointVisionKm) + " км"));
                 break;
             case BuildingType.Radar:
-                rows.Add(new InfoRow("Обзор", Num(150) + " км"));
+                rows.Add(new InfoRow("Обзор", Num(EconomyRules.RadarVisionKm) + " км"));
                 break;
             case BuildingType.PowerPlant:
-                rows.Add(new InfoRow("Мощность", Num(600) + " МВт"));
+                rows.Add(new InfoRow("Мощность", Num(InfraRules.PlantMegawatts) + " МВт"));
                 break;
             case BuildingType.OilWell:
                 rows.Add(new InfoRow("Добыча нефти", "по мощности месторождения"));
                 break;
             case BuildingType.Refinery:
                 rows.Add(new InfoRow("Переработка",
-                    "до " + Num(1500) + " т/день"));
-                rows.Add(new InfoRow("Выход топлива", "×" + Dec(0.9)));
+                    "до " + Num(InfraRules.RefineryTonsPerDay) + " т/день"));
+                rows.Add(new InfoRow("Выход топлива", "×" + Dec(InfraRules.RefineryYield)));
                 break;
             case BuildingType.SamShort:
-                rows.Add(new InfoRow("Дальность", Num(40) + " км"));
+                rows.Add(new InfoRow("Дальность", Num(AirRules.ShortRadiusKm) + " км"));
                 rows.Add(new InfoRow("Пусков в час",
-                    Dec(6)));
+                    Dec(AirRules.ShortShotsPerHour)));
                 break;
             case BuildingType.SamLong:
                 rows.Add(new InfoRow("Дальность",
-                    Num(150) + " км (" +
-                    Num(60) + " без РЛС)"));
+                    Num(AirRules.LongRadiusKm) + " км (" +
+                    Num(AirRules.LongBlindRadiusKm) + " без РЛС)"));
                 rows.Add(new InfoRow("Пусков в час",
-                    Dec(4)));
+                    Dec(AirRules.LongShotsPerHour)));
                 break;
             case BuildingType.Airfield:
                 // The count is concatenated as an int, not through Num, so it carries no grouping.
                 rows.Add(new InfoRow("Авиаполков", "до " +
-                    4));
+                    AviationRules.AirfieldCapacity));
                 break;
         }
     }
@@ -166,28 +166,28 @@ public static class BuildingFacts
         if (t is BuildingType.Base or BuildingType.Checkpoint or BuildingType.Radar
             or BuildingType.SamShort or BuildingType.SamLong or BuildingType.Airfield)
             lines.Add("Вне демилитаризованной зоны");
-        lines.Add("Не ближе " + Num(5) + " км к другим зданиям");
+        lines.Add("Не ближе " + Num(EconomyRules.MinBuildingSpacingKm) + " км к другим зданиям");
 
         switch (t)
         {
             case BuildingType.Factory:
-                lines.Add("Свой город в " + Num(50) +
+                lines.Add("Свой город в " + Num(EconomyRules.FactoryCityRadiusKm) +
                           " км со свободным слотом");
                 break;
             case BuildingType.Checkpoint:
-                lines.Add("Не далее " + Num(10) + " км от границы");
+                lines.Add("Не далее " + Num(EconomyRules.CheckpointBorderKm) + " км от границы");
                 break;
             case BuildingType.OilWell:
                 lines.Add("На свободном месторождении (до " +
-                          Num(5) + " км)");
+                          Num(InfraRules.WellFieldKm) + " км)");
                 break;
             case BuildingType.Refinery:
-                lines.Add("Свой город в " + Num(50) + " км");
+                lines.Add("Свой город в " + Num(InfraRules.RefineryCityRadiusKm) + " км");
                 break;
             case BuildingType.PowerPlant:
                 lines.Add("Свой город для линии в " +
-                          Num(150) + " км; линия " +
-                          Dec(0.3) + " млн за км");
+                          Num(InfraRules.LineReachKm) + " км; линия " +
+                          Dec(InfraRules.LineCostPerKm) + " млн за км");
                 break;
         }
     }
@@ -208,13 +208,13 @@ public static class BuildingFacts
     {
         CityKind.Port => "порт: доход +" +
                          Math.Round(0.3 * 100) + " %",
-        CityKind.Industrial => "промышленный: +" + 1 +
+        CityKind.Industrial => "промышленный: +" + EconomyRules.IndustrialExtraSlots +
                                " место под завод",
         CityKind.Agrarian => "аграрный: резервы +" +
                              Math.Round(0.5 * 100) + " %",
         CityKind.Mining => "добыча: производство +" +
-                           5.0 + "/день",
-        CityKind.Fortress => "крепость: оборона ×" + 2.0,
+                           EconomyRules.MiningProductionPerDay + "/день",
+        CityKind.Fortress => "крепость: оборона ×" + EconomyRules.FortressDefenseFactor,
         _ => "",
     };
 
@@ -270,7 +270,7 @@ public static class BuildingFacts
         {
             case BuildingType.PowerPlant:
                 // Output scales with health: at 0.75 health this shows "450 МВт".
-                rows.Add(new InfoRow("Мощность", Num(600 * b.Health) + " МВт"));
+                rows.Add(new InfoRow("Мощность", Num(InfraRules.PlantMegawatts * b.Health) + " МВт"));
                 PowerComponentInfo comp = null;
                 // This picks the owner's grid component that has at least one plant and the
                 // highest generation. On a tie the first one found is kept. If no component has a
@@ -306,8 +306,8 @@ public static class BuildingFacts
                 // supply shows "до 600 т/день".
                 double ratio = sim.PowerRatioOf(b);
                 rows.Add(new InfoRow("Переработка",
-                    "до " + Num(1500 * b.Health * ratio) + " т/день"));
-                rows.Add(new InfoRow("Выход топлива", "×" + Dec(0.9)));
+                    "до " + Num(InfraRules.RefineryTonsPerDay * b.Health * ratio) + " т/день"));
+                rows.Add(new InfoRow("Выход топлива", "×" + Dec(InfraRules.RefineryYield)));
                 break;
             }
             case BuildingType.SamShort:
@@ -321,7 +321,7 @@ public static class BuildingFacts
                 {
                     // Radar cover is inferred from the computed radius, not queried. It holds only
                     // while SamRadiusKm returns at least 150 exactly when a radar covers the site.
-                    bool hasRadar = range >= 150;
+                    bool hasRadar = range >= AirRules.LongRadiusKm;
                     rows.Add(new InfoRow("Прикрытие РЛС", hasRadar ? "есть" : "нет",
                         hasRadar ? UiTheme.Good : UiTheme.Warn));
                 }
@@ -329,9 +329,9 @@ public static class BuildingFacts
             }
             case BuildingType.Airfield:
                 rows.Add(new InfoRow("Авиаполки", sim.WingsAt(b.Id.Value) +
-                    " из " + 4));
+                    " из " + AviationRules.AirfieldCapacity));
                 // The airfield's draw is the fixed figure, not scaled by health or supply.
-                rows.Add(new InfoRow("Потребление", Num(50) + " МВт"));
+                rows.Add(new InfoRow("Потребление", Num(InfraRules.AirfieldMegawatts) + " МВт"));
                 break;
             default:
                 // Remaining types (factory, base, checkpoint, radar) reuse the static effect rows.
@@ -372,13 +372,13 @@ public static class BuildingFacts
         bool good = !occupied;
         // Occupation halves income and a port adds 30 %. For example, level 3 at 0.8 population in
         // a free port gives 3 × 2 × 0.8 × 1.3 = 6.24, shown as "6 млн/день".
-        double income = city.Level * 2.0 * (good ? 1 : 0.5) * pop *
-                        (city.Kind == CityKind.Port ? 1.3 : 1);
+        double income = city.Level * EconomyRules.CityMoneyPerLevelPerDay * (good ? 1 : EconomyRules.OccupiedCityMoneyFactor) * pop *
+                        (city.Kind == CityKind.Port ? EconomyRules.PortTaxFactor : 1);
         // An occupied city yields no reserves. Otherwise, level 3 at 0.8 population in an agrarian
         // city gives 3 × 300 × 0.8 × 1.5 = 1080.
         double reserve = good
-            ? city.Level * 300.0 * pop *
-              (city.Kind == CityKind.Agrarian ? 1.5 : 1)
+            ? city.Level * EconomyRules.CityManpowerPerLevelPerDay * pop *
+              (city.Kind == CityKind.Agrarian ? EconomyRules.AgrarianManpowerFactor : 1)
             : 0;
 
         if (city.Kind != CityKind.Town)
@@ -406,7 +406,7 @@ public static class BuildingFacts
         // The city's draw is 50 MW per level and is listed only when the grid is simulated.
         if (sim.InfrastructureEnabled)
             m.Rows.Add(new InfoRow("Потребление", Num(city.Level *
-                50.0) + " МВт"));
+                InfraRules.CityMegawattsPerLevel) + " МВт"));
 
         // Улучшение — только своему городу.
         if (owner == player)
