@@ -136,17 +136,17 @@ namespace Frontline.Core.Sim
             t[(int)BattalionType.Infantry] =
                 Spec(700, new double[] { 700, 0, 0, 0, 0, 0 }, 6, 1, 20, 3, 0, 0, 30, 1.0);
             t[(int)BattalionType.Mechanized] =
-                Spec(500, new double[] { 500, 30, 0, 0, 0, 0 }, 8, 4, 18, 10, ArmyRules.CityArmorFactor, 20, 40, ArmyRules.EngineerEntrenchFactor);
+                Spec(500, new double[] { 500, 30, 0, 0, 0, 0 }, 8, 4, 18, 10, 0.6, 20, 40, 1.5);
             t[(int)BattalionType.Tank] =
                 Spec(300, new double[] { 0, 0, 31, 0, 0, 0 }, 10, 12, 6, 30, 0.9, 60, 70, 1.5);
             t[(int)BattalionType.Artillery] =
-                Spec(400, new double[] { 0, 0, 0, 18, 0, 0 }, 20, 4, 4, 4, 0.2, 0, 20, ArmyRules.EngineerEntrenchFactor);
+                Spec(400, new double[] { 0, 0, 0, 18, 0, 0 }, 20, 4, 4, 4, 0.2, 0, 20, 1.5);
             t[(int)BattalionType.AirDefense] =
-                Spec(300, new double[] { 0, 0, 0, 0, 12, 0 }, 2, 3, 4, 1, 0.4, 10, 30, ArmyRules.EngineerEntrenchFactor);
+                Spec(300, new double[] { 0, 0, 0, 0, 12, 0 }, 2, 3, 4, 1, 0.4, 10, 30, 1.5);
             t[(int)BattalionType.Recon] =
-                Spec(200, new double[] { 200, 0, 0, 0, 0, 16 }, 3, 1, 3, 3, 0.4, 10, 20, ArmyRules.EngineerEntrenchFactor);
+                Spec(200, new double[] { 200, 0, 0, 0, 0, 16 }, 3, 1, 3, 3, 0.4, 10, 20, 1.5);
             t[(int)BattalionType.Engineer] =
-                Spec(300, new double[] { 300, 0, 0, 0, 0, 0 }, 2, 1, 6, 2, ArmyRules.MoneyPerProductionPoint, 0, 10, ArmyRules.EngineerEntrenchFactor);
+                Spec(300, new double[] { 300, 0, 0, 0, 0, 0 }, 2, 1, 6, 2, 0.1, 0, 10, 1.5);
             return t;
         }
 
@@ -203,7 +203,7 @@ namespace Frontline.Core.Sim
             {
                 s.Hardness = hardWeight / s.Total;
                 s.Armor = armorWeight / s.Total;
-                s.Piercing = 0.4 * apMax + ArmyRules.CityArmorFactor * (apSum / s.Total);
+                s.Piercing = 0.4 * apMax + 0.6 * (apSum / s.Total);
                 s.Speed = minSpeed;
             }
             else s.Speed = 1;
