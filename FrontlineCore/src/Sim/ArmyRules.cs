@@ -210,9 +210,9 @@ namespace Frontline.Core.Sim
             for (int e = 0; e < ArmyRules.EquipmentCount; e++) s.ProductionCost += s.Need[e] * CostPerUnit[e];
             // Infantry preset {12,0,0,4,...}: need 8400 of type 0 and 72 of type 3; cost 8400*0.02
             // + 72*1.8 = 297.6; money 29.76 + 10 = 39.76.
-            s.MoneyCost = s.ProductionCost * ArmyRules.MoneyPerProductionPoint + 10; // + DivisionFormationMoney
-            s.VisionBonusKm = s.Count[(int)BattalionType.Recon] > 0 ? 10 : 0;
-            s.EntrenchFactor = s.Count[(int)BattalionType.Engineer] > 0 ? 1.5 : 1.0;
+            s.MoneyCost = s.ProductionCost * ArmyRules.MoneyPerProductionPoint + DivisionFormationMoney;
+            s.VisionBonusKm = s.Count[(int)BattalionType.Recon] > 0 ? ReconVisionBonusKm : 0;
+            s.EntrenchFactor = s.Count[(int)BattalionType.Engineer] > 0 ? EngineerEntrenchFactor : 1.0;
             double tanks = s.Count[(int)BattalionType.Tank], apcs = s.Count[(int)BattalionType.Mechanized];
             // Armor if tanks make up at least a third of all battalions; otherwise Mechanized if
             // tanks plus APCs do; otherwise Infantry, which also covers an empty template.
