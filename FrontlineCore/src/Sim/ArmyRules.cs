@@ -49,7 +49,7 @@ namespace Frontline.Core.Sim
     }
 
     /// <summary>
-    /// Balance constants of the army arc (stage 7B).
+    /// Balance constants of the army arc.
     /// </summary>
     public static class ArmyRules
     {

@@ -38,7 +38,7 @@ namespace Frontline.Core.Sim
         public int Funding { get; internal set; }
     }
 
-    // An active scheme (§45 P.5) against a target.
+    // An active scheme against a target.
     public sealed class Scheme
     {
         public int Id { get; internal set; }
@@ -72,7 +72,7 @@ namespace Frontline.Core.Sim
         public int Character { get; internal set; } // the ruler-ID it concerns
     }
 
-    // A claim of one realm on another (§45 P.4.6), held until a tick.
+    // A claim of one realm on another, held until a tick.
     public sealed class Claim
     {
         public CountryId Holder { get; internal set; }
