@@ -68,9 +68,9 @@ namespace Frontline.Core.Sim
                             : roll < 0.85 ? SchemeKind.FabricateClaim
                             : roll < 0.95 || !evil ? SchemeKind.DigSecret
                             : SchemeKind.SupportCoup;
-                        // The purse must cover the scheme's cost plus EarlyWarDesire as a reserve,
+                        // The purse must cover the scheme's cost plus 50 as a reserve,
                         // on top of the 60 already checked above.
-                        if (CanStartScheme(id, rival, kind) == SchemeStart.Ok && SchemeChance(id, rival, kind) >= 45 && eco.Money > IntrigueRules.Cost[(int)kind] + EarlyWarDesire)
+                        if (CanStartScheme(id, rival, kind) == SchemeStart.Ok && SchemeChance(id, rival, kind) >= 45 && eco.Money > IntrigueRules.Cost[(int)kind] + 50)
                             StartScheme(id, rival, kind);
                     }
                     // secrets: a human target gets a money demand; with anyone else, a refused demand

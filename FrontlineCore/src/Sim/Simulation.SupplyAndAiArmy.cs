@@ -54,7 +54,7 @@ namespace Frontline.Core.Sim
                     Emit(SimEventType.UnitEncircled, u.Owner, CountryId.None, u.Id, UnitId.None, 0);
                 // LoseStrength is called on every tick while supply is below 0.2, not only when it
                 // first drops there.
-                if (u.Supply < 0.2) LoseStrength(u, EarlyWarDesire);
+                if (u.Supply < 0.2) LoseStrength(u, 50);
             }
         }
 
