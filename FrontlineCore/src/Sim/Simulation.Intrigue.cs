@@ -48,7 +48,7 @@ namespace Frontline.Core.Sim
                 if (Diplomacy.Allied(c, attacker) || Tick < Diplomacy.NonAggressionUntil(c, attacker))
                     RevokeGuarantee(c, victim, true);
                 else if (IsHuman(c))
-                    AddProposal(ProposalKind.CallToArms, victim, c, null, attacker, 3);
+                    AddProposal(ProposalKind.CallToArms, victim, c, null, attacker, CallToArmsLifeDays);
                 else if (Diplomacy.Relation(c, victim) >= 0)
                     JoinWar(c, attacker);
                 else
@@ -97,7 +97,7 @@ namespace Frontline.Core.Sim
                 // A player gets at most one open proposal of each kind from the same sender.
                 if (FindProposal(kind, from, to) == null)
                 {
-                    var proposal = AddProposal(kind, from, to, null, CountryId.None, 7);
+                    var proposal = AddProposal(kind, from, to, null, CountryId.None, ProposalLifeDays);
                     proposal.Arg1 = arg1; proposal.Arg2 = arg2;
                 }
                 return PactAnswer.Pending;
@@ -526,7 +526,7 @@ namespace Frontline.Core.Sim
             double amount = BlackmailDemand(secretId);
             if (IsHuman(s.Target))
             {
-                var p = AddProposal(ProposalKind.Blackmail, holder, s.Target, null, CountryId.None, 7);
+                var p = AddProposal(ProposalKind.Blackmail, holder, s.Target, null, CountryId.None, ProposalLifeDays);
                 p.Arg1 = secretId; p.Amount = amount;
                 s.Demanded = true;
                 return ActionResult.Ok;

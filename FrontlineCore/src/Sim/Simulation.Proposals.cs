@@ -45,7 +45,7 @@ public sealed partial class Simulation
             if (Tick < Diplomacy.NonAggressionUntil(ally, attacker))
                 EmitD(SimEventType.AllyDeclined, ally, victim);
             else if (IsHuman(ally))
-                AddProposal(ProposalKind.CallToArms, victim, ally, null, attacker, 3);
+                AddProposal(ProposalKind.CallToArms, victim, ally, null, attacker, CallToArmsLifeDays);
             else
             {
                 double rel = Diplomacy.Relation(ally, victim);
@@ -74,7 +74,7 @@ public sealed partial class Simulation
         if (IsHuman(to))
         {
             if (FindProposal(ProposalKind.Ceasefire, from, to) == null)
-                AddProposal(ProposalKind.Ceasefire, from, to, null, CountryId.None, 7);
+                AddProposal(ProposalKind.Ceasefire, from, to, null, CountryId.None, ProposalLifeDays);
             return CeasefireAnswer.Pending;
         }
         if (Desire(to, from) >= 0) { MakeTruce(from, to); return CeasefireAnswer.Accepted; }
@@ -96,7 +96,7 @@ public sealed partial class Simulation
         if (IsHuman(to))
         {
             if (FindProposal(ProposalKind.Alliance, from, to) == null)
-                AddProposal(ProposalKind.Alliance, from, to, null, CountryId.None, 7);
+                AddProposal(ProposalKind.Alliance, from, to, null, CountryId.None, ProposalLifeDays);
             return AllianceAnswer.Pending;
         }
         if (Diplomacy.Relation(from, to) >= AllianceThreshold(from, to) || SpendHook(useHook, from, to))

@@ -308,7 +308,7 @@ public sealed partial class Simulation
         if (IsHuman(t.B))
         {
             if (FindProposal(ProposalKind.Peace, t.A, t.B) == null)
-                AddProposal(ProposalKind.Peace, t.A, t.B, t.Clone(), CountryId.None, 7);
+                AddProposal(ProposalKind.Peace, t.A, t.B, t.Clone(), CountryId.None, ProposalLifeDays);
             return ProposeResult.Pending;
         }
         var ev = Evaluate(t, t.B);
