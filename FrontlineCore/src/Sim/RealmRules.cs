@@ -96,7 +96,7 @@ namespace Frontline.Core.Sim
         public static int TraitSkill(Trait t, Skill s) => TraitSkills[(int)t][(int)s];
 
         /// The first sixteen traits come in opposing pairs: 0/1, 2/3, and so on.
-        public static bool Opposite(Trait a, Trait b) => (int)a < AdultAge && (int)b < AdultAge && (int)a / 2 == (int)b / 2 && a != b;
+        public static bool Opposite(Trait a, Trait b) => (int)a < 16 && (int)b < 16 && (int)a / 2 == (int)b / 2 && a != b;
 
         /// The skill a council seat draws on.
         public static Skill PostSkill(CouncilPost post)
