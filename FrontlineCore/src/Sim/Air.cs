@@ -56,7 +56,7 @@ namespace Frontline.Core.Sim
     }
 
     /// <summary>
-    /// Balance constants of the air arc (Design §16.7 stage G).
+    /// Balance constants of the air arc (Design §16.7).
     /// </summary>
     public static class AirRules
     {

@@ -8,7 +8,7 @@ using Frontline.Core.World;
 namespace Frontline.Core.Sim
 {
     /// <summary>
-    /// Starting divisions on the map (Design §22.4, 7B): 2 near the capital + 6 spread along the
+    /// Starting divisions on the map (Design §22.4): 2 near the capital + 6 spread along the
     /// borders with the neighbours.
     /// </summary>
     public static class ArmySetup
