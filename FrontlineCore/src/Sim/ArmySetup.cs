@@ -17,10 +17,6 @@ namespace Frontline.Core.Sim
         private const int CapitalUnits = 2;
         // A border path sample every 4 km.
         private const double SampleSpacingKm = 4;
-        /// <summary>
-        /// Also the upper bound of the distance from the capital in the first 100 tries of
-        /// FindNearCapital.
-        /// </summary>
         private const double InsetKm = 20;
 
         public static void CreateInitialArmies(Simulation sim, ulong seed)
@@ -123,7 +119,7 @@ namespace Frontline.Core.Sim
             for (int i = 0; i < 200; i++)
             {
                 double angle = rng.Range(0, 2 * Math.PI);
-                double km = Units.KmToCm(rng.Range(6, i < 100 ? InsetKm : 10));
+                double km = Units.KmToCm(rng.Range(6, i < 100 ? 20.0 : 10));
                 var p = new Point64(capital.X + (long)(Math.Cos(angle) * km), capital.Y + (long)(Math.Sin(angle) * km));
                 if (!ValidSpot(sim, country, p)) continue;
                 if (i < 150 && TooClose(p, taken)) continue; // eased only at the last resort
