@@ -81,8 +81,8 @@ public sealed partial class Simulation
         // Only the two main parties weigh reparations, and only when one of them pays.
         if (evaluatorIsParty && t.ReparationsTotal > 0)
         {
-            var worth = t.ReparationsPayer == t.A || t.ReparationsPayer == t.B;
-            if (worth)
+            var payerIsParty = t.ReparationsPayer == t.A || t.ReparationsPayer == t.B;
+            if (payerIsParty)
             {
                 var payee = t.ReparationsPayer == t.A ? t.B : t.A;
                 // The payer weighs the total against its own income, the payee
