@@ -582,8 +582,8 @@ public sealed partial class Simulation
         if (seed < 0 || core == null) return false;
         int cols = Nav.Cols, rows = Nav.Rows;
         int scol = seed % cols, srow = seed / cols;
-        const double radiusM = 60.0;
-        long maxR = (long)Math.Ceiling(radiusM);
+        const double radiusCells = 60.0;
+        long maxR = (long)Math.Ceiling(radiusCells);
         double best = double.MaxValue;
         int bestCell = -1, bestR = -1;
         for (long r = 0; r <= maxR; r++)
