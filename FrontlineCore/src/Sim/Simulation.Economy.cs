@@ -722,14 +722,14 @@ public sealed partial class Simulation
             if (e.Money < 0.0) continue;
             if (u.Contacts.Count > 0) continue;
             if (u.Supply < 0.5) continue;
-            bool district = ActiveBaseWithin(u.Owner, u.Position, 100, cores);
+            bool nearBase = ActiveBaseWithin(u.Owner, u.Position, 100, cores);
 
             if (u.Strength < u.MaxStrength)
             {
                 // Reinforcement is 50 per hour, or four times that near an active base, and is
                 // capped by the gap to full strength and by the manpower pool. At funding factor 1
                 // near a base that is 200.
-                double amount = Math.Min(50.0 * (district ? 4.0 : 1.0) * EconomyRules.FundingReinforceFactor(e.ArmyFunding),
+                double amount = Math.Min(50.0 * (nearBase ? 4.0 : 1.0) * EconomyRules.FundingReinforceFactor(e.ArmyFunding),
                     Math.Min(u.MaxStrength - u.Strength, e.Manpower));
                 if (amount > 0.0)
                 {
@@ -739,7 +739,7 @@ public sealed partial class Simulation
             }
             // Re-equipment refills up to 2% of each need per hour (8% near a base), taken from the
             // national stock.
-            double reequipRate = 0.02 * (district ? 4.0 : 1.0) * EconomyRules.FundingReinforceFactor(e.ArmyFunding);
+            double reequipRate = 0.02 * (nearBase ? 4.0 : 1.0) * EconomyRules.FundingReinforceFactor(e.ArmyFunding);
             var need = u.Template.Stats.Need;
             // Units carry 14 equipment kinds.
             for (int eq = 0; eq < 14; eq++)
