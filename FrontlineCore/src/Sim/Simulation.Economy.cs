@@ -276,14 +276,14 @@ public sealed partial class Simulation
     private City? FactoryCity(CountryId c, Point64 p, out bool anyCity)
     {
         // Only cities within 50 km that this country controls are considered.
-        double best = 50.0 * 1e5;
+        double maxCm = 50.0 * 1e5;
         City? target = null;
         double bestDist = double.MaxValue;
         anyCity = false;
         foreach (var city in World.Cities)
         {
             double d = Geo.Distance(city.Position, p);
-            if (d > best) continue;
+            if (d > maxCm) continue;
             if (Control.OwnerAt(city.Position) != c) continue;
             // anyCity becomes true even when every nearby city is full. This lets CanPlace tell
             // "no city" apart from "no free slot".
