@@ -70,8 +70,8 @@ public sealed partial class Simulation
         foreach (var city in World.Cities)
         {
             if (Control.OwnerAt(city.Position) != owner) continue;
-            double km = Geo.Distance(city.Position, p);
-            if (km < bd) { bd = km; best = city.Id; }
+            double d = Geo.Distance(city.Position, p);
+            if (d < bd) { bd = d; best = city.Id; }
         }
         return best;
     }
