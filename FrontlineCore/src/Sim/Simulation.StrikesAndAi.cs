@@ -74,10 +74,10 @@ public sealed partial class Simulation
 
                 _aiGoalTreatyLast[key] = Tick;
                 int tries = _aiGoalTreatyTries.TryGetValue(key, out var t) ? t : 0;
-                var ai_ = NewTreaty(a, b, reached ? TreatyPreset.RecognizeLine : TreatyPreset.StatusQuo, false);
+                var treaty = NewTreaty(a, b, reached ? TreatyPreset.RecognizeLine : TreatyPreset.StatusQuo, false);
                 if (reached)
                 {
-                    foreach (var d in ai_.Districts)
+                    foreach (var d in treaty.Districts)
                     {
                         // A district is pegged when its city is one of the goal cities; districts
                         // without a city are never pegged.
@@ -88,22 +88,22 @@ public sealed partial class Simulation
                     }
                     // After two refused attempts the treaty drops the non-aggression term, to make
                     // acceptance easier.
-                    ai_.NonAggressionYears = tries >= 2 ? 0 : 2;
+                    treaty.NonAggressionYears = tries >= 2 ? 0 : 2;
                 }
 
                 // The defender also accepts when badly beaten (score below -20), or, for white
                 // peace only, when not clearly losing (above -30).
-                bool accept = Evaluate(ai_, b).Accepts || WarScore(b, a) < -20
+                bool accept = Evaluate(treaty, b).Accepts || WarScore(b, a) < -20
                               || (!reached && WarScore(b, a) > -30);
                 if (IsHuman(b))
                 {
                     // The treaty is only proposed to a human defender and is not signed here; the
                     // proposal time has already been stamped, so the weekly limit still applies.
-                    ProposePeace(ai_);                               // leaders decide this
+                    ProposePeace(treaty);                               // leaders decide this
                 }
                 else if (accept)
                 {
-                    SignTreaty(ai_);
+                    SignTreaty(treaty);
                 }
                 else
                 {
