@@ -462,7 +462,7 @@ public sealed partial class Simulation
             {
                 // The required power ratio by personality: pacifist 1.4, adaptive 1.2,
                 // expansionist 1.05. This indexing assumes Personality returns 0 to 2.
-                double desire = new[] { 1.4, 1.2, 1.05 }[Personality(a)];
+                double requiredRatio = new[] { 1.4, 1.2, 1.05 }[Personality(a)];
                 for (int bi = 0; bi < n; bi++)
                 {
                     if (bi == ai) continue;
@@ -485,7 +485,7 @@ public sealed partial class Simulation
                         if (Diplomacy.AtWar(b, c)) beyond = true;
                     }
                     // A foe already fighting a third country needs 0.15 less superiority.
-                    double need = desire - (beyond ? 0.15 : 0) + DifficultyWarOffset(Difficulty);
+                    double need = requiredRatio - (beyond ? 0.15 : 0) + DifficultyWarOffset(Difficulty);
                     if (own < need * foe) continue;
                     // The seed depends on tick and pair, so the 3% chance stays deterministic
                     // across machines.
