@@ -476,16 +476,16 @@ public sealed partial class Simulation
                     // share 1 own power gets x1.25 and the foe x1.0.
                     double own = CountryPower(a) * (1 + 0.25 * airSelf);
                     double foe = CountryPower(b) * (1 + 0.25 * (1 - airSelf));
-                    bool beyond = false;
+                    bool foeAtWar = false;
                     for (int ci = 0; ci < n; ci++)
                     {
                         if (ci == ai || ci == bi) continue;
                         var c = new CountryId(ci);
                         if (Diplomacy.Allied(b, c)) foe += CountryPower(c);
-                        if (Diplomacy.AtWar(b, c)) beyond = true;
+                        if (Diplomacy.AtWar(b, c)) foeAtWar = true;
                     }
                     // A foe already fighting a third country needs 0.15 less superiority.
-                    double need = requiredRatio - (beyond ? 0.15 : 0) + DifficultyWarOffset(Difficulty);
+                    double need = requiredRatio - (foeAtWar ? 0.15 : 0) + DifficultyWarOffset(Difficulty);
                     if (own < need * foe) continue;
                     // The seed depends on tick and pair, so the 3% chance stays deterministic
                     // across machines.
