@@ -114,11 +114,11 @@ namespace Frontline.Core.Sim
         {
             Point64 pa = NodePosition(a), pb = NodePosition(b);
             var line = new PowerLine { Id = _powerLines.Count, NodeA = a, NodeB = b, Line = new Path64 { pa, pb } };
-            double km = Geo.Distance(pa, pb);
+            double dist = Geo.Distance(pa, pb);
             // One sample per 500,000 map units, at least one segment. Ownership is checked only at
             // these samples, so territory between them is not seen. Example: 1,200,000 units gives
             // 3 segments and 4 samples.
-            int segs = Math.Max(1, (int)Math.Ceiling(km / 500_000.0));
+            int segs = Math.Max(1, (int)Math.Ceiling(dist / 500_000.0));
             line.Samples = new Point64[segs + 1];
             for (int i = 0; i <= segs; i++)
             {
