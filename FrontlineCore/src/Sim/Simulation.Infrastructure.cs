@@ -710,13 +710,13 @@ namespace Frontline.Core.Sim
                     var cb = new CountryId(b);
                     Character ra = RulerOf(ca);
                     Character rb = RulerOf(cb);
-                    double char_ = 0;
+                    double opinion = 0;
                     if (ra != null && rb != null)
                     {
                         // Each ruler's diplomacy above or below 12 counts 0.75, shared traits +4
                         // per pair, and opposite traits -4. Example: skills 16 and 8 give 3 + (-3)
                         // = 0.
-                        char_ += 0.75 * (RealmSkill(ca, Skill.Diplomacy) - 12)
+                        opinion += 0.75 * (RealmSkill(ca, Skill.Diplomacy) - 12)
                             + 0.75 * (RealmSkill(cb, Skill.Diplomacy) - 12);
                         foreach (Trait ta in ra.Traits)
                         {
@@ -724,11 +724,11 @@ namespace Frontline.Core.Sim
                             {
                                 if (ta == tb)
                                 {
-                                    char_ += 4;
+                                    opinion += 4;
                                 }
                                 else if (RealmRules.Opposite(ta, tb))
                                 {
-                                    char_ -= 4;
+                                    opinion -= 4;
                                 }
                             }
                         }
@@ -737,18 +737,18 @@ namespace Frontline.Core.Sim
                         // Same government +5. Republic against dictatorship -8.
                         if (ga == gb)
                         {
-                            char_ += 5;
+                            opinion += 5;
                         }
                         else if ((ga == Government.Republic && gb == Government.Dictatorship)
                             || (ga == Government.Dictatorship && gb == Government.Republic))
                         {
-                            char_ -= 8;
+                            opinion -= 8;
                         }
                     }
                     // Pairs lacking either ruler get 0, which clears the modifier. Results are
                     // clamped to ±25 and rounded.
                     SetOpinion(ca, cb, OpinionKind.RulerCharacter,
-                        Math.Round(Math.Max(-25, Math.Min(25, char_))), 0);
+                        Math.Round(Math.Max(-25, Math.Min(25, opinion))), 0);
                 }
             }
         }
