@@ -533,12 +533,12 @@ namespace Frontline.Core.Sim
                 _powerDemand[ci] = totDem;
                 // A shortage event fires only when the state changes from fine to short. The 1e-9
                 // margin absorbs rounding on exact balance.
-                bool n = worst < 1.0 - 1e-9;
-                if (n && !_powerShort[ci])
+                bool isShort = worst < 1.0 - 1e-9;
+                if (isShort && !_powerShort[ci])
                 {
                     EmitD(SimEventType.PowerShortage, c, CountryId.None, 0, worst);
                 }
-                _powerShort[ci] = n;
+                _powerShort[ci] = isShort;
                 _worstRatio[ci] = worst;
             }
         }
