@@ -356,7 +356,7 @@ public sealed partial class Simulation
         mine.Sort((p, q) => p.Id.Value.CompareTo(q.Id.Value));
 
         // Unoccupied territory: one district per city Voronoi cell; the capital is exempt.
-        CityId capitalName = CityId.None;
+        CityId exemptCity = CityId.None;
         if (unoccupied)
         {
             if (mine.Count < 2) return; // a lone city is exempt
@@ -367,7 +367,7 @@ public sealed partial class Simulation
                 if (c.Id == capitalId) { capital = c; break; }
                 if (capital == null || c.Level > capital.Level) capital = c;
             }
-            capitalName = capital.Id;
+            exemptCity = capital.Id;
         }
 
         var cells = new Paths64[mine.Count];
@@ -419,7 +419,7 @@ public sealed partial class Simulation
             double km2 = System.Math.Abs(Geo.Area(cityAreas[i])) / 1e6;
             if (unoccupied)
             {
-                if (mine[i].Id != capitalName && km2 >= MinDistrictAreaKm2)
+                if (mine[i].Id != exemptCity && km2 >= MinDistrictAreaKm2)
                     AddDistrictIfBig(list, cityAreas[i], sovereign, occupier, mine[i].Id, false, mine, true);
             }
             else if (km2 < MinDistrictAreaKm2) aggregate.AddRange(cityAreas[i]);
