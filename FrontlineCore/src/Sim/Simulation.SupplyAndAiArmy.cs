@@ -44,10 +44,10 @@ namespace Frontline.Core.Sim
                 // Otherwise a nearby node of the country's rail network supplies it.
                 if (!hexSupplied && railSup != null) hexSupplied = NearRailNode(railSup[u.Owner.Value], u.Position);
                 double before = u.Supply;
-                const double window = 0.05;
+                const double supplyStep = 0.05;
                 // Supply moves 0.05 per tick. Going from full to 0.5 takes 10 ticks without
                 // supply.
-                u.Supply = hexSupplied ? Math.Min(1.0, u.Supply + window) : Math.Max(0.0, u.Supply - window);
+                u.Supply = hexSupplied ? Math.Min(1.0, u.Supply + supplyStep) : Math.Max(0.0, u.Supply - supplyStep);
 
                 // --- notable transitions ---
                 if (before >= 0.5 && u.Supply < 0.5)
