@@ -244,9 +244,9 @@ namespace Frontline.Core.Sim
             if (!Valid(a, b)) return;
             // The bonus is subtracted so that Relation() later returns exactly the clamped value.
             // For example, setting 50 with a bonus of 10 stores 40.
-            double rnd = Math.Max(-100, Math.Min(100, value)) - Bonus(a, b);
-            _relation[a.Value, b.Value] = rnd;
-            _relation[b.Value, a.Value] = rnd;
+            double stored = Math.Max(-100, Math.Min(100, value)) - Bonus(a, b);
+            _relation[a.Value, b.Value] = stored;
+            _relation[b.Value, a.Value] = stored;
         }
 
         internal void AddRelation(CountryId a, CountryId b, double delta)
