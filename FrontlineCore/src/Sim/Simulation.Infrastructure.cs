@@ -114,11 +114,11 @@ namespace Frontline.Core.Sim
         {
             Point64 pa = NodePosition(a), pb = NodePosition(b);
             var line = new PowerLine { Id = _powerLines.Count, NodeA = a, NodeB = b, Line = new Path64 { pa, pb } };
-            double km = Geo.Distance(pa, pb);
+            double dist = Geo.Distance(pa, pb);
             // One sample per 500,000 map units, at least one segment. Ownership is checked only at
             // these samples, so territory between them is not seen. Example: 1,200,000 units gives
             // 3 segments and 4 samples.
-            int segs = Math.Max(1, (int)Math.Ceiling(km / 500_000.0));
+            int segs = Math.Max(1, (int)Math.Ceiling(dist / 500_000.0));
             line.Samples = new Point64[segs + 1];
             for (int i = 0; i <= segs; i++)
             {
@@ -533,12 +533,12 @@ namespace Frontline.Core.Sim
                 _powerDemand[ci] = totDem;
                 // A shortage event fires only when the state changes from fine to short. The 1e-9
                 // margin absorbs rounding on exact balance.
-                bool n = worst < 1.0 - 1e-9;
-                if (n && !_powerShort[ci])
+                bool isShort = worst < 1.0 - 1e-9;
+                if (isShort && !_powerShort[ci])
                 {
                     EmitD(SimEventType.PowerShortage, c, CountryId.None, 0, worst);
                 }
-                _powerShort[ci] = n;
+                _powerShort[ci] = isShort;
                 _worstRatio[ci] = worst;
             }
         }
@@ -710,13 +710,13 @@ namespace Frontline.Core.Sim
                     var cb = new CountryId(b);
                     Character ra = RulerOf(ca);
                     Character rb = RulerOf(cb);
-                    double char_ = 0;
+                    double opinion = 0;
                     if (ra != null && rb != null)
                     {
                         // Each ruler's diplomacy above or below 12 counts 0.75, shared traits +4
                         // per pair, and opposite traits -4. Example: skills 16 and 8 give 3 + (-3)
                         // = 0.
-                        char_ += 0.75 * (RealmSkill(ca, Skill.Diplomacy) - 12)
+                        opinion += 0.75 * (RealmSkill(ca, Skill.Diplomacy) - 12)
                             + 0.75 * (RealmSkill(cb, Skill.Diplomacy) - 12);
                         foreach (Trait ta in ra.Traits)
                         {
@@ -724,11 +724,11 @@ namespace Frontline.Core.Sim
                             {
                                 if (ta == tb)
                                 {
-                                    char_ += 4;
+                                    opinion += 4;
                                 }
                                 else if (RealmRules.Opposite(ta, tb))
                                 {
-                                    char_ -= 4;
+                                    opinion -= 4;
                                 }
                             }
                         }
@@ -737,18 +737,18 @@ namespace Frontline.Core.Sim
                         // Same government +5. Republic against dictatorship -8.
                         if (ga == gb)
                         {
-                            char_ += 5;
+                            opinion += 5;
                         }
                         else if ((ga == Government.Republic && gb == Government.Dictatorship)
                             || (ga == Government.Dictatorship && gb == Government.Republic))
                         {
-                            char_ -= 8;
+                            opinion -= 8;
                         }
                     }
                     // Pairs lacking either ruler get 0, which clears the modifier. Results are
                     // clamped to ±25 and rounded.
                     SetOpinion(ca, cb, OpinionKind.RulerCharacter,
-                        Math.Round(Math.Max(-25, Math.Min(25, char_))), 0);
+                        Math.Round(Math.Max(-25, Math.Min(25, opinion))), 0);
                 }
             }
         }

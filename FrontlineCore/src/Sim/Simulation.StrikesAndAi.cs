@@ -74,10 +74,10 @@ public sealed partial class Simulation
 
                 _aiGoalTreatyLast[key] = Tick;
                 int tries = _aiGoalTreatyTries.TryGetValue(key, out var t) ? t : 0;
-                var ai_ = NewTreaty(a, b, reached ? TreatyPreset.RecognizeLine : TreatyPreset.StatusQuo, false);
+                var treaty = NewTreaty(a, b, reached ? TreatyPreset.RecognizeLine : TreatyPreset.StatusQuo, false);
                 if (reached)
                 {
-                    foreach (var d in ai_.Districts)
+                    foreach (var d in treaty.Districts)
                     {
                         // A district is pegged when its city is one of the goal cities; districts
                         // without a city are never pegged.
@@ -88,22 +88,22 @@ public sealed partial class Simulation
                     }
                     // After two refused attempts the treaty drops the non-aggression term, to make
                     // acceptance easier.
-                    ai_.NonAggressionYears = tries >= 2 ? 0 : 2;
+                    treaty.NonAggressionYears = tries >= 2 ? 0 : 2;
                 }
 
                 // The defender also accepts when badly beaten (score below -20), or, for white
                 // peace only, when not clearly losing (above -30).
-                bool accept = Evaluate(ai_, b).Accepts || WarScore(b, a) < -20
+                bool accept = Evaluate(treaty, b).Accepts || WarScore(b, a) < -20
                               || (!reached && WarScore(b, a) > -30);
                 if (IsHuman(b))
                 {
                     // The treaty is only proposed to a human defender and is not signed here; the
                     // proposal time has already been stamped, so the weekly limit still applies.
-                    ProposePeace(ai_);                               // leaders decide this
+                    ProposePeace(treaty);                               // leaders decide this
                 }
                 else if (accept)
                 {
-                    SignTreaty(ai_);
+                    SignTreaty(treaty);
                 }
                 else
                 {
@@ -462,7 +462,7 @@ public sealed partial class Simulation
             {
                 // The required power ratio by personality: pacifist 1.4, adaptive 1.2,
                 // expansionist 1.05. This indexing assumes Personality returns 0 to 2.
-                double desire = new[] { 1.4, 1.2, 1.05 }[Personality(a)];
+                double requiredRatio = new[] { 1.4, 1.2, 1.05 }[Personality(a)];
                 for (int bi = 0; bi < n; bi++)
                 {
                     if (bi == ai) continue;
@@ -476,16 +476,16 @@ public sealed partial class Simulation
                     // share 1 own power gets x1.25 and the foe x1.0.
                     double own = CountryPower(a) * (1 + 0.25 * airSelf);
                     double foe = CountryPower(b) * (1 + 0.25 * (1 - airSelf));
-                    bool beyond = false;
+                    bool foeAtWar = false;
                     for (int ci = 0; ci < n; ci++)
                     {
                         if (ci == ai || ci == bi) continue;
                         var c = new CountryId(ci);
                         if (Diplomacy.Allied(b, c)) foe += CountryPower(c);
-                        if (Diplomacy.AtWar(b, c)) beyond = true;
+                        if (Diplomacy.AtWar(b, c)) foeAtWar = true;
                     }
                     // A foe already fighting a third country needs 0.15 less superiority.
-                    double need = desire - (beyond ? 0.15 : 0) + DifficultyWarOffset(Difficulty);
+                    double need = requiredRatio - (foeAtWar ? 0.15 : 0) + DifficultyWarOffset(Difficulty);
                     if (own < need * foe) continue;
                     // The seed depends on tick and pair, so the 3% chance stays deterministic
                     // across machines.

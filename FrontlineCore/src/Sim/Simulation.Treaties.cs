@@ -81,8 +81,8 @@ public sealed partial class Simulation
         // Only the two main parties weigh reparations, and only when one of them pays.
         if (evaluatorIsParty && t.ReparationsTotal > 0)
         {
-            var worth = t.ReparationsPayer == t.A || t.ReparationsPayer == t.B;
-            if (worth)
+            var payerIsParty = t.ReparationsPayer == t.A || t.ReparationsPayer == t.B;
+            if (payerIsParty)
             {
                 var payee = t.ReparationsPayer == t.A ? t.B : t.A;
                 // The payer weighs the total against its own income, the payee
@@ -308,7 +308,7 @@ public sealed partial class Simulation
         if (IsHuman(t.B))
         {
             if (FindProposal(ProposalKind.Peace, t.A, t.B) == null)
-                AddProposal(ProposalKind.Peace, t.A, t.B, t.Clone(), CountryId.None, 7);
+                AddProposal(ProposalKind.Peace, t.A, t.B, t.Clone(), CountryId.None, ProposalLifeDays);
             return ProposeResult.Pending;
         }
         var ev = Evaluate(t, t.B);
@@ -582,8 +582,8 @@ public sealed partial class Simulation
         if (seed < 0 || core == null) return false;
         int cols = Nav.Cols, rows = Nav.Rows;
         int scol = seed % cols, srow = seed / cols;
-        const double radiusM = 60.0;
-        long maxR = (long)Math.Ceiling(radiusM);
+        const double radiusCells = 60.0;
+        long maxR = (long)Math.Ceiling(radiusCells);
         double best = double.MaxValue;
         int bestCell = -1, bestR = -1;
         for (long r = 0; r <= maxR; r++)
