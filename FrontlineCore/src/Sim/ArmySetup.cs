@@ -97,7 +97,7 @@ namespace Frontline.Core.Sim
                 {
                     // The first two placed, those near the capital, use template index 2; the rest
                     // use index 0. Templates must hold at least three entries.
-                    DivisionTemplate tpl = i < 2 ? templates[2] : templates[0];
+                    DivisionTemplate tpl = i < CapitalUnits ? templates[2] : templates[0];
                     // Names run 1 to 8, matching NextDivisionNumber starting at 9.
                     sim.SpawnUnit(country.Id, placed[i], (i + 1) + "-я " + ArmyRules.NatoWord(tpl.Stats.Nato) + " дивизия", tpl);
                 }

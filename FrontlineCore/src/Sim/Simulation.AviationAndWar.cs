@@ -23,7 +23,7 @@ public sealed partial class Simulation
             // A city with a defense factor above 1 stacks a further 0.6 on top of the terrain
             // factor.
             if (CityDefenseFactor(vic.Position) > 1)
-                terrain *= 0.6;
+                terrain *= ArmyRules.CityArmorFactor;
         }
         double hardness = vic.Template.Stats.Hardness;
         // Each of soft and hard attack is a blend weighted by the victim's hardness (0 means all

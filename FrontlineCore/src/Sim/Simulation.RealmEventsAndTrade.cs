@@ -18,11 +18,11 @@ namespace Frontline.Core.Sim {
             realm.Government = g;
             // Legitimacy drops by 25 and is then clamped to the new government's cap, never below
             // zero; for example 60 under a cap of 50 ends at 35.
-            realm.Legitimacy = Math.Max(0d, Math.Min(RealmRules.LegitimacyCap(g), realm.Legitimacy - 25d));
-            realm.Stability = Math.Max(0d, realm.Stability - 20d);
+            realm.Legitimacy = Math.Max(0d, Math.Min(RealmRules.LegitimacyCap(g), realm.Legitimacy - RealmRules.ReformLegitimacyCost));
+            realm.Stability = Math.Max(0d, realm.Stability - RealmRules.ReformStabilityCost);
             // The reform cooldown is two in-game years and the first election under the new
             // government comes after one year.
-            realm.ReformCooldownUntil = Tick + 730L * TicksPerDay;
+            realm.ReformCooldownUntil = Tick + RealmRules.ReformCooldownDays * TicksPerDay;
             // Heir, endorsement and term count from the old government are cleared so they cannot
             // carry over.
             realm.DesignatedHeir = -1;
@@ -356,7 +356,7 @@ namespace Frontline.Core.Sim {
                 double stabilityTarget = StabilityTarget(country);
                 // Stability moves at most 0.5 toward the target each pass.
                 realm.Stability += Math.Max(-0.5, Math.Min(0.5, stabilityTarget - realm.Stability));
-                if (realm.Stability < 20d && RealmRoll(i, 63L).NextDouble() < 0.005 * RealmRules.CoupRisk(realm.Government)) Coup(country, CountryId.None);
+                if (realm.Stability < RealmRules.CoupStability && RealmRoll(i, 63L).NextDouble() < RealmRules.CoupChancePerDay * RealmRules.CoupRisk(realm.Government)) Coup(country, CountryId.None);
                 if (!IsHuman(country)) {
                     FillCouncil(country);
                     Character current = Person(realm.Ruler);

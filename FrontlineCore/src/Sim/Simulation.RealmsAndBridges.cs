@@ -628,13 +628,13 @@ namespace Frontline.Core.Sim
         public bool CanAddressNation(CountryId c)
         {
             var r = RealmOf(c);
-            return r != null && Tick >= r.AddressCooldownUntil && Economy(c).Money >= 30;
+            return r != null && Tick >= r.AddressCooldownUntil && Economy(c).Money >= RealmRules.AddressCost;
         }
         public bool AddressNation(CountryId c)
         {
             if (!CanAddressNation(c)) return false;
-            var r = RealmOf(c); Economy(c).Money -= 30;
-            r.Legitimacy = System.Math.Min(RealmRules.LegitimacyCap(r.Government), r.Legitimacy + 10);
+            var r = RealmOf(c); Economy(c).Money -= RealmRules.AddressCost;
+            r.Legitimacy = System.Math.Min(RealmRules.LegitimacyCap(r.Government), r.Legitimacy + RealmRules.AddressLegitimacy);
             r.Stability = System.Math.Min(100, r.Stability + 3);
             // 43200 ticks is 180 days at 240 ticks a day.
             r.AddressCooldownUntil = Tick + 43200;
