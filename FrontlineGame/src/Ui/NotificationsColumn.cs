@@ -280,7 +280,7 @@ namespace Frontline.Game.Ui
                 _rowTime[shown].text = hh.ToString("00") + ":" + mm.ToString("00");
                 // Alpha is reset every frame outside the fade window, because a row that faded and
                 // was hidden, or a slot a faded card left, would otherwise stay transparent.
-                if (!_rowBg[shown].gameObject.activeSelf) { _rowGroup[shown].alpha = 1f; _rowBg[shown].gameObject.SetActive(true); }
+                if (!_rowBg[shown].gameObject.activeSelf) _rowBg[shown].gameObject.SetActive(true);
                 // Fades only in the last 0.6 seconds: at age 19.7 the alpha is (20 - 19.7) / 0.6 =
                 // 0.5.
                 _rowGroup[shown].alpha = age > Lifetime - 0.6f ? Mathf.Clamp01((Lifetime - age) / 0.6f) : 1f;
