@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Clipper2Lib;
 using Frontline.Core.Geometry;
 using Frontline.Core.Sim;
@@ -257,6 +258,51 @@ public class SimulationTests : IClassFixture<SmallWorld>
         Run(sim, 2 * SimRules.TicksPerHour, events);
         Assert.Contains(events, e => e.Type == SimEventType.StrikeHit && e.A == Player && e.Count == 3);
         Assert.True(target.Health < 1);
+    }
+
+    [Fact]
+    public void AirDefence_FiresAtItsHourlyRate_HoweverManySalvosComeAtOnce()
+    {
+        var sim = NewGame();
+        var enemy = Neighbour(sim);
+        // A short-range SAM site (6 shots an hour) 2 km from a division with an anti-air battalion
+        // (2 an hour), under a fighter wing's patrol (4 an hour).
+        var division = UnitsOf(sim, Player).Find(u => u.Template.Stats.Count[(int)BattalionType.AirDefense] == 1);
+        var at = new Point64(division.Position.X + 2 * Units.CmPerKm, division.Position.Y);
+        Assert.Equal(PlacementResult.Ok, sim.CanPlace(Player, BuildingType.SamShort, at));
+        var site = sim.PlaceBuilding(Player, BuildingType.SamShort, at);
+        sim.Economy(Player).Stock[(int)AviationRules.Equipment(WingType.Fighter)] = AviationRules.WingSize;
+        var airfield = sim.Buildings.First(b => b.Owner == Player && b.Type == BuildingType.Airfield);
+        Assert.Equal(AviationResult.Ok, sim.CreateAirWing(Player, WingType.Fighter, airfield.Id.Value, out var wing));
+        var patrol = new Point64(division.Position.X, division.Position.Y + 5 * Units.CmPerKm);
+        Assert.Equal(AviationResult.Ok, sim.SetAirMission(Player, wing.Id, AirMission.Patrol, patrol));
+        while (!site.Completed) Run(sim, RealmRules.TicksPerDay);
+
+        // Forty one-drone salvos, every other one at the site and the rest at the division.
+        sim.DeclareWar(enemy, Player);
+        sim.Economy(enemy).Stock[(int)EquipmentType.StrikeDrone] = 40;
+        for (int i = 0; i < 40; i++)
+            Assert.Equal(LaunchResult.Ok, sim.LaunchStrike(enemy, StrikeWeapon.Drone, 1, i % 2 == 0
+                ? new StrikeTarget(StrikeTargetKind.Building, site.Id.Value) : new StrikeTarget(StrikeTargetKind.Unit, division.Id.Value)));
+        long start = sim.Tick;
+        int siteShots = 0, divisionShots = 0, wingShots = 0;
+        while (sim.Salvos.Any(s => !s.Finished))
+        {
+            long tick = sim.Tick;
+            sim.Step();
+            foreach (var shot in sim.Interceptions)
+            {
+                if (shot.Tick != tick) continue;
+                if (shot.From == site.Position) siteShots++;
+                else if (shot.From == division.Position) divisionShots++;
+                else if (shot.From == patrol) wingShots++;
+            }
+        }
+        // Each fires at most a full bank and then its hourly rate, not once more for every salvo.
+        double hours = (sim.Tick - start) / (double)SimRules.TicksPerHour;
+        Assert.InRange(siteShots, 1, 6 * (1 + hours));
+        Assert.InRange(divisionShots, 1, 2 * (1 + hours));
+        Assert.InRange(wingShots, 1, 4 * (1 + hours));
     }
 
     [Fact]

@@ -268,9 +268,9 @@ public sealed partial class Simulation
             // (5000000) keys that share the same key space.
             int key = 3000000 + w.Id;
             double bank = _shotBank.TryGetValue(key, out var stored) ? stored : 1;
-            // A new wing starts with one shot banked. The bank refills by 10% of the shot rate per
-            // call and is capped at max(1, shots), so even a weak wing can always hold one shot.
-            bank = Math.Min(Math.Max(1, shots), bank + shots * 0.1);
+            // A new wing starts with one shot banked. The bank refills by 10% of the shot rate once
+            // per tick and is capped at max(1, shots), so even a weak wing can always hold one shot.
+            if (_refilledBanks.Add(key)) bank = Math.Min(Math.Max(1, shots), bank + shots * 0.1);
             double radius = AviationRules.RadiusKm(AirMission.Patrol) * 100000;
             for (int i = 0; i < live.Count; i++)
             {

@@ -83,6 +83,7 @@ public sealed partial class Simulation
         TerritoryComponent[]? cores = null;
         // Interception markers older than 30 ticks are pruned before this tick adds new ones.
         _interceptions.RemoveAll(i => Tick - i.Tick > 30);
+        (_refilledBanks ??= new()).Clear();
 
         foreach (var s in _salvos)
         {
@@ -243,7 +244,7 @@ public sealed partial class Simulation
             if (!_shotBank.ContainsKey(b.Id.Value)) bank = 1.0; // SAM may engage immediately
             // The bank refills a tenth of the hourly rate each tick and is capped at max(1, rate):
             // a 4 shot/h site gains 0.4 per tick and holds at most 4.
-            bank = Math.Min(Math.Max(1, shotsPerHour), bank + shotsPerHour * 0.1);
+            if (_refilledBanks.Add(b.Id.Value)) bank = Math.Min(Math.Max(1, shotsPerHour), bank + shotsPerHour * 0.1);
             double rangeCm = SamRadiusKm(b) * Frontline.Core.Geometry.Units.CmPerKm;
             var econ = Economy(b.Owner);
             // Ballistic targets cost two interceptor missiles per shot; other weapons cost one.
@@ -285,7 +286,7 @@ public sealed partial class Simulation
             // ranges stay apart as long as building ids stay below that.
             int pkey = 1_000_000 + u.Id.Value;
             double bank = _shotBank.ContainsKey(pkey) ? _shotBank[pkey] : 1.0;
-            bank = Math.Min(Math.Max(1, shotsPerHour), bank + shotsPerHour * 0.1);
+            if (_refilledBanks.Add(pkey)) bank = Math.Min(Math.Max(1, shotsPerHour), bank + shotsPerHour * 0.1);
             double pRange = 10 * Frontline.Core.Geometry.Units.CmPerKm;
             for (int k = 0; k < live.Count; k++)
             {

@@ -59,6 +59,9 @@ public sealed partial class Simulation
     readonly List<Projectile> _ended = new();
     int _nextSalvoId, _nextProjectileId;
     readonly Dictionary<int, double> _shotBank = new();
+    // Shot banks already refilled in this tick's air pass: a bank refills once a tick, however
+    // many salvos it engages.
+    [Transient] HashSet<int> _refilledBanks;
     readonly List<PowerLineRepair> _lineRepairs = new();
 
     readonly List<AirWing> _wings = new();
