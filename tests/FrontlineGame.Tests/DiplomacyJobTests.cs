@@ -42,6 +42,12 @@ namespace Frontline.Game.Tests
             Assert.True(sim.HasClaim(me, friend));
             Assert.Contains("Они отказались", Session.Screen());
             Assert.Contains(Name(game, friend.Value) + " отказывается платить дань: " + Name(game, me.Value), Session.Screen());
+
+            // A guarantee given from the same page stands until it is withdrawn there.
+            Session.Run("click Дать");
+            Assert.True(sim.Guarantees(me, friend));
+            Session.Run("click Отозвать");
+            Assert.False(sim.Guarantees(me, friend));
         }
 
         [Fact]
